@@ -1,0 +1,87 @@
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Query;
+using System;
+using System.Linq;
+using System.Net.Http;
+
+namespace ElleLix.Historian.ODataV2
+{
+    /// <summary>
+    /// Limits content queries like the comment attribute does, but allows the contains function and
+    /// only Equal among the comparisons.
+    /// </summary>
+    public class ContentQueryableAttribute : EnableQueryAttribute
+    {
+        public ContentQueryableAttribute()
+        {
+            // OData URL and header query validation rules                   
+            MaxNodeCount = 1000;
+            AllowedArithmeticOperators = AllowedArithmeticOperators.None;
+            AllowedFunctions = AllowedFunctions.Contains;
+            AllowedLogicalOperators = AllowedLogicalOperators.Or | AllowedLogicalOperators.And | AllowedLogicalOperators.Equal;
+            AllowedQueryOptions = AllowedQueryOptions.Filter | AllowedQueryOptions.Select | AllowedQueryOptions.OrderBy | AllowedQueryOptions.Top | AllowedQueryOptions.SkipToken;
+        }
+       
+        /// <summary>
+        /// These settings repeat the constructor's, so keep both in step.
+        /// </summary>
+        public override void ValidateQuery(HttpRequestMessage request, ODataQueryOptions queryOptions)
+        {
+            var settings = new ODataValidationSettings
+            {
+                AllowedQueryOptions = AllowedQueryOptions.Filter | AllowedQueryOptions.Select | AllowedQueryOptions.OrderBy | AllowedQueryOptions.Top | AllowedQueryOptions.SkipToken,
+                AllowedLogicalOperators = AllowedLogicalOperators.Or | AllowedLogicalOperators.And | AllowedLogicalOperators.Equal,
+                AllowedFunctions = AllowedFunctions.Contains,
+                AllowedArithmeticOperators = AllowedArithmeticOperators.None,
+                MaxNodeCount = MaxNodeCount,                
+            };
+            queryOptions.Validate(settings);
+
+            base.ValidateQuery(request, queryOptions);
+        }
+
+        /// <summary>
+        /// Filter, select and orderby run before the limit, so the cap counts filtered and ordered
+        /// rows.
+        /// </summary>
+        public override IQueryable ApplyQuery(IQueryable queryable, ODataQueryOptions queryOptions)
+        {
+            var settings = new ODataQuerySettings
+            {
+                EnableConstantParameterization = EnableConstantParameterization,
+                EnsureStableOrdering = EnsureStableOrdering
+            };
+
+            // Apply the query
+            if (queryOptions.Filter != null)
+            {
+                queryable = queryOptions.Filter.ApplyTo(queryable, settings);
+            }
+
+            if (queryOptions.SelectExpand != null)
+            {
+                queryOptions.Request.ODataProperties().SelectExpandClause = queryOptions.SelectExpand.SelectExpandClause;
+                queryable = queryOptions.SelectExpand.ApplyTo(queryable, settings);
+            }
+
+            if (queryOptions.OrderBy != null)
+            {
+                queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
+            }
+
+            // Content results are capped at 500 rows. A missing $top or one above 500 gets paged
+            // at 500, for example $top=800 returns 500 rows and a next link.
+            if (queryOptions.Top == null || queryOptions.Top.Value > 500)
+            {
+                queryable = queryOptions.ApplyTo(queryable, new ODataQuerySettings { PageSize = 500 });
+            }
+            else
+            {
+                queryable = queryOptions.Top.ApplyTo(queryable, settings);
+            }
+
+            return queryable;
+        }
+    }
+}

@@ -1,0 +1,87 @@
+namespace ElleLix.Historian.ODataV2.Extensions
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Net.Http;
+    using System.Web.Http;
+    using System.Web.Http.Batch;
+    using System.Web.Http.Routing;
+    using Microsoft.AspNet.OData.Batch;
+    using Microsoft.AspNet.OData.Routing;
+    using Microsoft.AspNet.OData.Routing.Conventions;
+    using Microsoft.OData.Edm;
+
+    /// <summary>
+    /// Provides extension methods for registering an OData rout using ODataPathRouteConstraint for enabling
+    /// multiple routing templates and differnt handlers under the same route.
+    /// </summary>
+    public static class HttpRouteCollectionExtensions
+    {
+        /// <summary>
+        /// Adds an OData service route to the <see cref="HttpRouteCollection"/> and associates it with an
+        /// Entity Data Model (EDM), path handler, a collection of OData routing conventions, and a batch handler.
+        /// </summary>
+        /// <param name="routes">The <see cref="HttpRouteCollection"/> for the route.</param>
+        /// <param name="routeName">The name of the route to map.</param>
+        /// <param name="routePrefix">The prefix that the OData route will handle.</param>
+        /// <param name="model">The <see cref="IEdmModel"/> to use for parsing OData paths.</param>
+        /// <param name="pathHandler">The <see cref="IODataPathHandler"/> to use for parsing the OData URI.</param>
+        /// <param name="routingConventions">
+        /// An ordered list of <see cref="IODataRoutingConvention"/> instances that define the OData routing behavior.
+        /// </param>
+        /// <param name="batchHandler">
+        /// The <see cref="ODataBatchHandler"/> used for handling batch requests.
+        /// This may be null if no batch support is needed.
+        /// </param>
+        /// <returns>An already registered <see cref="ODataRoute"/>.</returns>
+        public static ODataRoute MapODataServiceRoute2(
+            this HttpRouteCollection routes,
+            string routeName,
+            string routePrefix,
+            IEdmModel model,
+            IODataPathHandler pathHandler,
+            IEnumerable<IODataRoutingConvention> routingConventions,
+            ODataBatchHandler batchHandler
+            )
+        {
+            // Only routes is checked here. routeName must be unique, since routes.Add rejects a
+            // duplicate name.
+            if(routes == null)
+            {
+                throw new ArgumentNullException("routes");
+            }
+
+            if(!string.IsNullOrEmpty(routePrefix))
+            {
+                int lastCharacterIndex = routePrefix.Length - 1;
+                // Only one trailing slash is removed: "odata/" becomes "odata", and "odata//"
+                // becomes "odata/".
+                if(routePrefix[lastCharacterIndex] == '/')
+                {
+                    //Strip off / at the end
+                    routePrefix = routePrefix.Substring(0, routePrefix.Length - 1);
+                }
+            }
+
+            // The batch route is registered before the OData route, so "$batch" under the prefix
+            // reaches the batch handler first.
+            if(batchHandler != null)
+            {
+                // Batch parts are dispatched through the route with this name, so it must match
+                // the name given to routes.Add below.
+                batchHandler.ODataRouteName = routeName;
+                // The prefix "odata" gives "odata/$batch". An empty prefix, or "/" after
+                // stripping, gives "$batch".
+                var batchRouteTemplate = string.IsNullOrEmpty(routePrefix) ? ODataRouteConstants.Batch : routePrefix + "/" + ODataRouteConstants.Batch;
+                routes.MapHttpBatchRoute(routeName + "Batch", batchRouteTemplate, batchHandler);
+            }
+
+            // The constraint is keyed by routeName, which ties path matching to this route's
+            // registration.
+            var constraint = new ODataPathRouteConstraint(routeName);
+            var route = new ODataRoute(routePrefix, constraint);
+            routes.Add(routeName, route);
+            return route;
+        }
+    }
+}
