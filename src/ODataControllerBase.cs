@@ -201,7 +201,7 @@ namespace ElleLix.Historian.ODataV2 {
             countObject = 100;
           }
 
-          TagSuggestQueryParameters tagSuggestQueryParam = QueryHelper.BuildSuggestQuery(context.Request);
+          TagSuggestQueryParameters tagSuggestQueryParam = OData.QueryHelper.BuildSuggestQuery(context.Request);
           return new Uri($"{link}" +
               $"?$top={countObject}&q={tagSuggestQueryParam.Query}");
         }, false);
@@ -423,7 +423,7 @@ namespace ElleLix.Historian.ODataV2 {
       // The query string starts with "&". It relies on link + filter already holding a "?" so that
       // the result stays a valid query.
       string searchUrl = string.Format("&$top={0}", countObject);
-      TagSuggestQueryParameters tagSuggestQueryParam = QueryHelper.BuildSuggestQuery(context.Request);
+      TagSuggestQueryParameters tagSuggestQueryParam = OData.QueryHelper.BuildSuggestQuery(context.Request);
       searchUrl = searchUrl + "&q=" + tagSuggestQueryParam.Query;
 
       object typeObject;

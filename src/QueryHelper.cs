@@ -10,15 +10,13 @@ using System.Web.Http;
 using ElleLix.Historian.Models;
 using ElleLix.Historian.OData;
 using ElleLix.Historian.OData.Helpers;
-using ElleLix.Historian.OData.Extensions;
 using ElleLix.Historian.ODataV2.Helpers;
 using ElleLix.Historian.ODataV2.Properties;
 using ElleLix.Historian.Repositories;
 using Microsoft.AspNet.OData.Extensions;
 using Microsoft.AspNet.OData.Query;
 using Microsoft.OData.UriParser;
-using Microsoft.Data.Schema.ScriptDom;
-using Microsoft.Data.Schema.ScriptDom.Sql;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Newtonsoft.Json;
 using ContentType = ElleLix.Historian.Models.ContentType;
 
@@ -1576,10 +1574,10 @@ namespace ElleLix.Historian.ODataV2
                 filterstring = string.Empty;
                 if ((expression as QuerySpecification).WhereClause != null)
                 {
-                    // The WHERE must be a binary expression at the top; a single predicate of
-                    // another kind raises a cast error.
+                    // The WHERE condition is a boolean expression: one comparison, or an and/or
+                    // of them.
                     var binaryExpression =
-                        (BinaryExpression) (expression as QuerySpecification).WhereClause.SearchCondition;
+                        (BooleanExpression) (expression as QuerySpecification).WhereClause.SearchCondition;
 
                     filterstring = ElleLix.Historian.OData.QueryHelper.ProcessSQLBinaryExpressionV2(binaryExpression, ref queryParam);
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using ElleLix.Historian.Models;
 using ElleLix.Historian.Repositories;
+using ElleLix.Historian.ODataV2.V2.Entities;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
 using Microsoft.AspNet.OData.Extensions;

@@ -9,6 +9,7 @@ namespace ElleLix.Historian.ODataV2.Routing.Conventions
     using Microsoft.AspNet.OData.Routing;
     using Microsoft.AspNet.OData.Routing.Conventions;
     using Microsoft.OData.UriParser;
+    using ODataPath = Microsoft.AspNet.OData.Routing.ODataPath;
 
     /// <summary>
     /// Matches routes to a controller and action based on template

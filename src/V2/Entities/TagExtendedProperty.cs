@@ -4,7 +4,6 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using ElleLix.Historian.OData.V1.Entities;
-    using ElleLix.Historian.OData.V1.Helpers;
     using Microsoft.AspNet.OData;
 
     /// <summary>

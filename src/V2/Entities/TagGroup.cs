@@ -3,7 +3,6 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
     using System;
     using System.Collections.Generic;
     using ElleLix.Historian.OData.V1.Entities;
-    using ElleLix.Historian.OData.V1.Helpers;
     using Microsoft.AspNet.OData;
 
     /// <summary>

@@ -6,12 +6,9 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
     using System.Linq.Expressions;
     using System.Net.Http;
     using ElleLix.Historian.OData.V1.Entities;
-    using ElleLix.Historian.OData.V1.Helpers;
-    using ElleLix.Historian.Utilities;
     using Microsoft.AspNet.OData;
     using Models = ElleLix.Historian.Models;
     using V1Entities = ElleLix.Historian.OData.V1.Entities;
-    using V1Helpers = ElleLix.Historian.OData.V1.Helpers;
 
     /// <summary>
     /// Parameters used for query the tag Metadata

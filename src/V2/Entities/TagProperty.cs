@@ -6,7 +6,6 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
     using System.Linq.Expressions;
     using System.Net.Http;
     using ElleLix.Historian.OData.V1.Entities;
-    using ElleLix.Historian.OData.V1.Helpers;
     using Models = ElleLix.Historian.Models;
 
     /// <summary>

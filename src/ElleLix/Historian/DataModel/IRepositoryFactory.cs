@@ -1,0 +1,14 @@
+namespace ElleLix.Historian.DataModel
+{
+    using System.Security.Principal;
+    using System.Threading.Tasks;
+    using ElleLix.Historian.Repositories;
+
+    /// <summary>
+    /// Gives the stores of the caller's tenant; null when the caller has no access to one.
+    /// </summary>
+    public interface IRepositoryFactory
+    {
+        Task<ITenantMetricsRepository> GetTenantMetricsRepositoryAsync(IPrincipal user);
+    }
+}

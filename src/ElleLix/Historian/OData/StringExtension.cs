@@ -1,0 +1,17 @@
+namespace ElleLix.Historian.OData
+{
+    /// <summary>
+    /// Escapes text for the query languages of the stores.
+    /// </summary>
+    public static class StringExtension
+    {
+        /// <summary>
+        /// Escapes a value for a quoted literal of a where clause: backslash and quote get a
+        /// backslash.
+        /// </summary>
+        public static string EscapeSearchValue(this string value)
+        {
+            return value?.Replace("\\", "\\\\").Replace("'", "\\'");
+        }
+    }
+}

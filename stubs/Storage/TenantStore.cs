@@ -1,0 +1,26 @@
+// Stand-in for the historian's stores: one tenant's data, in memory.
+namespace ElleLix.Historian.Stubs.Storage
+{
+    using System.Collections.Generic;
+    using ElleLix.Historian.Models;
+
+    /// <summary>
+    /// One tenant's users and data. Repositories lock it while they read or change it.
+    /// </summary>
+    public sealed partial class TenantStore
+    {
+        public Tenant Tenant { get; set; }
+
+        public List<User> Users { get; set; } = new List<User>();
+
+        /// <summary>
+        /// Gets or sets the current version of each tag.
+        /// </summary>
+        public List<Tag> Tags { get; set; } = new List<Tag>();
+
+        /// <summary>
+        /// Gets or sets the earlier versions of the tags.
+        /// </summary>
+        public List<Tag> TagHistory { get; set; } = new List<Tag>();
+    }
+}
