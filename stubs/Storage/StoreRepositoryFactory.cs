@@ -40,5 +40,23 @@ namespace ElleLix.Historian.Stubs.Storage
             var store = this.Resolve(user);
             return Task.FromResult<ITenantMetricsRepository>(store == null ? null : new TenantMetricsRepository(store));
         }
+
+        public Task<ITagRepository> GetTagRepositoryAsync(IPrincipal user)
+        {
+            var store = this.Resolve(user);
+            return Task.FromResult<ITagRepository>(store == null ? null : new TagRepository(store));
+        }
+
+        public Task<IProcessValueRepository> GetProcessValueRepositoryAsync(IPrincipal user)
+        {
+            var store = this.Resolve(user);
+            return Task.FromResult<IProcessValueRepository>(store == null ? null : new ProcessValueRepository(store));
+        }
+
+        public Task<IDataSourceRepository> GetDataSourceRepositoryAsync(IPrincipal user)
+        {
+            var store = this.Resolve(user);
+            return Task.FromResult<IDataSourceRepository>(store == null ? null : new DataSourceRepository(store));
+        }
     }
 }

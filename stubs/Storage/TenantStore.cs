@@ -22,5 +22,12 @@ namespace ElleLix.Historian.Stubs.Storage
         /// Gets or sets the earlier versions of the tags.
         /// </summary>
         public List<Tag> TagHistory { get; set; } = new List<Tag>();
+
+        /// <summary>
+        /// Gets or sets the stored samples of each tag, by FQN.
+        /// </summary>
+        public Dictionary<string, List<ProcessValue>> Samples { get; set; } = new Dictionary<string, List<ProcessValue>>();
+
+        public List<DataSource> DataSources { get; set; } = new List<DataSource>();
     }
 }

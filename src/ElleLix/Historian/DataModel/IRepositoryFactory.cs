@@ -10,5 +10,11 @@ namespace ElleLix.Historian.DataModel
     public interface IRepositoryFactory
     {
         Task<ITenantMetricsRepository> GetTenantMetricsRepositoryAsync(IPrincipal user);
+
+        Task<ITagRepository> GetTagRepositoryAsync(IPrincipal user);
+
+        Task<IProcessValueRepository> GetProcessValueRepositoryAsync(IPrincipal user);
+
+        Task<IDataSourceRepository> GetDataSourceRepositoryAsync(IPrincipal user);
     }
 }

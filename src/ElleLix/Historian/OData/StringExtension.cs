@@ -13,5 +13,13 @@ namespace ElleLix.Historian.OData
         {
             return value?.Replace("\\", "\\\\").Replace("'", "\\'");
         }
+
+        /// <summary>
+        /// Escapes a value for a quoted literal of an OData filter: a quote is doubled.
+        /// </summary>
+        public static string EscapeODataFilter(this string value)
+        {
+            return value?.Replace("'", "''");
+        }
     }
 }
