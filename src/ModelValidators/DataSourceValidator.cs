@@ -81,7 +81,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
         /// that has errors.
         /// </summary>
         private static List<EntityValidationResponse> ValidateProperties(DataSourceValidator.PropType propType,
-            List<DataSourceExtendedProperty> properties)
+            List<V2.Entities.DataSourceExtendedProperty> properties)
         {
             if (properties == null)
             {
@@ -142,7 +142,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
         /// Adds at most one error when the value does not parse as the declared type; TryParse uses
         /// the current culture.
         /// </summary>
-        private static void ValidateValueType(TagExtendedPropertyDataType type, DataSourceExtendedProperty dep,
+        private static void ValidateValueType(TagExtendedPropertyDataType type, V2.Entities.DataSourceExtendedProperty dep,
             List<EntityValidationResponse> errorDetails, string collectionName)
         {
             bool outResBool;

@@ -5,7 +5,6 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
     using System.Text.RegularExpressions;
     using System.Web.Http.Controllers;
     using ElleLix.Historian.Models;
-    using ElleLix.Historian.ODataV2.Utils;
     using ElleLix.Historian.ODataV2.V2.Entities;
 
     /// <summary>
@@ -41,7 +40,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
             // Both a missing body and a body of another type end here, and no further check runs
             // because every later one needs the entity.
-            if (!(((Dictionary<string, object>)actionContext.ActionArguments)[TagExtendedPropertyLiteral] is TagExtendedProperty tagExtendedProperty))
+            if (!(((Dictionary<string, object>)actionContext.ActionArguments)[TagExtendedPropertyLiteral] is V2.Entities.TagExtendedProperty tagExtendedProperty))
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -87,7 +86,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             var errorDetails = new List<EntityValidationResponse>();
 
             // The body is still required even though the keys come from separate arguments.
-            if (!(((Dictionary<string, object>)actionContext.ActionArguments)[TagExtendedPropertyLiteral] is TagExtendedProperty tagExtendedProperty))
+            if (!(((Dictionary<string, object>)actionContext.ActionArguments)[TagExtendedPropertyLiteral] is V2.Entities.TagExtendedProperty tagExtendedProperty))
             {
                 errorDetails.Add(new EntityValidationResponse
                 {

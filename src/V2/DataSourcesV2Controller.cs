@@ -87,14 +87,14 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // It's important to exclude the $MES Data Source; it should not be referenced by the user
                 var dataSources = repo.GetAllWithDeleted(null, null)
+                    .Where(ds => !ds.DataSourceName.Equals("$MES", StringComparison.OrdinalIgnoreCase))
                     .Skip(skip)
                     .Take(top)
                     .Select(ds =>
                     {
                         // Intentionally pass Empty String here; so that Location API shouldn't be called.
                         return DataSource.FromModel(tenant, ds, string.Empty);
-                    })
-                    .Where(ds => !ds.DataSourceName.Equals("$MES", StringComparison.OrdinalIgnoreCase));
+                    });
 
                 return dataSources.ToArray();
             }

@@ -4,6 +4,7 @@ namespace ElleLix.Historian.OData
     using System.Linq;
     using System.Net;
     using System.Net.Http;
+    using System.Net.Http.Formatting;
     using System.Web.Http.Controllers;
     using System.Web.Http.Filters;
 
@@ -43,7 +44,8 @@ namespace ElleLix.Historian.OData
                 : validator.GetValidate(actionContext);
             if (errors != null && errors.Any())
             {
-                actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.BadRequest, errors.ToList());
+                // OData controllers keep only the OData formatters, which cannot write the list.
+                actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.BadRequest, errors.ToList(), new JsonMediaTypeFormatter());
             }
         }
     }
