@@ -2,6 +2,7 @@ using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Extensions;
 using Microsoft.AspNet.OData.Query;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Net.Http;
 
 namespace ElleLix.Historian.ODataV2
@@ -92,12 +93,12 @@ namespace ElleLix.Historian.ODataV2
                 queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
             }
 
-            // A missing $top, or one above BaseComment.PageSize, caps the result at one page.
-            // Applying all query options with a PageSize yields a next link for the rest. A $top
-            // at or below the page size is applied as given.
+            // A missing $top, or one above BaseComment.PageSize, caps the result at one page; the
+            // serializer links the next page from the skip token. The options applied above are
+            // not applied again. A $top at or below the page size is applied as given.
             if (queryOptions.Top == null || queryOptions.Top.Value > V2.Entities.BaseComment.PageSize)
             {
-                queryable = queryOptions.ApplyTo(queryable, new ODataQuerySettings { PageSize = V2.Entities.BaseComment.PageSize });
+                queryable = queryable.Provider.CreateQuery(Expression.Call(typeof(Queryable), nameof(Queryable.Take), new[] { queryable.ElementType }, queryable.Expression, Expression.Constant(V2.Entities.BaseComment.PageSize)));
             }
             else
             {

@@ -3,13 +3,14 @@ using Microsoft.AspNet.OData.Extensions;
 using Microsoft.AspNet.OData.Query;
 using System;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Net.Http;
 
 namespace ElleLix.Historian.ODataV2
 {
     /// <summary>
-    /// Limits content queries like the comment attribute does, but allows the contains function and
-    /// only Equal among the comparisons.
+    /// Limits content queries like the comment attribute does, but allows the contains function, any
+    /// over Keywords, and only Equal among the comparisons.
     /// </summary>
     public class ContentQueryableAttribute : EnableQueryAttribute
     {
@@ -18,7 +19,7 @@ namespace ElleLix.Historian.ODataV2
             // OData URL and header query validation rules                   
             MaxNodeCount = 1000;
             AllowedArithmeticOperators = AllowedArithmeticOperators.None;
-            AllowedFunctions = AllowedFunctions.Contains;
+            AllowedFunctions = AllowedFunctions.Contains | AllowedFunctions.Any;
             AllowedLogicalOperators = AllowedLogicalOperators.Or | AllowedLogicalOperators.And | AllowedLogicalOperators.Equal;
             AllowedQueryOptions = AllowedQueryOptions.Filter | AllowedQueryOptions.Select | AllowedQueryOptions.OrderBy | AllowedQueryOptions.Top | AllowedQueryOptions.SkipToken;
         }
@@ -32,7 +33,7 @@ namespace ElleLix.Historian.ODataV2
             {
                 AllowedQueryOptions = AllowedQueryOptions.Filter | AllowedQueryOptions.Select | AllowedQueryOptions.OrderBy | AllowedQueryOptions.Top | AllowedQueryOptions.SkipToken,
                 AllowedLogicalOperators = AllowedLogicalOperators.Or | AllowedLogicalOperators.And | AllowedLogicalOperators.Equal,
-                AllowedFunctions = AllowedFunctions.Contains,
+                AllowedFunctions = AllowedFunctions.Contains | AllowedFunctions.Any,
                 AllowedArithmeticOperators = AllowedArithmeticOperators.None,
                 MaxNodeCount = MaxNodeCount,                
             };
@@ -70,11 +71,12 @@ namespace ElleLix.Historian.ODataV2
                 queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
             }
 
-            // Content results are capped at 500 rows. A missing $top or one above 500 gets paged
-            // at 500, for example $top=800 returns 500 rows and a next link.
+            // Content results are capped at 500 rows, without applying the options above again. A
+            // missing $top or one above 500 gets paged at 500, for example $top=800 returns 500
+            // rows and a next link.
             if (queryOptions.Top == null || queryOptions.Top.Value > 500)
             {
-                queryable = queryOptions.ApplyTo(queryable, new ODataQuerySettings { PageSize = 500 });
+                queryable = queryable.Provider.CreateQuery(Expression.Call(typeof(Queryable), nameof(Queryable.Take), new[] { queryable.ElementType }, queryable.Expression, Expression.Constant(500)));
             }
             else
             {

@@ -11,6 +11,7 @@ namespace ElleLix.Historian.ODataV2
     using Microsoft.AspNet.OData.Batch;
     using Microsoft.AspNet.OData.Builder;
     using Microsoft.AspNet.OData.Extensions;
+    using Microsoft.AspNet.OData.Formatter;
     using Microsoft.AspNet.OData.Formatter.Serialization;
     using Microsoft.AspNet.OData.Routing;
     using Microsoft.AspNet.OData.Routing.Conventions;
@@ -43,7 +44,11 @@ namespace ElleLix.Historian.ODataV2
             ODataEncryptDecryptHelper.Initialize(skipTokenSecret);
 
             var config = server.Configuration;
-            config.Count().Filter().OrderBy().Expand().Select().MaxTop(5000);
+            config.Count().Filter().OrderBy().Expand().Select().SkipToken().MaxTop(5000);
+
+            // OData formatters registered here keep Web API's JSON formatter behind them, which
+            // reads the bodies whose types are not in the model (POST Contents, News).
+            config.Formatters.InsertRange(0, ODataMediaTypeFormatters.Create());
 
             var model = BuildModel(config);
             var conventions = ODataRoutingConventions.CreateDefault();

@@ -1,6 +1,5 @@
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.WeldaDor.Entities;
-using ElleLix.Historian.ODataV2.Common;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
 using System;
@@ -13,7 +12,7 @@ using System.Web.Http.Description;
 
 namespace ElleLix.Historian.ODataV2.V2
 {
-    public class ChartClickEventV2Controller : ODataControllerBase
+    public class ChartClickEventsV2Controller : ODataControllerBase
     {
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {

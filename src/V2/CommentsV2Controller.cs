@@ -16,7 +16,7 @@ using ElleLix.Historian.OData;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.ODataV2.V2;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
+using ElleLix.Historian.DataModel;
 using ElleLix.Tracing;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;

@@ -4,7 +4,6 @@ using ElleLix.Historian.ODataV2.V2.Entities;
 using ElleLix.Historian.OData;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
 using ElleLix.Tracing;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
@@ -127,7 +126,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     }
                     // Select is lazy, so Content.FromModel runs during serialization, after the
                     // finally block has already run.
-                    contentQueryResult = result.Select(content => Content.FromModel(content));
+                    contentQueryResult = result.Select(content => Entities.Content.FromModel(content));
                 }
             }
             catch (UnauthorizedAccessException)
@@ -265,7 +264,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         UpdateSelectClause("ContentType, URL, Name, UserID");
                     }
-                    contentQueryResult = result.Select(content => Content.FromModel(content));
+                    contentQueryResult = result.Select(content => Entities.Content.FromModel(content));
                 }
             }
             catch (UnauthorizedAccessException)
@@ -394,7 +393,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // Items that FromModel cannot convert, where it returns null, are left out
                         // instead of being sent back as null entries.
-                        var isConvertible = Content.FromModel(content);
+                        var isConvertible = Entities.Content.FromModel(content);
                         if (isConvertible != null)
                         {
                             contentEntityList.Add(isConvertible);
@@ -471,7 +470,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 else if (contentResponse.Contents != null)
                 {
                     // Content returned will not have LayoutInfo and only the updated date properties are returned
-                    Content content = Content.FromModel(contentResponse.Contents.FirstOrDefault());
+                    Content content = Entities.Content.FromModel(contentResponse.Contents.FirstOrDefault());
 
                     contentEntityList.Add(content);
                 }

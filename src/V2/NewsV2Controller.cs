@@ -1,10 +1,7 @@
-using ElleLix.Historian.DataExplorerCommon.Authentication;
 using ElleLix.Historian.Models;
 using ElleLix.Historian.OData;
-using ElleLix.Historian.OData.Extensions;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
 using ElleLix.Tracing;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
@@ -20,9 +17,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
-using ElleLix.Historian.ODataV2.ActionFilters;
-using ElleLix.Historian.ODataV2.QueryHelpers;
-using ElleLix.Historian.ODataV2.Services;
 
 namespace ElleLix.Historian.ODataV2.V2
 {
@@ -218,7 +212,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 if (newsPostParameter == null)
                 {
-                    throw new HttpResponseException(new HttpResponseMessage() { Content = new StringContent("Invalid Post input parameter. Please verify your input") });
+                    throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("Invalid Post input parameter. Please verify your input") });
                 }
 
                 if (newsPostParameter.Upsert != null)
@@ -240,8 +234,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         var queryResponse = await newsRepository.GetAllNewsAsync(newsPostParameter.Query);
                         response = NewsHelper.SuccessResponse;
-                        // An empty result leaves News unset, so the body carries no list rather
-                        // than an empty one.
+                        // An empty result leaves the success response's empty News list, which
+                        // is written as an empty collection.
                         if (queryResponse != null && queryResponse.Any())
                         {
                             response.News = new List<News>(queryResponse);
@@ -250,7 +244,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
                 else
                 {
-                    throw new HttpResponseException(new HttpResponseMessage() { Content = new StringContent("Invalid Post input parameter. Please verify your input") });
+                    throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("Invalid Post input parameter. Please verify your input") });
                 }
 
                 // Partial success is also not Success, so it goes through this path too and is

@@ -89,7 +89,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 return CommentHelper.GetFailureResponse("Comment value is missing", HttpStatusCode.BadRequest);
             }
 
-            var comment = new Comment();
+            var comment = new Models.Comment();
             var dynamicProperties = new Dictionary<string, object>();
 
             // This lookup ignores case by the current culture, whereas Validate matches keys by

@@ -16,5 +16,13 @@ namespace ElleLix.Historian.DataModel
         Task<IProcessValueRepository> GetProcessValueRepositoryAsync(IPrincipal user);
 
         Task<IDataSourceRepository> GetDataSourceRepositoryAsync(IPrincipal user);
+
+        Task<ICommentRepository> GetCommentRepositoryAsync(IPrincipal user);
+
+        Task<IContentRepository> GetContentRepositoryAsync(IPrincipal user);
+
+        Task<INewsRepository> GetNewsRepositoryAsync(IPrincipal user);
+
+        Task<IChartClickEventRepository> GetChartClickEventRepositoryAsync(IPrincipal user);
     }
 }

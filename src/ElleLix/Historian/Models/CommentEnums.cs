@@ -21,6 +21,15 @@ namespace ElleLix.Historian.Models
     }
 
     /// <summary>
+    /// Kinds of comment; a name is parsed ignoring case.
+    /// </summary>
+    public enum CommentType
+    {
+        ProcessValue,
+        Series
+    }
+
+    /// <summary>
     /// What a write does; an update is an upsert of a stored comment.
     /// </summary>
     public enum CommentOperation

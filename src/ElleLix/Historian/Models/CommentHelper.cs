@@ -14,13 +14,7 @@ namespace ElleLix.Historian.Models
 
         public static CommentResponse GetFailureResponse(string message, HttpStatusCode statusCode)
         {
-            return new CommentResponse
-            {
-                OperationStatus = CommentStatus.Failure,
-                StatusCode = statusCode,
-                ErrorMessage = message,
-                FailedResults = new List<CommentResult> { new CommentResult { StatusCode = statusCode, ErrorMessage = message } }
-            };
+            return new CommentResponse { OperationStatus = CommentStatus.Failure, StatusCode = statusCode, ErrorMessage = message };
         }
 
         public static CommentQueryResponse GetFailureQueryResponse(string message, HttpStatusCode statusCode)
