@@ -63,7 +63,7 @@ namespace ElleLix.Historian.ODataV2
         }
 
         /// <summary>
-        /// Steps run in a fixed order: filter, then select, then orderby, then the page or top
+        /// Steps run in a fixed order: filter, then orderby, then select, then the page or top
         /// limit. The cap therefore applies to the already filtered and ordered rows.
         /// </summary>
         public override IQueryable ApplyQuery(IQueryable queryable, ODataQueryOptions queryOptions)
@@ -80,17 +80,17 @@ namespace ElleLix.Historian.ODataV2
                 queryable = queryOptions.Filter.ApplyTo(queryable, settings);
             }
 
+            if (queryOptions.OrderBy != null)
+            {
+                queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
+            }
+
             if(queryOptions.SelectExpand != null)
             {
                 // Storing the select clause on the request lets the formatter serialize only the
                 // selected properties.
                 queryOptions.Request.ODataProperties().SelectExpandClause = queryOptions.SelectExpand.SelectExpandClause;
                 queryable = queryOptions.SelectExpand.ApplyTo(queryable, settings);
-            }
-
-            if (queryOptions.OrderBy != null)
-            {
-                queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
             }
 
             // A missing $top, or one above BaseComment.PageSize, caps the result at one page; the

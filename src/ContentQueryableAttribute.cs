@@ -43,7 +43,7 @@ namespace ElleLix.Historian.ODataV2
         }
 
         /// <summary>
-        /// Filter, select and orderby run before the limit, so the cap counts filtered and ordered
+        /// Filter, orderby and select run before the limit, so the cap counts filtered and ordered
         /// rows.
         /// </summary>
         public override IQueryable ApplyQuery(IQueryable queryable, ODataQueryOptions queryOptions)
@@ -60,15 +60,15 @@ namespace ElleLix.Historian.ODataV2
                 queryable = queryOptions.Filter.ApplyTo(queryable, settings);
             }
 
+            if (queryOptions.OrderBy != null)
+            {
+                queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
+            }
+
             if (queryOptions.SelectExpand != null)
             {
                 queryOptions.Request.ODataProperties().SelectExpandClause = queryOptions.SelectExpand.SelectExpandClause;
                 queryable = queryOptions.SelectExpand.ApplyTo(queryable, settings);
-            }
-
-            if (queryOptions.OrderBy != null)
-            {
-                queryable = queryOptions.OrderBy.ApplyTo(queryable, settings);
             }
 
             // Content results are capped at 500 rows, without applying the options above again. A

@@ -161,7 +161,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(url, await CreateContent(this.host, "bob", "{'Name':'Modes','Overwrite':true,'Keywords':['m'],'LayoutInfo':['{\"a\":3}']}"));
             var copy = await CreateContent(this.host, "cat", "{'Name':'Copy','URL':'" + url + "'}", "?Duplicate=true");
             Assert.NotEqual(url, copy);
-            var both = await this.host.GetJsonAsync("cat", "Contents?$filter=Keywords/any(k:k eq 'm')&IncludeLayoutData=true&$orderby=Name");
+            var both = await this.host.GetJsonAsync("cat", "Contents?$filter=Keywords/any(k:k eq 'm')&IncludeLayoutData=true&$orderby=Name&$select=Name,UserID,LayoutInfo");
             Assert.Equal(new[] { "Copy cat@plant.example {\"a\":3}", "Modes bob@plant.example {\"a\":3}" }, both["value"].Select(c => c["Name"] + " " + c["UserID"] + " " + c["LayoutInfo"][0]));
 
             var deleted = await Send(this.host, "cat", HttpMethod.Post, "Contents", "{'Delete':{'URL':['" + copy + "','" + url + "','nope']}}", (HttpStatusCode)207);
