@@ -3,7 +3,6 @@ namespace ElleLix.Historian.Stubs.Storage
 {
     using System;
     using System.Collections.Generic;
-    using System.Runtime.Serialization;
     using System.Security.Cryptography;
     using ElleLix.Historian.Models;
 
@@ -38,8 +37,7 @@ namespace ElleLix.Historian.Stubs.Storage
         /// <summary>
         /// The sources of the data file belong to the tenant they are listed under.
         /// </summary>
-        [OnDeserialized]
-        private void OnLoaded(StreamingContext context)
+        partial void DataSourcesLoaded()
         {
             foreach (var source in this.DataSources)
             {

@@ -2,6 +2,7 @@
 namespace ElleLix.Historian.Stubs.Storage
 {
     using System.Collections.Generic;
+    using System.Runtime.Serialization;
     using ElleLix.Historian.Models;
 
     /// <summary>
@@ -29,5 +30,19 @@ namespace ElleLix.Historian.Stubs.Storage
         public Dictionary<string, List<ProcessValue>> Samples { get; set; } = new Dictionary<string, List<ProcessValue>>();
 
         public List<DataSource> DataSources { get; set; } = new List<DataSource>();
+
+        /// <summary>
+        /// Lets each part of the store complete what the data file leaves out.
+        /// </summary>
+        [OnDeserialized]
+        private void OnLoaded(StreamingContext context)
+        {
+            this.DataSourcesLoaded();
+            this.CommentsLoaded();
+        }
+
+        partial void DataSourcesLoaded();
+
+        partial void CommentsLoaded();
     }
 }
