@@ -43,7 +43,8 @@ namespace ElleLix.Historian.ODataV2
             ODataEncryptDecryptHelper.Initialize(skipTokenSecret);
 
             var config = server.Configuration;
-            config.Count().Filter().OrderBy().Expand().Select().MaxTop(5000);
+            config.Count().Filter().OrderBy().Expand().Select().SkipToken().MaxTop(5000);
+            config.Formatters.Add(new PlainJsonFormatter());
 
             var model = BuildModel(config);
             var conventions = ODataRoutingConventions.CreateDefault();

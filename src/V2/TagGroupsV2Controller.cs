@@ -105,7 +105,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // Dictionary.Add throws on a duplicate GroupName. The exception goes to
                         // the catch below and becomes the common error response.
-                        tagWildcardDict.Add(tg.GroupName, await FetchTags(tg.GroupName, opts));
+                        tagWildcardDict.Add(tg.GroupName, await FetchTags(tg.GroupID, opts));
                     }
                 }
                 
@@ -117,7 +117,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // Nested groups are fetched one group at a time, with a separate
                         // repository query for each result.
-                        tagGroupWildcardDict.Add(tg.GroupName, await FetchGroups(tg.GroupName, opts));
+                        tagGroupWildcardDict.Add(tg.GroupName, await FetchGroups(tg.GroupID, opts));
                     }
                 }
                 
@@ -163,6 +163,7 @@ namespace ElleLix.Historian.ODataV2.V2
         ///     Get TagGroup
         /// </summary>
         /// <returns></returns>
+        [EnableQuery(AllowedQueryOptions = AllowedQueryOptions.Expand | AllowedQueryOptions.Select | AllowedQueryOptions.Format)]
         public async Task<IEnumerable<TagGroup>> Get([FromODataUri] string key, ODataQueryOptions opts)
         {
             try
@@ -178,7 +179,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     // queryExpand is never null here, so Contains is safe even when there is no
                     // $expand.
                     tagGroup.Tags = (queryExpand.Contains("Tags"))
-                        ? await FetchTags(tagGroup.GroupName)
+                        ? await FetchTags(tagGroup.GroupID)
                         : new List<Tag>();
                 }
                 else
@@ -188,7 +189,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // Check if the nested tag groups has been requested if it has them query it to merge.
                 tagGroup.Groups = queryExpand.Contains("Groups")
-                                ? await FetchGroups(tagGroup.GroupName) 
+                                ? await FetchGroups(tagGroup.GroupID) 
                                 : new List<TagGroup>();
 
                 // The single group is wrapped in an array to match the collection return type.
@@ -332,8 +333,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     throw new HttpResponseException(HttpStatusCode.NotFound);
                 }
 
-                // Without query options, top, skip and token all stay 0.
-                var top = 0;
+                // Without query options, skip and token stay 0 and top takes the default.
+                var top = QueryHelper.PreValidateTop(opts);
                 var skip = 0;
                 var skipToken = 0;
 

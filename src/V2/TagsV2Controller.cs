@@ -21,7 +21,6 @@ using ElleLix.Historian.ODataV2.Helpers;
 using ElleLix.Historian.OData;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
 
 using ElleLix.Tracing;
 
@@ -53,13 +52,16 @@ namespace ElleLix.Historian.ODataV2.V2
 
             tagsEntityConfiguration.HasKey(t => t.FQN);
             tagsEntityConfiguration.HasMany(t => t.Raw);
+            // Raw's entity type is keyed by ProcessValuesV2Controller; the same key here lets the
+            // model build without that controller.
+            modelBuilder.EntityType<ProcessValue>().HasKey(p => p.FQN);
             tagsEntityConfiguration.HasMany(t => t.Minutely);
             tagsEntityConfiguration.HasMany(t => t.Hourly);
             tagsEntityConfiguration.HasMany(t => t.Daily);
 
             string[] navigationLinkArray = { "Raw", "Minutely", "Hourly", "Daily" };
             // Navigation links for the four value collections are built from the tag's FQN key.
-            tagsEntitySetConfiguration.BuildNavigationLink("FQN", navigationLinkArray);
+            BuildNavigationLink(tagsEntitySetConfiguration, "FQN", navigationLinkArray);
 
             ConfigureDailySummaryEntity(modelBuilder);
 
@@ -323,6 +325,8 @@ namespace ElleLix.Historian.ODataV2.V2
                 top = (top > 500) ? 500 : top;
 
                 int skip = QueryHelper.PreValidateSkip(opts);
+                query.Top = top;
+                query.Skip = skip;
 
                 QueryHelper.SetUserQueryOptions(opts, query);
 
@@ -353,6 +357,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                     cacheService.StoreSkipToken(skipTokenId, result.SkipToken);
                     Request.Properties.Add("SkipToken", skipTokenId);
+                    Request.Properties["EnableTimeBasedPagination"] = result.EnableTimeBasedPagination;
                 }
                 else
                 {
@@ -420,7 +425,10 @@ namespace ElleLix.Historian.ODataV2.V2
             var result = await summaryRepository.GetValues(apiTimeoutCtsSource.Token, query);
             var summaries = result.Select(Summary.FromModel).Select(DailySummary.FromSummaryEntity);
 
-            Request.Properties.Add("LicenseViolation", result.LicenseViolation);
+            if (!Request.Properties.ContainsKey("LicenseViolation"))
+            {
+                Request.Properties.Add("LicenseViolation", result.LicenseViolation);
+            }
 
             if (opts != null)
             {
@@ -474,7 +482,10 @@ namespace ElleLix.Historian.ODataV2.V2
             var result = await summaryRepository.GetValues(apiTimeoutCtsSource.Token, query);
             var summaries = result.Select(Summary.FromModel).Select(HourlySummary.FromSummaryEntity);
 
-            Request.Properties.Add("LicenseViolation", result.LicenseViolation);
+            if (!Request.Properties.ContainsKey("LicenseViolation"))
+            {
+                Request.Properties.Add("LicenseViolation", result.LicenseViolation);
+            }
 
             if (opts != null)
             {
@@ -528,7 +539,10 @@ namespace ElleLix.Historian.ODataV2.V2
             var result = await summaryRepository.GetValues(apiTimeoutCtsSource.Token, query);
             var summaries = result.Select(Summary.FromModel).Select(MinutelySummary.FromSummaryEntity);
 
-            Request.Properties.Add("LicenseViolation", result.LicenseViolation);
+            if (!Request.Properties.ContainsKey("LicenseViolation"))
+            {
+                Request.Properties.Add("LicenseViolation", result.LicenseViolation);
+            }
 
             if (opts != null)
             {
@@ -896,7 +910,7 @@ namespace ElleLix.Historian.ODataV2.V2
             dailySummaryEntityConfiguration.HasMany(t => t.Minutely);
 
             var navigationLinkArray = new[] { "Minutely", "Hourly" };
-            dailySummaryEntitySetConfiguration.BuildNavigationLink("FQN", navigationLinkArray, "DailySummaries", "Tags");
+            BuildNavigationLink(dailySummaryEntitySetConfiguration, "FQN", navigationLinkArray, "DailySummaries", "Tags");
         }
 
         private static void ConfigureHourlySummaryEntity(ODataModelBuilder modelBuilder)
@@ -911,7 +925,7 @@ namespace ElleLix.Historian.ODataV2.V2
             hourlySummaryEntityConfiguration.HasMany(t => t.Minutely);
 
             var navigationLinkArray = new[] { "Minutely" };
-            hourlySummaryEntitySetConfiguration.BuildNavigationLink("FQN", navigationLinkArray, "HourlySummaries", "Tags");
+            BuildNavigationLink(hourlySummaryEntitySetConfiguration, "FQN", navigationLinkArray, "HourlySummaries", "Tags");
         }
 
         private static void ConfigureMinutelySummaryEntity(ODataModelBuilder modelBuilder)
@@ -1104,6 +1118,8 @@ namespace ElleLix.Historian.ODataV2.V2
             return queryTags.Select(tag => new Tag
             {
                 TagName = tag.TagName,
+                TagType = tag.TagType,
+                ExtendedProperties = tag.ExtendedProperties,
                 FQN = tag.FQN,
                 Source = tag.Source,
                 InterpolationType = tag.InterpolationType,
@@ -1318,7 +1334,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
             Request.ODataProperties().SelectExpandClause = selectExpand.SelectExpandClause;
 
-            var result = await tagExtendedPropertiesRepository.AddTagExtendedPropertiesAsync(metaDataQueryParameter.Properties.Select(tag => new TagExtendedProperty
+            var result = await tagExtendedPropertiesRepository.AddTagExtendedPropertiesAsync(metaDataQueryParameter.Properties.Select(tag => new Models.TagExtendedProperty
             {
                 // TagName is not being set intentionally as an invalid TagName will cause ErrorResponse to 
                 // be not to be reported correctly due to Extended Properties are not getting set correctly

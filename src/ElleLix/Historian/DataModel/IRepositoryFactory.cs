@@ -16,5 +16,11 @@ namespace ElleLix.Historian.DataModel
         Task<IProcessValueRepository> GetProcessValueRepositoryAsync(IPrincipal user);
 
         Task<IDataSourceRepository> GetDataSourceRepositoryAsync(IPrincipal user);
+
+        Task<ISummaryRepository> GetSummaryRepositoryAsync(IPrincipal user);
+
+        Task<ITagGroupRepository> GetTagGroupRepositoryAsync(IPrincipal user);
+
+        Task<ITagExtendedPropertiesRepository> GetTagExtendedPropertiesRepositoryAsync(IPrincipal user);
     }
 }

@@ -9,6 +9,11 @@ namespace ElleLix.Historian.Models
     {
         public string FQN { get; set; }
 
+        /// <summary>
+        /// Gets or sets the store's id of the tag.
+        /// </summary>
+        public string TagId { get; set; }
+
         public string Source { get; set; }
 
         public string TagName { get; set; }

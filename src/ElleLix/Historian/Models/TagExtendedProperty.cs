@@ -14,5 +14,16 @@ namespace ElleLix.Historian.Models
         public double? Value { get; set; }
 
         public string Type { get; set; }
+
+        public bool? Searchable { get; set; }
+
+        public bool? SubstringSearchable { get; set; }
+
+        public bool? Facetable { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether callers may not change the property.
+        /// </summary>
+        public bool ReadOnly { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 namespace ElleLix.Historian.Repositories
 {
     using System.Collections.Generic;
+    using System.Threading.Tasks;
     using ElleLix.Historian.Models;
 
     /// <summary>
@@ -11,6 +12,21 @@ namespace ElleLix.Historian.Repositories
         /// <summary>
         /// Gets the tags that the request's names and where clause pick, ordered by FQN.
         /// </summary>
-        IEnumerable<Tag> GetAllTags(TagRepositoryRequest request);
+        RepositoryResponse<Tag> GetAllTags(TagRepositoryRequest request);
+
+        /// <summary>
+        /// Gets the tag of that FQN, or null.
+        /// </summary>
+        Task<Tag> GetTagByFullyQualifiedNameAsync(string fullyQualifiedName, bool includeExtendedProperties);
+
+        /// <summary>
+        /// Deletes the tags the request names.
+        /// </summary>
+        Task<TagDeleteResponse> DeleteTagsByTagNamesAsync(TagRepositoryRequest request);
+
+        /// <summary>
+        /// Gets the tags that an OData filter picks, ordered by FQN, after the FQN of the skip token.
+        /// </summary>
+        IEnumerable<Tag> GetAll(string filter, string skipToken);
     }
 }
