@@ -47,7 +47,7 @@ namespace ElleLix.Historian.ODataV2
             config.Count().Filter().OrderBy().Expand().Select().SkipToken().MaxTop(5000);
 
             // OData formatters registered here keep Web API's JSON formatter behind them, which
-            // reads the bodies whose types are not in the model (POST Contents, News).
+            // reads the bodies whose types are not in the model (POST Tags, Contents, News).
             config.Formatters.InsertRange(0, ODataMediaTypeFormatters.Create());
 
             var model = BuildModel(config);

@@ -24,5 +24,11 @@ namespace ElleLix.Historian.DataModel
         Task<INewsRepository> GetNewsRepositoryAsync(IPrincipal user);
 
         Task<IChartClickEventRepository> GetChartClickEventRepositoryAsync(IPrincipal user);
+
+        Task<ISummaryRepository> GetSummaryRepositoryAsync(IPrincipal user);
+
+        Task<ITagGroupRepository> GetTagGroupRepositoryAsync(IPrincipal user);
+
+        Task<ITagExtendedPropertiesRepository> GetTagExtendedPropertiesRepositoryAsync(IPrincipal user);
     }
 }
