@@ -190,7 +190,6 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("{'Name':'n','LayoutInfo':['[1]']}", 400, "LayoutInfo part 0 is not a JSON object")]
         [InlineData("{'Name':'n','ContentType':2,'LayoutInfo':['{}']}", 400, "Chart content should have valid ChartType")]
         [InlineData("{'Name':'n','ContentType':3,'LayoutInfo':['{}']}", 400, "Invalid ContentType '3'")]
-        [InlineData("{'Name':'n','ProductName':'Other','LayoutInfo':['{}']}", 412, "Layout validator doesn't exist")]
         [InlineData("{'Name':'n','Duplicate':true,'Overwrite':true}", 400, "Duplicate and overwrite content operations can't be performed together")]
         [InlineData("{'URL':'nope','LayoutInfo':['{}']}", 404, "Content 'nope' doesn't exist")]
         public async Task ContentRulesRejectTheUpsert(string content, int status, string message)

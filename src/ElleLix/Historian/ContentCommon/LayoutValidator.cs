@@ -56,13 +56,14 @@ namespace ElleLix.Historian.ContentCommon
     }
 
     /// <summary>
-    /// Gives the layout validator of a product, or null for a product without one.
+    /// Gives the layout validator of a product, or null for a content without a product. The
+    /// products share one layout format.
     /// </summary>
     public class LayoutValidatorFactory
     {
         public LayoutValidator GetLayoutValidator(string productName)
         {
-            return string.Equals(productName, "InSight", StringComparison.OrdinalIgnoreCase) ? new LayoutValidator() : null;
+            return string.IsNullOrWhiteSpace(productName) ? null : new LayoutValidator();
         }
     }
 
