@@ -91,12 +91,12 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task SummariesAreComputedFromTheSamplesPerInterval()
         {
             var daily = (await this.Get("Tags('Plant1.Boiler.Temperature')/Daily?$filter=StartDateTime ge 2026-03-27T00:00:00Z and EndDateTime le 2026-03-29T00:00:00Z"))["value"];
-            Assert.Equal(new[] { 23.0, 1987200, 4, 100 }, new[] { "Analog.Average", "Analog.Integral", "Analog.Count", "PercentGood" }.Select(p => (double)daily[0].SelectToken(p)));
+            Assert.Equal(new[] { 23.0, 23, 4, 100 }, new[] { "Analog.Average", "Analog.Integral", "Analog.Count", "PercentGood" }.Select(p => (double)daily[0].SelectToken(p)));
             Assert.Equal(new[] { 64.0, 75 }, new[] { "OpcQuality", "PercentGood" }.Select(p => (double)daily[1].SelectToken(p)));
 
             var pump = (await this.Get("Tags('Plant1.Pump.Running')/Daily?" + Day27))["value"][0];
-            Assert.Equal(new[] { 43200000.0, 2 }, new[] { "Total", "Count" }.Select(p => (double)pump["Split"].Single(s => (string)s["Text"] == "Stopped")[p]));
-            Assert.Equal(28800000.0, (double)pump["Contained"].Single(s => (string)s["Text"] == "Stopped")["Total"]);
+            Assert.Equal(new[] { 43200.0, 2 }, new[] { "Total", "Count" }.Select(p => (double)pump["Split"].Single(s => (string)s["Text"] == "Stopped")[p]));
+            Assert.Equal(28800.0, (double)pump["Contained"].Single(s => (string)s["Text"] == "Stopped")["Total"]);
             Assert.Equal(24, (await this.Get("Tags('Plant1.Boiler.Temperature')/Hourly?" + Day27))["value"].Count());
             Assert.Equal(60, (await this.Get("Tags('Plant1.Boiler.Temperature')/Minutely?$filter=StartDateTime ge 2026-03-27T06:00:00Z and EndDateTime le 2026-03-27T07:00:00Z"))["value"].Count());
             await this.host.GetJsonAsync("contoso", "Tags('Plant1.Boiler.Temperature')/Daily?$filter=StartDateTime ne 2026-03-27T00:00:00Z", HttpStatusCode.BadRequest);

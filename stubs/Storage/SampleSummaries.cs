@@ -11,10 +11,11 @@ namespace ElleLix.Historian.Stubs.Storage
     /// Summarizes a tag's samples over an interval. A sample's value holds until the next sample.
     /// Analog statistics come from the numeric values: first, last, minimum and maximum of the
     /// samples inside, and the time-weighted average, standard deviation and integral (value
-    /// times seconds), the value before the interval holding from its start. State statistics
-    /// are per distinct value (number or text), in milliseconds: Split cuts the states at the
-    /// interval's edges; Contained counts only states that begin and end inside it. OpcQuality
-    /// is the worst quality inside, PercentGood the share of good (192 and up) samples.
+    /// times time, in units of the interval's length), the value before the interval holding from
+    /// its start. State statistics are per distinct value (number or text), in seconds: Split
+    /// cuts the states at the interval's edges; Contained counts only states that begin and end
+    /// inside it. OpcQuality is the worst quality inside, PercentGood the share of good (192 and
+    /// up) samples.
     /// </summary>
     public static class SampleSummaries
     {
@@ -67,7 +68,7 @@ namespace ElleLix.Historian.Stubs.Storage
                 MaxDateTime = maximum.DateTime,
                 Average = average,
                 StdDev = Math.Sqrt(variance),
-                Integral = integral,
+                Integral = integral / (end - start).TotalSeconds,
                 Count = numbers.Count
             };
         }
@@ -84,25 +85,25 @@ namespace ElleLix.Historian.Stubs.Storage
 
         private static List<StateStatistics> States(List<Tuple<ProcessValue, DateTimeOffset?>> runs, DateTimeOffset start, DateTimeOffset end, bool split)
         {
-            var length = (end - start).TotalMilliseconds;
+            var length = (end - start).TotalSeconds;
             return runs
                 .Where(r => split ? r.Item1.DateTime < end && (r.Item2 ?? end) > start : r.Item1.DateTime >= start && r.Item2.HasValue && r.Item2.Value <= end)
                 .Select(r => new
                 {
                     Sample = r.Item1,
                     From = r.Item1.DateTime > start ? r.Item1.DateTime : start,
-                    Milliseconds = ((r.Item2 ?? end) < end ? r.Item2 ?? end : end).Subtract(r.Item1.DateTime > start ? r.Item1.DateTime : start).TotalMilliseconds
+                    Seconds = ((r.Item2 ?? end) < end ? r.Item2 ?? end : end).Subtract(r.Item1.DateTime > start ? r.Item1.DateTime : start).TotalSeconds
                 })
                 .GroupBy(r => Key(r.Sample))
                 .Select(g => new StateStatistics
                 {
                     Value = g.First().Sample.Value,
                     Text = g.First().Sample.Value.HasValue ? null : g.First().Sample.StringValue,
-                    Total = g.Sum(r => r.Milliseconds),
-                    Minimum = g.Min(r => r.Milliseconds),
-                    Maximum = g.Max(r => r.Milliseconds),
-                    Average = g.Average(r => r.Milliseconds),
-                    Percent = length > 0 ? 100 * g.Sum(r => r.Milliseconds) / length : 0,
+                    Total = g.Sum(r => r.Seconds),
+                    Minimum = g.Min(r => r.Seconds),
+                    Maximum = g.Max(r => r.Seconds),
+                    Average = g.Average(r => r.Seconds),
+                    Percent = length > 0 ? 100 * g.Sum(r => r.Seconds) / length : 0,
                     Count = g.Count(),
                     LastDateTime = g.Last().From
                 })

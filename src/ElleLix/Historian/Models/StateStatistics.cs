@@ -3,7 +3,7 @@ namespace ElleLix.Historian.Models
     using System;
 
     /// <summary>
-    /// Statistics of one state (value) of a tag over one interval; durations in milliseconds.
+    /// Statistics of one state (value) of a tag over one interval; durations in seconds.
     /// </summary>
     public class StateStatistics
     {
