@@ -228,7 +228,7 @@ namespace ElleLix.Historian.ODataV2
         /// <param name="predefinedInterval">Predefined summary time interval</param>
         /// <returns>Query object.</returns>
         public static SummaryQueryParameter BuildSummaryQuery(HttpRequestMessage request, FilterQueryOption filter,
-            ODataQueryOptions opts, string predefinedInterval)
+            ODataQueryOptions opts, string predefinedInterval = null)
         {
             // Query-string options are applied first, so time bounds found in the filter override
             // them.
@@ -1222,6 +1222,12 @@ namespace ElleLix.Historian.ODataV2
                 // The effective filter, whether from $filter or rebuilt from SQL, is handed back
                 // so the caller queries tags with it.
                 rfilterOptions = filterOptions;
+            }
+            else
+            {
+                // Without WHERE and $filter no tag is named.
+                message.Content = new StringContent(filterMissingMessage);
+                throw new HttpResponseException(message);
             }
 
             ProcessSkip(message, queryArgs, queryOptions);

@@ -6,7 +6,7 @@ namespace ElleLix.Historian.ODataV2.V2
     using ElleLix.Historian.OData.Helpers;
     using ElleLix.Historian.OData.V1.Entities;
     using ElleLix.Historian.Repositories;
-    using ElleLix.Historian.Services;
+    using ElleLix.Historian.DataModel;
     using ElleLix.Tracing;
     using Microsoft.AspNet.OData;
     using Microsoft.AspNet.OData.Builder;
@@ -50,6 +50,10 @@ namespace ElleLix.Historian.ODataV2.V2
             string[] naviLinkParameter = { "Raw" };
 
             BuildNavigationLink(analogSummaryEntityConfiguration, "FQN", naviLinkParameter);
+
+            // GetFQN builds its query options on Summary, the base of the Tags summaries, so
+            // Summary is in the model, keyed as they are.
+            modelBuilder.EntityType<Entities.Summary>().HasKey(summary => summary.FQN);
         }
 
         /// <summary>
@@ -139,16 +143,16 @@ namespace ElleLix.Historian.ODataV2.V2
                 {
                     if (opts.Filter != null)
                     {
-                        query = QueryHelper.BuildSummaryQuery(
+                        query = ODataV2.QueryHelper.BuildSummaryQuery(
                             this.Request,
                             opts.Filter,
                             opts,
                             null);
-                        QueryHelper.BuildTagFilterQuery(opts, query);
+                        ODataV2.QueryHelper.BuildTagFilterQuery(opts, query);
                     }
                     else
                     {
-                        query = QueryHelper.SetSummaryQueryParameters(this.Request);
+                        query = ODataV2.QueryHelper.SetSummaryQueryParameters(this.Request);
 
                         if (string.IsNullOrWhiteSpace(query.TagFilter))
                         {
@@ -158,7 +162,7 @@ namespace ElleLix.Historian.ODataV2.V2
                         }
                         else
                         {
-                            QueryHelper.BuildTagFilterQuery(opts, query);
+                            ODataV2.QueryHelper.BuildTagFilterQuery(opts, query);
                             QueryTimeHelper.UpdateQueryDateTime(query, false);
                         }
                     }
@@ -166,9 +170,9 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // These run after the query is built on both paths, so a continuation can carry
                 // the client's current $top and $skip over the values stored in the token.
-                query.Top = QueryHelper.PreValidateTop(opts);
-                query.Skip = QueryHelper.PreValidateSkip(opts);
-                QueryHelper.SetUserQueryOptions(opts, query);
+                query.Top = ODataV2.QueryHelper.PreValidateTop(opts);
+                query.Skip = ODataV2.QueryHelper.PreValidateSkip(opts);
+                ODataV2.QueryHelper.SetUserQueryOptions(opts, query);
 
                 // Tag lookup by where-clause runs only on the first page. Later pages rely on the
                 // FQN list already held in the stored query.
@@ -182,7 +186,7 @@ namespace ElleLix.Historian.ODataV2.V2
                         return new Entities.AnalogSummary[0];
                     }
 
-                    QueryHelper.GetFqnList(query, tagRepository);
+                    ODataV2.QueryHelper.GetFqnList(query, tagRepository);
                 }
 
                 var repository = await RepositoryFactory.GetAnalogSummaryRepositoryAsync(this.User);
@@ -314,7 +318,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     var rawValue = opts.Filter == null ? queryFilter : (queryFilter + " and " + opts.Filter.RawValue);
                     var filter = new FilterQueryOption(rawValue,
                         opts.Context, BuildQueryOptionParser(opts.Context, new Dictionary<string, string>() { { "$filter", rawValue } }));
-                    query = QueryHelper.BuildSummaryQuery(
+                    query = ODataV2.QueryHelper.BuildSummaryQuery(
                         this.Request, filter, opts, null);
                 }
                 
@@ -393,7 +397,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 {
                     query.TagFilter = dataQueryParameter.TagFilter;
                     //for backward compatibility build filter out of tag filter
-                    QueryHelper.BuildTagFilterQuery(new ODataQueryOptions(
+                    ODataV2.QueryHelper.BuildTagFilterQuery(new ODataQueryOptions(
                         new ODataQueryContext(this.Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(Entities.AnalogSummary),
                     this.Request.ODataProperties().Path), this.Request), query);
                 }
@@ -407,7 +411,7 @@ namespace ElleLix.Historian.ODataV2.V2
                         return new Entities.AnalogSummary[0];
                     }
 
-                    QueryHelper.GetFqnList(query, tagRepository);
+                    ODataV2.QueryHelper.GetFqnList(query, tagRepository);
                 }
 
                 var repository = await RepositoryFactory.GetAnalogSummaryRepositoryAsync(this.User);
@@ -561,12 +565,12 @@ namespace ElleLix.Historian.ODataV2.V2
                     var rawValue = opts.Filter == null ? queryFilter : (queryFilter + " and " + opts.Filter.RawValue);
                     var filter = new FilterQueryOption(rawValue,
                         opts.Context, BuildQueryOptionParser(opts.Context, new Dictionary<string, string>() { { "$filter", rawValue } }));
-                    query = QueryHelper.BuildQuery(this.Request, filter);
+                    query = ODataV2.QueryHelper.BuildQuery(this.Request, filter);
                 }
 
-                query.Top = QueryHelper.PreValidateTop(opts);
-                query.Skip = QueryHelper.PreValidateSkip(opts);
-                QueryHelper.SetUserQueryOptions(opts, query);
+                query.Top = ODataV2.QueryHelper.PreValidateTop(opts);
+                query.Skip = ODataV2.QueryHelper.PreValidateSkip(opts);
+                ODataV2.QueryHelper.SetUserQueryOptions(opts, query);
 
                 var repository = await RepositoryFactory.GetProcessValueRepositoryAsync(this.User);
 
@@ -580,8 +584,9 @@ namespace ElleLix.Historian.ODataV2.V2
                                               query,
                                               parsedSkipToken);
 
-                this.Request.Properties.Add("LicenseViolation", valueResult.LicenseViolation);
-                if (!string.IsNullOrEmpty(valueResult.SkipToken))
+                // $expand=Raw calls this on the summary's request, which already holds both keys.
+                this.Request.Properties["LicenseViolation"] = valueResult.LicenseViolation;
+                if (!string.IsNullOrEmpty(valueResult.SkipToken) && !this.Request.Properties.ContainsKey("SkipToken"))
                 {
                     if (skipTokenId == null)
                     {
@@ -736,10 +741,7 @@ namespace ElleLix.Historian.ODataV2.V2
             var results = timeZoneHelper.ConvertToRanges(query);
             var resultSummaries = new List<Entities.AnalogSummary>();
            
-            // This is an async lambda passed as an Action, so Parallel.ForEach returns once each
-            // range reaches its first await, not when its repository call has finished.
-            // resultSummaries can therefore be read before every range has been added.
-            Action<Tuple<DateTime, DateTime, double>> taskItem = async (queryRange) =>
+            Action<Tuple<DateTime, DateTime, double>> taskItem = (queryRange) =>
             {
                 // Each range works on its own clone, so setting times and resolution does not
                 // touch the shared query or the other ranges.
@@ -751,10 +753,11 @@ namespace ElleLix.Historian.ODataV2.V2
                 // still passed to the repository.
                 rangeQuery.QueryTimeout = 0;
 
-                var summaryResult = await analogSummaryRepository.GetValues(
+                // Parallel.ForEach bodies are synchronous, so the call is run and waited on here.
+                var summaryResult = Task.Run(() => analogSummaryRepository.GetValues(
                                                              token,
                                                              rangeQuery,
-                                                             null);
+                                                             null)).GetAwaiter().GetResult();
 
                 var summaries = summaryResult.Select(Entities.AnalogSummary.FromModel);
 
@@ -787,9 +790,8 @@ namespace ElleLix.Historian.ODataV2.V2
             var options = new ODataQueryOptions(opts.Context, this.Request);
             foreach (var summary in result)
             {
-                // Raw is fetched one summary at a time, in order. Dictionary.Add throws if two
-                // summaries share an FQN.
-                if (expand.Contains("Raw"))
+                // Raw is fetched once per FQN, in order, and shared by that tag's summaries.
+                if (expand.Contains("Raw") && !dictRaw.ContainsKey(summary.FQN))
                 {
                     // The same options, with the request's $filter, are reused for every FQN.
                     // GetRaw joins that filter to each tag's FQN condition.

@@ -4,7 +4,7 @@ using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.OData.V1.Entities;
 using ElleLix.Historian.ODataV2.V2.Entities;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
+using ElleLix.Historian.DataModel;
 using ElleLix.Tracing;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
@@ -106,7 +106,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     }
                     else if (opts.Filter == null && ElleLix.Historian.OData.QueryHelper.CheckforSQLFilter(this.Request)) //check for $sql
                     {
-                        query = QueryHelper.BuildFilterFromSQL(this.Request, opts, out filterOption);
+                        query = QueryHelper.BuildFilterFromSQL(this.Request, opts, ref filterOption);
                         QueryHelper.BuildQueryForSQL(filterOption, query);
                     }
                     else if (opts.Filter == null)
@@ -220,9 +220,8 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 var query = ElleLix.Historian.OData.QueryHelper.BuildQuery(dataQueryParameter);
 
-                // An explicit Skip must result in a positive query.Skip, so a Skip of 0 is
-                // rejected as well.
-                if (dataQueryParameter.Skip.HasValue && query.Skip <= 0)
+                // An explicit Skip must not be negative.
+                if (dataQueryParameter.Skip.HasValue && query.Skip < 0)
                 {
                     throw new ArgumentException("Limit must have a non-negative value: Parameter 'Skip'");
                 }

@@ -8,7 +8,6 @@ namespace ElleLix.Historian.ODataV2.V2
   using System.Threading;
   using System.Threading.Tasks;
   using System.Web.Http;
-  using ElleLix.Historian.Auth;
   using ElleLix.Historian.Models;
   using ElleLix.Historian.OData;
   using ElleLix.Historian.OData.Helpers;
@@ -44,6 +43,10 @@ namespace ElleLix.Historian.ODataV2.V2
       ett.HasKey(summaryValue => summaryValue.FQN);
       ett.HasMany(stateSummary => stateSummary.Raw);
       BuildNavigationLink(entitySet, "FQN", new string[] { "Raw" });
+
+      // GetFQN builds its query options on Summary, the base of the Tags summaries, so Summary is
+      // in the model, keyed as they are.
+      modelBuilder.EntityType<Summary>().HasKey(summary => summary.FQN);
     }
 
     private readonly object syncObject = new object();
@@ -107,12 +110,12 @@ namespace ElleLix.Historian.ODataV2.V2
         {
           if (opts.Filter != null)
           {
-            query = QueryHelper.BuildSummaryQuery(this.Request, opts.Filter, opts);
-            QueryHelper.BuildTagFilterQuery(opts, query);
+            query = ODataV2.QueryHelper.BuildSummaryQuery(this.Request, opts.Filter, opts);
+            ODataV2.QueryHelper.BuildTagFilterQuery(opts, query);
           }
           else
           {
-            query = QueryHelper.SetSummaryQueryParameters(this.Request);
+            query = ODataV2.QueryHelper.SetSummaryQueryParameters(this.Request);
 
             // BuildTagFilterQuery can only be called after we know the start and end times.
             if (string.IsNullOrWhiteSpace(query.TagFilter))
@@ -122,16 +125,16 @@ namespace ElleLix.Historian.ODataV2.V2
               throw new HttpResponseException(HttpStatusCode.NoContent);
             }
 
-            QueryHelper.BuildTagFilterQuery(opts, query);
+            ODataV2.QueryHelper.BuildTagFilterQuery(opts, query);
             QueryTimeHelper.UpdateQueryDateTime(query);
           }
         }
 
         // Top and Skip are set after the query is built or restored, so they apply to resumed
         // pages as well as first pages.
-        query.Top = QueryHelper.PreValidateTop(opts);
-        query.Skip = QueryHelper.PreValidateSkip(opts);
-        QueryHelper.SetUserQueryOptions(opts, query);
+        query.Top = ODataV2.QueryHelper.PreValidateTop(opts);
+        query.Skip = ODataV2.QueryHelper.PreValidateSkip(opts);
+        ODataV2.QueryHelper.SetUserQueryOptions(opts, query);
 
         // if WhereClause is empty, skip FQN query
         if (!string.IsNullOrWhiteSpace(query.WhereClause) && string.IsNullOrEmpty(skipTokenId))
@@ -143,7 +146,7 @@ namespace ElleLix.Historian.ODataV2.V2
             return new StateSummary[0];
           }
 
-          QueryHelper.GetFqnList(query, fqnRepository);
+          ODataV2.QueryHelper.GetFqnList(query, fqnRepository);
         }
 
         var repository = await RepositoryFactory.GetStateSummaryRepositoryAsync(this.User);
@@ -189,8 +192,8 @@ namespace ElleLix.Historian.ODataV2.V2
         }
         else
         {
-          // Expansion runs after the skip token is stored, and each GetRaw call it makes adds its
-          // own request properties.
+          // Expansion runs after the skip token is stored, and the GetRaw calls it makes keep the
+          // summary's next-page token.
           var resultExpandSummaries = await this.ExpandRawFromSummary(summaryList, queryExpand, opts);
           return resultExpandSummaries.ToArray();
         }
@@ -273,7 +276,7 @@ namespace ElleLix.Historian.ODataV2.V2
           var filterClause = new FilterQueryOption(strFilterValue, opts.Context, BuildQueryOptionParser(opts.Context, rawParameterList));
 
           // it doesn't support key filter, so it has to be constructed and pass to the method.
-          query = QueryHelper.BuildSummaryQuery(this.Request, filterClause, opts);
+          query = ODataV2.QueryHelper.BuildSummaryQuery(this.Request, filterClause, opts);
         }
 
         var repository = await RepositoryFactory.GetStateSummaryRepositoryAsync(this.User);
@@ -489,9 +492,9 @@ namespace ElleLix.Historian.ODataV2.V2
       // projected below.
       foreach (StateSummary s in result)
       {
-        if (expand.Contains("Raw"))
+        // Raw is fetched once per FQN and shared by that tag's summaries.
+        if (expand.Contains("Raw") && !dictRaw.ContainsKey(s.FQN))
         {
-          // Dictionary.Add throws if two summaries share an FQN.
           dictRaw.Add(s.FQN, await this.GetRaw(s.FQN, options));
         }
       }
@@ -591,7 +594,7 @@ namespace ElleLix.Historian.ODataV2.V2
         if (!string.IsNullOrWhiteSpace(dataQueryParameter.TagFilter))
         {
           query.TagFilter = dataQueryParameter.TagFilter;
-          QueryHelper.BuildTagFilterQuery(new ODataQueryOptions(new ODataQueryContext(this.Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(StateSummary), this.Request.ODataProperties().Path), this.Request), query);
+          ODataV2.QueryHelper.BuildTagFilterQuery(new ODataQueryOptions(new ODataQueryContext(this.Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(StateSummary), this.Request.ODataProperties().Path), this.Request), query);
         }
 
         // if WhereClause is empty, skip FQN query
@@ -604,7 +607,7 @@ namespace ElleLix.Historian.ODataV2.V2
             return new StateSummary[0];
           }
 
-          QueryHelper.GetFqnList(query, tagRepository);
+          ODataV2.QueryHelper.GetFqnList(query, tagRepository);
         }
 
         var repository = await RepositoryFactory.GetStateSummaryRepositoryAsync(this.User);
@@ -765,12 +768,12 @@ namespace ElleLix.Historian.ODataV2.V2
             BuildQueryOptionParser(opts.Context, new Dictionary<string, string> { { "$filter", strFilterValue } }));
 
           // it doesn't support key filter, so it has to be constructed and pass to the method.
-          query = QueryHelper.BuildQuery(this.Request, filterClause);
+          query = ODataV2.QueryHelper.BuildQuery(this.Request, filterClause);
         }
 
-        query.Top = QueryHelper.PreValidateTop(opts);
-        query.Skip = QueryHelper.PreValidateSkip(opts);
-        QueryHelper.SetUserQueryOptions(opts, query);
+        query.Top = ODataV2.QueryHelper.PreValidateTop(opts);
+        query.Skip = ODataV2.QueryHelper.PreValidateSkip(opts);
+        ODataV2.QueryHelper.SetUserQueryOptions(opts, query);
         var repository = await RepositoryFactory.GetProcessValueRepositoryAsync(this.User);
         if (repository is null)
         {
@@ -779,9 +782,10 @@ namespace ElleLix.Historian.ODataV2.V2
 
         var response = await repository.GetValues(cts.Token, query, parsedSkipToken);
 
-        this.Request.Properties.Add("LicenseViolation", response.LicenseViolation);
+        // $expand=Raw calls this on the summary's request, which already holds both keys.
+        this.Request.Properties["LicenseViolation"] = response.LicenseViolation;
 
-        if (!string.IsNullOrEmpty(response.SkipToken))
+        if (!string.IsNullOrEmpty(response.SkipToken) && !this.Request.Properties.ContainsKey("SkipToken"))
         {
           if (skipTokenId == null)
           {

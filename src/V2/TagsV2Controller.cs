@@ -52,9 +52,6 @@ namespace ElleLix.Historian.ODataV2.V2
 
             tagsEntityConfiguration.HasKey(t => t.FQN);
             tagsEntityConfiguration.HasMany(t => t.Raw);
-            // Raw's entity type is keyed by ProcessValuesV2Controller; the same key here lets the
-            // model build without that controller.
-            modelBuilder.EntityType<ProcessValue>().HasKey(p => p.FQN);
             tagsEntityConfiguration.HasMany(t => t.Minutely);
             tagsEntityConfiguration.HasMany(t => t.Hourly);
             tagsEntityConfiguration.HasMany(t => t.Daily);

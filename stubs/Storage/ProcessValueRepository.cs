@@ -26,7 +26,7 @@ namespace ElleLix.Historian.Stubs.Storage
         public Task<RepositoryResponse<ProcessValue>> GetValues(CancellationToken cancellationToken, HistorianQueryParameter query, Dictionary<string, object> parsedSkipToken)
         {
             var offset = parsedSkipToken != null ? (int)parsedSkipToken["Offset"] : query.Skip;
-            var rows = this.Read(query).ToList();
+            var rows = this.Retrieve(query);
             return Task.FromResult(Page(rows, query, offset));
         }
 

@@ -30,5 +30,14 @@ namespace ElleLix.Historian.DataModel
         Task<ITagGroupRepository> GetTagGroupRepositoryAsync(IPrincipal user);
 
         Task<ITagExtendedPropertiesRepository> GetTagExtendedPropertiesRepositoryAsync(IPrincipal user);
+
+        Task<IAnalogSummaryRepository> GetAnalogSummaryRepositoryAsync(IPrincipal user);
+
+        Task<IStateSummaryRepository> GetStateSummaryRepositoryAsync(IPrincipal user);
+
+        /// <summary>
+        /// Gives the alarm event summaries; the caller is named to each read.
+        /// </summary>
+        Task<IEventSummaryRepository> GetEventSummaryRepositoryAsync();
     }
 }
