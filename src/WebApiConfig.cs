@@ -13,6 +13,7 @@ namespace ElleLix.Historian.ODataV2
     using Microsoft.AspNet.OData.Extensions;
     using Microsoft.AspNet.OData.Formatter;
     using Microsoft.AspNet.OData.Formatter.Serialization;
+    using Microsoft.AspNet.OData.Query;
     using Microsoft.AspNet.OData.Routing;
     using Microsoft.AspNet.OData.Routing.Conventions;
     using Microsoft.OData;
@@ -62,7 +63,25 @@ namespace ElleLix.Historian.ODataV2
                 .AddService<IODataPathHandler>(ServiceLifetime.Singleton, sp => new DefaultODataPathHandler())
                 .AddService(ServiceLifetime.Singleton, sp => conventions.AsEnumerable())
                 .AddService<ODataSerializerProvider>(ServiceLifetime.Singleton, sp => new ProcessODataSerializerProvider(sp))
-                .AddService<ODataBatchHandler>(ServiceLifetime.Singleton, sp => new DefaultODataBatchHandler(server)));
+                .AddService<ODataBatchHandler>(ServiceLifetime.Singleton, sp => new DefaultODataBatchHandler(server))
+                .AddService<SkipTokenHandler>(ServiceLifetime.Singleton, sp => new ActionSkipTokenHandler()));
+        }
+
+        /// <summary>
+        /// The actions read $skiptoken themselves (the encrypted token of their store's next page),
+        /// so the query options leave it alone; the library's own next links stay as they are.
+        /// </summary>
+        private sealed class ActionSkipTokenHandler : DefaultSkipTokenHandler
+        {
+            public override IQueryable ApplyTo(IQueryable query, SkipTokenQueryOption skipTokenQueryOption)
+            {
+                return query;
+            }
+
+            public override IQueryable<T> ApplyTo<T>(IQueryable<T> query, SkipTokenQueryOption skipTokenQueryOption)
+            {
+                return query;
+            }
         }
 
         private static IEdmModel BuildModel(HttpConfiguration config)

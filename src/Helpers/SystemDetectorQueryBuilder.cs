@@ -84,15 +84,14 @@ namespace ElleLix.Historian.ODataV2.Helpers
                         AppendWhereClause(systemDetectorParameters, operatorKind, BuildFromPropertyNode(convertedNode as SingleValueOpenPropertyAccessNode, right, operatorNode.OperatorKind, systemDetectorParameters));
                         return;
                     }
-                    // Recursing without operatorKind means the fragment is joined to prior text
-                    // with no operator.
-                    InternalBuildWhereClause(convertedNode, systemDetectorParameters);
+                    // A converted comparison is joined to prior text by this node's joiner too.
+                    InternalBuildWhereClause(convertedNode, systemDetectorParameters, operatorKind);
                 }
                 else if (left is BinaryOperatorNode)
                 {
                     // The left subtree writes into WhereClause directly before the right side is
-                    // handled, keeping left-to-right order.
-                    InternalBuildWhereClause(left, systemDetectorParameters);
+                    // handled, keeping left-to-right order, joined by this node's own joiner.
+                    InternalBuildWhereClause(left, systemDetectorParameters, operatorKind);
                 }
 
                 // For a logical node such as "a eq 1 and b eq 2", the right side recurses with

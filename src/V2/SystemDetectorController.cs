@@ -43,7 +43,7 @@ namespace ElleLix.Historian.ODataV2.V2
     #region QueryableAttribute
 
     /// <summary>
-    /// Queryable attribute to be used by SystemDetectorController.
+    /// Queryable attribute to be used by SystemDetectorV2Controller.
     /// </summary>
     public class SystemDetectorQueryableAttribute : EnableQueryAttribute
     {
@@ -69,7 +69,7 @@ namespace ElleLix.Historian.ODataV2.V2
     #endregion
     /// <summary>Represents Odata service for system detector interface</summary>
     /// <remarks>Available as MELNOVO Historian API V2.0 and beyond</remarks>
-    public class SystemDetectorController : ODataControllerBase
+    public class SystemDetectorV2Controller : ODataControllerBase
     {
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {
@@ -247,8 +247,8 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // Top and skip are validated before impersonation begins, so invalid paging values
                 // fail under the service identity.
-                int top = QueryHelper.PreValidateTop(opts);
-                int skip = QueryHelper.PreValidateSkip(opts);
+                int top = ODataV2.QueryHelper.PreValidateTop(opts);
+                int skip = ODataV2.QueryHelper.PreValidateSkip(opts);
                 // The OdataUriParser lowercases filter properties which causes issues for conditions that are case sensitive. Use the raw filter value
                 // RawValue is not encoded by the time it reaches here. There is no need for an additional decode.
                 string filter = opts.Filter?.RawValue;
@@ -348,11 +348,11 @@ namespace ElleLix.Historian.ODataV2.V2
                         throw new HttpResponseException(HttpStatusCode.ServiceUnavailable);
                     }
 
-                    int top = QueryHelper.PreValidateTop(opts);
+                    int top = ODataV2.QueryHelper.PreValidateTop(opts);
                     // Caps the page size at 500, so a request with $top=1000 reads only 500 rows.
                     // Later pages come through the skip token.
                     top = top > 500 ? 500 : top;
-                    int skip = QueryHelper.PreValidateSkip(opts);
+                    int skip = ODataV2.QueryHelper.PreValidateSkip(opts);
                     string token = null;
                     if (!string.IsNullOrWhiteSpace(opts.RawValues.SkipToken))
                     {
@@ -394,7 +394,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <param name="keyFqn">Fully qualified name</param>
         /// <param name="keyPropertyName">property name</param>
         /// <returns>Corresponding tag extended property</returns>
-        [ValidateModel("ElleLix.Historian.ODataV2.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
         public async Task<IHttpActionResult> Get([FromODataUri] string keyFqn, [FromODataUri] string keyPropertyName)
         {
             using (CancellationTokenSource cancellationSource = new CancellationTokenSource())
@@ -442,7 +442,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// Create a new tag extended property.
         /// </summary>
         /// <param name="tagExtendedProperty">The tag extended property to be created.</param>
-        [ValidateModel("ElleLix.Historian.ODataV2.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
         public async Task<IHttpActionResult> Post([FromBody] Entities.TagExtendedProperty tagExtendedProperty)
         {
             Stopwatch sw = new Stopwatch();
@@ -469,7 +469,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     // whitespace text, the reply shows "/" instead. The value sent to the
                     // repository is left unchanged.
                     if (string.Equals("location", tagExtendedProperty.PropertyName, StringComparison.OrdinalIgnoreCase)
-                        && string.Equals(string.Empty, tagExtendedProperty.Text.Trim()))
+                        && string.Equals(string.Empty, tagExtendedProperty.Text?.Trim()))
                     {
                         tagExtendedProperty.Text = "/";
                     }
@@ -503,7 +503,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <param name="keyFqn">Tag name of the property to update.</param>
         /// <param name="keyPropertyName">Name of the property to update.</param>
         /// <param name="tagExtendedProperty">New value for updating.</param>
-        [ValidateModel("ElleLix.Historian.ODataV2.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
         public async Task<IHttpActionResult> Put([FromODataUri] string keyFqn, [FromODataUri] string keyPropertyName, [FromBody] Entities.TagExtendedProperty tagExtendedProperty)
         {
             Stopwatch sw = new Stopwatch();
@@ -530,7 +530,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 {
                     // workaround until unc copy is fixed
                     if (string.Equals("location", tagExtendedProperty.PropertyName, StringComparison.OrdinalIgnoreCase)
-                        && string.Equals(string.Empty, tagExtendedProperty.Text.Trim()))
+                        && string.Equals(string.Empty, tagExtendedProperty.Text?.Trim()))
                     {
                         tagExtendedProperty.Text = "/";
                     }
@@ -562,7 +562,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// </summary>
         /// <param name="keyFqn">Tag name.</param>
         /// <param name="keyPropertyName">Property name to delete.</param>
-        [ValidateModel("ElleLix.Historian.ODataV2.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
         public async Task<IHttpActionResult> Delete([FromODataUri] string keyFqn, [FromODataUri] string keyPropertyName)
         {
             using (CancellationTokenSource cancellationSource = new CancellationTokenSource())

@@ -63,7 +63,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     return Enumerable.Empty<TagSuggest>();
                 }
 
-                var top = QueryHelper.PreValidateTop(opts);
+                var top = ODataV2.QueryHelper.PreValidateTop(opts);
                 // The page size is capped at 101 regardless of the requested $top; a larger or
                 // absent value still yields at most 101 suggestions.
                 top = (top > 101) ? 101 : top;
@@ -109,7 +109,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     return Enumerable.Empty<TagSearch>();
                 }
 
-                var top = QueryHelper.PreValidateTop(opts);
+                var top = ODataV2.QueryHelper.PreValidateTop(opts);
                 top = (top > 101) ? 101 : top;
 
                 var tagSearchQueryParameters = OData.QueryHelper.BuildSearchQuery(this.Request);
@@ -173,7 +173,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 var tagNames = new List<string>();
                 var token = string.Empty;
 
-                var top = QueryHelper.PreValidateTop(opts);
+                var top = ODataV2.QueryHelper.PreValidateTop(opts);
                 top = (top > 101) ? 101 : top;
                 // An FQN key already names a single tag, so it is used directly and no search is
                 // run. For any other key field, the search is limited to Type "Tag" and the FQNs

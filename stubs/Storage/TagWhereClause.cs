@@ -10,7 +10,7 @@ namespace ElleLix.Historian.Stubs.Storage
 
     /// <summary>
     /// Evaluates the where clauses of the tag documents: comparisons (= != &gt; &gt;= &lt; &lt;=)
-    /// of t['Name'], t.Name or a bare Name with quoted strings, numbers, true and false; X IS
+    /// of t['Name'] (or c['Name']), t.Name or a bare Name with quoted strings, numbers, true and false; X IS
     /// [NOT] NULL; CONTAINS, STARTSWITH and ENDSWITH; And and Or (And binds first) and
     /// parentheses. A document holds each property of the tag and each extended property, and of
     /// each a lower-cased copy under $Name_Normalized (a location's copy ends with '/'). A
@@ -21,7 +21,7 @@ namespace ElleLix.Historian.Stubs.Storage
         private static readonly object Missing = new object();
 
         private static readonly Regex Token = new Regex(
-            @"\s*(?:t\['(?<name>[^']*)'\]|t\.(?<name>[A-Za-z_$][\w$]*)|'(?<text>(?:[^'\\]|\\.|'')*)'|(?<number>-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)(?![\w.])|(?<symbol>!=|>=|<=|=|>|<|\(|\)|,)|(?<word>[A-Za-z_$][\w$]*))",
+            @"\s*(?:[tc]\['(?<name>[^']*)'\]|t\.(?<name>[A-Za-z_$][\w$]*)|'(?<text>(?:[^'\\]|\\.|'')*)'|(?<number>-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)(?![\w.])|(?<symbol>!=|>=|<=|=|>|<|\(|\)|,)|(?<word>[A-Za-z_$][\w$]*))",
             RegexOptions.Compiled);
 
         /// <summary>

@@ -5,11 +5,9 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
     using System.Diagnostics.CodeAnalysis;
     using System.Linq.Expressions;
     using ElleLix.Historian.OData.V1.Entities;
-    using ElleLix.Historian.OData.V1.Helpers;
     using Microsoft.AspNet.OData;
     using Models = ElleLix.Historian.Models;
     using V1Entities = ElleLix.Historian.OData.V1.Entities;
-    using V1Helpers = ElleLix.Historian.OData.V1.Helpers;
 
     /// <summary>
     /// SystemParameter defines the attributes and methods that

@@ -30,5 +30,15 @@ namespace ElleLix.Historian.DataModel
         Task<ITagGroupRepository> GetTagGroupRepositoryAsync(IPrincipal user);
 
         Task<ITagExtendedPropertiesRepository> GetTagExtendedPropertiesRepositoryAsync(IPrincipal user);
+
+        Task<ISearchServiceRepository> GetSearchServiceRepositoryAsync(IPrincipal user);
+
+        Task<ISystemDetectorRepository> GetSystemDetectorRepositoryAsync(IPrincipal user);
+
+        /// <summary>
+        /// Gives the system parameters of the historian that the request came in on; port is -1
+        /// for the scheme's default port.
+        /// </summary>
+        Task<ISystemParameterRepository> GetSystemParameterRepositoryAsync(IPrincipal user, int port);
     }
 }
