@@ -39,5 +39,15 @@ namespace ElleLix.Historian.DataModel
         /// Gives the alarm event summaries; the caller is named to each read.
         /// </summary>
         Task<IEventSummaryRepository> GetEventSummaryRepositoryAsync();
+
+        Task<ISearchServiceRepository> GetSearchServiceRepositoryAsync(IPrincipal user);
+
+        Task<ISystemDetectorRepository> GetSystemDetectorRepositoryAsync(IPrincipal user);
+
+        /// <summary>
+        /// Gives the system parameters of the historian that the request came in on; port is -1
+        /// for the scheme's default port.
+        /// </summary>
+        Task<ISystemParameterRepository> GetSystemParameterRepositoryAsync(IPrincipal user, int port);
     }
 }
