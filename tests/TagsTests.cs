@@ -50,6 +50,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("tolower(Source) eq 'plant2'", "Plant2.Tank.Level")]
         [InlineData("location eq '/site/tanks'", "Plant2.Tank.Level")]
         [InlineData("Critical eq true", "Plant1.Pump.Running")]
+        [InlineData("Area eq 'West' or (Source eq 'Plant1' and EngUnit eq 'bar')", "Plant1.Boiler.Pressure,Plant2.Tank.Level")]
         public async Task TheStoreAnswersTheWhereClauseOfAFilter(string filter, string expected)
         {
             // A page as long as the answer: a tag the store let through wrongly would take a place

@@ -159,12 +159,12 @@ namespace ElleLix.Historian.ODataV2.Helpers
                 }
                 else
                 {
-                    InternalBuildWhereClause(sourceNode, tagRepositoryRequest);
+                    InternalBuildWhereClause(sourceNode, tagRepositoryRequest, operatorKind);
                 }
             }
             else if (left is BinaryOperatorNode)
             {
-                InternalBuildWhereClause(left, tagRepositoryRequest);
+                InternalBuildWhereClause(left, tagRepositoryRequest, operatorKind);
             }
             result = BuildWhereClauseByRightNode(tagRepositoryRequest, result, inputNode, right);
 
