@@ -5,7 +5,6 @@ namespace ElleLix.Historian.ODataV2.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Http;
-    using System.Text;
     using System.Threading.Tasks;
     using Newtonsoft.Json.Linq;
     using Xunit;
@@ -31,7 +30,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             var shared = await this.host.GetJsonAsync("bob", "Comments?$filter=" + TempWindow + " and SharedMode eq 'Public'&$select=Text");
             Assert.Equal("Cat's public note", (string)shared["value"].Single()["Text"]);
             await this.host.GetJsonAsync("bob", "Comments", HttpStatusCode.NoContent);
-            Assert.Equal("Missing comment type in the query parameter", await Send(this.host, "bob", HttpMethod.Get, "Comments?$filter=FQN eq 'P.Temp'", null, HttpStatusCode.BadRequest));
+            Assert.Equal("Missing comment type in the query parameter", await this.host.SendAsync("bob", HttpMethod.Get, "Comments?$filter=FQN eq 'P.Temp'", null, HttpStatusCode.BadRequest));
         }
 
         [Fact]
@@ -49,15 +48,15 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task OneCommentIsReadByItsIdWhereTheCallerSeesIt()
         {
             Assert.Equal("Bob's note", (string)(await this.host.GetJsonAsync("bob", "Comments('c1')"))["Text"]);
-            Assert.Equal("Comment document id: c1 doesn't exist", await Send(this.host, "cat", HttpMethod.Get, "Comments('c1')", null, HttpStatusCode.NotFound));
+            Assert.Equal("Comment document id: c1 doesn't exist", await this.host.SendAsync("cat", HttpMethod.Get, "Comments('c1')", null, HttpStatusCode.NotFound));
         }
 
         [Fact]
         public async Task BulkQueryNarrowsToItsSelect()
         {
-            var found = JToken.Parse(await Send(this.host, "bob", HttpMethod.Post, "Comments", "{'query':{'Type':'ProcessValue','FQN':['P.Temp'],'StartDateTime':'2026-03-01T00:00:00Z','EndDateTime':'2026-03-02T00:00:00Z','Select':['Text']}}"));
+            var found = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Post, "Comments", "{'query':{'Type':'ProcessValue','FQN':['P.Temp'],'StartDateTime':'2026-03-01T00:00:00Z','EndDateTime':'2026-03-02T00:00:00Z','Select':['Text']}}"));
             Assert.Equal(new JObject { ["Text"] = "Bob's note" }, found["value"].Single());
-            Assert.Equal("Type: 'Note' is not supported", await Send(this.host, "bob", HttpMethod.Post, "Comments", "{'query':{'Type':'Note','FQN':['P.Temp']}}", HttpStatusCode.BadRequest));
+            Assert.Equal("Type: 'Note' is not supported", await this.host.SendAsync("bob", HttpMethod.Post, "Comments", "{'query':{'Type':'Note','FQN':['P.Temp']}}", HttpStatusCode.BadRequest));
         }
 
         [Fact]
@@ -72,29 +71,29 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal((DateTimeOffset)created["DateTime"], (DateTimeOffset)updated["DateTime"]);
             Assert.Equal("second", (string)(await this.host.GetJsonAsync("cat", "Comments('" + id + "')"))["Text"]);
             var bad = "{'upsert':[{'Type':'ProcessValue','Values':[{'Text':'ok','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T08:00:00Z'},{'Text':'no time','SharedMode':'Public','FQN':'P.Flow'}]}]}";
-            Assert.Equal("Upsert Index: 1 - Comment Index: 2 has invalid value; Property: 'DateTime' is missing", await Send(this.host, "bob", HttpMethod.Post, "Comments", bad, HttpStatusCode.BadRequest));
+            Assert.Equal("Upsert Index: 1 - Comment Index: 2 has invalid value; Property: 'DateTime' is missing", await this.host.SendAsync("bob", HttpMethod.Post, "Comments", bad, HttpStatusCode.BadRequest));
         }
 
         [Fact]
         public async Task PutUpdatesTheCreatorsComment()
         {
             var id = (string)(await Upsert(this.host, "bob", "{'Text':'draft','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T09:00:00Z'}"))["Id"];
-            var put = JToken.Parse(await Send(this.host, "bob", HttpMethod.Put, "Comments('" + id + "')", "{'Type':'ProcessValue','Values':{'Text':'final','SharedMode':'Private'}}"));
+            var put = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Put, "Comments('" + id + "')", "{'Type':'ProcessValue','Values':{'Text':'final','SharedMode':'Private'}}"));
             Assert.Equal("P.Flow", (string)put["FQN"]);
             var stored = await this.host.GetJsonAsync("bob", "Comments('" + id + "')");
             Assert.Equal("final", (string)stored["Text"]);
             Assert.Equal("Private", (string)stored["SharedMode"]);
-            await Send(this.host, "bob", HttpMethod.Put, "Comments('c2')", "{'Type':'ProcessValue','Values':{'Text':'x','SharedMode':'Public'}}", HttpStatusCode.Unauthorized);
-            Assert.Equal("Either 'Type' or 'Values' property is missing", await Send(this.host, "bob", HttpMethod.Put, "Comments('" + id + "')", "{'Values':{'Text':'x','SharedMode':'Public'}}", HttpStatusCode.BadRequest));
+            await this.host.SendAsync("bob", HttpMethod.Put, "Comments('c2')", "{'Type':'ProcessValue','Values':{'Text':'x','SharedMode':'Public'}}", HttpStatusCode.Unauthorized);
+            Assert.Equal("Either 'Type' or 'Values' property is missing", await this.host.SendAsync("bob", HttpMethod.Put, "Comments('" + id + "')", "{'Values':{'Text':'x','SharedMode':'Public'}}", HttpStatusCode.BadRequest));
         }
 
         [Fact]
         public async Task DeleteRemovesTheCreatorsComment()
         {
             var id = (string)(await Upsert(this.host, "bob", "{'Text':'gone','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T10:00:00Z'}"))["Id"];
-            await Send(this.host, "cat", HttpMethod.Delete, "Comments('" + id + "')", null, HttpStatusCode.Unauthorized);
-            Assert.Equal("Deleted comments successfully", await Send(this.host, "bob", HttpMethod.Delete, "Comments('" + id + "')", null));
-            await Send(this.host, "bob", HttpMethod.Delete, "Comments('" + id + "')", null, HttpStatusCode.NotFound);
+            await this.host.SendAsync("cat", HttpMethod.Delete, "Comments('" + id + "')", null, HttpStatusCode.Unauthorized);
+            Assert.Equal("Deleted comments successfully", await this.host.SendAsync("bob", HttpMethod.Delete, "Comments('" + id + "')", null));
+            await this.host.SendAsync("bob", HttpMethod.Delete, "Comments('" + id + "')", null, HttpStatusCode.NotFound);
         }
 
         [Theory]
@@ -108,7 +107,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task CommentRulesRejectTheItem(string item, string message)
         {
             var body = "{'upsert':[{'Type':'ProcessValue','Values':[" + item.Replace("{1025}", new string('a', 1025)) + "]}]}";
-            Assert.Equal("Upsert Index: 1 - Comment Index: 1 has invalid value; " + message, await Send(this.host, "bob", HttpMethod.Post, "Comments", body, HttpStatusCode.BadRequest));
+            Assert.Equal("Upsert Index: 1 - Comment Index: 1 has invalid value; " + message, await this.host.SendAsync("bob", HttpMethod.Post, "Comments", body, HttpStatusCode.BadRequest));
         }
 
         [Theory]
@@ -121,7 +120,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         {
             part = part.Replace("{101}", new JArray(Enumerable.Range(0, 101).Select(i => "T" + i)).ToString());
             var body = "{'query':{'Type':'ProcessValue'" + (part.StartsWith("'FQN'") ? string.Empty : ",'FQN':['P.Temp']") + "," + part + "}}";
-            Assert.Equal(message, await Send(this.host, "bob", HttpMethod.Post, "Comments", body, HttpStatusCode.BadRequest));
+            Assert.Equal(message, await this.host.SendAsync("bob", HttpMethod.Post, "Comments", body, HttpStatusCode.BadRequest));
         }
 
         [Fact]
@@ -145,18 +144,18 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal("Seen", (string)(await this.host.GetJsonAsync("bob", "Contents('" + url + "')?UpdateLookup=true"))["value"].Single()["Name"]);
             var recent = await this.host.GetJsonAsync("cat", "Contents?LookupLastAccessedContents=true&$filter=Name eq 'Seen'");
             Assert.Equal(new[] { "ContentType", "Name", "URL", "UserID" }, recent["value"].Single().Children<JProperty>().Select(p => p.Name).OrderBy(n => n));
-            Assert.Equal("Invalid URL", await Send(this.host, "bob", HttpMethod.Get, "Contents(' ')", null, HttpStatusCode.BadRequest));
+            Assert.Equal("Invalid URL", await this.host.SendAsync("bob", HttpMethod.Get, "Contents(' ')", null, HttpStatusCode.BadRequest));
         }
 
         [Fact]
         public async Task PostQueriesUpsertsInEachModeAndDeletes()
         {
-            var query = JToken.Parse(await Send(this.host, "bob", HttpMethod.Post, "Contents", "{'Query':{'URL':['L1'],'IncludeLayoutData':true}}"));
+            var query = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Post, "Contents", "{'Query':{'URL':['L1'],'IncludeLayoutData':true}}"));
             Assert.Equal("Boiler layout", (string)query["value"].Single()["Name"]);
-            Assert.Equal("Content query should have either valid ContentType or URL or Name or Keywords", await Send(this.host, "bob", HttpMethod.Post, "Contents", "{'Query':{'Top':5}}", HttpStatusCode.BadRequest));
+            Assert.Equal("Content query should have either valid ContentType or URL or Name or Keywords", await this.host.SendAsync("bob", HttpMethod.Post, "Contents", "{'Query':{'Top':5}}", HttpStatusCode.BadRequest));
 
             var url = await CreateContent(this.host, "bob", "{'Name':'Modes','Keywords':['m'],'LayoutInfo':['{ \"a\" : 1 }']}");
-            Assert.Equal("Content name 'Modes' already exists", await Send(this.host, "bob", HttpMethod.Post, "Contents", "{'Upsert':{'Name':'Modes','LayoutInfo':['{}']}}", HttpStatusCode.Conflict));
+            Assert.Equal("Content name 'Modes' already exists", await this.host.SendAsync("bob", HttpMethod.Post, "Contents", "{'Upsert':{'Name':'Modes','LayoutInfo':['{}']}}", HttpStatusCode.Conflict));
             Assert.Equal(url, await CreateContent(this.host, "bob", "{'URL':'" + url + "','Name':'Modes','Keywords':['m'],'LayoutInfo':['{\"a\":2}']}"));
             Assert.Equal(url, await CreateContent(this.host, "bob", "{'Name':'Modes','Overwrite':true,'Keywords':['m'],'LayoutInfo':['{\"a\":3}']}"));
             var copy = await CreateContent(this.host, "cat", "{'Name':'Copy','URL':'" + url + "'}", "?Duplicate=true");
@@ -164,7 +163,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             var both = await this.host.GetJsonAsync("cat", "Contents?$filter=Keywords/any(k:k eq 'm')&IncludeLayoutData=true&$orderby=Name&$select=Name,UserID,LayoutInfo");
             Assert.Equal(new[] { "Copy cat@plant.example {\"a\":3}", "Modes bob@plant.example {\"a\":3}" }, both["value"].Select(c => c["Name"] + " " + c["UserID"] + " " + c["LayoutInfo"][0]));
 
-            var deleted = await Send(this.host, "cat", HttpMethod.Post, "Contents", "{'Delete':{'URL':['" + copy + "','" + url + "','nope']}}", (HttpStatusCode)207);
+            var deleted = await this.host.SendAsync("cat", HttpMethod.Post, "Contents", "{'Delete':{'URL':['" + copy + "','" + url + "','nope']}}", (HttpStatusCode)207);
             Assert.Equal("User is not permitted to delete content '" + url + "';Content 'nope' doesn't exist", deleted);
             Assert.Empty((await this.host.GetJsonAsync("cat", "Contents('" + copy + "')"))["value"]);
         }
@@ -173,12 +172,12 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task PutUpdatesAndDeleteRemovesOneContent()
         {
             var url = await CreateContent(this.host, "bob", "{'Name':'Put me','LayoutInfo':['{}']}");
-            var put = JToken.Parse(await Send(this.host, "bob", HttpMethod.Put, "Contents('" + url + "')?Duplicate=true", "{'Name':'Put done','LayoutInfo':['{}']}"));
+            var put = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Put, "Contents('" + url + "')?Duplicate=true", "{'Name':'Put done','LayoutInfo':['{}']}"));
             Assert.Equal(url, (string)put["value"].Single()["URL"]);
             Assert.Equal("Put done", (string)(await this.host.GetJsonAsync("bob", "Contents('" + url + "')"))["value"].Single()["Name"]);
-            await Send(this.host, "cat", HttpMethod.Delete, "Contents('" + url + "')", null, HttpStatusCode.Unauthorized);
-            Assert.Equal("Deleted content successfully", await Send(this.host, "bob", HttpMethod.Delete, "Contents('" + url + "')", null));
-            Assert.Equal("Content '" + url + "' doesn't exist", await Send(this.host, "bob", HttpMethod.Delete, "Contents('" + url + "')", null, HttpStatusCode.NotFound));
+            await this.host.SendAsync("cat", HttpMethod.Delete, "Contents('" + url + "')", null, HttpStatusCode.Unauthorized);
+            Assert.Equal("Deleted content successfully", await this.host.SendAsync("bob", HttpMethod.Delete, "Contents('" + url + "')", null));
+            Assert.Equal("Content '" + url + "' doesn't exist", await this.host.SendAsync("bob", HttpMethod.Delete, "Contents('" + url + "')", null, HttpStatusCode.NotFound));
         }
 
         [Theory]
@@ -195,51 +194,32 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task ContentRulesRejectTheUpsert(string content, int status, string message)
         {
             content = content.Replace("'{101}'", "'" + new string('a', 101) + "'").Replace("{21}", new JArray(Enumerable.Range(0, 21).Select(i => "k" + i)).ToString());
-            Assert.Equal(message, await Send(this.host, "bob", HttpMethod.Post, "Contents", "{'Upsert':" + content + "}", (HttpStatusCode)status));
+            Assert.Equal(message, await this.host.SendAsync("bob", HttpMethod.Post, "Contents", "{'Upsert':" + content + "}", (HttpStatusCode)status));
         }
 
         [Fact]
         public async Task OwnersAreTheCallerOrWhomAnApiKeyOrAdministratorNames()
         {
-            Assert.Equal("Either UserID is missing or invalid ", await Send(this.host, "key", HttpMethod.Post, "Contents", "{'Upsert':{'Name':'Keyed','LayoutInfo':['{}']}}", HttpStatusCode.BadRequest));
+            Assert.Equal("Either UserID is missing or invalid ", await this.host.SendAsync("key", HttpMethod.Post, "Contents", "{'Upsert':{'Name':'Keyed','LayoutInfo':['{}']}}", HttpStatusCode.BadRequest));
             var keyed = await CreateContent(this.host, "key", "{'Name':'Keyed','UserID':'dan@plant.example','CreatedUserFirstName':'Dan','CreatedUserLastName':'Doe','LayoutInfo':['{}']}");
             var chosen = await CreateContent(this.host, "cat", "{'Name':'Chosen','UserID':'dan@plant.example','CreatedUserFirstName':'Dan','IsApiKey':true,'LayoutInfo':['{}']}");
             var owners = await this.host.GetJsonAsync("ann", "Contents?$filter=Name eq 'Keyed' or Name eq 'Chosen'&$orderby=Name");
             Assert.Equal(new[] { "cat@plant.example cat@plant.example", "dan@plant.example Dan Doe" }, owners["value"].Select(c => c["UserID"] + " " + c["UserName"]));
-            await Send(this.host, "bob", HttpMethod.Put, "Contents('" + chosen + "')", "{'Name':'Taken','LayoutInfo':['{}']}", HttpStatusCode.Unauthorized);
-            await Send(this.host, "ann", HttpMethod.Put, "Contents('" + keyed + "')", "{'Name':'Moderated','LayoutInfo':['{}']}");
+            await this.host.SendAsync("bob", HttpMethod.Put, "Contents('" + chosen + "')", "{'Name':'Taken','LayoutInfo':['{}']}", HttpStatusCode.Unauthorized);
+            await this.host.SendAsync("ann", HttpMethod.Put, "Contents('" + keyed + "')", "{'Name':'Moderated','LayoutInfo':['{}']}");
             Assert.Equal("dan@plant.example", (string)(await this.host.GetJsonAsync("bob", "Contents('" + keyed + "')"))["value"].Single()["UserID"]);
-            Assert.Equal("Deleted content successfully", await Send(this.host, "ann", HttpMethod.Delete, "Contents('" + chosen + "')", null));
-        }
-
-        internal static async Task<string> Send(TestHost host, string token, HttpMethod method, string path, string json, HttpStatusCode expected = HttpStatusCode.OK)
-        {
-            using (var client = host.Client(token))
-            using (var request = new HttpRequestMessage(method, path))
-            {
-                if (json != null)
-                {
-                    request.Content = new StringContent(JToken.Parse(json).ToString(), Encoding.UTF8, "application/json");
-                }
-
-                using (var response = await client.SendAsync(request))
-                {
-                    var text = await response.Content.ReadAsStringAsync();
-                    Assert.True(expected == response.StatusCode, response.StatusCode + ": " + text);
-                    return text;
-                }
-            }
+            Assert.Equal("Deleted content successfully", await this.host.SendAsync("ann", HttpMethod.Delete, "Contents('" + chosen + "')", null));
         }
 
         private static async Task<JToken> Upsert(TestHost host, string token, string item)
         {
-            var text = await Send(host, token, HttpMethod.Post, "Comments", "{'upsert':[{'Type':'ProcessValue','Values':[" + item + "]}]}");
+            var text = await host.SendAsync(token, HttpMethod.Post, "Comments", "{'upsert':[{'Type':'ProcessValue','Values':[" + item + "]}]}");
             return JToken.Parse(text)["value"].Single();
         }
 
         private static async Task<string> CreateContent(TestHost host, string token, string content, string query = "")
         {
-            var text = await Send(host, token, HttpMethod.Post, "Contents" + query, "{'Upsert':" + content + "}");
+            var text = await host.SendAsync(token, HttpMethod.Post, "Contents" + query, "{'Upsert':" + content + "}");
             return (string)JToken.Parse(text)["value"].Single()["URL"];
         }
 
@@ -249,8 +229,6 @@ namespace ElleLix.Historian.ODataV2.Tests
         /// </summary>
         public sealed class Fixture : IDisposable
         {
-            private readonly string dataFile = Path.GetTempFileName();
-
             public Fixture()
             {
                 var data = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "comments.json")));
@@ -261,8 +239,7 @@ namespace ElleLix.Historian.ODataV2.Tests
                     ((JArray)tenant["Contents"]).Add(JObject.FromObject(new { URL = "p" + i, Name = "page " + i.ToString("000"), UserID = "cat@plant.example", SharedMode = 74, SharedDateTime = "2026-03-01T00:00:00Z", Keywords = new[] { "page" } }));
                 }
 
-                File.WriteAllText(this.dataFile, data.ToString());
-                this.Host = new TestHost(this.dataFile);
+                this.Host = TestHost.FromData(data);
             }
 
             public TestHost Host { get; }
@@ -270,7 +247,6 @@ namespace ElleLix.Historian.ODataV2.Tests
             public void Dispose()
             {
                 this.Host.Dispose();
-                File.Delete(this.dataFile);
             }
         }
     }

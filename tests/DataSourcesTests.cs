@@ -4,7 +4,6 @@ namespace ElleLix.Historian.ODataV2.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Http;
-    using System.Text;
     using System.Threading.Tasks;
     using Newtonsoft.Json.Linq;
     using Xunit;
@@ -51,21 +50,21 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task PostRegistersReusesAndRenewsTheKey()
         {
             var body = "{\"DataSourceName\":\"Line3\",\"DefaultTagExtendedProperties\":[{\"PropertyName\":\"Area\",\"PropertyValue\":\"North\",\"Type\":\"String\"}]}";
-            var created = JObject.Parse(await this.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Created));
+            var created = JObject.Parse(await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Created));
             Assert.NotEqual(Guid.Empty, (Guid)created["DataSourceId"]);
             Assert.Equal("http://storage.contoso.example/", (string)created["EndPoint"]);
             Assert.False(string.IsNullOrEmpty((string)created["Token"]));
             Assert.Equal("Area", (string)created["DefaultTagExtendedProperties"][0]["PropertyName"]);
 
-            await this.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Conflict);
-            var reused = JObject.Parse(await this.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Created, "X-Reuse-DataSource"));
+            await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Conflict);
+            var reused = JObject.Parse(await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Created, "X-Reuse-DataSource"));
             Assert.Equal((string)created["DataSourceId"], (string)reused["DataSourceId"]);
             Assert.Equal((string)created["Token"], (string)reused["Token"]);
-            var renewed = JObject.Parse(await this.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Created, "X-Reuse-DataSource", "X-Invalidate-PreviousSecretToken"));
+            var renewed = JObject.Parse(await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.Created, "X-Reuse-DataSource", "X-Invalidate-PreviousSecretToken"));
             Assert.Equal((string)created["DataSourceId"], (string)renewed["DataSourceId"]);
             Assert.NotEqual((string)created["Token"], (string)renewed["Token"]);
 
-            var text = await this.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"$mes\"}", HttpStatusCode.BadRequest);
+            var text = await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"$mes\"}", HttpStatusCode.BadRequest);
             Assert.Contains("$MES is not a valid input.", text);
         }
 
@@ -73,20 +72,20 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task PutUpdatesTheSource()
         {
             var body = "{\"DataSourceExtendedProperties\":[{\"PropertyName\":\"Site\",\"PropertyValue\":\"South\",\"Type\":\"String\"}]}";
-            var updated = JObject.Parse(await this.SendAsync("contoso", HttpMethod.Put, "DataSources('Pump')", body, HttpStatusCode.OK, "X-Reuse-DataSource", "X-Invalidate-PreviousSecretToken"));
+            var updated = JObject.Parse(await this.host.SendAsync("contoso", HttpMethod.Put, "DataSources('Pump')", body, HttpStatusCode.OK, "X-Reuse-DataSource", "X-Invalidate-PreviousSecretToken"));
             Assert.False(string.IsNullOrEmpty((string)updated["Token"]));
             var pump = await this.host.GetJsonAsync("contoso", "DataSources('Pump')");
             Assert.Equal("South", (string)pump["DataSourceExtendedProperties"][0]["PropertyValue"]);
 
-            await this.SendAsync("contoso", HttpMethod.Put, "DataSources('Nope')", "{}", HttpStatusCode.NotAcceptable);
-            await this.SendAsync("contoso", HttpMethod.Put, "DataSources('$MES')", "{}", HttpStatusCode.BadRequest);
+            await this.host.SendAsync("contoso", HttpMethod.Put, "DataSources('Nope')", "{}", HttpStatusCode.NotAcceptable);
+            await this.host.SendAsync("contoso", HttpMethod.Put, "DataSources('$MES')", "{}", HttpStatusCode.BadRequest);
         }
 
         [Fact]
         public async Task DeleteMarksTheSourceDeleted()
         {
-            await this.SendAsync("contoso", HttpMethod.Delete, "DataSources('Tank')", null, HttpStatusCode.OK);
-            await this.SendAsync("contoso", HttpMethod.Delete, "DataSources('Tank')", null, HttpStatusCode.NotFound);
+            await this.host.SendAsync("contoso", HttpMethod.Delete, "DataSources('Tank')", null, HttpStatusCode.OK);
+            await this.host.SendAsync("contoso", HttpMethod.Delete, "DataSources('Tank')", null, HttpStatusCode.NotFound);
             var all = await this.host.GetJsonAsync("contoso", "DataSources?$filter=DataSourceName eq 'Tank'");
             Assert.Single(all["value"]);
         }
@@ -102,7 +101,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("{\"DataSourceName\":\"A\",\"DefaultTagExtendedProperties\":[{\"PropertyName\":\"a\",\"PropertyValue\":\"x\",\"Type\":\"String\"},{\"PropertyName\":\"a\",\"PropertyValue\":\"y\",\"Type\":\"String\"}]}", "Duplicate property name(s): a")]
         public async Task PostRefusesAnInvalidBody(string body, string error)
         {
-            var text = await this.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.BadRequest);
+            var text = await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", body, HttpStatusCode.BadRequest);
             Assert.Contains(error, text);
         }
 
@@ -110,11 +109,11 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task ValidatorLimitsDefaultPropertiesAndChecksPuts()
         {
             var properties = string.Join(",", Enumerable.Range(0, 51).Select(i => "{\"PropertyName\":\"p" + i + "\",\"PropertyValue\":\"x\",\"Type\":\"String\"}"));
-            var text = await this.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"A\",\"DefaultTagExtendedProperties\":[" + properties + "]}", HttpStatusCode.BadRequest);
+            var text = await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"A\",\"DefaultTagExtendedProperties\":[" + properties + "]}", HttpStatusCode.BadRequest);
             Assert.Contains("Can't add more than 50 properties", text);
-            await this.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"Many\",\"DataSourceExtendedProperties\":[" + properties + "]}", HttpStatusCode.Created);
+            await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"Many\",\"DataSourceExtendedProperties\":[" + properties + "]}", HttpStatusCode.Created);
 
-            text = await this.SendAsync("contoso", HttpMethod.Put, "DataSources('Line2')", "{\"DataSourceExtendedProperties\":[{\"PropertyName\":\"Alias\",\"PropertyValue\":\"[x]\",\"Type\":\"String\"}]}", HttpStatusCode.BadRequest);
+            text = await this.host.SendAsync("contoso", HttpMethod.Put, "DataSources('Line2')", "{\"DataSourceExtendedProperties\":[{\"PropertyName\":\"Alias\",\"PropertyValue\":\"[x]\",\"Type\":\"String\"}]}", HttpStatusCode.BadRequest);
             Assert.Contains("Alias can't have '[' and ']' characters", text);
         }
 
@@ -124,36 +123,13 @@ namespace ElleLix.Historian.ODataV2.Tests
             var list = await this.host.GetJsonAsync("fabrikam", "DataSources");
             Assert.Empty(list["value"]);
             await this.host.GetJsonAsync("fabrikam", "DataSources('Mixer')", HttpStatusCode.BadRequest);
-            await this.SendAsync("fabrikam", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"B\"}", HttpStatusCode.BadRequest);
-            await this.SendAsync("fabrikam", HttpMethod.Put, "DataSources('Mixer')", "{}", HttpStatusCode.BadRequest);
-            var text = await this.SendAsync("fabrikam", HttpMethod.Delete, "DataSources('Mixer')", null, HttpStatusCode.BadRequest);
+            await this.host.SendAsync("fabrikam", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"B\"}", HttpStatusCode.BadRequest);
+            await this.host.SendAsync("fabrikam", HttpMethod.Put, "DataSources('Mixer')", "{}", HttpStatusCode.BadRequest);
+            var text = await this.host.SendAsync("fabrikam", HttpMethod.Delete, "DataSources('Mixer')", null, HttpStatusCode.BadRequest);
             Assert.Equal("Tenant is disabled", text);
 
-            text = await this.SendAsync("northwind", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"B\"}", HttpStatusCode.BadRequest);
+            text = await this.host.SendAsync("northwind", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"B\"}", HttpStatusCode.BadRequest);
             Assert.Contains("invalid group ID of -1", text);
-        }
-
-        /// <summary>
-        /// Sends the request with the headers set to true, and gives the answer's text.
-        /// </summary>
-        private async Task<string> SendAsync(string token, HttpMethod method, string path, string body, HttpStatusCode expected, params string[] headers)
-        {
-            using (var client = this.host.Client(token))
-            using (var request = new HttpRequestMessage(method, path))
-            {
-                request.Content = body == null ? null : new StringContent(body, Encoding.UTF8, "application/json");
-                foreach (var header in headers)
-                {
-                    request.Headers.Add(header, "true");
-                }
-
-                using (var response = await client.SendAsync(request))
-                {
-                    var text = await response.Content.ReadAsStringAsync();
-                    Assert.True(expected == response.StatusCode, response.StatusCode + ": " + text);
-                    return text;
-                }
-            }
         }
 
         public sealed class Fixture : IDisposable

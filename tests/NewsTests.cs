@@ -30,8 +30,8 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { "Flow drop", "Temperature rise" }, news["value"].Select(n => (string)n["title"]));
             var north = await this.host.GetJsonAsync("bob", "News?StartDateTime=2026-01-01T00:00:00Z&EndDateTime=2026-03-03T00:00:00Z&Location=North");
             Assert.Equal(new[] { "s3", "s1" }, north["value"].Select(n => (string)n["Id"]));
-            Assert.Equal("StartDateTime is greater than EndDateTime", await CommentsTests.Send(this.host, "bob", HttpMethod.Get, "News?StartDateTime=2026-03-04T00:00:00Z&EndDateTime=2026-03-03T00:00:00Z", null, HttpStatusCode.BadRequest));
-            Assert.Equal("Invalid End date time 'soon'", await CommentsTests.Send(this.host, "bob", HttpMethod.Get, "News?EndDateTime=soon", null, HttpStatusCode.BadRequest));
+            Assert.Equal("StartDateTime is greater than EndDateTime", await this.host.SendAsync("bob", HttpMethod.Get, "News?StartDateTime=2026-03-04T00:00:00Z&EndDateTime=2026-03-03T00:00:00Z", null, HttpStatusCode.BadRequest));
+            Assert.Equal("Invalid End date time 'soon'", await this.host.SendAsync("bob", HttpMethod.Get, "News?EndDateTime=soon", null, HttpStatusCode.BadRequest));
         }
 
         [Fact]
@@ -70,10 +70,10 @@ namespace ElleLix.Historian.ODataV2.Tests
         [Fact]
         public async Task ChartClickEventsAreAddedAndListed()
         {
-            Assert.True((bool)JToken.Parse(await CommentsTests.Send(this.host, "bob", HttpMethod.Post, "ChartClickEvents", "{'Events':[{'User':'bob','FavoriteId':'f2','FQN':'P.Flow','Time':'2026-03-02T10:00:00Z','color':'red'}]}"))["value"]);
+            Assert.True((bool)JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Post, "ChartClickEvents", "{'Events':[{'User':'bob','FavoriteId':'f2','FQN':'P.Flow','Time':'2026-03-02T10:00:00Z','color':'red'}]}"))["value"]);
             var events = (await this.host.GetJsonAsync("cat", "ChartClickEvents"))["value"].Single()["Events"];
             Assert.Equal(new[] { "zoom", "red" }, events.Select(e => (string)(e["button"] ?? e["color"])));
-            Assert.Equal("Bad request, Input is null or empty object", await CommentsTests.Send(this.host, "bob", HttpMethod.Post, "ChartClickEvents", "{'Events':null}", HttpStatusCode.BadRequest));
+            Assert.Equal("Bad request, Input is null or empty object", await this.host.SendAsync("bob", HttpMethod.Post, "ChartClickEvents", "{'Events':null}", HttpStatusCode.BadRequest));
         }
 
         [Fact]
@@ -100,7 +100,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
         private static Task<string> Post(TestHost host, string json, HttpStatusCode expected = HttpStatusCode.OK)
         {
-            return CommentsTests.Send(host, "bob", HttpMethod.Post, "News", json, expected);
+            return host.SendAsync("bob", HttpMethod.Post, "News", json, expected);
         }
 
         public sealed class Fixture : IDisposable

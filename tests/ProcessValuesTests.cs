@@ -39,7 +39,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task TagFilterPicksTheTagsUpToAHundred()
         {
             var north = await this.Get("ProcessValues?TagFilter=Area eq 'North'&StartDateTime=2026-03-28T00:00:00Z&EndDateTime=2026-03-28T06:00:00Z");
-            Assert.Equal(new[] { "Line1.Flow", "Line1.Flow", "Line1.Temp" }, north["value"].Select(v => (string)v["FQN"]));
+            Assert.Equal(new[] { "Line1.Flow", "Line1.Flow", "Line1.Temp" }, TestHost.Fqns(north));
             Assert.Null(await this.Get("ProcessValues?StartDateTime=2026-03-28T00:00:00Z", HttpStatusCode.NoContent));
 
             // A hundred named tags and the one the tag filter adds are one too many.
@@ -81,7 +81,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task PostedQueriesAreCheckedAndRead()
         {
             var rows = JToken.Parse(await this.Post("{'FQN':['Line1.Mode','Line1.Flow'],'StartDateTime':'2026-03-28T00:00:00Z','EndDateTime':'2026-03-28T12:00:00Z','Top':4,'Skip':0,'Select':'FQN,Value,Text'}"));
-            Assert.Equal(new[] { "Line1.Flow", "Line1.Flow", "Line1.Flow", "Line1.Mode" }, rows["value"].Select(v => (string)v["FQN"]));
+            Assert.Equal(new[] { "Line1.Flow", "Line1.Flow", "Line1.Flow", "Line1.Mode" }, TestHost.Fqns(rows));
             Assert.Null(rows["value"][0]["DateTime"]);
 
             Assert.Contains("StartDateTime is greater than EndDateTime", await this.Post("{'FQN':['Line1.Flow'],'StartDateTime':'2026-03-29T00:00:00Z','EndDateTime':'2026-03-28T00:00:00Z'}", HttpStatusCode.BadRequest));
@@ -96,7 +96,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
         private Task<string> Post(string json, HttpStatusCode expected = HttpStatusCode.OK)
         {
-            return CommentsTests.Send(this.host, "pv", HttpMethod.Post, "ProcessValues", json, expected);
+            return this.host.SendAsync("pv", HttpMethod.Post, "ProcessValues", json, expected);
         }
 
         private Task<JToken> Sql(string statement)
@@ -106,7 +106,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
         private Task<string> Error(string path, HttpStatusCode expected)
         {
-            return CommentsTests.Send(this.host, "pv", HttpMethod.Get, path, null, expected);
+            return this.host.SendAsync("pv", HttpMethod.Get, path, null, expected);
         }
 
         public sealed class Fixture : IDisposable

@@ -1,11 +1,10 @@
 namespace ElleLix.Historian.ODataV2.Tests
 {
     using System;
-    using System.IO;
     using System.Linq;
     using System.Net;
+    using System.Net.Http;
     using System.Threading.Tasks;
-    using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using Xunit;
 
@@ -25,12 +24,12 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task TagSearchLooksInTheFieldsOfItsTypeBestFirst()
         {
             var tag = await this.host.GetJsonAsync("contoso", "TagSearch?q=boiler&type=TAG");
-            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Boiler.Temperature", "Plant1.Pump.Running" }, Fqns(tag));
+            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Boiler.Temperature", "Plant1.Pump.Running" }, TestHost.Fqns(tag));
             Assert.True((double)tag["value"][0]["SearchRanking"] > (double)tag["value"][2]["SearchRanking"]);
             Assert.Equal("North", (string)tag["value"][0]["Area"]);
-            Assert.Equal(new[] { "Plant1.Boiler.Temperature" }, Fqns(await this.host.GetJsonAsync("contoso", "TagSearch?q=boiler&type=TAG&$filter=Area eq 'North' and EngUnit eq 'degC'")));
-            Assert.Equal(new[] { "Plant2.Tank.Level" }, Fqns(await this.host.GetJsonAsync("contoso", "TagSearch?q=PLANT2&type=TAGFQN")));
-            Assert.Empty(Fqns(await this.host.GetJsonAsync("contoso", "TagSearch?q=boiler&type=TAGEUDESC")));
+            Assert.Equal(new[] { "Plant1.Boiler.Temperature" }, TestHost.Fqns(await this.host.GetJsonAsync("contoso", "TagSearch?q=boiler&type=TAG&$filter=Area eq 'North' and EngUnit eq 'degC'")));
+            Assert.Equal(new[] { "Plant2.Tank.Level" }, TestHost.Fqns(await this.host.GetJsonAsync("contoso", "TagSearch?q=PLANT2&type=TAGFQN")));
+            Assert.Empty(TestHost.Fqns(await this.host.GetJsonAsync("contoso", "TagSearch?q=boiler&type=TAGEUDESC")));
             await this.AssertRefusedAsync("TagSearch?q=boiler&type=TAG&$top=0");
         }
 
@@ -62,7 +61,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task ASuggestionsSearchAndTagsAreTheDocumentsHoldingItsValue()
         {
             var search = await this.host.GetJsonAsync("contoso", "TagSuggest(FieldName='Area',Value='North')/Search?$orderby=SearchRanking desc&q=boiler&Type=Tag");
-            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Boiler.Temperature" }, Fqns(search));
+            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Boiler.Temperature" }, TestHost.Fqns(search));
             var tags = await this.host.GetJsonAsync("contoso", "TagSuggest(FieldName='Area',Value='South')/Tags?q=boiler");
             Assert.Equal("Feed pump of the boiler", (string)Assert.Single(tags["value"])["Description"]);
             var byFqn = await this.host.GetJsonAsync("contoso", "TagSuggest(FieldName='FQN',Value='Plant2.Tank.Level')/Tags?$select=FQN,EngUnit");
@@ -70,18 +69,9 @@ namespace ElleLix.Historian.ODataV2.Tests
             await this.AssertRefusedAsync("TagSuggest(FieldName='Area',Value='North')/Tags?$top=0");
         }
 
-        private static string[] Fqns(JToken answer)
-        {
-            return answer["value"].Select(t => (string)t["FQN"]).ToArray();
-        }
-
         private async Task AssertRefusedAsync(string path)
         {
-            using (var client = this.host.Client("contoso"))
-            using (var response = await client.GetAsync(path))
-            {
-                Assert.Equal("400: Limit must have a non-negative value: Parameter 'Top'", (int)response.StatusCode + ": " + await response.Content.ReadAsStringAsync());
-            }
+            Assert.Equal("Limit must have a non-negative value: Parameter 'Top'", await this.host.SendAsync("contoso", HttpMethod.Get, path, null, HttpStatusCode.BadRequest));
         }
 
         public sealed class Fixture : IDisposable
@@ -118,13 +108,8 @@ namespace ElleLix.Historian.ODataV2.Tests
             var properties = await this.host.GetJsonAsync("x", "TagExtendedProperties");
             Assert.Equal(500, properties["value"].Count());
             var rest = await this.host.GetJsonAsync("x", "TagExtendedProperties" + new Uri((string)properties["@odata.nextLink"]).Query);
-            Assert.Equal(new[] { "T500", "T501", "T502", "T503", "T504" }, Fqns(rest));
+            Assert.Equal(new[] { "T500", "T501", "T502", "T503", "T504" }, TestHost.Fqns(rest));
             Assert.Null(rest["@odata.nextLink"]);
-        }
-
-        private static string[] Fqns(JToken answer)
-        {
-            return answer["value"].Select(t => (string)t["FQN"]).ToArray();
         }
 
         /// <summary>
@@ -133,14 +118,11 @@ namespace ElleLix.Historian.ODataV2.Tests
         /// </summary>
         public sealed class Fixture : IDisposable
         {
-            private readonly string file = Path.GetTempFileName();
-
             public Fixture()
             {
                 var tags = Enumerable.Range(0, 505).Select(i => new { FQN = "T" + i.ToString("000"), Description = "pump", ExtendedProperties = new { Area = "A" } });
                 var tenant = new { Tenant = new { TenantId = "x" }, Users = new[] { new { Token = "x", Name = "x" } }, Tags = tags };
-                File.WriteAllText(this.file, JsonConvert.SerializeObject(new { Tenants = new[] { tenant } }));
-                this.Host = new TestHost(this.file);
+                this.Host = TestHost.FromData(JObject.FromObject(new { Tenants = new[] { tenant } }));
             }
 
             public TestHost Host { get; }
@@ -148,7 +130,6 @@ namespace ElleLix.Historian.ODataV2.Tests
             public void Dispose()
             {
                 this.Host.Dispose();
-                File.Delete(this.file);
             }
         }
     }

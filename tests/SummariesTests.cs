@@ -83,7 +83,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { "Auto 79200 2", "Manual 7200 1" }, keyed.Select(m => m["Text"] + " " + m["Total"] + " " + m["Count"]));
             Assert.Equal("Line1.Valve", (string)(await this.Get("StateSummary('Line1.Valve')/FQN?$filter=" + Day28))["value"]);
             Assert.Equal(2, (await this.Get("StateSummary('Line1.Mode')/Raw?$filter=DateTime ge 2026-03-28T07:00:00Z and DateTime le 2026-03-28T11:00:00Z"))["value"].Count());
-            Assert.Equal("Invalid Option 'Both'", await CommentsTests.Send(this.host, "pv", HttpMethod.Get, "StateSummary?Option=Both", null, HttpStatusCode.BadRequest));
+            Assert.Equal("Invalid Option 'Both'", await this.host.SendAsync("pv", HttpMethod.Get, "StateSummary?Option=Both", null, HttpStatusCode.BadRequest));
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             var first = await this.Get("AnalogSummary?$filter=(FQN eq 'Line1.Flow' or FQN eq 'Line1.Temp') and StartDateTime ge 2026-03-28T00:00:00Z and EndDateTime le 2026-03-30T00:00:00Z&Resolution=60000&$select=FQN");
             Assert.Equal(5000, first["value"].Count());
             var second = await this.Get((string)first["@odata.nextLink"]);
-            Assert.Equal(new[] { "Line1.Temp" }, second["value"].Select(s => (string)s["FQN"]).Distinct());
+            Assert.Equal(new[] { "Line1.Temp" }, TestHost.Fqns(second).Distinct());
             Assert.Equal(2 * 2880 - 5000, second["value"].Count());
         }
 
@@ -114,7 +114,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
         private Task<string> Post(string set, string json, HttpStatusCode expected = HttpStatusCode.OK)
         {
-            return CommentsTests.Send(this.host, "pv", HttpMethod.Post, set, json, expected);
+            return this.host.SendAsync("pv", HttpMethod.Post, set, json, expected);
         }
     }
 }

@@ -5,7 +5,6 @@ namespace ElleLix.Historian.ODataV2.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Http;
-    using System.Text;
     using System.Threading.Tasks;
     using System.Web.Http.Controllers;
     using ElleLix.Historian.Models.SystemDetectorManagement;
@@ -41,33 +40,33 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal("Plant2.Tank.Level", (string)Assert.Single(strong["value"])["FQN"]);
 
             var body = "{\"value\":[{\"FQN\":\"Plant2.Tank.Level\",\"RelatedFQN\":\"Plant1.Pump.Running\",\"Score\":0.2},{\"FQN\":\"A\",\"RelatedFQN\":\"B\",\"Score\":1}]}";
-            Assert.Equal(body, await this.SendAsync(HttpMethod.Post, "SystemDetector", body, HttpStatusCode.Created));
+            Assert.Equal(body, await this.host.SendAsync("contoso", HttpMethod.Post, "SystemDetector", body, HttpStatusCode.Created));
             var tank = await this.host.GetJsonAsync("contoso", "SystemDetector?$filter=FQN eq 'Plant2.Tank.Level' or FQN eq 'A'");
             Assert.Equal(new[] { 0.2, 1.0 }, tank["value"].Select(r => (double)r["Score"]));
-            await this.SendAsync(HttpMethod.Post, "SystemDetector", "{\"value\":[]}", HttpStatusCode.BadRequest);
+            await this.host.SendAsync("contoso", HttpMethod.Post, "SystemDetector", "{\"value\":[]}", HttpStatusCode.BadRequest);
         }
 
         [Fact]
         public async Task TagExtendedPropertiesAreListedReadWrittenAndDeleted()
         {
             var list = await this.host.GetJsonAsync("contoso", "TagExtendedProperties?$filter=PropertyName eq 'Area' and Text eq 'North'");
-            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Boiler.Temperature" }, list["value"].Select(p => (string)p["FQN"]));
+            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Boiler.Temperature" }, TestHost.Fqns(list));
             await this.host.GetJsonAsync("contoso", "TagExtendedProperties?$filter=Text eq 'North'", HttpStatusCode.BadRequest);
             var level = await this.host.GetJsonAsync("contoso", "TagExtendedProperties(FQN='Plant1.Boiler.Pressure',PropertyName='Level')");
             Assert.Equal(2.0, (double)level["Value"]);
             await this.host.GetJsonAsync("contoso", "TagExtendedProperties(FQN='Plant1.Boiler.Pressure',PropertyName='Nope')", HttpStatusCode.NotFound);
 
             const string Key = "TagExtendedProperties(FQN='Plant2.Tank.Level',PropertyName='Owner2')";
-            await this.SendAsync(HttpMethod.Post, "TagExtendedProperties", "{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Owner2\",\"Text\":\"Ops\",\"Type\":\"String\"}", HttpStatusCode.Created);
-            var put = JObject.Parse(await this.SendAsync(HttpMethod.Put, Key, "{\"FQN\":\"Other\",\"Text\":\"Maint\"}", HttpStatusCode.OK));
+            await this.host.SendAsync("contoso", HttpMethod.Post, "TagExtendedProperties", "{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Owner2\",\"Text\":\"Ops\",\"Type\":\"String\"}", HttpStatusCode.Created);
+            var put = JObject.Parse(await this.host.SendAsync("contoso", HttpMethod.Put, Key, "{\"FQN\":\"Other\",\"Text\":\"Maint\"}", HttpStatusCode.OK));
             Assert.Equal("Plant2.Tank.Level", (string)put["FQN"]);
             Assert.Equal("Maint", (string)(await this.host.GetJsonAsync("contoso", Key))["Text"]);
-            await this.SendAsync(HttpMethod.Delete, Key, null, HttpStatusCode.OK);
+            await this.host.SendAsync("contoso", HttpMethod.Delete, Key, null, HttpStatusCode.OK);
             await this.host.GetJsonAsync("contoso", Key, HttpStatusCode.NotFound);
 
             // A location set by its Value alone has no Text to show as "/".
-            await this.SendAsync(HttpMethod.Post, "TagExtendedProperties", "{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"location\",\"Value\":3,\"Type\":\"String\"}", HttpStatusCode.Created);
-            var text = await this.SendAsync(HttpMethod.Post, "TagExtendedProperties", "{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"1st\",\"Text\":\"a\",\"Type\":\"String\"}", HttpStatusCode.BadRequest);
+            await this.host.SendAsync("contoso", HttpMethod.Post, "TagExtendedProperties", "{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"location\",\"Value\":3,\"Type\":\"String\"}", HttpStatusCode.Created);
+            var text = await this.host.SendAsync("contoso", HttpMethod.Post, "TagExtendedProperties", "{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"1st\",\"Text\":\"a\",\"Type\":\"String\"}", HttpStatusCode.BadRequest);
             Assert.Contains("The PropertyName is invalid.", text);
         }
 
@@ -133,18 +132,6 @@ namespace ElleLix.Historian.ODataV2.Tests
             var messages = errors.Select(e => e.ErrorMessage).ToList();
             Assert.True(parts.Length == messages.Count, string.Join(" / ", messages));
             Assert.All(parts.Zip(messages, Tuple.Create), p => Assert.Contains(p.Item1, p.Item2));
-        }
-
-        private async Task<string> SendAsync(HttpMethod method, string path, string body, HttpStatusCode expected)
-        {
-            using (var client = this.host.Client("contoso"))
-            using (var request = new HttpRequestMessage(method, path) { Content = body == null ? null : new StringContent(body, Encoding.UTF8, "application/json") })
-            using (var response = await client.SendAsync(request))
-            {
-                var text = await response.Content.ReadAsStringAsync();
-                Assert.True(expected == response.StatusCode, response.StatusCode + ": " + text);
-                return text;
-            }
         }
 
         public sealed class Fixture : IDisposable

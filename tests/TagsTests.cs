@@ -1,13 +1,10 @@
 namespace ElleLix.Historian.ODataV2.Tests
 {
     using System;
-    using System.IO;
     using System.Linq;
     using System.Net;
     using System.Net.Http;
-    using System.Text;
     using System.Threading.Tasks;
-    using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using Xunit;
 
@@ -29,9 +26,9 @@ namespace ElleLix.Historian.ODataV2.Tests
         {
             var page = await this.Get("Tags?$filter=Source eq 'Plant1'&$top=2&$skip=1&$count=true&$select=FQN,Area");
             Assert.Equal(3, (int)page["@odata.count"]);
-            Assert.Equal(new[] { "Plant1.Boiler.Temperature", "Plant1.Pump.Running" }, Fqns(page));
+            Assert.Equal(new[] { "Plant1.Boiler.Temperature", "Plant1.Pump.Running" }, TestHost.Fqns(page));
             Assert.Equal("South", (string)page["value"][1]["Area"]);
-            Assert.Equal(new[] { "B.Level" }, Fqns(await this.host.GetJsonAsync("fabrikam", "Tags")));
+            Assert.Equal(new[] { "B.Level" }, TestHost.Fqns(await this.host.GetJsonAsync("fabrikam", "Tags")));
             using (var client = this.host.Client("contoso"))
             {
                 Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("Tags?$top=0")).StatusCode);
@@ -56,7 +53,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             // A page as long as the answer: a tag the store let through wrongly would take a place
             // in it and then be dropped by the in-memory filter.
             var fqns = expected.Split(',');
-            Assert.Equal(fqns, Fqns(await this.Get("Tags?$select=FQN&$top=" + fqns.Length + "&$filter=" + Uri.EscapeDataString(filter))));
+            Assert.Equal(fqns, TestHost.Fqns(await this.Get("Tags?$select=FQN&$top=" + fqns.Length + "&$filter=" + Uri.EscapeDataString(filter))));
         }
 
         [Fact]
@@ -120,23 +117,21 @@ namespace ElleLix.Historian.ODataV2.Tests
                 Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync("Tags('Plant3.Spare.A')")).StatusCode);
             }
 
-            var answer = await this.Post("{\"Delete\":{\"FQN\":[\"Plant3.Spare.B\",\"Nope\"]}}");
-            Assert.Equal((HttpStatusCode)207, answer.Item1);
-            Assert.Contains("Not found: Nope", answer.Item2);
-            Assert.Empty(Fqns(await this.Get("Tags?$filter=Source eq 'Plant3'")));
+            Assert.Contains("Not found: Nope", await this.Post("{\"Delete\":{\"FQN\":[\"Plant3.Spare.B\",\"Nope\"]}}", (HttpStatusCode)207));
+            Assert.Empty(TestHost.Fqns(await this.Get("Tags?$filter=Source eq 'Plant3'")));
         }
 
         [Fact]
         public async Task TagsAreQueriedByPostByNameIdOrProperties()
         {
-            var byName = await this.Post("{\"Query\":{\"FQN\":[\"Plant2.Tank.Level\",\"Plant1.Boiler.Temperature\",\"Plant2.Tank.Level\"],\"Select\":\"FQN, ,Area\"}}");
-            Assert.Equal(new[] { "Plant1.Boiler.Temperature", "Plant2.Tank.Level" }, Fqns(JToken.Parse(byName.Item2)));
-            Assert.Equal(new[] { "FQN", "Area" }, JToken.Parse(byName.Item2)["value"][0].Children<JProperty>().Select(p => p.Name));
-            Assert.Equal(new[] { "Plant1.Pump.Running" }, Fqns(JToken.Parse((await this.Post("{\"Query\":{\"TagId\":[\"t3\"]}}")).Item2)));
-            var byProperties = await this.Post("{\"Query\":{\"FilterParameters\":[{\"Properties\":{\"Area\":\"NORTH\",\"Level\":2}},{\"Properties\":{\"Critical\":true}}]}}");
-            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Pump.Running" }, Fqns(JToken.Parse(byProperties.Item2)));
-            var versions = await this.Post("{\"Query\":{\"FQN\":[\"Plant1.Boiler.Temperature\"],\"AllVersions\":true}}");
-            Assert.Equal(new[] { 150.0, 120 }, JToken.Parse(versions.Item2)["value"].Select(t => (double)t["EngUnitMax"]));
+            var byName = JToken.Parse(await this.Post("{\"Query\":{\"FQN\":[\"Plant2.Tank.Level\",\"Plant1.Boiler.Temperature\",\"Plant2.Tank.Level\"],\"Select\":\"FQN, ,Area\"}}"));
+            Assert.Equal(new[] { "Plant1.Boiler.Temperature", "Plant2.Tank.Level" }, TestHost.Fqns(byName));
+            Assert.Equal(new[] { "FQN", "Area" }, byName["value"][0].Children<JProperty>().Select(p => p.Name));
+            Assert.Equal(new[] { "Plant1.Pump.Running" }, TestHost.Fqns(JToken.Parse(await this.Post("{\"Query\":{\"TagId\":[\"t3\"]}}"))));
+            var byProperties = JToken.Parse(await this.Post("{\"Query\":{\"FilterParameters\":[{\"Properties\":{\"Area\":\"NORTH\",\"Level\":2}},{\"Properties\":{\"Critical\":true}}]}}"));
+            Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Pump.Running" }, TestHost.Fqns(byProperties));
+            var versions = JToken.Parse(await this.Post("{\"Query\":{\"FQN\":[\"Plant1.Boiler.Temperature\"],\"AllVersions\":true}}"));
+            Assert.Equal(new[] { 150.0, 120 }, versions["value"].Select(t => (double)t["EngUnitMax"]));
         }
 
         [Theory]
@@ -152,24 +147,21 @@ namespace ElleLix.Historian.ODataV2.Tests
         {
             var names = Enumerable.Range(0, 101).Select(i => "\"T" + i + "\"").ToList();
             body = body.Replace("LIST", string.Join(",", names)).Replace("EDITS", string.Join(",", names.Select(n => "{\"FQN\":" + n + ",\"PropertyName\":\"P\",\"Text\":\"x\"}")));
-            var answer = await this.Post(body);
-            Assert.Equal(HttpStatusCode.BadRequest, answer.Item1);
-            Assert.Equal(message, (string)JToken.Parse(answer.Item2).Single()["ErrorMessage"]);
+            var answer = await this.Post(body, HttpStatusCode.BadRequest);
+            Assert.Equal(message, (string)JToken.Parse(answer).Single()["ErrorMessage"]);
         }
 
         [Fact]
         public async Task ExtendedPropertiesAreSetByPostWithAStatusPerTag()
         {
             var all = await this.Post("{\"Properties\":[{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Zone\",\"Text\":\"Z9\",\"Type\":\"String\"},{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Depth\",\"Value\":3.5}]}");
-            Assert.Equal(HttpStatusCode.OK, all.Item1);
-            Assert.Equal(200, (int)JToken.Parse(all.Item2).SelectToken("value[0]._StatusCode"));
-            Assert.Equal(new[] { "Plant2.Tank.Level" }, Fqns(await this.Get("Tags?$filter=Zone eq 'Z9'")));
+            Assert.Equal(200, (int)JToken.Parse(all).SelectToken("value[0]._StatusCode"));
+            Assert.Equal(new[] { "Plant2.Tank.Level" }, TestHost.Fqns(await this.Get("Tags?$filter=Zone eq 'Z9'")));
 
-            var some = JToken.Parse((await this.Post("{\"Properties\":[{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Zone\",\"Text\":\"Z8\"},{\"FQN\":\"Nope\",\"PropertyName\":\"Zone\",\"Text\":\"Z1\"}]}")).Item2)["value"];
+            var some = JToken.Parse(await this.Post("{\"Properties\":[{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Zone\",\"Text\":\"Z8\"},{\"FQN\":\"Nope\",\"PropertyName\":\"Zone\",\"Text\":\"Z1\"}]}", (HttpStatusCode)207))["value"];
             Assert.Equal(new[] { 200, 404 }, some.Select(t => (int)t["_StatusCode"]));
             Assert.Equal("Tag Nope not found", (string)some[1]["_ErrorMessage"]);
-            var none = await this.Post("{\"Properties\":[{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Owner\",\"Text\":\"me\"}]}");
-            Assert.Equal(HttpStatusCode.BadRequest, none.Item1);
+            await this.Post("{\"Properties\":[{\"FQN\":\"Plant2.Tank.Level\",\"PropertyName\":\"Owner\",\"Text\":\"me\"}]}", HttpStatusCode.BadRequest);
         }
 
         [Fact]
@@ -177,7 +169,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         {
             Assert.Equal(new[] { "g2", "g3" }, GroupIds(await this.Get("TagGroups?$filter=Type eq 'Owner'")));
             Assert.Equal(new[] { "g3" }, GroupIds(await this.Get("TagGroups('g1')/Groups")));
-            Assert.Equal(new[] { "Plant2.Tank.Level" }, Fqns(await this.Get("TagGroups('g2')/Tags")));
+            Assert.Equal(new[] { "Plant2.Tank.Level" }, TestHost.Fqns(await this.Get("TagGroups('g2')/Tags")));
             await this.host.GetJsonAsync("contoso", "TagGroups('gx')", HttpStatusCode.NotFound);
             await this.host.GetJsonAsync("contoso", "TagGroups('gx')/Tags", HttpStatusCode.NoContent);
 
@@ -203,14 +195,9 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { "Plant1", "Plant2" }, values.Select(v => (string)v["Value"]));
             Assert.Equal(3, values[0]["Tags"].Count());
             Assert.Equal("Plant2", (string)(await this.Get("TagPropertyValues(Name='Source',Value='Plant2')"))["Value"]);
-            Assert.Equal(new[] { "Plant1.Boiler.Temperature" }, Fqns(await this.Get("TagPropertyValues(Name='Source',Value='Plant1')/Tags?$top=1&$skip=1")));
+            Assert.Equal(new[] { "Plant1.Boiler.Temperature" }, TestHost.Fqns(await this.Get("TagPropertyValues(Name='Source',Value='Plant1')/Tags?$top=1&$skip=1")));
             await this.host.GetJsonAsync("contoso", "TagPropertyValues(Name='Area',Value='Plant2')", HttpStatusCode.BadRequest);
             await this.host.GetJsonAsync("contoso", "TagPropertyValues(Name='Source',Value='Nope')", HttpStatusCode.NoContent);
-        }
-
-        private static string[] Fqns(JToken page)
-        {
-            return page["value"].Select(t => (string)t["FQN"]).ToArray();
         }
 
         private static string[] GroupIds(JToken page)
@@ -223,13 +210,9 @@ namespace ElleLix.Historian.ODataV2.Tests
             return this.host.GetJsonAsync("contoso", path);
         }
 
-        private async Task<Tuple<HttpStatusCode, string>> Post(string body)
+        private Task<string> Post(string body, HttpStatusCode expected = HttpStatusCode.OK)
         {
-            using (var client = this.host.Client("contoso"))
-            using (var response = await client.PostAsync("Tags", new StringContent(body, Encoding.UTF8, "application/json")))
-            {
-                return Tuple.Create(response.StatusCode, await response.Content.ReadAsStringAsync());
-            }
+            return this.host.SendAsync("contoso", HttpMethod.Post, "Tags", body, expected);
         }
 
         public sealed class Fixture : IDisposable
@@ -266,7 +249,7 @@ namespace ElleLix.Historian.ODataV2.Tests
                 var next = (string)first["@odata.nextLink"];
                 Assert.StartsWith("https://gateway.example/api/Historian/v2/Tags?", next);
                 var second = await this.host.GetJsonAsync("x", "Tags" + new Uri(next).Query);
-                Assert.Equal(new[] { "T500", "T501", "T502", "T503", "T504" }, second["value"].Select(t => (string)t["FQN"]));
+                Assert.Equal(new[] { "T500", "T501", "T502", "T503", "T504" }, TestHost.Fqns(second));
                 Assert.Null(second["@odata.nextLink"]);
             }
 
@@ -281,15 +264,12 @@ namespace ElleLix.Historian.ODataV2.Tests
         /// </summary>
         public sealed class Fixture : IDisposable
         {
-            private readonly string file = Path.GetTempFileName();
-
             public Fixture()
             {
                 var samples = Enumerable.Range(0, 505).Select(i => new { DateTime = new DateTime(2026, 3, 1).AddMinutes(i).ToString("s") + "Z", Value = i, OpcQuality = 192 });
                 var tags = Enumerable.Range(0, 505).Select(i => new { FQN = "T" + i.ToString("000") });
                 var tenant = new { Tenant = new { TenantId = "x" }, Users = new[] { new { Token = "x", Name = "x" } }, Tags = tags, Samples = new { T000 = samples } };
-                File.WriteAllText(this.file, JsonConvert.SerializeObject(new { Tenants = new[] { tenant } }));
-                this.Host = new TestHost(this.file);
+                this.Host = TestHost.FromData(JObject.FromObject(new { Tenants = new[] { tenant } }));
             }
 
             public TestHost Host { get; }
@@ -297,7 +277,6 @@ namespace ElleLix.Historian.ODataV2.Tests
             public void Dispose()
             {
                 this.Host.Dispose();
-                File.Delete(this.file);
             }
         }
     }
