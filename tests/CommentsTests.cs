@@ -227,9 +227,13 @@ namespace ElleLix.Historian.ODataV2.Tests
         /// The host on comments.json with 501 public comments and 501 shared contents of cat's
         /// added, one more than a page.
         /// </summary>
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public Fixture()
+            public Fixture() : base(Start())
+            {
+            }
+
+            private static TestHost Start()
             {
                 var data = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "comments.json")));
                 var tenant = data["Tenants"][0];
@@ -239,14 +243,7 @@ namespace ElleLix.Historian.ODataV2.Tests
                     ((JArray)tenant["Contents"]).Add(JObject.FromObject(new { URL = "p" + i, Name = "page " + i.ToString("000"), UserID = "cat@plant.example", SharedMode = 74, SharedDateTime = "2026-03-01T00:00:00Z", Keywords = new[] { "page" } }));
                 }
 
-                this.Host = TestHost.FromData(data);
-            }
-
-            public TestHost Host { get; }
-
-            public void Dispose()
-            {
-                this.Host.Dispose();
+                return TestHost.FromData(data);
             }
         }
     }

@@ -132,13 +132,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Contains("invalid group ID of -1", text);
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("datasources.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("datasources.json"))
             {
-                this.Host.Dispose();
             }
         }
     }

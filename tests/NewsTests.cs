@@ -103,13 +103,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             return host.SendAsync("bob", HttpMethod.Post, "News", json, expected);
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("news.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("news.json"))
             {
-                this.Host.Dispose();
             }
         }
     }

@@ -109,13 +109,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             return this.host.SendAsync("pv", HttpMethod.Get, path, null, expected);
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("processvalues.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("processvalues.json"))
             {
-                this.Host.Dispose();
             }
         }
     }

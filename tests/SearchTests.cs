@@ -74,13 +74,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal("Limit must have a non-negative value: Parameter 'Top'", await this.host.SendAsync("contoso", HttpMethod.Get, path, null, HttpStatusCode.BadRequest));
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("search.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("search.json"))
             {
-                this.Host.Dispose();
             }
         }
     }
@@ -116,20 +113,17 @@ namespace ElleLix.Historian.ODataV2.Tests
         /// A tenant of 505 tags described "pump", each with one extended property, in a file of
         /// its own.
         /// </summary>
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public Fixture()
+            public Fixture() : base(Start())
+            {
+            }
+
+            private static TestHost Start()
             {
                 var tags = Enumerable.Range(0, 505).Select(i => new { FQN = "T" + i.ToString("000"), Description = "pump", ExtendedProperties = new { Area = "A" } });
                 var tenant = new { Tenant = new { TenantId = "x" }, Users = new[] { new { Token = "x", Name = "x" } }, Tags = tags };
-                this.Host = TestHost.FromData(JObject.FromObject(new { Tenants = new[] { tenant } }));
-            }
-
-            public TestHost Host { get; }
-
-            public void Dispose()
-            {
-                this.Host.Dispose();
+                return TestHost.FromData(JObject.FromObject(new { Tenants = new[] { tenant } }));
             }
         }
     }

@@ -58,13 +58,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             }
         }
 
-        public sealed class Fixture : System.IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("tenants.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("tenants.json"))
             {
-                this.Host.Dispose();
             }
         }
     }

@@ -134,13 +134,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.All(parts.Zip(messages, Tuple.Create), p => Assert.Contains(p.Item1, p.Item2));
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("search.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("search.json"))
             {
-                this.Host.Dispose();
             }
         }
     }
@@ -168,13 +165,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             await this.host.GetJsonAsync(null, "SystemParameters('Nope')", HttpStatusCode.NotFound);
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("search.json", true);
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("search.json", true))
             {
-                this.Host.Dispose();
             }
         }
     }

@@ -215,13 +215,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             return this.host.SendAsync("contoso", HttpMethod.Post, "Tags", body, expected);
         }
 
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public TestHost Host { get; } = new TestHost("tags.json");
-
-            public void Dispose()
+            public Fixture() : base(new TestHost("tags.json"))
             {
-                this.Host.Dispose();
             }
         }
     }
@@ -262,21 +259,18 @@ namespace ElleLix.Historian.ODataV2.Tests
         /// <summary>
         /// A tenant of 505 tags, the first with 505 samples, in a file of its own.
         /// </summary>
-        public sealed class Fixture : IDisposable
+        public sealed class Fixture : HostFixture
         {
-            public Fixture()
+            public Fixture() : base(Start())
+            {
+            }
+
+            private static TestHost Start()
             {
                 var samples = Enumerable.Range(0, 505).Select(i => new { DateTime = new DateTime(2026, 3, 1).AddMinutes(i).ToString("s") + "Z", Value = i, OpcQuality = 192 });
                 var tags = Enumerable.Range(0, 505).Select(i => new { FQN = "T" + i.ToString("000") });
                 var tenant = new { Tenant = new { TenantId = "x" }, Users = new[] { new { Token = "x", Name = "x" } }, Tags = tags, Samples = new { T000 = samples } };
-                this.Host = TestHost.FromData(JObject.FromObject(new { Tenants = new[] { tenant } }));
-            }
-
-            public TestHost Host { get; }
-
-            public void Dispose()
-            {
-                this.Host.Dispose();
+                return TestHost.FromData(JObject.FromObject(new { Tenants = new[] { tenant } }));
             }
         }
     }

@@ -132,4 +132,22 @@ namespace ElleLix.Historian.ODataV2.Tests
             }
         }
     }
+
+    /// <summary>
+    /// A test class's host, started before its tests and stopped after them.
+    /// </summary>
+    public abstract class HostFixture : IDisposable
+    {
+        protected HostFixture(TestHost host)
+        {
+            this.Host = host;
+        }
+
+        public TestHost Host { get; }
+
+        public void Dispose()
+        {
+            this.Host.Dispose();
+        }
+    }
 }
