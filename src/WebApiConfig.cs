@@ -45,7 +45,7 @@ namespace ElleLix.Historian.ODataV2
             ODataEncryptDecryptHelper.Initialize(skipTokenSecret);
 
             var config = server.Configuration;
-            config.Count().Filter().OrderBy().Expand().Select().SkipToken().MaxTop(5000);
+            config.Count().Filter().OrderBy().Expand().Select().SkipToken().MaxTop(null);
 
             // OData formatters registered here keep Web API's JSON formatter behind them, which
             // reads the bodies whose types are not in the model (POST Tags, Contents, News).

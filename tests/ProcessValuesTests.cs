@@ -64,13 +64,21 @@ namespace ElleLix.Historian.ODataV2.Tests
         [Fact]
         public async Task NextPagesFollowTheLinkUntilTheRowsRunOut()
         {
-            var first = await this.Get("ProcessValues?$filter=(FQN eq 'Line1.Flow' or FQN eq 'Line1.Temp') and DateTime ge 2026-03-28T00:00:00Z and DateTime le 2026-03-30T00:00:00Z&RetrievalMode=Cyclic&Resolution=60000");
+            const string Minutes = "ProcessValues?$filter=(FQN eq 'Line1.Flow' or FQN eq 'Line1.Temp') and DateTime ge 2026-03-28T00:00:00Z and DateTime le 2026-03-30T00:00:00Z&RetrievalMode=Cyclic&Resolution=60000";
+            var first = await this.Get(Minutes);
             Assert.Equal(5000, first["value"].Count());
             var next = (string)first["@odata.nextLink"];
             var second = await this.Get(next);
             Assert.Equal(2 * 2881 - 5000, second["value"].Count());
             Assert.Equal("Line1.Temp 2026-03-29T11:19:00", second["value"][0]["FQN"] + " " + ((DateTime)second["value"][0]["DateTime"]).ToString("s"));
             Assert.Null(second["@odata.nextLink"]);
+
+            // A $top above 5000 is cut to 5000 rows, and the next link asks for the rest.
+            var over = await this.Get(Minutes + "&$top=5500");
+            Assert.Equal(5000, over["value"].Count());
+            var rest = await this.Get((string)over["@odata.nextLink"]);
+            Assert.Equal(500, rest["value"].Count());
+            Assert.Null(rest["@odata.nextLink"]);
 
             // The last page drops its continuation, and a forged token is refused.
             Assert.Empty((await this.Get(next))["value"]);
