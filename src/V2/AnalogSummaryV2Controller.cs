@@ -566,6 +566,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     var filter = new FilterQueryOption(rawValue,
                         opts.Context, BuildQueryOptionParser(opts.Context, new Dictionary<string, string>() { { "$filter", rawValue } }));
                     query = ODataV2.QueryHelper.BuildQuery(this.Request, filter);
+                    // BuildQuery collects every FQN of the joined filter; the values are the key's alone.
+                    query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
                 }
 
                 query.Top = ODataV2.QueryHelper.PreValidateTop(opts);

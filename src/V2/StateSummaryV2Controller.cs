@@ -769,6 +769,8 @@ namespace ElleLix.Historian.ODataV2.V2
 
           // it doesn't support key filter, so it has to be constructed and pass to the method.
           query = ODataV2.QueryHelper.BuildQuery(this.Request, filterClause);
+          // BuildQuery collects every FQN of the joined filter; the values are the key's alone.
+          query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
         }
 
         query.Top = ODataV2.QueryHelper.PreValidateTop(opts);
