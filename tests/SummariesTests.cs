@@ -46,9 +46,15 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(2, analog.Count());
             Assert.All(analog, a => Assert.Equal(new[] { 14.0 }, a["Raw"].Select(v => (double)v["Value"])));
 
+            // With several tags each summary holds its own tag's values only.
+            var two = (await this.Get("AnalogSummary?$filter=(FQN eq 'Line1.Flow' or FQN eq 'Line1.Valve') and " + Day28 + "&Resolution=43200000&$expand=Raw" + RawWindow))["value"];
+            Assert.Equal(new[] { "Line1.Flow 14", "Line1.Flow 14", "Line1.Valve 0", "Line1.Valve 0" }, two.Select(a => a["FQN"] + " " + string.Join(",", a["Raw"].Select(v => v["Value"]))));
+
             var state = (await this.Get("StateSummary?$filter=FQN eq 'Line1.Mode' and " + Day28 + "&$expand=Raw" + RawWindow))["value"];
             Assert.Equal(new[] { "Auto", "Manual" }, state.Select(s => (string)s["Text"]));
             Assert.All(state, s => Assert.Equal(new[] { "Manual", "Auto" }, s["Raw"].Select(v => (string)v["Text"])));
+            var states = (await this.Get("StateSummary?$filter=(FQN eq 'Line1.Mode' or FQN eq 'Line1.Valve') and " + Day28 + "&$expand=Raw" + RawWindow))["value"];
+            Assert.Equal(new[] { "Line1.Mode Manual,Auto", "Line1.Mode Manual,Auto", "Line1.Valve 0", "Line1.Valve 0" }, states.Select(s => s["FQN"] + " " + string.Join(",", s["Raw"].Select(v => v["Text"].Type == JTokenType.Null ? v["Value"] : v["Text"]))));
         }
 
         [Fact]
@@ -67,6 +73,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             var hours = JToken.Parse(await this.Post("AnalogSummary", "{'FQN':['Line1.Temp'],'StartDateTime':'2026-03-28T00:10:00Z','EndDateTime':'2026-03-28T02:30:00Z','PredefinedSummary':'Hourly','Select':'StartDateTime'}"))["value"];
             Assert.Equal(new[] { "00", "01", "02" }, hours.Select(h => ((DateTime)h["StartDateTime"]).ToString("HH")));
             Assert.Contains("Either FQN or TagFilter", await this.Post("StateSummary", "{'StartDateTime':'2026-03-28T00:00:00Z'}", HttpStatusCode.BadRequest));
+            Assert.Equal("Invalid time zone 'Mars/Base'.", await this.Post("AnalogSummary", Body.Replace("{0}", "Line1.Flow").Replace("Europe/Berlin", "Mars/Base"), HttpStatusCode.BadRequest));
         }
 
         [Fact]

@@ -414,7 +414,18 @@ namespace ElleLix.Historian.ODataV2.V2
 
             // Only the daily endpoint splits on DST changes; hourly and minutely queries go
             // straight to the repository even when the range crosses a transition.
-            if (IsDSTAvailable(query))
+            // An unknown time zone is a bad request, as on the summaries' POST.
+            bool isDstAvailable;
+            try
+            {
+                isDstAvailable = IsDSTAvailable(query);
+            }
+            catch (ArgumentException ex)
+            {
+                throw ex.CommonExceptionHandler("Error retrieving daily summaries");
+            }
+
+            if (isDstAvailable)
             {
                 return await GetDSTValues(query, opts);
             }
