@@ -83,7 +83,8 @@ namespace ElleLix.Historian.ODataV2.Tests
     }
 
     /// <summary>
-    /// Next pages of TagSearch and TagExtendedProperties, on a tenant with more than a page.
+    /// Next pages of TagSearch, a suggestion's Search and Tags, and TagExtendedProperties, on a
+    /// tenant with more than a page.
     /// </summary>
     public class SearchPagingTests : IClassFixture<SearchPagingTests.Fixture>
     {
@@ -95,12 +96,21 @@ namespace ElleLix.Historian.ODataV2.Tests
         }
 
         [Fact]
-        public async Task SearchAndExtendedPropertiesPageByTheirTokens()
+        public async Task SearchSuggestionsAndExtendedPropertiesPageByTheirTokens()
         {
             var first = await this.host.GetJsonAsync("x", "TagSearch?q=pump&type=TAGDESC&$select=FQN");
             Assert.Equal(101, first["value"].Count());
             var second = await this.host.GetJsonAsync("x", "TagSearch" + new Uri((string)first["@odata.nextLink"]).Query);
             Assert.Equal("T101", (string)second["value"][0]["FQN"]);
+
+            // A suggestion's Search and Tags page by 101 as TagSuggest does.
+            foreach (var navigation in new[] { "Search?q=pump&Type=TAGDESC&$select=FQN", "Tags?q=pump&$select=FQN" })
+            {
+                var page = await this.host.GetJsonAsync("x", "TagSuggest(FieldName='Area',Value='A')/" + navigation);
+                Assert.Equal(101, page["value"].Count());
+                var next = await this.host.GetJsonAsync("x", (string)page["@odata.nextLink"]);
+                Assert.Equal("T101", (string)next["value"][0]["FQN"]);
+            }
 
             var properties = await this.host.GetJsonAsync("x", "TagExtendedProperties");
             Assert.Equal(500, properties["value"].Count());

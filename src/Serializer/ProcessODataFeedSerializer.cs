@@ -117,7 +117,8 @@ namespace ElleLix.Historian.ODataV2.Serializer
             }
             else
             {
-                string serializeType = writeContext.Path.Segments.LastOrDefault().Identifier;
+                // TagSuggest's navigations (Search, Tags) page as TagSuggest itself.
+                string serializeType = writeContext.Path.Segments.FirstOrDefault().Identifier == "TagSuggest" ? "TagSuggest" : writeContext.Path.Segments.LastOrDefault().Identifier;
                 // Page sizes per entity set; for example, a Tags page with 500 items is full and
                 // gets a next link, one with 499 does not.
                 if (serializeType == "TagSuggest" || serializeType == "TagSearch") { pageSize = 101; }
