@@ -44,7 +44,7 @@ namespace ElleLix.Historian.Stubs.Storage
         public Task<ITagRepository> GetTagRepositoryAsync(IPrincipal user)
         {
             var store = this.Resolve(user);
-            return Task.FromResult<ITagRepository>(store == null ? null : new TagRepository(store));
+            return Task.FromResult<ITagRepository>(store == null ? null : new TagRepository(store, user is WindowsPrincipal));
         }
 
         public Task<IProcessValueRepository> GetProcessValueRepositoryAsync(IPrincipal user)

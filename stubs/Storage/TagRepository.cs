@@ -3,6 +3,7 @@ namespace ElleLix.Historian.Stubs.Storage
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Net;
     using System.Threading.Tasks;
@@ -13,16 +14,20 @@ namespace ElleLix.Historian.Stubs.Storage
     {
         private readonly TenantStore store;
 
-        public TagRepository(TenantStore store)
+        private readonly bool onPremise;
+
+        public TagRepository(TenantStore store, bool onPremise)
         {
             this.store = store;
+            this.onPremise = onPremise;
         }
 
         /// <summary>
         /// Gets the tags named by FQN or id (either list, when one is given) that the where clause
         /// passes, ordered by FQN, after the FQN of the skip token; with AllVersions each comes
         /// with its earlier versions. The caller skips, so a page holds Skip + Top tags; all of
-        /// them with Count or a Top of 0 or less.
+        /// them with Count or a Top of 0 or less. On premise the skip token is an offset, the
+        /// store skips it and Skip, and a Key picks the tags of that group (Source is its name).
         /// </summary>
         public RepositoryResponse<Tag> GetAllTags(TagRepositoryRequest request)
         {
@@ -33,13 +38,17 @@ namespace ElleLix.Historian.Stubs.Storage
             {
                 var tags = (request.AllVersions ? this.store.Tags.Concat(this.store.TagHistory) : this.store.Tags)
                     .Where(t => (names.Count == 0 && ids.Count == 0) || names.Contains(t.FQN) || (t.TagId != null && ids.Contains(t.TagId)))
-                    .Where(t => request.SkipToken == null || string.CompareOrdinal(t.FQN, request.SkipToken) > 0)
+                    .Where(t => this.onPremise || request.SkipToken == null || string.CompareOrdinal(t.FQN, request.SkipToken) > 0)
+                    .Where(t => !this.onPremise || request.Key == null || this.store.TagGroups.Any(g => g.GroupID.Equals(request.Key, StringComparison.OrdinalIgnoreCase) && g.GroupName == t.Source))
                     .Where(t => test(TagWhereClause.Document(t)))
                     .OrderBy(t => t.FQN, StringComparer.Ordinal)
                     .Select(t => Copy(t, request.IncludeExtendedProperties));
                 if (!request.Count && request.Top > 0)
                 {
-                    var page = new HashSet<string>(tags.Select(t => t.FQN).Distinct().Take(request.Top + request.Skip));
+                    var fqns = tags.Select(t => t.FQN).Distinct();
+                    var page = new HashSet<string>(this.onPremise
+                        ? fqns.Skip(request.Skip + int.Parse(request.SkipToken ?? "0", CultureInfo.InvariantCulture)).Take(request.Top)
+                        : fqns.Take(request.Top + request.Skip));
                     tags = tags.Where(t => page.Contains(t.FQN));
                 }
 
