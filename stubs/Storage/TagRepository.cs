@@ -36,10 +36,11 @@ namespace ElleLix.Historian.Stubs.Storage
             var ids = new HashSet<string>(request.TagIds ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             lock (this.store)
             {
+                var group = request.Key == null ? null : this.store.TagGroups.FirstOrDefault(g => g.GroupID.Equals(request.Key, StringComparison.OrdinalIgnoreCase));
                 var tags = (request.AllVersions ? this.store.Tags.Concat(this.store.TagHistory) : this.store.Tags)
                     .Where(t => (names.Count == 0 && ids.Count == 0) || names.Contains(t.FQN) || (t.TagId != null && ids.Contains(t.TagId)))
                     .Where(t => this.onPremise || request.SkipToken == null || string.CompareOrdinal(t.FQN, request.SkipToken) > 0)
-                    .Where(t => !this.onPremise || request.Key == null || this.store.TagGroups.Any(g => g.GroupID.Equals(request.Key, StringComparison.OrdinalIgnoreCase) && g.GroupName == t.Source))
+                    .Where(t => !this.onPremise || request.Key == null || (group != null && group.GroupName == t.Source))
                     .Where(t => test(TagWhereClause.Document(t)))
                     .OrderBy(t => t.FQN, StringComparer.Ordinal)
                     .Select(t => Copy(t, request.IncludeExtendedProperties));
