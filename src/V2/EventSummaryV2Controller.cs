@@ -14,8 +14,8 @@ using Microsoft.AspNet.OData.Query;
 namespace ElleLix.Historian.ODataV2.V2
 {
     /// <summary>
-    /// Query attribute for event summaries: paged at 100 rows, and only select/expand, filter and
-    /// orderby are applied here.
+    /// Query attribute for event summaries: paged at 100 rows, and only filter, orderby and
+    /// select/expand are applied here.
     /// </summary>
     public class EventSummaryQueryableAttribute : EnableQueryAttribute
     {
@@ -80,7 +80,7 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 AllowedQueryOptions = AllowedQueryOptions.Supported,
 
-                AllowedFunctions = AllowedFunctions.All,
+                AllowedFunctions = AllowedFunctions.AllFunctions,
 
                 MaxNodeCount = 1000
             };
@@ -92,7 +92,7 @@ namespace ElleLix.Historian.ODataV2.V2
         }
 
         /// <summary>
-        /// Applies only the Expand/Select, Filter and OrderBy query options
+        /// Applies only the Filter, OrderBy and Expand/Select query options
         /// </summary>
         /// <param name="queryable"></param>
         /// <param name="queryOptions"></param>
@@ -104,16 +104,9 @@ namespace ElleLix.Historian.ODataV2.V2
             querysettings.EnsureStableOrdering = EnsureStableOrdering;
             querysettings.PageSize = PageSize;
 
-            // The parsed select/expand clause is stored on the request before it is applied so the
-            // serializer uses the same projection.
-            if (queryOptions.SelectExpand != null)
-            {
-                queryOptions.Request.ODataProperties().SelectExpandClause = queryOptions.SelectExpand.SelectExpandClause;
-                queryable = queryOptions.SelectExpand.ApplyTo(queryable, querysettings);
-            }
-
-            // Filter and orderby are applied after select/expand. $top, $skip and $skiptoken pass
-            // validation but are not applied here, leaving only PageSize to limit the rows.
+            // Filter and orderby are applied before select/expand, which narrows the rows to its
+            // projection. $top, $skip and $skiptoken pass validation but are not applied here,
+            // leaving only PageSize to limit the rows.
             if (queryOptions.Filter != null)
             {
                 queryable = queryOptions.Filter.ApplyTo(queryable, querysettings);
@@ -122,6 +115,14 @@ namespace ElleLix.Historian.ODataV2.V2
             if (queryOptions.OrderBy != null)
             {
                 queryable = queryOptions.OrderBy.ApplyTo(queryable, querysettings);
+            }
+
+            // The parsed select/expand clause is stored on the request before it is applied so the
+            // serializer uses the same projection.
+            if (queryOptions.SelectExpand != null)
+            {
+                queryOptions.Request.ODataProperties().SelectExpandClause = queryOptions.SelectExpand.SelectExpandClause;
+                queryable = queryOptions.SelectExpand.ApplyTo(queryable, querysettings);
             }
 
             return queryable;
