@@ -628,9 +628,14 @@ namespace ElleLix.Historian.ODataV2.V2
         {
             ODataQueryOptions opts = this.BuildSummaryQueryOptions();
             var summaryEntity = await this.Get(key, opts);
-            // First() throws if the summary query returns no rows.
-            var fqn = summaryEntity.First().FQN;
-            return this.Ok(fqn);
+            // A key without summaries in the range is not found.
+            var first = summaryEntity.FirstOrDefault();
+            if (first == null)
+            {
+                return this.NotFound();
+            }
+
+            return this.Ok(first.FQN);
         }
 
         /// <summary>

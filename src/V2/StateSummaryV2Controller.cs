@@ -365,10 +365,14 @@ namespace ElleLix.Historian.ODataV2.V2
     {
       var newQueryOptions = this.BuildSummaryQueryOptions();
       var data = await this.Get(key, newQueryOptions);
-      // First() throws InvalidOperationException when the query returns no rows, and the common
-      // exception handling in Get does not cover this.
-      var result = data.First().FQN;
-      return this.Ok(result);
+      // A key without summaries in the range is not found.
+      var first = data.FirstOrDefault();
+      if (first == null)
+      {
+        return this.NotFound();
+      }
+
+      return this.Ok(first.FQN);
     }
 
     /// <summary>
