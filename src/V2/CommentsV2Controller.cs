@@ -549,7 +549,6 @@ namespace ElleLix.Historian.ODataV2.V2
                     }
                     var processValuesRepository = await this.RepositoryFactory.GetProcessValueRepositoryAsync(this.User);
 
-                    var analyticsNewsRequest = new AnalyticsApiNewsRequest();
                     IEnumerable<ElleLix.Historian.Models.Comment> seriesComments =
                         result.Comments.Where(c => !c.Update && (c.SharedMode == CommentSharedMode.Local.ToString()) && (c.Type == CommentType.Series.ToString()));
 
@@ -662,11 +661,11 @@ namespace ElleLix.Historian.ODataV2.V2
                                 });
                             }
 
+                            var analyticsNewsRequest = new AnalyticsApiNewsRequest();
                             foreach (var data in processValues)
                             {
-                                // analyticsNewsRequest is created once per call, so Data builds up
-                                // over every comment in the loop. Each story is built from the
-                                // whole list collected so far.
+                                // analyticsNewsRequest is created per comment, so each story is
+                                // built from its own tag's points only.
                                 analyticsNewsRequest.Data.Add(data);
                             }
 
