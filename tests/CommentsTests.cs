@@ -102,6 +102,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("{'Text':' ','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T00:00:00Z'}", "Property: 'Text' is empty")]
         [InlineData("{'Text':'{1025}','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T00:00:00Z'}", "Property: 'Text' exceeded maximum supported length: 1024")]
         [InlineData("{'Text':'t','SharedMode':'Public','Id':''}", "Property: 'Id' doesn't has valid Id")]
+        [InlineData("{'Text':'t','SharedMode':'Public','Id':null}", "Property: 'Id' doesn't has valid Id")]
         [InlineData("{'Text':'t','SharedMode':'Public','DateTime':'2026-03-03T00:00:00Z'}", "Property: 'FQN' is missing")]
         [InlineData("{'Text':'t','SharedMode':'Public','FQN':'P.Flow','DateTime':'noon'}", "Property: 'DateTime' has invalid time format: noon")]
         public async Task CommentRulesRejectTheItem(string item, string message)

@@ -146,7 +146,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                     // even when the Id value then fails validation.
                     operation = CommentOperation.Update;
                     //Id vallue validation
-                    if (String.IsNullOrEmpty(commentValuesDict["Id"].ToString()))
+                    if (String.IsNullOrEmpty(commentValuesDict["Id"]?.ToString()))
                     {
                         v_commentResponse = CommentHelper.GetFailureResponse(string.Format("Property: '{0}' doesn't has valid Id", "Id"), System.Net.HttpStatusCode.BadRequest);
                         return v_commentResponse;
