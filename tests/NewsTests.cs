@@ -56,6 +56,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { "P.Temp", "P.Flow" }, news["value"][0]["fqns"].Select(f => (string)f));
             Assert.Equal("Could not find FQN: 'P.Nope' ", await Post(this.host, "{'Upsert':{'Type':'News','Values':[{'fqns':['P.Temp','P.Nope']}]}}", HttpStatusCode.BadRequest));
             Assert.Equal("Could not find FQN: 'p.temp' ;No FQN exist in user input", await Post(this.host, "{'Upsert':{'Values':[{'fqn':'p.temp'},{'title':'none'}]}}", HttpStatusCode.BadRequest));
+            Assert.Equal("No FQN exist in user input", await Post(this.host, "{'Upsert':{'Values':[{'fqn':'P.Temp'},{'title':'none'}]}}", HttpStatusCode.BadRequest));
         }
 
         [Fact]

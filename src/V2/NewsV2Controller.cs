@@ -561,9 +561,10 @@ namespace ElleLix.Historian.ODataV2.V2
                 return newsResponse;
             }
 
-            // When at least one item is valid, the repository's result is returned and the
-            // per-item failures collected in newsResponse are not part of it.
-            return await newsRepository.UpsertNewsAsync(updateNews);
+            // When at least one item is valid, the valid items are upserted; if that succeeds, the
+            // per-item failures collected in newsResponse are returned, so they are not lost.
+            NewsResponse upsertResponse = await newsRepository.UpsertNewsAsync(updateNews);
+            return upsertResponse.OperationStatus == NewsStatus.Success && newsResponse.FailedResults != null ? newsResponse : upsertResponse;
         }
 
         private static void UpdateNewsResult(int newsItemCount, NewsResponse newsResponse, string? errMessage, HttpStatusCode statusCode)
