@@ -173,7 +173,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task PutUpdatesAndDeleteRemovesOneContent()
         {
             var url = await CreateContent(this.host, "bob", "{'Name':'Put me','LayoutInfo':['{}']}");
-            var put = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Put, "Contents('" + url + "')?Duplicate=true", "{'Name':'Put done','LayoutInfo':['{}']}"));
+            var put = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Put, "Contents('" + url + "')?Duplicate=true&x", "{'Name':'Put done','LayoutInfo':['{}']}"));
             Assert.Equal(url, (string)put["value"].Single()["URL"]);
             Assert.Equal("Put done", (string)(await this.host.GetJsonAsync("bob", "Contents('" + url + "')"))["value"].Single()["Name"]);
             await this.host.SendAsync("cat", HttpMethod.Delete, "Contents('" + url + "')", null, HttpStatusCode.Unauthorized);

@@ -736,9 +736,9 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <param name="contentData"></param>
         private void UpdateCustomQueryOptions(NameValueCollection queryParameters, Models.Content contentData)
         {
-            // AllKeys can hold a null entry for a bare query value with no '=', and calling
-            // ToUpperInvariant on it would throw.
-            foreach (var key in queryParameters.AllKeys)
+            // AllKeys can hold a null entry for a bare query value with no '=', which is skipped,
+            // since calling ToUpperInvariant on it would throw.
+            foreach (var key in queryParameters.AllKeys.Where(k => k != null))
             {
                 // Keys are matched in any letter case, for example "duplicate" or "DUPLICATE".
                 // Values that bool.TryParse cannot read leave the current flag as it is.
