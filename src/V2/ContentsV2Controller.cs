@@ -218,9 +218,9 @@ namespace ElleLix.Historian.ODataV2.V2
 
                     if (opts.Filter != null)
                     {
-                        // The caller's own $filter is ANDed onto the URL match, so it can only
-                        // narrow the result and never widen it past this key.
-                        updatedFilter = updatedFilter + " and " + opts.Filter.RawValue;
+                        // The caller's own $filter is ANDed in parentheses onto the URL match, so
+                        // an 'or' in it can only narrow the result and never widen it past this key.
+                        updatedFilter = updatedFilter + " and (" + opts.Filter.RawValue + ")";
                     }
 
                     var queryParams = new Dictionary<string, string>()
