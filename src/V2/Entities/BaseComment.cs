@@ -121,7 +121,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 CommentSharedMode mode;
                 // Rejects an unknown shared mode here, so SetFixedCommentProperties never has to
                 // fall back to Private for a validated request.
-                if (!CommentSharedMode.TryParse<CommentSharedMode>(commentValuesDict["SharedMode"].ToString(), true, out mode))
+                if (!CommentSharedMode.TryParse<CommentSharedMode>(commentValuesDict["SharedMode"].ToString(), true, out mode) || !Enum.IsDefined(typeof(CommentSharedMode), mode))
                 {
                     return CommentHelper.GetFailureResponse(string.Format("SharedMode: '{0}' is not supported", commentValuesDict["SharedMode"].ToString()), System.Net.HttpStatusCode.BadRequest);
                 }
@@ -194,7 +194,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             else
             {
                 CommentSharedMode mode;
-                if (!CommentSharedMode.TryParse<CommentSharedMode>(query.SharedMode, true, out mode))
+                if (!CommentSharedMode.TryParse<CommentSharedMode>(query.SharedMode, true, out mode) || !Enum.IsDefined(typeof(CommentSharedMode), mode))
                 {
                     return CommentHelper.GetFailureResponse("Shared mode: '" + query.SharedMode + "' is not supported", System.Net.HttpStatusCode.BadRequest);
                 }
