@@ -304,9 +304,9 @@ namespace ElleLix.Historian.ODataV2.V2
             ContentResponse contentResponse = null;
             try
             {
-                // This check runs before authorization, so a missing body gives 400 even to a
-                // caller who is not authorized.
-                if (contentPostParameter == null)
+                // This check runs before authorization, so a missing body, or one with none of
+                // Query, Upsert or Delete, gives 400 even to a caller who is not authorized.
+                if (contentPostParameter == null || (contentPostParameter.Query == null && contentPostParameter.Upsert == null && contentPostParameter.Delete == null))
                 {
                     throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.BadRequest)
                     {
@@ -346,8 +346,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     contentResponse = await ProcessDelete(contentPostParameter.Delete.URL);
                 }
 
-                // If none of Query, Upsert or Delete is set, contentResponse is still null here.
-                // The resulting exception goes to the general handler.
+                // One of Query, Upsert or Delete is set, so contentResponse is not null here.
                 if (contentResponse.OperationStatus != ContentStatus.Success)
                 {
                     var responseMessage = new HttpResponseMessage();
