@@ -51,8 +51,8 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IEnumerable<News>?> Get(ODataQueryOptions opts)
         {
             // The source cancels after 30 seconds (30000 ms), but its token is never passed to the
-            // repository calls here.
-            CancellationTokenSource cancellationTokenSource = new();
+            // repository calls here; it is disposed, with its timer, when the call ends.
+            using CancellationTokenSource cancellationTokenSource = new();
             cancellationTokenSource.CancelAfter(30000);
             var stopWatch = new Stopwatch();
             stopWatch.Start();
