@@ -42,6 +42,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Empty(JToken.Parse(await Post(this.host, "{'Query':{'StartDateTime':'2025-01-01T00:00:00Z','EndDateTime':'2025-01-02T00:00:00Z'}}"))["value"]);
             await Post(this.host, "{'Query':{'StartDateTime':'2026-03-04T00:00:00Z','EndDateTime':'2026-03-03T00:00:00Z'}}", HttpStatusCode.BadRequest);
             Assert.Equal("Invalid Post input parameter. Please verify your input", await Post(this.host, "{}", HttpStatusCode.BadRequest));
+            await Post(this.host, string.Empty, HttpStatusCode.BadRequest);
         }
 
         [Fact]
