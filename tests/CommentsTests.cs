@@ -102,6 +102,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("{'Text':' ','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T00:00:00Z'}", "Property: 'Text' is empty")]
         [InlineData("{'Text':'{1025}','SharedMode':'Public','FQN':'P.Flow','DateTime':'2026-03-03T00:00:00Z'}", "Property: 'Text' exceeded maximum supported length: 1024")]
         [InlineData("{'Text':'t','SharedMode':'Public','Id':''}", "Property: 'Id' doesn't has valid Id")]
+        [InlineData("{'Text':'t','SharedMode':'Public','Id':null}", "Property: 'Id' doesn't has valid Id")]
         [InlineData("{'Text':'t','SharedMode':'Public','DateTime':'2026-03-03T00:00:00Z'}", "Property: 'FQN' is missing")]
         [InlineData("{'Text':'t','SharedMode':'Public','FQN':'P.Flow','DateTime':'noon'}", "Property: 'DateTime' has invalid time format: noon")]
         public async Task CommentRulesRejectTheItem(string item, string message)
@@ -172,7 +173,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task PutUpdatesAndDeleteRemovesOneContent()
         {
             var url = await CreateContent(this.host, "bob", "{'Name':'Put me','LayoutInfo':['{}']}");
-            var put = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Put, "Contents('" + url + "')?Duplicate=true", "{'Name':'Put done','LayoutInfo':['{}']}"));
+            var put = JToken.Parse(await this.host.SendAsync("bob", HttpMethod.Put, "Contents('" + url + "')?Duplicate=true&x", "{'Name':'Put done','LayoutInfo':['{}']}"));
             Assert.Equal(url, (string)put["value"].Single()["URL"]);
             Assert.Equal("Put done", (string)(await this.host.GetJsonAsync("bob", "Contents('" + url + "')"))["value"].Single()["Name"]);
             await this.host.SendAsync("cat", HttpMethod.Delete, "Contents('" + url + "')", null, HttpStatusCode.Unauthorized);

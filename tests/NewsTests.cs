@@ -42,6 +42,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Empty(JToken.Parse(await Post(this.host, "{'Query':{'StartDateTime':'2025-01-01T00:00:00Z','EndDateTime':'2025-01-02T00:00:00Z'}}"))["value"]);
             await Post(this.host, "{'Query':{'StartDateTime':'2026-03-04T00:00:00Z','EndDateTime':'2026-03-03T00:00:00Z'}}", HttpStatusCode.BadRequest);
             Assert.Equal("Invalid Post input parameter. Please verify your input", await Post(this.host, "{}", HttpStatusCode.BadRequest));
+            await Post(this.host, string.Empty, HttpStatusCode.BadRequest);
         }
 
         [Fact]
@@ -56,6 +57,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { "P.Temp", "P.Flow" }, news["value"][0]["fqns"].Select(f => (string)f));
             Assert.Equal("Could not find FQN: 'P.Nope' ", await Post(this.host, "{'Upsert':{'Type':'News','Values':[{'fqns':['P.Temp','P.Nope']}]}}", HttpStatusCode.BadRequest));
             Assert.Equal("Could not find FQN: 'p.temp' ;No FQN exist in user input", await Post(this.host, "{'Upsert':{'Values':[{'fqn':'p.temp'},{'title':'none'}]}}", HttpStatusCode.BadRequest));
+            Assert.Equal("No FQN exist in user input", await Post(this.host, "{'Upsert':{'Values':[{'fqn':'P.Temp'},{'title':'none'}]}}", HttpStatusCode.BadRequest));
         }
 
         [Fact]

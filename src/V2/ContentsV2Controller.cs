@@ -218,9 +218,9 @@ namespace ElleLix.Historian.ODataV2.V2
 
                     if (opts.Filter != null)
                     {
-                        // The caller's own $filter is ANDed onto the URL match, so it can only
-                        // narrow the result and never widen it past this key.
-                        updatedFilter = updatedFilter + " and " + opts.Filter.RawValue;
+                        // The caller's own $filter is ANDed in parentheses onto the URL match, so
+                        // an 'or' in it can only narrow the result and never widen it past this key.
+                        updatedFilter = updatedFilter + " and (" + opts.Filter.RawValue + ")";
                     }
 
                     var queryParams = new Dictionary<string, string>()
@@ -304,9 +304,9 @@ namespace ElleLix.Historian.ODataV2.V2
             ContentResponse contentResponse = null;
             try
             {
-                // This check runs before authorization, so a missing body gives 400 even to a
-                // caller who is not authorized.
-                if (contentPostParameter == null)
+                // This check runs before authorization, so a missing body, or one with none of
+                // Query, Upsert or Delete, gives 400 even to a caller who is not authorized.
+                if (contentPostParameter == null || (contentPostParameter.Query == null && contentPostParameter.Upsert == null && contentPostParameter.Delete == null))
                 {
                     throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.BadRequest)
                     {
@@ -346,8 +346,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     contentResponse = await ProcessDelete(contentPostParameter.Delete.URL);
                 }
 
-                // If none of Query, Upsert or Delete is set, contentResponse is still null here.
-                // The resulting exception goes to the general handler.
+                // One of Query, Upsert or Delete is set, so contentResponse is not null here.
                 if (contentResponse.OperationStatus != ContentStatus.Success)
                 {
                     var responseMessage = new HttpResponseMessage();
@@ -736,9 +735,9 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <param name="contentData"></param>
         private void UpdateCustomQueryOptions(NameValueCollection queryParameters, Models.Content contentData)
         {
-            // AllKeys can hold a null entry for a bare query value with no '=', and calling
-            // ToUpperInvariant on it would throw.
-            foreach (var key in queryParameters.AllKeys)
+            // AllKeys can hold a null entry for a bare query value with no '=', which is skipped,
+            // since calling ToUpperInvariant on it would throw.
+            foreach (var key in queryParameters.AllKeys.Where(k => k != null))
             {
                 // Keys are matched in any letter case, for example "duplicate" or "DUPLICATE".
                 // Values that bool.TryParse cannot read leave the current flag as it is.

@@ -51,8 +51,8 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IEnumerable<News>?> Get(ODataQueryOptions opts)
         {
             // The source cancels after 30 seconds (30000 ms), but its token is never passed to the
-            // repository calls here.
-            CancellationTokenSource cancellationTokenSource = new();
+            // repository calls here; it is disposed, with its timer, when the call ends.
+            using CancellationTokenSource cancellationTokenSource = new();
             cancellationTokenSource.CancelAfter(30000);
             var stopWatch = new Stopwatch();
             stopWatch.Start();
@@ -561,9 +561,10 @@ namespace ElleLix.Historian.ODataV2.V2
                 return newsResponse;
             }
 
-            // When at least one item is valid, the repository's result is returned and the
-            // per-item failures collected in newsResponse are not part of it.
-            return await newsRepository.UpsertNewsAsync(updateNews);
+            // When at least one item is valid, the valid items are upserted; if that succeeds, the
+            // per-item failures collected in newsResponse are returned, so they are not lost.
+            NewsResponse upsertResponse = await newsRepository.UpsertNewsAsync(updateNews);
+            return upsertResponse.OperationStatus == NewsStatus.Success && newsResponse.FailedResults != null ? newsResponse : upsertResponse;
         }
 
         private static void UpdateNewsResult(int newsItemCount, NewsResponse newsResponse, string? errMessage, HttpStatusCode statusCode)
