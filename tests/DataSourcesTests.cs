@@ -30,7 +30,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
             var first = await this.host.GetJsonAsync("contoso", "DataSources?$top=1");
             Assert.Equal("Line1", (string)Assert.Single(first["value"])["DataSourceName"]);
-            var disabled = await this.host.GetJsonAsync("contoso", "DataSources?$filter=Disabled eq true");
+            var disabled = await this.host.GetJsonAsync("contoso", "DataSources?$filter=Disabled eq true&$top=1");
             Assert.Equal("Line2", (string)Assert.Single(disabled["value"])["DataSourceName"]);
             await this.host.GetJsonAsync("contoso", "DataSources?$filter=Nme eq 'x'", HttpStatusCode.BadRequest);
         }
@@ -66,6 +66,8 @@ namespace ElleLix.Historian.ODataV2.Tests
 
             var text = await this.host.SendAsync("contoso", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"$mes\"}", HttpStatusCode.BadRequest);
             Assert.Contains("$MES is not a valid input.", text);
+            await this.host.SendAsync("tailspin", HttpMethod.Post, "DataSources", "{\"DataSourceName\":\"$MES\"}", HttpStatusCode.BadRequest);
+            await this.host.GetJsonAsync("tailspin", "DataSources('$MES')", HttpStatusCode.NotFound);
         }
 
         [Fact]

@@ -75,7 +75,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     return Array.Empty<DataSource>();
                 }
 
-                // Top and skip are read up front and applied to the repository results directly.
+                // Top and skip are read up front and applied to the repository results directly;
+                // with a $filter, top is left to the query options, which filter first.
                 var top = QueryHelper.PreValidateTop(opts);
                 var skip = QueryHelper.PreValidateSkip(opts);
 
@@ -89,7 +90,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 var dataSources = repo.GetAllWithDeleted(null, null)
                     .Where(ds => !ds.DataSourceName.Equals("$MES", StringComparison.OrdinalIgnoreCase))
                     .Skip(skip)
-                    .Take(top)
+                    .Take(opts.Filter == null ? top : int.MaxValue)
                     .Select(ds =>
                     {
                         // Intentionally pass Empty String here; so that Location API shouldn't be called.
@@ -261,12 +262,12 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 if (result.Status != DeleteDataSourceStatus.Success)
                 {
-                    // The errorId ties the response to errorMsg; errorMsg is built but not used
-                    // after this.
+                    // The errorId ties the response to errorMsg, which is logged.
                     var errorId = Guid.NewGuid();
                     var errorMsg = string.Format("Failed to delete data source: {0}, tid: {1}, tn: {2}, errorId: {3}, Status Code: {4}, Message: {5}",
                         key, deleteSourceTask.Tenant.TenantId, deleteSourceTask.Tenant.TenantName, errorId, result.Status, result.Message);
-                    
+                    ElleLixEventSource.Log.Error(errorMsg);
+
                     ThrowResponseException(result.StatusCode, string.Format("Message: {0}, errorId: {1}", result.Message, errorId));
                 }
 
@@ -321,16 +322,16 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 ReadHeaderInfo(dataSourceModel);
 
-                var registerSourceTask = await TaskFactory.GetRegisterDataSourceTaskAsync(User, dataSourceModel);
-
-                var result = await registerSourceTask.ExecuteAsync();
-
-                // This check runs after ExecuteAsync, so the register task has already run for a
-                // "$MES" request before the 400 is returned.
+                // This check runs before the register task is created, so a "$MES" request is
+                // refused before anything is registered.
                 if (dataSourceModel.DataSourceName.Equals("$MES", StringComparison.OrdinalIgnoreCase))
                 {
                     return BadRequest("$MES is not a valid input.");
                 }
+
+                var registerSourceTask = await TaskFactory.GetRegisterDataSourceTaskAsync(User, dataSourceModel);
+
+                var result = await registerSourceTask.ExecuteAsync();
 
                 if (result.Status == RegisterDataSourceStatus.TagIndexExists)
                 {
