@@ -91,8 +91,8 @@ namespace ElleLix.Historian.ODataV2 {
     }
 
     /// <summary>
-    /// Only the first role claim is examined, whether its type is the standard role URI or "role".
-    /// A user whose Administrator role is not the first role claim is not reported as admin.
+    /// Every role claim is examined, whether its type is the standard role URI or "role", so a user
+    /// whose Administrator role is not the first role claim is still reported as admin.
     /// </summary>
     public static bool IsAdminUser(IPrincipal principal) {
       if (!(principal.Identity is ClaimsIdentity claimsIdentity)) {
@@ -103,7 +103,7 @@ namespace ElleLix.Historian.ODataV2 {
         return false;
       }
 
-      string roleClaim = claimsIdentity.Claims.FirstOrDefault(c => c.Type.Equals(ClaimTypes.Role, StringComparison.OrdinalIgnoreCase) || c.Type.Equals("role", StringComparison.OrdinalIgnoreCase))?.Value;
+      string roleClaim = claimsIdentity.Claims.FirstOrDefault(c => (c.Type.Equals(ClaimTypes.Role, StringComparison.OrdinalIgnoreCase) || c.Type.Equals("role", StringComparison.OrdinalIgnoreCase)) && "Administrator".Equals(c.Value, StringComparison.OrdinalIgnoreCase))?.Value;
 
       if (!string.IsNullOrWhiteSpace(roleClaim) && roleClaim.Equals("Administrator", StringComparison.OrdinalIgnoreCase)) {
         return true;
@@ -203,7 +203,7 @@ namespace ElleLix.Historian.ODataV2 {
 
           TagSuggestQueryParameters tagSuggestQueryParam = OData.QueryHelper.BuildSuggestQuery(context.Request);
           return new Uri($"{link}" +
-              $"?$top={countObject}&q={tagSuggestQueryParam.Query}");
+              $"?$top={countObject}&q={HttpUtility.UrlEncode(tagSuggestQueryParam.Query)}");
         }, false);
       }
     }
@@ -259,7 +259,6 @@ namespace ElleLix.Historian.ODataV2 {
     /// </summary>
     protected static void BuildBaseNavigationLink<TEntityType>(EntitySetConfiguration<TEntityType> set, string keyProperty, string[] navigationPropertyNames, string replaceController, string replaceControllerWith) where TEntityType : class {
       EntityTypeConfiguration baseEntity = set.EntityType.BaseType;
-      var result = default(Uri);
       if (null == baseEntity) {
         return;
       }
@@ -276,7 +275,7 @@ namespace ElleLix.Historian.ODataV2 {
               new KeySegment(keyValues, context.StructuredType as IEdmEntityType, context.NavigationSource),
               new NavigationPropertySegment(navigation, context.SerializerContext.NavigationSource)
           );
-          result = new Uri(link.Replace(replaceController, replaceControllerWith));
+          var result = new Uri(link.Replace(replaceController, replaceControllerWith));
           return result;
         }, false);
       }
@@ -424,7 +423,7 @@ namespace ElleLix.Historian.ODataV2 {
       // the result stays a valid query.
       string searchUrl = string.Format("&$top={0}", countObject);
       TagSuggestQueryParameters tagSuggestQueryParam = OData.QueryHelper.BuildSuggestQuery(context.Request);
-      searchUrl = searchUrl + "&q=" + tagSuggestQueryParam.Query;
+      searchUrl = searchUrl + "&q=" + HttpUtility.UrlEncode(tagSuggestQueryParam.Query);
 
       object typeObject;
       typeObject = context.EdmObject.TryGetPropertyValue("Type", out typeObject) ? typeObject : string.Empty;

@@ -55,9 +55,9 @@ namespace ElleLix.Historian.ODataV2
             var conventions = ODataRoutingConventions.CreateDefault();
             conventions.Insert(0, new MatchRoutingConvention());
 
-            // MapODataServiceRoute2 (Extensions) maps only the route; OData 7 also needs the
-            // route's service container, which only this library call builds with Web API's own
-            // services in it.
+            // MapODataServiceRoute2 (Extensions) puts only the model, path handler, conventions and
+            // batch handler in the route's service container; this route's container also needs
+            // the serializer provider and the skip-token handler, which only this call takes.
             config.MapODataServiceRoute(RouteName, RoutePrefix, builder => builder
                 .AddService(ServiceLifetime.Singleton, sp => model)
                 .AddService<IODataPathHandler>(ServiceLifetime.Singleton, sp => new DefaultODataPathHandler())

@@ -7,6 +7,7 @@ namespace ElleLix.Historian.ODataV2.Extensions
     using System.Web.Http.Batch;
     using System.Web.Http.Routing;
     using Microsoft.AspNet.OData.Batch;
+    using Microsoft.AspNet.OData.Extensions;
     using Microsoft.AspNet.OData.Routing;
     using Microsoft.AspNet.OData.Routing.Conventions;
     using Microsoft.OData.Edm;
@@ -18,10 +19,10 @@ namespace ElleLix.Historian.ODataV2.Extensions
     public static class HttpRouteCollectionExtensions
     {
         /// <summary>
-        /// Adds an OData service route to the <see cref="HttpRouteCollection"/> and associates it with an
+        /// Adds an OData service route to the configuration's <see cref="HttpRouteCollection"/> and associates it with an
         /// Entity Data Model (EDM), path handler, a collection of OData routing conventions, and a batch handler.
         /// </summary>
-        /// <param name="routes">The <see cref="HttpRouteCollection"/> for the route.</param>
+        /// <param name="configuration">The <see cref="HttpConfiguration"/> whose routes take the route.</param>
         /// <param name="routeName">The name of the route to map.</param>
         /// <param name="routePrefix">The prefix that the OData route will handle.</param>
         /// <param name="model">The <see cref="IEdmModel"/> to use for parsing OData paths.</param>
@@ -35,7 +36,7 @@ namespace ElleLix.Historian.ODataV2.Extensions
         /// </param>
         /// <returns>An already registered <see cref="ODataRoute"/>.</returns>
         public static ODataRoute MapODataServiceRoute2(
-            this HttpRouteCollection routes,
+            this HttpConfiguration configuration,
             string routeName,
             string routePrefix,
             IEdmModel model,
@@ -44,44 +45,18 @@ namespace ElleLix.Historian.ODataV2.Extensions
             ODataBatchHandler batchHandler
             )
         {
-            // Only routes is checked here. routeName must be unique, since routes.Add rejects a
-            // duplicate name.
-            if(routes == null)
+            // Only configuration is checked here. routeName must be unique, since the route
+            // collection rejects a duplicate name.
+            if(configuration == null)
             {
-                throw new ArgumentNullException("routes");
+                throw new ArgumentNullException("configuration");
             }
 
-            if(!string.IsNullOrEmpty(routePrefix))
-            {
-                int lastCharacterIndex = routePrefix.Length - 1;
-                // Only one trailing slash is removed: "odata/" becomes "odata", and "odata//"
-                // becomes "odata/".
-                if(routePrefix[lastCharacterIndex] == '/')
-                {
-                    //Strip off / at the end
-                    routePrefix = routePrefix.Substring(0, routePrefix.Length - 1);
-                }
-            }
-
-            // The batch route is registered before the OData route, so "$batch" under the prefix
-            // reaches the batch handler first.
-            if(batchHandler != null)
-            {
-                // Batch parts are dispatched through the route with this name, so it must match
-                // the name given to routes.Add below.
-                batchHandler.ODataRouteName = routeName;
-                // The prefix "odata" gives "odata/$batch". An empty prefix, or "/" after
-                // stripping, gives "$batch".
-                var batchRouteTemplate = string.IsNullOrEmpty(routePrefix) ? ODataRouteConstants.Batch : routePrefix + "/" + ODataRouteConstants.Batch;
-                routes.MapHttpBatchRoute(routeName + "Batch", batchRouteTemplate, batchHandler);
-            }
-
-            // The constraint is keyed by routeName, which ties path matching to this route's
-            // registration.
-            var constraint = new ODataPathRouteConstraint(routeName);
-            var route = new ODataRoute(routePrefix, constraint);
-            routes.Add(routeName, route);
-            return route;
+            // The route matches only once the model, path handler and conventions are in its
+            // container under routeName, which the library builds with Web API's own services. It
+            // also strips one trailing slash off the prefix, and registers the batch route
+            // (prefix + "/$batch") before the OData route when batchHandler is not null.
+            return configuration.MapODataServiceRoute(routeName, routePrefix, model, pathHandler, routingConventions, batchHandler);
         }
     }
 }
