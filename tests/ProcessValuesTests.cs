@@ -79,6 +79,9 @@ namespace ElleLix.Historian.ODataV2.Tests
             var rest = await this.Get((string)over["@odata.nextLink"]);
             Assert.Equal(500, rest["value"].Count());
             Assert.Null(rest["@odata.nextLink"]);
+            // The escaped '+' of a time offset stays escaped in the next link that lowers $top.
+            var offset = await this.Get(Minutes.Replace("00Z and DateTime le", "00%2B00:00 and DateTime le") + "&$top=5500");
+            Assert.Equal(500, (await this.Get((string)offset["@odata.nextLink"]))["value"].Count());
 
             // The last page drops its continuation, and a forged token is refused.
             Assert.Empty((await this.Get(next))["value"]);

@@ -139,9 +139,8 @@ namespace ElleLix.Historian.ODataV2.Serializer
             {
                 NameValueCollection queryString = HttpUtility.ParseQueryString(uriBuilder.Query);
                 queryString.Set("$select", writeContext.Request.Properties["select"].ToString());
-                // Unescaping the whole query also turns escaped characters back into raw ones in
-                // every other parameter.
-                uriBuilder.Query = Uri.UnescapeDataString(queryString.ToString());
+                // The collection escapes each value again, so reserved characters stay escaped.
+                uriBuilder.Query = queryString.ToString();
             }
         }
 
@@ -169,7 +168,7 @@ namespace ElleLix.Historian.ODataV2.Serializer
                 }
 
                 query.Set("$top", (top - (pageSize)).ToString());
-                uriBuilder.Query = Uri.UnescapeDataString(query.ToString());
+                uriBuilder.Query = query.ToString();
             }
             else if (writeContext.Request.Properties.ContainsKey("top"))
             {
@@ -185,7 +184,7 @@ namespace ElleLix.Historian.ODataV2.Serializer
                 }
 
                 query.Set("$top", (top - pageSize).ToString());
-                uriBuilder.Query = Uri.UnescapeDataString(query.ToString());
+                uriBuilder.Query = query.ToString();
             }
             return uriBuilder.Uri;
         }
