@@ -29,7 +29,8 @@ namespace ElleLix.Historian.ODataV2
         public IEnumerable<EntityValidationResponse> PostValidate(HttpActionContext actionContext)
         {
             var errorDetails = new List<EntityValidationResponse>();
-            var tagPostParameter = actionContext.ActionArguments[MetadataQueryParameter] as TagPostParameter;
+            actionContext.ActionArguments.TryGetValue(MetadataQueryParameter, out var argument);
+            var tagPostParameter = argument as TagPostParameter;
 
             if (tagPostParameter == null)
             {

@@ -264,9 +264,15 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             DataSourcePostParameter dataSourcePostParameter = null;
             if (!string.IsNullOrWhiteSpace(requestContent))
             {
-                // Malformed JSON throws here instead of adding a validation error.
-                dataSourcePostParameter =
-                    JsonConvert.DeserializeObject<DataSourcePostParameter>(requestContent);
+                // Malformed JSON leaves the parameter null, which is reported below.
+                try
+                {
+                    dataSourcePostParameter =
+                        JsonConvert.DeserializeObject<DataSourcePostParameter>(requestContent);
+                }
+                catch (JsonException)
+                {
+                }
             }
 
             List<EntityValidationResponse> errorDetails = new List<EntityValidationResponse>();

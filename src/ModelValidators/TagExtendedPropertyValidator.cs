@@ -131,9 +131,9 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                 ValidatePropertyName(((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"].ToString(), errorDetails);
             }
 
-            // The alias rule uses the body name while the location rule below uses the key name,
-            // so they can follow different names.
-            ValidatePropertyValue(tagExtendedProperty.PropertyName, tagExtendedProperty.Text, tagExtendedProperty.Value, errorDetails);
+            // The alias rule, like the location rule below, uses the key name, which the update
+            // stores in place of the body's name.
+            ValidatePropertyValue((string)((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"], tagExtendedProperty.Text, tagExtendedProperty.Value, errorDetails);
 
             ValidateSecurityScopeInfo((string)((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"], tagExtendedProperty.Text, errorDetails);
 
