@@ -85,6 +85,17 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(5, (await this.Get("Tags('Plant1.Boiler.Temperature')/Raw?$filter=DateTime ge 2026-03-27T00:00:00Z and DateTime le 2026-03-28T00:00:00Z"))["value"].Count());
         }
 
+        [Theory]
+        [InlineData("Raw?$filter=DateTime ge 2026-03-27T00:00:00Z and DateTime le 2026-03-28T00:00:00Z")]
+        [InlineData("Daily?" + Day27)]
+        [InlineData("Hourly?" + Day27)]
+        [InlineData("Minutely?$filter=StartDateTime ge 2026-03-27T06:00:00Z and EndDateTime le 2026-03-27T06:05:00Z")]
+        public async Task AnOrInTheFilterKeepsToTheTagsOwnValues(string values)
+        {
+            var answer = await this.Get("Tags('Plant1.Boiler.Temperature')/" + values + " or FQN eq 'Plant1.Pump.Running'");
+            Assert.Equal(new[] { "Plant1.Boiler.Temperature" }, TestHost.Fqns(answer).Distinct());
+        }
+
         [Fact]
         public async Task SummariesAreComputedFromTheSamplesPerInterval()
         {

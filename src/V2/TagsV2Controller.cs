@@ -303,11 +303,13 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
                 else
                 {
-                    // The tag key is always ANDed in front of the caller's filter, so a client
-                    // filter cannot widen the query to other tags. The key is escaped so that
-                    // quotes inside an FQN cannot close the literal.
+                    // The tag key is always ANDed in front of the caller's filter, which is kept in
+                    // parentheses so that an 'or' in it cannot widen the query to other tags. The
+                    // builder gathers the FQNs of every branch, so the query is then held to the
+                    // key's tag. The key is escaped so that quotes inside an FQN cannot close the
+                    // literal.
                     string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-                    string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+                    string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
                     var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                     {
                         {"$filter", filter }
@@ -316,6 +318,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     var filterOpts = new FilterQueryOption(filter, opts.Context, filterParser);
 
                     query = QueryHelper.BuildQuery(Request, filterOpts);
+                    query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
                 }
 
                 int top = QueryHelper.PreValidateTop(opts);
@@ -391,7 +394,7 @@ namespace ElleLix.Historian.ODataV2.V2
             }
 
             string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
             var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                 {
                     {"$filter", filter }
@@ -404,6 +407,10 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
+
+            // The builder gathers the FQNs of every branch of the filter, so the query is held
+            // to the key's tag.
+            query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
 
             CancellationTokenSource apiTimeoutCtsSource = new CancellationTokenSource();
             var summaryRepository = await RepositoryFactory.GetSummaryRepositoryAsync(User);
@@ -466,7 +473,7 @@ namespace ElleLix.Historian.ODataV2.V2
             }
 
             string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
             var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                 {
                     {"$filter", filter }
@@ -479,6 +486,8 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
+
+            query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
 
             CancellationTokenSource apiTimeoutCtsSource = new CancellationTokenSource();
             var summaryRepository = await RepositoryFactory.GetSummaryRepositoryAsync(User);
@@ -523,7 +532,7 @@ namespace ElleLix.Historian.ODataV2.V2
             }
 
             string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
             var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                 {
                     {"$filter", filter }
@@ -536,6 +545,8 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
+
+            query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
 
             CancellationTokenSource apiTimeoutCtsSource = new CancellationTokenSource();
             var summaryRepository = await RepositoryFactory.GetSummaryRepositoryAsync(User);
