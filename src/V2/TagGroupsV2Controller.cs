@@ -227,8 +227,14 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 if (navigationProperty == "Tags")
                 {
-                    // For "Tags" the links point at each tag's FQN. Any other navigation property
-                    // value falls through to group links.
+                    // For "Tags" the links point at each tag's FQN, and they require the same
+                    // authorization as the tags themselves. Any other navigation property value
+                    // falls through to group links.
+                    if (!IsUserAuthorized())
+                    {
+                        throw new HttpResponseException(HttpStatusCode.Unauthorized);
+                    }
+
                     return (await FetchTags(key)).Select(tg => string.Format(tagsLink, tg.FQN));
                 }
 
