@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Http.Hosting;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
 using Microsoft.AspNet.OData.Extensions;
@@ -1105,9 +1106,19 @@ namespace ElleLix.Historian.ODataV2.V2
             var dictHourly = new Dictionary<string, IEnumerable<HourlySummary>>();
             var dictDaily = new Dictionary<string, IEnumerable<DailySummary>>();
             var dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
-            // The nested calls get fresh options built from the request, so the parent's $top and
-            // $skip do not also page the child collections.
-            var options = new ODataQueryOptions(opts.Context, Request);
+            // The nested calls get fresh options, built from a copy of the request without the
+            // parent's $top, $skip, $filter and $skiptoken, so the tags' paging and filter do not
+            // also page or filter the child collections.
+            var childQuery = Request.GetQueryNameValuePairs()
+                .Where(p => !new[] { "$top", "$skip", "$filter", "$skiptoken" }.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
+                .Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
+            var childRequest = new HttpRequestMessage(Request.Method, Request.RequestUri.GetLeftPart(UriPartial.Path) + "?" + string.Join("&", childQuery));
+            foreach (var property in Request.Properties.Where(p => p.Key != HttpPropertyKeys.RequestQueryNameValuePairsKey))
+            {
+                childRequest.Properties.Add(property.Key, property.Value);
+            }
+
+            var options = new ODataQueryOptions(opts.Context, childRequest);
             foreach (var tag in queryTags)
             {
                 // The checks are plain substring matches, so any text in $expand that contains,
