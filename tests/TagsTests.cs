@@ -188,6 +188,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
             var expanded = await this.Get("TagGroups?$expand=Tags($select=FQN),Groups");
             Assert.Equal(3, expanded["value"][0]["Tags"].Count());
+            Assert.Equal(3, (await this.Get("TagGroups?$top=1&$expand=Tags"))["value"][0]["Tags"].Count());
             Assert.Equal(new[] { "g3" }, expanded["value"][0]["Groups"].Select(g => (string)g["GroupID"]));
             var one = (await this.Get("TagGroups('g1')?$expand=Groups"))["value"][0];
             Assert.Equal(new[] { "g3" }, one["Groups"].Select(g => (string)g["GroupID"]));

@@ -100,12 +100,13 @@ namespace ElleLix.Historian.ODataV2.V2
                 if (! string.IsNullOrWhiteSpace(queryExpand) && queryExpand.Contains("Tags") && IsUserAuthorized())
                 {
                     //Tags have to be queried on demand.
-                    
+                    // They are fetched without the list's options, so the groups' paging, filter
+                    // and skip token do not also apply to each group's tags.
                     foreach (var tg in results)
                     {
                         // Dictionary.Add throws on a duplicate GroupName. The exception goes to
                         // the catch below and becomes the common error response.
-                        tagWildcardDict.Add(tg.GroupName, await FetchTags(tg.GroupID, opts));
+                        tagWildcardDict.Add(tg.GroupName, await FetchTags(tg.GroupID));
                     }
                 }
                 
@@ -116,8 +117,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     foreach (var tg in results)
                     {
                         // Nested groups are fetched one group at a time, with a separate
-                        // repository query for each result.
-                        tagGroupWildcardDict.Add(tg.GroupName, await FetchGroups(tg.GroupID, opts));
+                        // repository query for each result and without the list's options.
+                        tagGroupWildcardDict.Add(tg.GroupName, await FetchGroups(tg.GroupID));
                     }
                 }
                 
