@@ -309,21 +309,20 @@ namespace ElleLix.Historian.ODataV2.V2
         /// </returns>
         public async Task<IHttpActionResult> GetValue([FromODataUri]string key)
         {
-            // This looks up a tag group by the key, not a data source, so the value returned is a
-            // group name.
-            var tagGroupRepository = await RepositoryFactory.GetTagGroupRepositoryAsync(this.User);
-            if (tagGroupRepository == null)
+            // The value of the Source property is the data source, looked up by its name.
+            var dataSourceRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(this.User);
+            if (dataSourceRepository == null)
             {
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
             }
 
-            var tagGroup = await tagGroupRepository.GetTagGroupByIdAsync(key);
-            if (tagGroup == null)
+            var dataSource = await dataSourceRepository.GetDataSourceByNameAsync(key);
+            if (dataSource == null)
             {
                 return NotFound();
             }
 
-            return Ok(tagGroup.GroupName);
+            return Ok(dataSource.DataSourceName);
         }
 
         /// <summary>
