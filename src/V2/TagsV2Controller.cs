@@ -811,24 +811,25 @@ namespace ElleLix.Historian.ODataV2.V2
         }
 
         /// <summary>
-        /// GetDaily is passed null options and dereferences opts before any null check, and First()
-        /// would fail on an empty series; a tag with no data in range does not produce an FQN here.
+        /// GetDaily is passed options built from the request for the summary type, as it reads them
+        /// before any null check. First() would fail on an empty series; a tag with no data in
+        /// range does not produce an FQN here.
         /// </summary>
         public async Task<IHttpActionResult> GetDailySummaryFQN([FromODataUri] string key)
         {
-            IEnumerable<DailySummary> summaries = await GetDaily(key, null);
+            IEnumerable<DailySummary> summaries = await GetDaily(key, new ODataQueryOptions(new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(DailySummary), Request.ODataProperties().Path), Request));
             return Ok(summaries.First().FQN);
         }
 
         public async Task<IHttpActionResult> GetHourlySummaryFQN([FromODataUri] string key)
         {
-            IEnumerable<HourlySummary> summaries = await GetHourly(key, null);
+            IEnumerable<HourlySummary> summaries = await GetHourly(key, new ODataQueryOptions(new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(HourlySummary), Request.ODataProperties().Path), Request));
             return Ok(summaries.First().FQN);
         }
 
         public async Task<IHttpActionResult> GetMinutelySummaryFQN([FromODataUri] string key)
         {
-            IEnumerable<MinutelySummary> summaries = await GetMinutely(key, null);
+            IEnumerable<MinutelySummary> summaries = await GetMinutely(key, new ODataQueryOptions(new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(MinutelySummary), Request.ODataProperties().Path), Request));
             return Ok(summaries.First().FQN);
         }
 
