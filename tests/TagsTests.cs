@@ -65,6 +65,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.IsType<JArray>(tag["Raw"]);
             Assert.IsType<JArray>(tag["Daily"]);
             Assert.Equal(4, (await this.Get("Tags?$expand=Daily&$filter=Source eq 'Plant1' or Source eq 'Plant2'"))["value"].Count());
+            Assert.Equal(3, (await this.Get("Tags?$expand=Hourly,Minutely&$filter=Source eq 'Plant1'"))["value"].Count());
             var paged = await this.Get("Tags?$filter=Source eq 'Plant1'&$skip=1&$top=1&$expand=Raw&StartDateTime=2026-03-27T00:00:00Z&EndDateTime=2026-03-28T00:00:00Z");
             Assert.Equal(5, paged["value"].Single()["Raw"].Count());
             await this.host.GetJsonAsync("contoso", "Tags('Nope')", HttpStatusCode.NotFound);
