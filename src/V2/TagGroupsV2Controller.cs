@@ -104,9 +104,9 @@ namespace ElleLix.Historian.ODataV2.V2
                     // and skip token do not also apply to each group's tags.
                     foreach (var tg in results)
                     {
-                        // Dictionary.Add throws on a duplicate GroupName. The exception goes to
-                        // the catch below and becomes the common error response.
-                        tagWildcardDict.Add(tg.GroupName, await FetchTags(tg.GroupID));
+                        // The entries are keyed by GroupID, the entity key, so groups that share
+                        // a name each keep their own tags.
+                        tagWildcardDict.Add(tg.GroupID, await FetchTags(tg.GroupID));
                     }
                 }
                 
@@ -118,7 +118,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // Nested groups are fetched one group at a time, with a separate
                         // repository query for each result and without the list's options.
-                        tagGroupWildcardDict.Add(tg.GroupName, await FetchGroups(tg.GroupID));
+                        tagGroupWildcardDict.Add(tg.GroupID, await FetchGroups(tg.GroupID));
                     }
                 }
                 
@@ -131,8 +131,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     Type = tg.Type,
                     GroupName = tg.GroupName,
                     Scope = tg.Scope,
-                     Tags = ( tagWildcardDict.ContainsKey(tg.GroupName) ) ? tagWildcardDict[tg.GroupName] : new List<Tag>(),
-                     Groups = (tagGroupWildcardDict.ContainsKey(tg.GroupName)) ? tagGroupWildcardDict[tg.GroupName] : new List<TagGroup>(),
+                     Tags = ( tagWildcardDict.ContainsKey(tg.GroupID) ) ? tagWildcardDict[tg.GroupID] : new List<Tag>(),
+                     Groups = (tagGroupWildcardDict.ContainsKey(tg.GroupID)) ? tagGroupWildcardDict[tg.GroupID] : new List<TagGroup>(),
                 });
             }
             catch (Exception e)
