@@ -221,7 +221,8 @@ namespace ElleLix.Historian.ODataV2.V2
         {
             try
             {
-                // {0} is filled with the tag FQN or the group name for each linked item.
+                // {0} is filled with the tag FQN or the group name for each linked item, its
+                // quotes doubled for the key literal and escaped for the URL.
                 var tagsLink = this.GetBaseUrl() + "/Historian/v1/Tags('{0}')";
                 var groupsLink = this.GetBaseUrl() + "/Historian/v1/Groups('{0}')";
 
@@ -236,10 +237,10 @@ namespace ElleLix.Historian.ODataV2.V2
                         throw new HttpResponseException(HttpStatusCode.Unauthorized);
                     }
 
-                    return (await FetchTags(key)).Select(tg => string.Format(tagsLink, tg.FQN));
+                    return (await FetchTags(key)).Select(tg => string.Format(tagsLink, Uri.EscapeDataString(tg.FQN.Replace("'", "''"))));
                 }
 
-                return (await FetchGroups(key)).Select(grp => string.Format(groupsLink, grp.GroupName));
+                return (await FetchGroups(key)).Select(grp => string.Format(groupsLink, Uri.EscapeDataString(grp.GroupName.Replace("'", "''"))));
             }
             finally
             {

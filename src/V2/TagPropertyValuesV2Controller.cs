@@ -195,8 +195,9 @@ namespace ElleLix.Historian.ODataV2.V2
 
             string url = GetBaseUrl() + "/Historian/v1/Tags('{0}')";
 
-            // Tag FQNs are formatted into the URL without escaping.
-            return (await FetchTags(keyValue,null)).Select(tag => string.Format(url, tag.FQN));
+            // Quotes in a tag FQN are doubled for the key literal, which is then escaped for the
+            // URL.
+            return (await FetchTags(keyValue,null)).Select(tag => string.Format(url, Uri.EscapeDataString(tag.FQN.Replace("'", "''"))));
         }
 
         /// <summary>

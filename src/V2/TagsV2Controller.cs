@@ -847,19 +847,19 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 case "Daily":
                     links = (await GetDaily(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Hourly":
                     links = (await GetHourly(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Minutely":
                     links = (await GetMinutely(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Raw":
                     links = (await GetRaw(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
             }
 
