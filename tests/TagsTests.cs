@@ -65,6 +65,9 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.IsType<JArray>(tag["Raw"]);
             Assert.IsType<JArray>(tag["Daily"]);
             Assert.Equal(4, (await this.Get("Tags?$expand=Daily&$filter=Source eq 'Plant1' or Source eq 'Plant2'"))["value"].Count());
+            Assert.Equal(3, (await this.Get("Tags?$expand=Hourly,Minutely&$filter=Source eq 'Plant1'"))["value"].Count());
+            var paged = await this.Get("Tags?$filter=Source eq 'Plant1'&$skip=1&$top=1&$expand=Raw&StartDateTime=2026-03-27T00:00:00Z&EndDateTime=2026-03-28T00:00:00Z");
+            Assert.Equal(5, paged["value"].Single()["Raw"].Count());
             await this.host.GetJsonAsync("contoso", "Tags('Nope')", HttpStatusCode.NotFound);
         }
 
@@ -83,6 +86,17 @@ namespace ElleLix.Historian.ODataV2.Tests
             var raw = await this.Get("Tags('Plant1.Boiler.Temperature')/Raw?$filter=DateTime ge 2026-03-27T00:00:00Z and DateTime le 2026-03-28T00:00:00Z&$top=2&$skip=1");
             Assert.Equal(new[] { 22.0, 26 }, raw["value"].Select(v => (double)v["Value"]));
             Assert.Equal(5, (await this.Get("Tags('Plant1.Boiler.Temperature')/Raw?$filter=DateTime ge 2026-03-27T00:00:00Z and DateTime le 2026-03-28T00:00:00Z"))["value"].Count());
+        }
+
+        [Theory]
+        [InlineData("Raw?$filter=DateTime ge 2026-03-27T00:00:00Z and DateTime le 2026-03-28T00:00:00Z")]
+        [InlineData("Daily?" + Day27)]
+        [InlineData("Hourly?" + Day27)]
+        [InlineData("Minutely?$filter=StartDateTime ge 2026-03-27T06:00:00Z and EndDateTime le 2026-03-27T06:05:00Z")]
+        public async Task AnOrInTheFilterKeepsToTheTagsOwnValues(string values)
+        {
+            var answer = await this.Get("Tags('Plant1.Boiler.Temperature')/" + values + " or FQN eq 'Plant1.Pump.Running'");
+            Assert.Equal(new[] { "Plant1.Boiler.Temperature" }, TestHost.Fqns(answer).Distinct());
         }
 
         [Fact]
@@ -175,6 +189,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
             var expanded = await this.Get("TagGroups?$expand=Tags($select=FQN),Groups");
             Assert.Equal(3, expanded["value"][0]["Tags"].Count());
+            Assert.Equal(3, (await this.Get("TagGroups?$top=1&$expand=Tags"))["value"][0]["Tags"].Count());
             Assert.Equal(new[] { "g3" }, expanded["value"][0]["Groups"].Select(g => (string)g["GroupID"]));
             var one = (await this.Get("TagGroups('g1')?$expand=Groups"))["value"][0];
             Assert.Equal(new[] { "g3" }, one["Groups"].Select(g => (string)g["GroupID"]));

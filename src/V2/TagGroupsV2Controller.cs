@@ -100,12 +100,13 @@ namespace ElleLix.Historian.ODataV2.V2
                 if (! string.IsNullOrWhiteSpace(queryExpand) && queryExpand.Contains("Tags") && IsUserAuthorized())
                 {
                     //Tags have to be queried on demand.
-                    
+                    // They are fetched without the list's options, so the groups' paging, filter
+                    // and skip token do not also apply to each group's tags.
                     foreach (var tg in results)
                     {
-                        // Dictionary.Add throws on a duplicate GroupName. The exception goes to
-                        // the catch below and becomes the common error response.
-                        tagWildcardDict.Add(tg.GroupName, await FetchTags(tg.GroupID, opts));
+                        // The entries are keyed by GroupID, the entity key, so groups that share
+                        // a name each keep their own tags.
+                        tagWildcardDict.Add(tg.GroupID, await FetchTags(tg.GroupID));
                     }
                 }
                 
@@ -116,8 +117,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     foreach (var tg in results)
                     {
                         // Nested groups are fetched one group at a time, with a separate
-                        // repository query for each result.
-                        tagGroupWildcardDict.Add(tg.GroupName, await FetchGroups(tg.GroupID, opts));
+                        // repository query for each result and without the list's options.
+                        tagGroupWildcardDict.Add(tg.GroupID, await FetchGroups(tg.GroupID));
                     }
                 }
                 
@@ -130,8 +131,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     Type = tg.Type,
                     GroupName = tg.GroupName,
                     Scope = tg.Scope,
-                     Tags = ( tagWildcardDict.ContainsKey(tg.GroupName) ) ? tagWildcardDict[tg.GroupName] : new List<Tag>(),
-                     Groups = (tagGroupWildcardDict.ContainsKey(tg.GroupName)) ? tagGroupWildcardDict[tg.GroupName] : new List<TagGroup>(),
+                     Tags = ( tagWildcardDict.ContainsKey(tg.GroupID) ) ? tagWildcardDict[tg.GroupID] : new List<Tag>(),
+                     Groups = (tagGroupWildcardDict.ContainsKey(tg.GroupID)) ? tagGroupWildcardDict[tg.GroupID] : new List<TagGroup>(),
                 });
             }
             catch (Exception e)
@@ -220,19 +221,26 @@ namespace ElleLix.Historian.ODataV2.V2
         {
             try
             {
-                // {0} is filled with the tag FQN or the group name for each linked item.
+                // {0} is filled with the tag FQN or the group name for each linked item, its
+                // quotes doubled for the key literal and escaped for the URL.
                 var tagsLink = this.GetBaseUrl() + "/Historian/v1/Tags('{0}')";
                 var groupsLink = this.GetBaseUrl() + "/Historian/v1/Groups('{0}')";
 
 
                 if (navigationProperty == "Tags")
                 {
-                    // For "Tags" the links point at each tag's FQN. Any other navigation property
-                    // value falls through to group links.
-                    return (await FetchTags(key)).Select(tg => string.Format(tagsLink, tg.FQN));
+                    // For "Tags" the links point at each tag's FQN, and they require the same
+                    // authorization as the tags themselves. Any other navigation property value
+                    // falls through to group links.
+                    if (!IsUserAuthorized())
+                    {
+                        throw new HttpResponseException(HttpStatusCode.Unauthorized);
+                    }
+
+                    return (await FetchTags(key)).Select(tg => string.Format(tagsLink, Uri.EscapeDataString(tg.FQN.Replace("'", "''"))));
                 }
 
-                return (await FetchGroups(key)).Select(grp => string.Format(groupsLink, grp.GroupName));
+                return (await FetchGroups(key)).Select(grp => string.Format(groupsLink, Uri.EscapeDataString(grp.GroupName.Replace("'", "''"))));
             }
             finally
             {

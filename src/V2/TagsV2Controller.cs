@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Http.Hosting;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
 using Microsoft.AspNet.OData.Extensions;
@@ -303,11 +304,13 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
                 else
                 {
-                    // The tag key is always ANDed in front of the caller's filter, so a client
-                    // filter cannot widen the query to other tags. The key is escaped so that
-                    // quotes inside an FQN cannot close the literal.
+                    // The tag key is always ANDed in front of the caller's filter, which is kept in
+                    // parentheses so that an 'or' in it cannot widen the query to other tags. The
+                    // builder gathers the FQNs of every branch, so the query is then held to the
+                    // key's tag. The key is escaped so that quotes inside an FQN cannot close the
+                    // literal.
                     string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-                    string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+                    string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
                     var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                     {
                         {"$filter", filter }
@@ -316,6 +319,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     var filterOpts = new FilterQueryOption(filter, opts.Context, filterParser);
 
                     query = QueryHelper.BuildQuery(Request, filterOpts);
+                    query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
                 }
 
                 int top = QueryHelper.PreValidateTop(opts);
@@ -391,7 +395,7 @@ namespace ElleLix.Historian.ODataV2.V2
             }
 
             string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
             var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                 {
                     {"$filter", filter }
@@ -404,6 +408,10 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
+
+            // The builder gathers the FQNs of every branch of the filter, so the query is held
+            // to the key's tag.
+            query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
 
             CancellationTokenSource apiTimeoutCtsSource = new CancellationTokenSource();
             var summaryRepository = await RepositoryFactory.GetSummaryRepositoryAsync(User);
@@ -466,7 +474,7 @@ namespace ElleLix.Historian.ODataV2.V2
             }
 
             string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
             var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                 {
                     {"$filter", filter }
@@ -479,6 +487,8 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
+
+            query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
 
             CancellationTokenSource apiTimeoutCtsSource = new CancellationTokenSource();
             var summaryRepository = await RepositoryFactory.GetSummaryRepositoryAsync(User);
@@ -523,7 +533,7 @@ namespace ElleLix.Historian.ODataV2.V2
             }
 
             string fqnFilter = $"FQN eq '{DecodeKeyValue(key).EscapeODataFilter()}'";
-            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and {opts.Filter.RawValue}";
+            string filter = opts.Filter == null ? fqnFilter : $"{fqnFilter} and ({opts.Filter.RawValue})";
             var filterParser = BuildQueryOptionParser(opts.Context, new Dictionary<string, string>
                 {
                     {"$filter", filter }
@@ -536,6 +546,8 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
+
+            query.FullyQualifiedTagNames = new[] { DecodeKeyValue(key) };
 
             CancellationTokenSource apiTimeoutCtsSource = new CancellationTokenSource();
             var summaryRepository = await RepositoryFactory.GetSummaryRepositoryAsync(User);
@@ -799,24 +811,25 @@ namespace ElleLix.Historian.ODataV2.V2
         }
 
         /// <summary>
-        /// GetDaily is passed null options and dereferences opts before any null check, and First()
-        /// would fail on an empty series; a tag with no data in range does not produce an FQN here.
+        /// GetDaily is passed options built from the request for the summary type, as it reads them
+        /// before any null check. First() would fail on an empty series; a tag with no data in
+        /// range does not produce an FQN here.
         /// </summary>
         public async Task<IHttpActionResult> GetDailySummaryFQN([FromODataUri] string key)
         {
-            IEnumerable<DailySummary> summaries = await GetDaily(key, null);
+            IEnumerable<DailySummary> summaries = await GetDaily(key, new ODataQueryOptions(new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(DailySummary), Request.ODataProperties().Path), Request));
             return Ok(summaries.First().FQN);
         }
 
         public async Task<IHttpActionResult> GetHourlySummaryFQN([FromODataUri] string key)
         {
-            IEnumerable<HourlySummary> summaries = await GetHourly(key, null);
+            IEnumerable<HourlySummary> summaries = await GetHourly(key, new ODataQueryOptions(new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(HourlySummary), Request.ODataProperties().Path), Request));
             return Ok(summaries.First().FQN);
         }
 
         public async Task<IHttpActionResult> GetMinutelySummaryFQN([FromODataUri] string key)
         {
-            IEnumerable<MinutelySummary> summaries = await GetMinutely(key, null);
+            IEnumerable<MinutelySummary> summaries = await GetMinutely(key, new ODataQueryOptions(new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(), typeof(MinutelySummary), Request.ODataProperties().Path), Request));
             return Ok(summaries.First().FQN);
         }
 
@@ -834,19 +847,19 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 case "Daily":
                     links = (await GetDaily(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Hourly":
                     links = (await GetHourly(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Minutely":
                     links = (await GetMinutely(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Raw":
                     links = (await GetRaw(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, key, value.FQN));
+                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
             }
 
@@ -1094,9 +1107,19 @@ namespace ElleLix.Historian.ODataV2.V2
             var dictHourly = new Dictionary<string, IEnumerable<HourlySummary>>();
             var dictDaily = new Dictionary<string, IEnumerable<DailySummary>>();
             var dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
-            // The nested calls get fresh options built from the request, so the parent's $top and
-            // $skip do not also page the child collections.
-            var options = new ODataQueryOptions(opts.Context, Request);
+            // The nested calls get fresh options, built from a copy of the request without the
+            // parent's $top, $skip, $filter and $skiptoken, so the tags' paging and filter do not
+            // also page or filter the child collections.
+            var childQuery = Request.GetQueryNameValuePairs()
+                .Where(p => !new[] { "$top", "$skip", "$filter", "$skiptoken" }.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
+                .Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
+            var childRequest = new HttpRequestMessage(Request.Method, Request.RequestUri.GetLeftPart(UriPartial.Path) + "?" + string.Join("&", childQuery));
+            foreach (var property in Request.Properties.Where(p => p.Key != HttpPropertyKeys.RequestQueryNameValuePairsKey))
+            {
+                childRequest.Properties.Add(property.Key, property.Value);
+            }
+
+            var options = new ODataQueryOptions(opts.Context, childRequest);
             foreach (var tag in queryTags)
             {
                 // The checks are plain substring matches, so any text in $expand that contains,
