@@ -130,6 +130,8 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { "Plant1.Pump.Running" }, TestHost.Fqns(JToken.Parse(await this.Post("{\"Query\":{\"TagId\":[\"t3\"]}}"))));
             var byProperties = JToken.Parse(await this.Post("{\"Query\":{\"FilterParameters\":[{\"Properties\":{\"Area\":\"NORTH\",\"Level\":2}},{\"Properties\":{\"Critical\":true}}]}}"));
             Assert.Equal(new[] { "Plant1.Boiler.Pressure", "Plant1.Pump.Running" }, TestHost.Fqns(byProperties));
+            var plain = JToken.Parse(await this.Post("{\"Query\":{\"FilterParameters\":[{\"Properties\":{\"Description\":null}},{\"Properties\":{\"Owner's\":\"x\"}},{\"Properties\":{\"Owner's\":1}}]}}"));
+            Assert.Equal(new[] { "Plant2.Tank.Level" }, TestHost.Fqns(plain));
             var versions = JToken.Parse(await this.Post("{\"Query\":{\"FQN\":[\"Plant1.Boiler.Temperature\"],\"AllVersions\":true}}"));
             Assert.Equal(new[] { 150.0, 120 }, versions["value"].Select(t => (double)t["EngUnitMax"]));
         }

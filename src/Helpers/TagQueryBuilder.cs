@@ -7,6 +7,7 @@ using Microsoft.OData.UriParser;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 
 namespace ElleLix.Historian.ODataV2.Helpers
@@ -69,13 +70,13 @@ namespace ElleLix.Historian.ODataV2.Helpers
                         {
                             whereClauseForProperty = whereClauseForProperty + "(";
                         }
-                        if (keyValuePair.Value.GetType().Equals(typeof(string)))
+                        if (keyValuePair.Value is string)
                         {
-                            whereClauseForProperty = whereClauseForProperty + "t['" + BuildNormalizedPropertyName(keyValuePair.Key.Trim()) + "'] = '" + keyValuePair.Value.ToString().ToLower().Trim().EscapeSearchValue() + "'";
+                            whereClauseForProperty = whereClauseForProperty + "t['" + BuildNormalizedPropertyName(keyValuePair.Key.Trim()).EscapeSearchValue() + "'] = '" + keyValuePair.Value.ToString().ToLower().Trim().EscapeSearchValue() + "'";
                         }
                         else
                         {
-                            whereClauseForProperty += string.Format("t.{0} = {1}", keyValuePair.Key.Trim(), keyValuePair.Value);
+                            whereClauseForProperty += string.Format(CultureInfo.InvariantCulture, "t['{0}'] = {1}", keyValuePair.Key.Trim().EscapeSearchValue(), keyValuePair.Value ?? "null");
                         }
                         propertyIndex++;
                     }

@@ -11,17 +11,18 @@ namespace ElleLix.Historian.Stubs.Storage
     /// <summary>
     /// Evaluates the where clauses of the tag documents: comparisons (= != &gt; &gt;= &lt; &lt;=)
     /// of t['Name'] (or c['Name']), t.Name or a bare Name with quoted strings, numbers, true and false; X IS
-    /// [NOT] NULL; CONTAINS, STARTSWITH and ENDSWITH; And and Or (And binds first) and
-    /// parentheses. A document holds each property of the tag and each extended property, and of
-    /// each a lower-cased copy under $Name_Normalized (a location's copy ends with '/'). A
-    /// missing property, or values of different kinds, compare false.
+    /// [NOT] NULL; CONTAINS, STARTSWITH and ENDSWITH, alone or compared with true or false; And and
+    /// Or (And binds first) and parentheses; in quotes a backslash escapes the next character. A
+    /// document holds each property of the tag and each extended property, and of each a
+    /// lower-cased copy under $Name_Normalized (a location's copy ends with '/'). A missing
+    /// property, or values of different kinds, compare false.
     /// </summary>
     public static class TagWhereClause
     {
         private static readonly object Missing = new object();
 
         private static readonly Regex Token = new Regex(
-            @"\s*(?:[tc]\['(?<name>[^']*)'\]|t\.(?<name>[A-Za-z_$][\w$]*)|'(?<text>(?:[^'\\]|\\.|'')*)'|(?<number>-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)(?![\w.])|(?<symbol>!=|>=|<=|=|>|<|\(|\)|,)|(?<word>[A-Za-z_$][\w$]*))",
+            @"\s*(?:[tc]\['(?<name>(?:[^'\\]|\\.)*)'\]|t\.(?<name>[A-Za-z_$][\w$]*)|'(?<text>(?:[^'\\]|\\.|'')*)'|(?<number>-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)(?![\w.])|(?<symbol>!=|>=|<=|=|>|<|\(|\)|,)|(?<word>[A-Za-z_$][\w$]*))",
             RegexOptions.Compiled);
 
         /// <summary>
@@ -256,7 +257,7 @@ namespace ElleLix.Historian.Stubs.Storage
                 this.Position++;
                 if (token.Groups["name"].Success || (token.Groups["word"].Success && !IsKeyword(token)))
                 {
-                    var name = token.Groups["name"].Success ? token.Groups["name"].Value : token.Value.Trim();
+                    var name = token.Groups["name"].Success ? Regex.Replace(token.Groups["name"].Value, @"\\(.)", "$1") : token.Value.Trim();
                     return d => d.TryGetValue(name, out var value) ? value : Missing;
                 }
 
