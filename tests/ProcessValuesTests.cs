@@ -40,6 +40,8 @@ namespace ElleLix.Historian.ODataV2.Tests
         {
             var north = await this.Get("ProcessValues?TagFilter=Area eq 'North'&StartDateTime=2026-03-28T00:00:00Z&EndDateTime=2026-03-28T06:00:00Z");
             Assert.Equal(new[] { "Line1.Flow", "Line1.Flow", "Line1.Temp" }, TestHost.Fqns(north));
+            var notTemp = await this.Get("ProcessValues?TagFilter=Area eq 'North' and FQN ne 'Line1.Temp'&StartDateTime=2026-03-28T00:00:00Z&EndDateTime=2026-03-28T06:00:00Z");
+            Assert.Equal(new[] { "Line1.Flow", "Line1.Flow" }, TestHost.Fqns(notTemp));
             Assert.Null(await this.Get("ProcessValues?StartDateTime=2026-03-28T00:00:00Z", HttpStatusCode.NoContent));
 
             // A hundred named tags and the one the tag filter adds are one too many.

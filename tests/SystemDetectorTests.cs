@@ -2,6 +2,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Net;
     using System.Net.Http;
@@ -75,13 +76,15 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("Score gt 0.5", "(c['Score'] > 0.5)")]
         [InlineData("Score le 1", "(c['Score'] <= 1)")]
         [InlineData("FQN eq 'it''s \\ here'", "(c['FQN'] = 'it\\'s \\\\ here')")]
-        [InlineData("FQN eq '5'", "(c['FQN'] = 5)")]
-        [InlineData("FQN eq null", "(FQN IS NULL)")]
-        [InlineData("RelatedFQN ne null", "(RelatedFQN IS NOT NULL)")]
+        [InlineData("FQN eq '5'", "(c['FQN'] = '5')")]
+        [InlineData("FQN eq null", "(c['FQN'] IS NULL)")]
+        [InlineData("RelatedFQN ne null", "(c['RelatedFQN'] IS NOT NULL)")]
         [InlineData("FQN eq 'a' and Score ge 1 or RelatedFQN ne 'b'", "(c['FQN'] = 'a') And (c['Score'] >= 1) Or (c['RelatedFQN'] != 'b')")]
         [InlineData("FQN lt 'b' and (Score gt 0.1 and Score lt 0.9)", "(c['FQN'] < 'b') And (c['Score'] > 0.1) And (c['Score'] < 0.9)")]
         [InlineData("FQN eq 'x' or Score gt 0.5 and RelatedFQN ne 'y'", "(c['FQN'] = 'x') Or (c['Score'] > 0.5) And (c['RelatedFQN'] != 'y')")]
         [InlineData("FQN eq 'a' or FQN eq 'b' and Score gt 0.5", "(c['FQN'] = 'a') Or (c['FQN'] = 'b') And (c['Score'] > 0.5)")]
+        [InlineData("Score gt 0.5 and (FQN eq 'a' or FQN eq 'b')", "(c['Score'] > 0.5) And ((c['FQN'] = 'a') Or (c['FQN'] = 'b'))")]
+        [InlineData("contains(FQN,'a') eq true", "CONTAINS(c['$FQN_Normalized'], 'a') = true")]
         public void TheQueryBuilderTurnsAFilterIntoAWhereClause(string filter, string expected)
         {
             var builder = new ODataConventionModelBuilder();
@@ -90,7 +93,10 @@ namespace ElleLix.Historian.ODataV2.Tests
             var set = model.EntityContainer.FindEntitySet("SystemDetector");
             var parser = new ODataQueryOptionParser(model, set.EntityType(), set, new Dictionary<string, string> { { "$filter", filter } });
             var parameters = new SystemDetectorParameters();
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             SystemDetectorQueryBuilder.BuildWhereClause(new FilterQueryOption(filter, new ODataQueryContext(model, typeof(SystemDetectorEntity), null), parser), parameters);
+            CultureInfo.CurrentCulture = culture;
             Assert.Equal(expected, parameters.WhereClause);
         }
 

@@ -48,6 +48,9 @@ namespace ElleLix.Historian.ODataV2.Tests
         [InlineData("location eq '/site/tanks'", "Plant2.Tank.Level")]
         [InlineData("Critical eq true", "Plant1.Pump.Running")]
         [InlineData("Area eq 'West' or (Source eq 'Plant1' and EngUnit eq 'bar')", "Plant1.Boiler.Pressure,Plant2.Tank.Level")]
+        [InlineData("Area eq 'West' and (EngUnit eq 'm' or Source eq 'Plant1')", "Plant2.Tank.Level")]
+        [InlineData("FQN gt 'Plant2'", "Plant2.Tank.Level,Plant3.Spare.A,Plant3.Spare.B")]
+        [InlineData("contains(Description,'pump') eq true", "Plant1.Pump.Running")]
         public async Task TheStoreAnswersTheWhereClauseOfAFilter(string filter, string expected)
         {
             // A page as long as the answer: a tag the store let through wrongly would take a place

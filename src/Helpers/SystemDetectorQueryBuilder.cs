@@ -1,6 +1,8 @@
 namespace ElleLix.Historian.ODataV2.Helpers
 {
+    using System;
     using System.Diagnostics.CodeAnalysis;
+    using System.Globalization;
     using System.Linq;
     using Microsoft.AspNet.OData.Query;
     using Microsoft.OData.Edm;
@@ -48,7 +50,7 @@ namespace ElleLix.Historian.ODataV2.Helpers
                 {
                     // An unsupported root node still writes null through +=, which leaves the
                     // clause unchanged.
-                    systemDetectorParameters.WhereClause = result;
+                    systemDetectorParameters.WhereClause += result;
                     return;
                 }
 
@@ -91,11 +93,12 @@ namespace ElleLix.Historian.ODataV2.Helpers
                 {
                     // The left subtree writes into WhereClause directly before the right side is
                     // handled, keeping left-to-right order, joined by this node's own joiner.
-                    InternalBuildWhereClause(left, systemDetectorParameters, operatorKind);
+                    InternalBuildGroupClause(left, systemDetectorParameters, operatorKind, operatorNode.OperatorKind);
                 }
 
                 // For a logical node such as "a eq 1 and b eq 2", the right side recurses with
-                // "And" as its joiner, giving "(c['a'] = 1) And (c['b'] = 2)".
+                // "And" as its joiner, giving "(c['a'] = 1) And (c['b'] = 2)"; an or under an and
+                // is put in parentheses, as And binds first.
                 result = BuildWhereClauseByRightNode(systemDetectorParameters, result, operatorNode, right);
             }
 
@@ -106,13 +109,14 @@ namespace ElleLix.Historian.ODataV2.Helpers
         {
             if (right is SingleValueFunctionCallNode)
             {
-                result += " " + operatorNode.OperatorKind;
+                var comparisonString = GetOperatorStringFromOperatorKind(operatorNode.OperatorKind);
+                result += " " + (comparisonString.Length > 0 ? comparisonString : operatorNode.OperatorKind.ToString());
                 result += " " + BuildFromFunctionNode(right as SingleValueFunctionCallNode);
             }
             else if (right is BinaryOperatorNode)
             {
                 // The right subtree appends to WhereClause itself, so result stays as it was.
-                InternalBuildWhereClause(right, systemDetectorParameters, operatorNode.OperatorKind.ToString());
+                InternalBuildGroupClause(right, systemDetectorParameters, operatorNode.OperatorKind.ToString(), operatorNode.OperatorKind);
             }
             else if (right is ConvertNode)
             {
@@ -136,13 +140,32 @@ namespace ElleLix.Historian.ODataV2.Helpers
             else if (right is ConstantNode)
             {
                 // Constants after a function call are lowered to match the lower-case stored
-                // values; null becomes the text 'null'.
+                // values; null becomes the text 'null', and true or false stay unquoted.
                 var propertyValue = (right as ConstantNode).Value?.ToString().ToLowerInvariant() ?? "null";
                 var operatorString = GetOperatorStringFromOperatorKind(operatorNode.OperatorKind);
-                result += " " + operatorString + " '" + EscapeStringValue(propertyValue) + "'";
+                result += " " + operatorString + ((right as ConstantNode).Value is bool ? " " + propertyValue : " '" + EscapeStringValue(propertyValue) + "'");
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Builds an and/or subexpression; an or under an and goes in parentheses, as And binds first.
+        /// </summary>
+        private static void InternalBuildGroupClause(SingleValueNode node, SystemDetectorParameters systemDetectorParameters, string operatorKind, BinaryOperatorKind parentOperatorKind)
+        {
+            if (parentOperatorKind != BinaryOperatorKind.And || ((BinaryOperatorNode)node).OperatorKind != BinaryOperatorKind.Or)
+            {
+                InternalBuildWhereClause(node, systemDetectorParameters, operatorKind);
+                return;
+            }
+
+            var outerClause = systemDetectorParameters.WhereClause;
+            systemDetectorParameters.WhereClause = null;
+            InternalBuildWhereClause(node, systemDetectorParameters);
+            var groupClause = systemDetectorParameters.WhereClause;
+            systemDetectorParameters.WhereClause = outerClause;
+            AppendWhereClause(systemDetectorParameters, operatorKind, string.IsNullOrWhiteSpace(groupClause) ? groupClause : $"({groupClause})");
         }
 
         private static void AppendWhereClause(SystemDetectorParameters systemDetectorParameters, string operatorKind, string result)
@@ -208,25 +231,25 @@ namespace ElleLix.Historian.ODataV2.Helpers
         private static string InternalBuildSingleClause(string propertyName, ConstantNode valueNode, BinaryOperatorKind operatorKind, SystemDetectorParameters request)
         {
             var operatorString = GetOperatorStringFromOperatorKind(operatorKind);
-            // A null constant turns into the text "null" for the non-equality cases below.
-            var propertyValue = valueNode.Value?.ToString() ?? "null";
+            // A null constant turns into the text "null" for the non-equality cases below; numbers
+            // are written with the invariant culture.
+            var propertyValue = (valueNode.Value as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? valueNode.Value?.ToString() ?? "null";
 
-            // Only eq and ne against null become IS NULL / IS NOT NULL; a name is inserted
-            // unquoted and unescaped there.
+            // Only eq and ne against null become IS NULL / IS NOT NULL.
             if (valueNode.Value == null)
             {
                 if (operatorKind == BinaryOperatorKind.Equal)
                 {
-                    return $"({propertyName} IS NULL)";
+                    return $"(c['{EscapeStringValue(propertyName)}'] IS NULL)";
                 }
                 else if (operatorKind == BinaryOperatorKind.NotEqual)
                 {
-                    return $"({propertyName} IS NOT NULL)";
+                    return $"(c['{EscapeStringValue(propertyName)}'] IS NOT NULL)";
                 }
             }
 
-            // Numbers go unquoted: "5" gives "(c['x'] = 5)", while "abc" gives "(c['x'] = 'abc')".
-            if (decimal.TryParse(propertyValue, out decimal numericValue))
+            // Numbers go unquoted: 5 gives "(c['x'] = 5)", while the text 'abc' or '5' stays quoted.
+            if (!(valueNode.Value is string) && decimal.TryParse(propertyValue, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal numericValue))
             {
                 return "(" + $"c['{EscapeStringValue(propertyName)}']" + $" {operatorString} {propertyValue}" + ")";
             }

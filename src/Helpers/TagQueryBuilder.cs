@@ -120,7 +120,8 @@ namespace ElleLix.Historian.ODataV2.Helpers
             bool isLeftFunctionNode = false;
             if (inputNode == null)
             {
-                tagRepositoryRequest.WhereClause = result;
+                // A node the store cannot read adds nothing, and the clause built so far stays.
+                tagRepositoryRequest.WhereClause += result;
                 return;
             }
             SingleValueNode left = inputNode.Left;
@@ -165,7 +166,7 @@ namespace ElleLix.Historian.ODataV2.Helpers
             }
             else if (left is BinaryOperatorNode)
             {
-                InternalBuildWhereClause(left, tagRepositoryRequest, operatorKind);
+                InternalBuildGroupClause(left, tagRepositoryRequest, operatorKind, inputNode.OperatorKind);
             }
             result = BuildWhereClauseByRightNode(tagRepositoryRequest, result, inputNode, right);
 
@@ -176,12 +177,13 @@ namespace ElleLix.Historian.ODataV2.Helpers
         {
             if (right is SingleValueFunctionCallNode)
             {
-                result = result + " " + inputNode.OperatorKind + " ";
+                var comparisonStr = GetOperatorStringFromOperatorKind(inputNode.OperatorKind);
+                result = result + " " + (comparisonStr.Length > 0 ? comparisonStr : inputNode.OperatorKind.ToString()) + " ";
                 result = result + BuildFromFunctionNode(right as SingleValueFunctionCallNode);
             }
             else if (right is BinaryOperatorNode)
             {
-                InternalBuildWhereClause(right, tagRepositoryRequest, inputNode.OperatorKind.ToString());
+                InternalBuildGroupClause(right, tagRepositoryRequest, inputNode.OperatorKind.ToString(), inputNode.OperatorKind);
             }
             else if (right is ConvertNode)
             {
@@ -206,11 +208,34 @@ namespace ElleLix.Historian.ODataV2.Helpers
             {
                 var rightValue = ((ConstantNode)right).Value?.ToString().ToLowerInvariant() ?? "null";
                 var opereatorStr = GetOperatorStringFromOperatorKind(inputNode.OperatorKind);
-                result = result + " " + opereatorStr + " " + "'" + rightValue.EscapeSearchValue() + "'";
+                result = result + " " + opereatorStr + " " + (((ConstantNode)right).Value is bool ? rightValue : "'" + rightValue.EscapeSearchValue() + "'");
 
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Builds an and/or subexpression; an or under an and goes in parentheses, as And binds first.
+        /// </summary>
+        /// <param name="node">The node.</param>
+        /// <param name="tagRepositoryRequest">The tag repository request.</param>
+        /// <param name="operatorKind">Kind of the operator that joins it to the clause.</param>
+        /// <param name="parentOperatorKind">Kind of the operator of its parent node.</param>
+        private static void InternalBuildGroupClause(SingleValueNode node, BaseQueryParameter2 tagRepositoryRequest, string operatorKind, BinaryOperatorKind parentOperatorKind)
+        {
+            if (parentOperatorKind != BinaryOperatorKind.And || ((BinaryOperatorNode)node).OperatorKind != BinaryOperatorKind.Or)
+            {
+                InternalBuildWhereClause(node, tagRepositoryRequest, operatorKind);
+                return;
+            }
+
+            var outerClause = tagRepositoryRequest.WhereClause;
+            tagRepositoryRequest.WhereClause = null;
+            InternalBuildWhereClause(node, tagRepositoryRequest);
+            var groupClause = tagRepositoryRequest.WhereClause;
+            tagRepositoryRequest.WhereClause = outerClause;
+            AppendWhereClause(tagRepositoryRequest, operatorKind, string.IsNullOrWhiteSpace(groupClause) ? groupClause : "(" + groupClause + ")");
         }
 
         private static void AppendWhereClause(BaseQueryParameter2 tagRepositoryRequest, string operatorKind, string result)
@@ -325,7 +350,7 @@ namespace ElleLix.Historian.ODataV2.Helpers
         /// <returns>System.String.</returns>
         private static string InternalBuildSingleClause(string propertyName, ConstantNode valueNode, BinaryOperatorKind operatorKind, TagRepositoryRequest request)
         {
-            if (propertyName.Equals("Fqn", StringComparison.InvariantCultureIgnoreCase))
+            if (propertyName.Equals("Fqn", StringComparison.InvariantCultureIgnoreCase) && operatorKind == BinaryOperatorKind.Equal)
             {
                 if (request.FullyQualifiedNames == null)
                 {
@@ -348,7 +373,7 @@ namespace ElleLix.Historian.ODataV2.Helpers
         /// <returns>System.String.</returns>
         private static string InternalBuildTagFilterClause(string propertyName, ConstantNode valueNode, BinaryOperatorKind operatorKind, dynamic request)
         {
-            if (propertyName.Equals("Fqn", StringComparison.InvariantCultureIgnoreCase))
+            if (propertyName.Equals("Fqn", StringComparison.InvariantCultureIgnoreCase) && operatorKind == BinaryOperatorKind.Equal)
             {
                 if (request.FullyQualifiedTagNames == null)
                 {
@@ -372,16 +397,16 @@ namespace ElleLix.Historian.ODataV2.Helpers
         {
             string operatorStr = GetOperatorStringFromOperatorKind(operatorKind);
 
-            string propertyValue = valueNode.Value?.ToString() ?? "null";
+            string propertyValue = (valueNode.Value as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? valueNode.Value?.ToString() ?? "null";
             if (valueNode.Value == null)
             {
                 if (operatorKind == BinaryOperatorKind.Equal)
                 {
-                    return "(" + propertyName + " IS NULL)";
+                    return "(" + "t['" + propertyName + "'] IS NULL)";
                 }
                 else if (operatorKind == BinaryOperatorKind.NotEqual)
                 {
-                    return "(" + propertyName + " IS NOT NULL)";
+                    return "(" + "t['" + propertyName + "'] IS NOT NULL)";
                 }
             }
             if (propertyName.Equals("location", StringComparison.InvariantCultureIgnoreCase))

@@ -220,9 +220,18 @@ namespace ElleLix.Historian.Stubs.Storage
                     this.Expect(",");
                     var part = this.Operand();
                     this.Expect(")");
-                    return d => text(d) is string whole && part(d) is string piece
+                    Func<IDictionary<string, object>, object> call = d => text(d) is string whole && part(d) is string piece
                         ? (function == "CONTAINS" ? whole.Contains(piece) : function == "STARTSWITH" ? whole.StartsWith(piece, StringComparison.Ordinal) : whole.EndsWith(piece, StringComparison.Ordinal))
                         : (object)null;
+                    var test = this.Current?.Groups["symbol"].Value;
+                    if (test != "=" && test != "!=")
+                    {
+                        return call;
+                    }
+
+                    this.Position++;
+                    var value = this.Operand();
+                    return d => Compare(test, call(d), value(d));
                 }
 
                 var left = this.Operand();
