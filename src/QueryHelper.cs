@@ -728,9 +728,9 @@ namespace ElleLix.Historian.ODataV2
                                 {
                                     var contentTypeNumber = GetNodeValue<int>(binaryNode.Right);
                                     // The number must name a defined value; Enum.TryParse also
-                                    // accepts numbers outside the defined set, so it bounds only
-                                    // the parse, not the range.
-                                    if (!Enum.TryParse(contentTypeNumber.ToString(), true, out ContentType contentType))
+                                    // accepts numbers outside the defined set, so IsDefined checks
+                                    // the range.
+                                    if (!Enum.TryParse(contentTypeNumber.ToString(), true, out ContentType contentType) || !Enum.IsDefined(typeof(ContentType), contentType))
                                     {
                                         return ContentHelper.GetFailureQueryResponse(
                                             $"Invalid ContentType '{contentTypeNumber}'", HttpStatusCode.BadRequest);
@@ -1343,9 +1343,8 @@ namespace ElleLix.Historian.ODataV2
                     query.StartDateTime = query.EndDateTime.AddDays(-3);
                 }
 
-                // Wall-clock parts are compared, ignoring offsets, so values with different
-                // offsets may compare unexpectedly.
-                if (query.StartDateTime.DateTime > query.EndDateTime.DateTime)
+                // The instants are compared, so values with different offsets compare rightly.
+                if (query.StartDateTime > query.EndDateTime)
                 {
                     return NewsHelper.GetFailureQueryResponse("StartDateTime is greater than EndDateTime",
                         HttpStatusCode.BadRequest);
@@ -1598,9 +1597,9 @@ namespace ElleLix.Historian.ODataV2
             }
             catch (Exception ex)
             {
-                // The error text returned to the caller is the full exception string, stack trace
-                // included.
-                message.Content = new StringContent(ex.ToString());
+                // The caller gets the message of a rule the statement breaks, else a plain
+                // "Invalid SQL Query."; no stack trace.
+                message.Content = new StringContent(ex is ArgumentException ? ex.Message : "Invalid SQL Query.");
                 throw new HttpResponseException(message);
             }
 
@@ -2067,13 +2066,13 @@ namespace ElleLix.Historian.ODataV2
             Dictionary<uint, List<ProcessFilterClause>> filters, BinaryOperatorNode binaryNode, string property)
         {
             // When the left side is not a property access, its constant value is tried as the
-            // property name; a null property name here would throw on Length.
-            if (property.Length == 0)
+            // property name.
+            if (string.IsNullOrEmpty(property))
             {
                 property = GetNodeValue<string>(binaryNode.Left);
             }
 
-            if (property.Length > 0)
+            if (!string.IsNullOrEmpty(property))
             {
                 var comparison = new ProcessFilterClause();
                 comparison.PropertyName = property;

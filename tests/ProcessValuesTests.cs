@@ -60,6 +60,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { 14.0, 18, 12, 50, 60, 60 }, cyclic["value"].Select(v => (double)v["Value"]));
 
             Assert.Equal("Invalid SQL Query.", await this.Error("ProcessValues?sql=" + Uri.EscapeDataString("SELECT FROM WHERE"), HttpStatusCode.InternalServerError));
+            Assert.Equal("Invalid SQL Query.", await this.Error("ProcessValues?sql=" + Uri.EscapeDataString("DELETE FROM ProcessValues WHERE FQN='Line1.Flow'"), HttpStatusCode.InternalServerError));
             Assert.Equal("Valid Filter Clause is not provided", await this.Error("ProcessValues?sql=" + Uri.EscapeDataString("SELECT * FROM ProcessValues"), HttpStatusCode.InternalServerError));
         }
 
