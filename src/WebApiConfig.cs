@@ -55,9 +55,9 @@ namespace ElleLix.Historian.ODataV2
             var conventions = ODataRoutingConventions.CreateDefault();
             conventions.Insert(0, new MatchRoutingConvention());
 
-            // MapODataServiceRoute2 (Extensions) puts only the model, path handler, conventions and
-            // batch handler in the route's service container; this route's container also needs
-            // the serializer provider and the skip-token handler, which only this call takes.
+            // MapODataServiceRoute2 (Extensions) puts only the model, path handler and conventions
+            // in the route's service container; this route's container also needs the serializer
+            // provider and the skip-token handler, which only this call takes.
             config.MapODataServiceRoute(RouteName, RoutePrefix, builder => builder
                 .AddService(ServiceLifetime.Singleton, sp => model)
                 .AddService<IODataPathHandler>(ServiceLifetime.Singleton, sp => new DefaultODataPathHandler())

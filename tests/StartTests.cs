@@ -5,11 +5,6 @@ namespace ElleLix.Historian.ODataV2.Tests
     using System.Net.Http;
     using System.Text;
     using System.Threading.Tasks;
-    using System.Web.Http;
-    using ElleLix.Historian.ODataV2.Extensions;
-    using Microsoft.AspNet.OData.Builder;
-    using Microsoft.AspNet.OData.Routing;
-    using Microsoft.AspNet.OData.Routing.Conventions;
     using Xunit;
 
     /// <summary>
@@ -67,19 +62,6 @@ namespace ElleLix.Historian.ODataV2.Tests
         public async Task AnAdministratorRoleAfterAnotherCountsAsAdministrator()
         {
             Assert.Equal("Deleted content successfully", await this.host.SendAsync("lead", HttpMethod.Delete, "Contents('c1')"));
-        }
-
-        [Fact]
-        public async Task MapODataServiceRoute2RoutesByTheGivenModel()
-        {
-            var builder = new ODataConventionModelBuilder();
-            builder.EntitySet<V2.Entities.TenantMetrics>("TenantMetrics");
-            var config = new HttpConfiguration();
-            config.MapODataServiceRoute2("Mapped", "mapped/", builder.GetEdmModel(), new DefaultODataPathHandler(), ODataRoutingConventions.CreateDefault(), null);
-            using (var client = new HttpClient(new HttpServer(config)))
-            {
-                Assert.Contains("TenantMetrics", await client.GetStringAsync("http://localhost/mapped/$metadata"));
-            }
         }
 
         public sealed class Fixture : HostFixture

@@ -19,10 +19,10 @@ namespace ElleLix.Historian.ODataV2.Extensions
     public static class HttpRouteCollectionExtensions
     {
         /// <summary>
-        /// Adds an OData service route to the configuration's <see cref="HttpRouteCollection"/> and associates it with an
+        /// Adds an OData service route to the <see cref="HttpRouteCollection"/> and associates it with an
         /// Entity Data Model (EDM), path handler, a collection of OData routing conventions, and a batch handler.
         /// </summary>
-        /// <param name="configuration">The <see cref="HttpConfiguration"/> whose routes take the route.</param>
+        /// <param name="configuration">The <see cref="HttpConfiguration"/> whose <see cref="HttpRouteCollection"/> takes the route.</param>
         /// <param name="routeName">The name of the route to map.</param>
         /// <param name="routePrefix">The prefix that the OData route will handle.</param>
         /// <param name="model">The <see cref="IEdmModel"/> to use for parsing OData paths.</param>
@@ -52,11 +52,37 @@ namespace ElleLix.Historian.ODataV2.Extensions
                 throw new ArgumentNullException("configuration");
             }
 
+            var routes = configuration.Routes;
+
+            if(!string.IsNullOrEmpty(routePrefix))
+            {
+                int lastCharacterIndex = routePrefix.Length - 1;
+                // Only one trailing slash is removed: "odata/" becomes "odata", and "odata//"
+                // becomes "odata/".
+                if(routePrefix[lastCharacterIndex] == '/')
+                {
+                    //Strip off / at the end
+                    routePrefix = routePrefix.Substring(0, routePrefix.Length - 1);
+                }
+            }
+
+            // The batch route is registered before the OData route, so "$batch" under the prefix
+            // reaches the batch handler first.
+            if(batchHandler != null)
+            {
+                // Batch parts are dispatched through the route with this name, so it must match
+                // the name of the route mapped below.
+                batchHandler.ODataRouteName = routeName;
+                // The prefix "odata" gives "odata/$batch". An empty prefix, or "/" after
+                // stripping, gives "$batch".
+                var batchRouteTemplate = string.IsNullOrEmpty(routePrefix) ? ODataRouteConstants.Batch : routePrefix + "/" + ODataRouteConstants.Batch;
+                routes.MapHttpBatchRoute(routeName + "Batch", batchRouteTemplate, batchHandler);
+            }
+
             // The route matches only once the model, path handler and conventions are in its
-            // container under routeName, which the library builds with Web API's own services. It
-            // also strips one trailing slash off the prefix, and registers the batch route
-            // (prefix + "/$batch") before the OData route when batchHandler is not null.
-            return configuration.MapODataServiceRoute(routeName, routePrefix, model, pathHandler, routingConventions, batchHandler);
+            // container under routeName, which the library builds with Web API's own services; it
+            // then adds the route with a constraint keyed by routeName. The batch route is above.
+            return configuration.MapODataServiceRoute(routeName, routePrefix, model, pathHandler, routingConventions, null);
         }
     }
 }
