@@ -315,7 +315,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     // joined to any client filter with "and". Escaping keeps a quote in a tag name
                     // from ending the literal early. For example, key A'B becomes FQN eq 'A''B'.
                     string queryFilter = "FQN eq '" + DecodeKeyValue(key).EscapeODataFilter() + "'";
-                    var rawValue = opts.Filter == null ? queryFilter : (queryFilter + " and " + opts.Filter.RawValue);
+                    var rawValue = opts.Filter == null ? queryFilter : (queryFilter + " and (" + opts.Filter.RawValue + ")");
                     var filter = new FilterQueryOption(rawValue,
                         opts.Context, BuildQueryOptionParser(opts.Context, new Dictionary<string, string>() { { "$filter", rawValue } }));
                     query = ODataV2.QueryHelper.BuildSummaryQuery(
@@ -562,7 +562,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     // Same FQN-equality wrapping as the keyed summary Get, with escaping so a
                     // quote in the key stays inside the literal.
                     string queryFilter = "FQN eq '" + DecodeKeyValue(key).EscapeODataFilter() + "'";
-                    var rawValue = opts.Filter == null ? queryFilter : (queryFilter + " and " + opts.Filter.RawValue);
+                    var rawValue = opts.Filter == null ? queryFilter : (queryFilter + " and (" + opts.Filter.RawValue + ")");
                     var filter = new FilterQueryOption(rawValue,
                         opts.Context, BuildQueryOptionParser(opts.Context, new Dictionary<string, string>() { { "$filter", rawValue } }));
                     query = ODataV2.QueryHelper.BuildQuery(this.Request, filter);

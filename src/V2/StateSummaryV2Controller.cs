@@ -265,10 +265,10 @@ namespace ElleLix.Historian.ODataV2.V2
         {
           // The key is decoded and escaped before being quoted into the filter, so a quote inside
           // an FQN cannot end the literal early. Any client $filter is joined to the key filter
-          // with 'and'.
+          // with 'and', in parentheses so that an 'or' in it stays under the key.
           var strFilterParameter = $"FQN eq '{StringExtension.EscapeODataFilter(DecodeKeyValue(key))}'";
 
-          var strFilterValue = opts.Filter is null ? strFilterParameter : $"{strFilterParameter} and {opts.Filter.RawValue}";
+          var strFilterValue = opts.Filter is null ? strFilterParameter : $"{strFilterParameter} and ({opts.Filter.RawValue})";
 
           var rawParameterList = new Dictionary<string, string> { { "$filter", strFilterValue } };
           // The key is only reachable through a filter expression, so a $filter option is built by
@@ -765,7 +765,7 @@ namespace ElleLix.Historian.ODataV2.V2
         else
         {
           var strFilterParameter = $"FQN eq '{StringExtension.EscapeODataFilter(DecodeKeyValue(key))}'";
-          var strFilterValue = opts.Filter is null ? strFilterParameter : $"{strFilterParameter} and {opts.Filter.RawValue}";
+          var strFilterValue = opts.Filter is null ? strFilterParameter : $"{strFilterParameter} and ({opts.Filter.RawValue})";
           var filterClause = new FilterQueryOption(
             strFilterValue,
             opts.Context,
