@@ -426,7 +426,7 @@ namespace ElleLix.Historian.ODataV2
             // Keys are matched case-insensitively; unknown keys are ignored.
             var queryParams = HttpUtility.ParseQueryString(request.RequestUri.Query);
 
-            foreach (string key in queryParams.AllKeys)
+            foreach (string key in queryParams.AllKeys.Where(k => k != null))
             {
                 var uKey = key.ToUpperInvariant();
                 switch (uKey)
@@ -662,7 +662,7 @@ namespace ElleLix.Historian.ODataV2
 
                 var queryParams = HttpUtility.ParseQueryString(request.RequestUri.Query);
 
-                foreach (string key in queryParams.AllKeys)
+                foreach (string key in queryParams.AllKeys.Where(k => k != null))
                 {
                     var uKey = key.ToUpperInvariant();
                     switch (uKey)
@@ -1173,7 +1173,7 @@ namespace ElleLix.Historian.ODataV2
             // One message object is shared by all error paths below; they set its content and
             // throw it.
             var message = new HttpResponseMessage(HttpStatusCode.InternalServerError);
-            foreach (string key in queryParams.AllKeys)
+            foreach (string key in queryParams.AllKeys.Where(k => k != null))
             {
                 var uKey = key.ToUpperInvariant();
 

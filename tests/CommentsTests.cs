@@ -131,7 +131,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             var charts = await this.host.GetJsonAsync("cat", "Contents?$filter=ContentType eq 2 and Name eq 'Flow chart'");
             Assert.Equal("C1", (string)charts["value"].Single()["URL"]);
             Assert.Null(charts["value"][0]["LayoutInfo"]);
-            var layout = await this.host.GetJsonAsync("bob", "Contents?$filter=Keywords/any(k:k eq 'boiler')&IncludeLayoutData=true");
+            var layout = await this.host.GetJsonAsync("bob", "Contents?x&$filter=Keywords/any(k:k eq 'boiler')&IncludeLayoutData=true");
             Assert.Equal("{\"pane\":1}", (string)layout["value"].Single()["LayoutInfo"][0]);
             var first = await this.host.GetJsonAsync("bob", "Contents?$filter=Keywords/any(k:k eq 'page')");
             Assert.Equal(500, first["value"].Count());

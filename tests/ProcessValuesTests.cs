@@ -52,7 +52,7 @@ namespace ElleLix.Historian.ODataV2.Tests
         [Fact]
         public async Task SqlGivesTheFilterTheColumnsAndTheCount()
         {
-            var top = await this.Sql("SELECT TOP 2 FQN, DateTime, Value FROM ProcessValues WHERE FQN='Line1.Flow' AND DateTime>='2026-03-28T06:00:00Z' AND DateTime<='2026-03-29T00:00:00Z'");
+            var top = await this.Get("ProcessValues?x&sql=" + Uri.EscapeDataString("SELECT TOP 2 FQN, DateTime, Value FROM ProcessValues WHERE FQN='Line1.Flow' AND DateTime>='2026-03-28T06:00:00Z' AND DateTime<='2026-03-29T00:00:00Z'"));
             Assert.Equal(new[] { 14.0, 18 }, top["value"].Select(v => (double)v["Value"]));
             Assert.Equal(new[] { "FQN", "DateTime", "Value" }, ((JObject)top["value"][0]).Properties().Select(p => p.Name));
 

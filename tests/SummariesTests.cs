@@ -32,7 +32,7 @@ namespace ElleLix.Historian.ODataV2.Tests
             Assert.Equal(new[] { 18.0, 12, 12, 18, 15, 3, 15, 2, 64, 50 }, names.Select(n => (double)halves[1][n]));
             Assert.Equal("2026-03-28T18:00:00", ((DateTime)halves[1]["MinDateTime"]).ToString("s"));
 
-            var keyed = await this.Get("AnalogSummary('Line1.Flow')?$filter=StartDateTime ge 2026-03-27T18:00:00Z and EndDateTime lt 2026-03-28T06:00:01Z&Resolution=43200000");
+            var keyed = await this.Get("AnalogSummary('Line1.Flow')?x&$filter=StartDateTime ge 2026-03-27T18:00:00Z and EndDateTime lt 2026-03-28T06:00:01Z&Resolution=43200000");
             Assert.Equal(new[] { 5.0, 10 }, new[] { "Integral", "Average" }.Select(n => (double)keyed["value"].Single()[n]));
             Assert.Equal("Line1.Flow", (string)(await this.Get("AnalogSummary('Line1.Flow')/FQN"))["value"]);
             Assert.Equal(new[] { 14.0 }, (await this.Get("AnalogSummary('Line1.Flow')/Raw?$filter=DateTime gt 2026-03-28T00:00:00Z and DateTime lt 2026-03-28T12:00:00Z"))["value"].Select(v => (double)v["Value"]));
