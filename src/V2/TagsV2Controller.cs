@@ -843,23 +843,26 @@ namespace ElleLix.Historian.ODataV2.V2
             var filterOpts = new ODataQueryOptions(opts.Context, opts.Request);
             IEnumerable<string> links = new List<string>();
             var baseUrl = GetBaseUrl() + "/Historian/v1/Tags('{0}')/" + navigationProperty + "('{1}')";
+            // The key's quotes are doubled for the key literal, which is escaped for the URL, once
+            // for every link.
+            var keyLiteral = Uri.EscapeDataString(key.Replace("'", "''"));
             switch (navigationProperty)
             {
                 case "Daily":
                     links = (await GetDaily(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
+                        string.Format(baseUrl, keyLiteral, Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Hourly":
                     links = (await GetHourly(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
+                        string.Format(baseUrl, keyLiteral, Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Minutely":
                     links = (await GetMinutely(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
+                        string.Format(baseUrl, keyLiteral, Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
                 case "Raw":
                     links = (await GetRaw(key, filterOpts)).Select(value =>
-                        string.Format(baseUrl, Uri.EscapeDataString(key.Replace("'", "''")), Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
+                        string.Format(baseUrl, keyLiteral, Uri.EscapeDataString(value.FQN.Replace("'", "''"))));
                     break;
             }
 
