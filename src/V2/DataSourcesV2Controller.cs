@@ -156,14 +156,14 @@ namespace ElleLix.Historian.ODataV2.V2
         /// The body is read synchronously with .Result before InternalPost runs, and a body that
         /// deserializes to null is passed through.
         /// </summary>
-        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.DataSourceValidator, synoFen")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.DataSourceValidator, ElleLix.Historian.ODataV2")]
         public async Task<IHttpActionResult> Post()
         {   DataSourcePostParameter dataSourceParameter = JsonConvert.DeserializeObject<DataSourcePostParameter>(Request.Content.ReadAsStringAsync().Result);
 
             return await InternalPost(dataSourceParameter);
         }
 
-        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.DataSourceValidator, synoFen")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.DataSourceValidator, ElleLix.Historian.ODataV2")]
         public async Task<IHttpActionResult> Put([FromODataUri] string key)
         {
             // The stopwatch starts only after the tenant checks, but the finally block records the

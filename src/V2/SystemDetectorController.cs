@@ -394,7 +394,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <param name="keyFqn">Fully qualified name</param>
         /// <param name="keyPropertyName">property name</param>
         /// <returns>Corresponding tag extended property</returns>
-        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, ElleLix.Historian.ODataV2")]
         public async Task<IHttpActionResult> Get([FromODataUri] string keyFqn, [FromODataUri] string keyPropertyName)
         {
             using (CancellationTokenSource cancellationSource = new CancellationTokenSource())
@@ -442,7 +442,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// Create a new tag extended property.
         /// </summary>
         /// <param name="tagExtendedProperty">The tag extended property to be created.</param>
-        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, ElleLix.Historian.ODataV2")]
         public async Task<IHttpActionResult> Post([FromBody] Entities.TagExtendedProperty tagExtendedProperty)
         {
             Stopwatch sw = new Stopwatch();
@@ -503,7 +503,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <param name="keyFqn">Tag name of the property to update.</param>
         /// <param name="keyPropertyName">Name of the property to update.</param>
         /// <param name="tagExtendedProperty">New value for updating.</param>
-        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, ElleLix.Historian.ODataV2")]
         public async Task<IHttpActionResult> Put([FromODataUri] string keyFqn, [FromODataUri] string keyPropertyName, [FromBody] Entities.TagExtendedProperty tagExtendedProperty)
         {
             Stopwatch sw = new Stopwatch();
@@ -562,7 +562,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// </summary>
         /// <param name="keyFqn">Tag name.</param>
         /// <param name="keyPropertyName">Property name to delete.</param>
-        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, aahODataV2")]
+        [ValidateModel("ElleLix.Historian.ODataV2.ModelValidators.TagExtendedPropertyValidator, ElleLix.Historian.ODataV2")]
         public async Task<IHttpActionResult> Delete([FromODataUri] string keyFqn, [FromODataUri] string keyPropertyName)
         {
             using (CancellationTokenSource cancellationSource = new CancellationTokenSource())

@@ -23,16 +23,12 @@ namespace ElleLix.Historian.OData
         }
 
         /// <summary>
-        /// Names the validator as "Namespace.Type[, Assembly]"; the type is looked for by its full
-        /// name in the loaded assemblies, whatever assembly the name gives.
+        /// Names the validator as "Namespace.Type[, Assembly]"; without an assembly the type is
+        /// looked for in this assembly.
         /// </summary>
         public ValidateModelAttribute(string validatorTypeName)
         {
-            var fullName = validatorTypeName.Split(',')[0].Trim();
-            this.validatorType = AppDomain.CurrentDomain.GetAssemblies()
-                .Select(a => a.GetType(fullName, false))
-                .FirstOrDefault(t => t != null)
-                ?? throw new TypeLoadException("Validator not found: " + validatorTypeName);
+            this.validatorType = Type.GetType(validatorTypeName, true);
         }
 
         public override void OnActionExecuting(HttpActionContext actionContext)
