@@ -1025,10 +1025,10 @@ namespace ElleLix.Historian.ODataV2
         /// <param name="nodes">Filter nodes.</param>
         /// <param name="logicalOperator">Logical operators such as and, or.</param>
         /// <param name="filters">Collection of filters.</param>
-        /// <param name="rrecursionCount">Count of recursion iterations..</param>
+        /// <param name="recursionCount">Count of recursion iterations..</param>
         public static void ParseFilters(ref ProcessValueQueryArgs queryArgs, Stack<SingleValueNode> nodes,
             BinaryOperatorKind logicalOperator,
-            out Dictionary<uint, List<ProcessFilterClause>> filters, ref int rrecursionCount)
+            out Dictionary<uint, List<ProcessFilterClause>> filters, ref int recursionCount)
         {
             // Filter nodes are split three ways: Or children go to a nested stack parsed with Or
             // semantics, And children go to a stack parsed with And semantics, and comparisons
@@ -1037,7 +1037,7 @@ namespace ElleLix.Historian.ODataV2
             var nestedGeneratedNodes = new Stack<SingleValueNode>();
             // The counter is raised on entry and lowered on exit, so it tracks current nesting
             // depth rather than total calls.
-            rrecursionCount++;
+            recursionCount++;
             filters = new Dictionary<uint, List<ProcessFilterClause>>();
 
             while (nodes.Count > 0)
@@ -1062,7 +1062,7 @@ namespace ElleLix.Historian.ODataV2
                             // An And whose subtree contains an Or is rewritten by GetNestedFilter
                             // into distributed And branches pushed onto the nested stack; only a
                             // pure And falls through to the remaining stack.
-                            if (GetNestedFilter(binaryNode, nestedGeneratedNodes, ref rrecursionCount))
+                            if (GetNestedFilter(binaryNode, nestedGeneratedNodes, ref recursionCount))
                             {
                                 break;
                             }
@@ -1081,7 +1081,7 @@ namespace ElleLix.Historian.ODataV2
                 {
                     // A not is rewritten into an equivalent node with the negation pushed down,
                     // then re-queued so it is parsed like any other node.
-                    nodes.Push(ExpandUnaryOperator(node, ref rrecursionCount));
+                    nodes.Push(ExpandUnaryOperator(node, ref recursionCount));
                 }
 
                 Dictionary<uint, List<ProcessFilterClause>> andFilters = null;
@@ -1092,13 +1092,13 @@ namespace ElleLix.Historian.ODataV2
                 if (remainingNodes.Count > 0)
                 {
                     ParseFilters(ref queryArgs, remainingNodes, BinaryOperatorKind.And, out andFilters,
-                        ref rrecursionCount);
+                        ref recursionCount);
                 }
 
                 if (nestedGeneratedNodes.Count > 0)
                 {
                     ParseFilters(ref queryArgs, nestedGeneratedNodes, BinaryOperatorKind.Or, out orFilters,
-                        ref rrecursionCount);
+                        ref recursionCount);
                 }
 
                 // CombineFilters gets null dictionaries when no nested parse ran in this iteration
@@ -1106,7 +1106,7 @@ namespace ElleLix.Historian.ODataV2
                 CombineFilters(logicalOperator, filters, andFilters, orFilters);
             }
 
-            rrecursionCount--;
+            recursionCount--;
         }
 
         /// <summary>
@@ -1156,7 +1156,7 @@ namespace ElleLix.Historian.ODataV2
             var isSqlQuery = false;
             var isSqlTop = false;
 
-            var top = 0;
+            var recursionCount = 0;
             var queryParam = new HistorianQueryParameter {RetrievalMode = "BestFit"};
             var queryArgs = new ProcessValueQueryArgs
             {
@@ -1213,8 +1213,8 @@ namespace ElleLix.Historian.ODataV2
             {
                 // Reset before parsing because the counter is shared as the recursion depth passed
                 // by reference.
-                top = 0;
-                if (!BuildQueryAsync(filterOptions.FilterClause.Expression, ref queryArgs, ref top))
+                recursionCount = 0;
+                if (!BuildQueryArgs(filterOptions.FilterClause.Expression, ref queryArgs, ref recursionCount))
                 {
                     message.Content = new StringContent(filterMissingMessage);
                     throw new HttpResponseException(message);
@@ -1379,7 +1379,7 @@ namespace ElleLix.Historian.ODataV2
         ///     ProcessValueQueryParameter value after parsing and processing filter encoded as well as sql query encoded
         ///     OpcUa nodes
         /// </returns>
-        internal static bool BuildQueryAsync(SingleValueNode filterNode, ref ProcessValueQueryArgs queryArgs,
+        internal static bool BuildQueryArgs(SingleValueNode filterNode, ref ProcessValueQueryArgs queryArgs,
             ref int recursionCount)
         {
             var nodes = new Stack<SingleValueNode>();
