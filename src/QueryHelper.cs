@@ -38,7 +38,7 @@ namespace ElleLix.Historian.ODataV2
         const string nameKeyWord = "Name";
         const string keywordsKeyWord = "Keywords";
         const string eventTimeTag = "DateTime";
-        const string retrievalMode = "Cyclic";
+        const string defaultRetrievalMode = "Cyclic";
         const string defaultVersion = "Latest";
         const string queryExpressionMessage = "Invalid query: Missing query expression";
         const string filterMissingMessage = "Valid Filter Clause is not provided";
@@ -285,8 +285,8 @@ namespace ElleLix.Historian.ODataV2
                         case BinaryOperatorKind.GreaterThan:
                             // Which bound is set depends on the property named, not on the
                             // operator: "EndDateTime gt x" still sets the end.
-                            var startTimeKeyword = GetPropertyName(binaryNode.Left).ToUpperInvariant();
-                            switch (startTimeKeyword)
+                            var lowerBoundProperty = GetPropertyName(binaryNode.Left).ToUpperInvariant();
+                            switch (lowerBoundProperty)
                             {
                                 case startTimeKeyWord:
                                     QueryTimeHelper.UpdateStartDateTime(query,
@@ -301,8 +301,8 @@ namespace ElleLix.Historian.ODataV2
                             break;
                         case BinaryOperatorKind.LessThanOrEqual:
                         case BinaryOperatorKind.LessThan:
-                            var endTimeKeyword = GetPropertyName(binaryNode.Left).ToUpperInvariant();
-                            switch (endTimeKeyword)
+                            var upperBoundProperty = GetPropertyName(binaryNode.Left).ToUpperInvariant();
+                            switch (upperBoundProperty)
                             {
                                 case startTimeKeyWord:
                                     QueryTimeHelper.UpdateStartDateTime(query,
@@ -419,7 +419,7 @@ namespace ElleLix.Historian.ODataV2
         {
             var query = new SummaryQueryParameter
             {
-                RetrievalMode = retrievalMode,
+                RetrievalMode = defaultRetrievalMode,
                 Version = defaultVersion
             };
 
@@ -954,23 +954,23 @@ namespace ElleLix.Historian.ODataV2
             // Returns default(T) when the node is neither a constant nor a converted constant:
             // null for strings, MinValue for dates. A constant of another type throws
             // InvalidCastException.
-            var t = default(T);
+            var value = default(T);
 
             if (node is ConvertNode)
             {
                 var convertNode = node as ConvertNode;
                 if (convertNode.Source is ConstantNode)
                 {
-                    t = (T) (convertNode.Source as ConstantNode).Value;
+                    value = (T) (convertNode.Source as ConstantNode).Value;
                 }
             }
 
             if (node is ConstantNode)
             {
-                t = (T) (node as ConstantNode).Value;
+                value = (T) (node as ConstantNode).Value;
             }
 
-            return t;
+            return value;
         }
 
         public static bool GetFilterNodes(Stack<SingleValueNode> inputNodes, Stack<SingleValueNode> remainingNodes,
@@ -1149,9 +1149,9 @@ namespace ElleLix.Historian.ODataV2
         /// </summary>
         /// <param name="request">Value of request</param>
         /// <param name="queryOptions">Value of ODataQueryOptions</param>
-        /// <param name="rfilterOptions">Out Filter Query Option object which is used for querying the tags</param>
+        /// <param name="effectiveFilterOptions">Out Filter Query Option object which is used for querying the tags</param>
         /// <returns>HistorianQueryParameter returned after processing $filter from ODataQueryOptions</returns>
-        public static HistorianQueryParameter BuildFilterFromSQL(HttpRequestMessage request, ODataQueryOptions queryOptions, ref FilterQueryOption rfilterOptions)
+        public static HistorianQueryParameter BuildFilterFromSQL(HttpRequestMessage request, ODataQueryOptions queryOptions, ref FilterQueryOption effectiveFilterOptions)
         {
             var isSqlQuery = false;
             var isSqlTop = false;
@@ -1221,7 +1221,7 @@ namespace ElleLix.Historian.ODataV2
                 }
                 // The effective filter, whether from $filter or rebuilt from SQL, is handed back
                 // so the caller queries tags with it.
-                rfilterOptions = filterOptions;
+                effectiveFilterOptions = filterOptions;
             }
             else
             {
@@ -1256,11 +1256,11 @@ namespace ElleLix.Historian.ODataV2
                 {
                     Query = request.RequestUri.Query + "&$top="
                 };
-                var ParsedQuery = HttpUtility.ParseQueryString(uriBuilder.Query);
-                ParsedQuery.Set("$top", sqlTop.ToString());
+                var parsedQuery = HttpUtility.ParseQueryString(uriBuilder.Query);
+                parsedQuery.Set("$top", sqlTop.ToString());
                 // Unescaping keeps the rebuilt query in plain form instead of the encoded form
                 // ToString produces.
-                uriBuilder.Query = Uri.UnescapeDataString(ParsedQuery.ToString());
+                uriBuilder.Query = Uri.UnescapeDataString(parsedQuery.ToString());
                 request.RequestUri = uriBuilder.Uri;
                 queryArgs.ProcessValueCount = defaultProcessPvCount;
             }
@@ -1289,8 +1289,8 @@ namespace ElleLix.Historian.ODataV2
                 var response = NewsHelper.SuccessQueryResponse;
 
                 var queryParams = HttpUtility.ParseQueryString(request.RequestUri.Query);
-                var StartTimeFlag = false;
-                var EndTimeFlag = false;
+                var startTimeFlag = false;
+                var endTimeFlag = false;
 
                 // A bare value with no key such as "?abc" yields a null key, which is refused.
                 if (queryParams.AllKeys.Where(key => string.IsNullOrEmpty(key)).Any())
@@ -1306,7 +1306,7 @@ namespace ElleLix.Historian.ODataV2
                     switch (uKey)
                     {
                         case "STARTDATETIME":
-                            StartTimeFlag = true;
+                            startTimeFlag = true;
                             if (DateTimeOffset.TryParse(queryParams[key], out var outputStartDateTime))
                                 query.StartDateTime = outputStartDateTime;
                             else
@@ -1316,7 +1316,7 @@ namespace ElleLix.Historian.ODataV2
                             break;
 
                         case "ENDDATETIME":
-                            EndTimeFlag = true;
+                            endTimeFlag = true;
                             if (DateTimeOffset.TryParse(queryParams[key], out var outputEndDateTime))
                                 query.EndDateTime = outputEndDateTime;
                             else
@@ -1332,12 +1332,12 @@ namespace ElleLix.Historian.ODataV2
                     }
                 }
 
-                if (!EndTimeFlag)
+                if (!endTimeFlag)
                 {
                     query.EndDateTime = DateTimeOffset.UtcNow;
                 }
 
-                if (!StartTimeFlag)
+                if (!startTimeFlag)
                 {
                     // Without a start, the window is the three days before the end.
                     query.StartDateTime = query.EndDateTime.AddDays(-3);
@@ -1546,23 +1546,23 @@ namespace ElleLix.Historian.ODataV2
         ///     Parse SQL Statement encoded in the QueryParameter
         /// </summary>
         /// <param name="message">Value of HttpResponseMessage which is to be returned in case of erroneous behaviour</param>
-        /// <param name="queryParms">Value of NameValueCollection for the SQL statement</param>
+        /// <param name="queryParams">Value of NameValueCollection for the SQL statement</param>
         /// <param name="key">Value of name of the column in SQL Select statement</param>
         /// <param name="isSqlTop">Determines whether erroneous behaviour</param>
         /// <param name="queryParam">Value of HistorianQueryParameter which gets updated</param>
-        /// <param name="filterstring">Value of resultant Filter string which was encoded in TSQL</param>
-        /// <param name="selectstring">Value of resultant Filter string which was encoded in SQL select statement</param>
+        /// <param name="filterString">Value of resultant Filter string which was encoded in TSQL</param>
+        /// <param name="selectString">Value of resultant Filter string which was encoded in SQL select statement</param>
         /// <param name="top">Value of resultant top count</param>
         /// <returns></returns>
-        private static bool ParseSQLStatement(HttpResponseMessage message, NameValueCollection queryParms, string key,
-            ref bool isSqlTop, ref HistorianQueryParameter queryParam, out string filterstring,
-            out string selectstring, out uint top)
+        private static bool ParseSQLStatement(HttpResponseMessage message, NameValueCollection queryParams, string key,
+            ref bool isSqlTop, ref HistorianQueryParameter queryParam, out string filterString,
+            out string selectString, out uint top)
         {
             // The parser is built with quoted identifiers on.
             var parser = new TSql100Parser(true);
-            var rdr = new System.IO.StringReader(queryParms[key]);
+            var reader = new System.IO.StringReader(queryParams[key]);
             IList<ParseError> parseErrors;
-            var script = parser.Parse(rdr, out parseErrors) as TSqlScript;
+            var script = parser.Parse(reader, out parseErrors) as TSqlScript;
             // Any syntax error stops the request before the statement is examined.
             if (parseErrors.Count > 0)
             {
@@ -1575,8 +1575,8 @@ namespace ElleLix.Historian.ODataV2
                 // Only the first statement of the first batch is read, and it must be a SELECT;
                 // anything else ends in a cast or null error reported below.
                 var expression = (script.Batches[0].Statements[0] as SelectStatement).QueryExpression;
-                selectstring = SQLParser.ProcessSQLColumns(expression);
-                filterstring = string.Empty;
+                selectString = SQLParser.ProcessSQLColumns(expression);
+                filterString = string.Empty;
                 if ((expression as QuerySpecification).WhereClause != null)
                 {
                     // The WHERE condition is a boolean expression: one comparison, or an and/or
@@ -1584,13 +1584,13 @@ namespace ElleLix.Historian.ODataV2
                     var binaryExpression =
                         (BooleanExpression) (expression as QuerySpecification).WhereClause.SearchCondition;
 
-                    filterstring = ElleLix.Historian.OData.QueryHelper.ProcessSQLBinaryExpressionV2(binaryExpression, ref queryParam);
+                    filterString = ElleLix.Historian.OData.QueryHelper.ProcessSQLBinaryExpressionV2(binaryExpression, ref queryParam);
 
                     ElleLix.Historian.OData.QueryHelper.CheckQualityRule(queryParam);
 
                     ElleLix.Historian.OData.QueryHelper.CheckDataVersionRule(queryParam);
                     // Processing the expression can leave a dangling "and", which is trimmed here.
-                    filterstring = ElleLix.Historian.OData.QueryHelper.TrimAndOperator(filterstring);
+                    filterString = ElleLix.Historian.OData.QueryHelper.TrimAndOperator(filterString);
                 }
 
                 top = ElleLix.Historian.OData.QueryHelper.ProcessSQLTop(expression, ref isSqlTop);
