@@ -63,7 +63,7 @@ namespace ElleLix.Historian.ODataV2
             {
                 // $top above 5000 is silently clamped, not rejected. Example: $top=8000 gives
                 // 5000, $top=0 or a negative value fails.
-                var top = (opts?.Top != null && opts.Top.Value <= 5000) ? opts.Top.Value : 5000;
+                var top = (opts?.Top != null && opts.Top.Value <= topLimit) ? opts.Top.Value : topLimit;
                 if (top <= 0)
                 {
                     // The thrown exception only routes into the catch, which turns every failure
@@ -883,13 +883,7 @@ namespace ElleLix.Historian.ODataV2
 
             try
             {
-                var newSkipToken = JsonConvert.DeserializeObject<CommentQueryParameter>(skipToken);
-                if (newSkipToken is null)
-                {
-                    return null;
-                }
-
-                return newSkipToken;
+                return JsonConvert.DeserializeObject<CommentQueryParameter>(skipToken);
             }
             catch (Exception ex)
             {
@@ -906,13 +900,7 @@ namespace ElleLix.Historian.ODataV2
 
             try
             {
-                var newSkipToken = JsonConvert.DeserializeObject<ContentQueryParameter>(skipToken);
-                if (newSkipToken is null)
-                {
-                    return null;
-                }
-
-                return newSkipToken;
+                return JsonConvert.DeserializeObject<ContentQueryParameter>(skipToken);
             }
             catch (Exception ex)
             {
@@ -929,13 +917,7 @@ namespace ElleLix.Historian.ODataV2
 
             try
             {
-                var newSkipToken = JsonConvert.DeserializeObject<NewsQueryParameter>(skipToken);
-                if (newSkipToken is null)
-                {
-                    return null;
-                }
-
-                return newSkipToken;
+                return JsonConvert.DeserializeObject<NewsQueryParameter>(skipToken);
             }
             catch (Exception ex)
             {
@@ -1231,9 +1213,8 @@ namespace ElleLix.Historian.ODataV2
             }
 
             ProcessSkip(message, queryArgs, queryOptions);
-            uint sqlSkipToken = 0;
             CheckSkipToken(message, queryArgs, queryOptions, ref isSqlQuery, out var isSkipToken,
-                out var eventContinuationTime, out var eventContinuationId, out sqlSkipToken);
+                out var eventContinuationTime, out var eventContinuationId, out var sqlSkipToken);
             // A SQL continuation page takes its size from the token, replacing the SQL top.
             if (isSkipToken && isSqlQuery)
             {
@@ -1392,9 +1373,8 @@ namespace ElleLix.Historian.ODataV2
         internal static SingleValueNode ExpandUnaryOperator(SingleValueNode node, ref int recursionCount)
         {
             var nodes = new Stack<SingleValueNode>();
-            var filterNodes = new Stack<SingleValueNode>();
             nodes.Push(node);
-            GetNegationNodes(nodes, false, BinaryOperatorKind.Or, out filterNodes, ref recursionCount);
+            GetNegationNodes(nodes, false, BinaryOperatorKind.Or, out var filterNodes, ref recursionCount);
 
             // Assumes the negation pass left at least one node; an operand that yields no node
             // makes Pop throw.
@@ -1581,8 +1561,7 @@ namespace ElleLix.Historian.ODataV2
                 {
                     // The WHERE condition is a boolean expression: one comparison, or an and/or
                     // of them.
-                    var binaryExpression =
-                        (BooleanExpression) (expression as QuerySpecification).WhereClause.SearchCondition;
+                    var binaryExpression = (expression as QuerySpecification).WhereClause.SearchCondition;
 
                     filterString = ElleLix.Historian.OData.QueryHelper.ProcessSQLBinaryExpressionV2(binaryExpression, ref queryParam);
 
