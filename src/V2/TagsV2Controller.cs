@@ -902,7 +902,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // StartTime and EndTime are read through .Value, so a query with a time zone must
                 // also carry both bounds by this point.
-                if (isDstEnabled && localTimeZone.IsDstTransaction(query.StartTime.Value.DateTime,
+                if (isDstEnabled && localTimeZone.IsDstTransition(query.StartTime.Value.DateTime,
                         query.EndTime.Value.DateTime))
                 {
                     return true;

@@ -40,7 +40,7 @@ namespace ElleLix.Historian.OData
         /// <summary>
         /// Tells whether the zone's offset changes between the two UTC times.
         /// </summary>
-        public bool IsDstTransaction(DateTime startTime, DateTime endTime)
+        public bool IsDstTransition(DateTime startTime, DateTime endTime)
         {
             return this.Transitions(AsUtc(startTime), AsUtc(endTime)).Any();
         }
