@@ -1899,7 +1899,7 @@ namespace ElleLix.Historian.ODataV2
                     break;
                 case BinaryOperatorKind.LessThanOrEqual:
                     result = BinaryOperatorKind.GreaterThan;
-                    // Lessons mapped per comparison: "<=" negates to ">", ">=" to "<", ">" to "<="
+                    // Negations mapped per comparison: "<=" negates to ">", ">=" to "<", ">" to "<="
                     // and "<" to ">=". Any kind not listed falls back to Or, so negating an
                     // unsupported operator silently becomes Or.
                     break;

@@ -207,8 +207,8 @@ namespace ElleLix.Historian.ODataV2.Helpers
             else if (right is ConstantNode)
             {
                 var rightValue = ((ConstantNode)right).Value?.ToString().ToLowerInvariant() ?? "null";
-                var opereatorStr = GetOperatorStringFromOperatorKind(inputNode.OperatorKind);
-                result = result + " " + opereatorStr + " " + (((ConstantNode)right).Value is bool ? rightValue : "'" + rightValue.EscapeSearchValue() + "'");
+                var operatorStr = GetOperatorStringFromOperatorKind(inputNode.OperatorKind);
+                result = result + " " + operatorStr + " " + (((ConstantNode)right).Value is bool ? rightValue : "'" + rightValue.EscapeSearchValue() + "'");
 
             }
 
