@@ -38,7 +38,7 @@ namespace ElleLix.Historian.ODataV2
         const string nameKeyWord = "Name";
         const string keywordsKeyWord = "Keywords";
         const string eventTimeTag = "DateTime";
-        const string retrievalMode = "Cyclic";
+        const string defaultRetrievalMode = "Cyclic";
         const string defaultVersion = "Latest";
         const string queryExpressionMessage = "Invalid query: Missing query expression";
         const string filterMissingMessage = "Valid Filter Clause is not provided";
@@ -63,7 +63,7 @@ namespace ElleLix.Historian.ODataV2
             {
                 // $top above 5000 is silently clamped, not rejected. Example: $top=8000 gives
                 // 5000, $top=0 or a negative value fails.
-                var top = (opts?.Top != null && opts.Top.Value <= 5000) ? opts.Top.Value : 5000;
+                var top = (opts?.Top != null && opts.Top.Value <= topLimit) ? opts.Top.Value : topLimit;
                 if (top <= 0)
                 {
                     // The thrown exception only routes into the catch, which turns every failure
@@ -285,8 +285,8 @@ namespace ElleLix.Historian.ODataV2
                         case BinaryOperatorKind.GreaterThan:
                             // Which bound is set depends on the property named, not on the
                             // operator: "EndDateTime gt x" still sets the end.
-                            var startTimeKeyword = GetPropertyName(binaryNode.Left).ToUpperInvariant();
-                            switch (startTimeKeyword)
+                            var lowerBoundProperty = GetPropertyName(binaryNode.Left).ToUpperInvariant();
+                            switch (lowerBoundProperty)
                             {
                                 case startTimeKeyWord:
                                     QueryTimeHelper.UpdateStartDateTime(query,
@@ -301,8 +301,8 @@ namespace ElleLix.Historian.ODataV2
                             break;
                         case BinaryOperatorKind.LessThanOrEqual:
                         case BinaryOperatorKind.LessThan:
-                            var endTimeKeyword = GetPropertyName(binaryNode.Left).ToUpperInvariant();
-                            switch (endTimeKeyword)
+                            var upperBoundProperty = GetPropertyName(binaryNode.Left).ToUpperInvariant();
+                            switch (upperBoundProperty)
                             {
                                 case startTimeKeyWord:
                                     QueryTimeHelper.UpdateStartDateTime(query,
@@ -419,7 +419,7 @@ namespace ElleLix.Historian.ODataV2
         {
             var query = new SummaryQueryParameter
             {
-                RetrievalMode = retrievalMode,
+                RetrievalMode = defaultRetrievalMode,
                 Version = defaultVersion
             };
 
@@ -883,13 +883,7 @@ namespace ElleLix.Historian.ODataV2
 
             try
             {
-                var newSkipToken = JsonConvert.DeserializeObject<CommentQueryParameter>(skipToken);
-                if (newSkipToken is null)
-                {
-                    return null;
-                }
-
-                return newSkipToken;
+                return JsonConvert.DeserializeObject<CommentQueryParameter>(skipToken);
             }
             catch (Exception ex)
             {
@@ -906,13 +900,7 @@ namespace ElleLix.Historian.ODataV2
 
             try
             {
-                var newSkipToken = JsonConvert.DeserializeObject<ContentQueryParameter>(skipToken);
-                if (newSkipToken is null)
-                {
-                    return null;
-                }
-
-                return newSkipToken;
+                return JsonConvert.DeserializeObject<ContentQueryParameter>(skipToken);
             }
             catch (Exception ex)
             {
@@ -929,13 +917,7 @@ namespace ElleLix.Historian.ODataV2
 
             try
             {
-                var newSkipToken = JsonConvert.DeserializeObject<NewsQueryParameter>(skipToken);
-                if (newSkipToken is null)
-                {
-                    return null;
-                }
-
-                return newSkipToken;
+                return JsonConvert.DeserializeObject<NewsQueryParameter>(skipToken);
             }
             catch (Exception ex)
             {
@@ -954,23 +936,23 @@ namespace ElleLix.Historian.ODataV2
             // Returns default(T) when the node is neither a constant nor a converted constant:
             // null for strings, MinValue for dates. A constant of another type throws
             // InvalidCastException.
-            var t = default(T);
+            var value = default(T);
 
             if (node is ConvertNode)
             {
                 var convertNode = node as ConvertNode;
                 if (convertNode.Source is ConstantNode)
                 {
-                    t = (T) (convertNode.Source as ConstantNode).Value;
+                    value = (T) (convertNode.Source as ConstantNode).Value;
                 }
             }
 
             if (node is ConstantNode)
             {
-                t = (T) (node as ConstantNode).Value;
+                value = (T) (node as ConstantNode).Value;
             }
 
-            return t;
+            return value;
         }
 
         public static bool GetFilterNodes(Stack<SingleValueNode> inputNodes, Stack<SingleValueNode> remainingNodes,
@@ -1025,10 +1007,10 @@ namespace ElleLix.Historian.ODataV2
         /// <param name="nodes">Filter nodes.</param>
         /// <param name="logicalOperator">Logical operators such as and, or.</param>
         /// <param name="filters">Collection of filters.</param>
-        /// <param name="rrecursionCount">Count of recursion iterations..</param>
+        /// <param name="recursionCount">Count of recursion iterations..</param>
         public static void ParseFilters(ref ProcessValueQueryArgs queryArgs, Stack<SingleValueNode> nodes,
             BinaryOperatorKind logicalOperator,
-            out Dictionary<uint, List<ProcessFilterClause>> filters, ref int rrecursionCount)
+            out Dictionary<uint, List<ProcessFilterClause>> filters, ref int recursionCount)
         {
             // Filter nodes are split three ways: Or children go to a nested stack parsed with Or
             // semantics, And children go to a stack parsed with And semantics, and comparisons
@@ -1037,7 +1019,7 @@ namespace ElleLix.Historian.ODataV2
             var nestedGeneratedNodes = new Stack<SingleValueNode>();
             // The counter is raised on entry and lowered on exit, so it tracks current nesting
             // depth rather than total calls.
-            rrecursionCount++;
+            recursionCount++;
             filters = new Dictionary<uint, List<ProcessFilterClause>>();
 
             while (nodes.Count > 0)
@@ -1062,7 +1044,7 @@ namespace ElleLix.Historian.ODataV2
                             // An And whose subtree contains an Or is rewritten by GetNestedFilter
                             // into distributed And branches pushed onto the nested stack; only a
                             // pure And falls through to the remaining stack.
-                            if (GetNestedFilter(binaryNode, nestedGeneratedNodes, ref rrecursionCount))
+                            if (GetNestedFilter(binaryNode, nestedGeneratedNodes, ref recursionCount))
                             {
                                 break;
                             }
@@ -1081,7 +1063,7 @@ namespace ElleLix.Historian.ODataV2
                 {
                     // A not is rewritten into an equivalent node with the negation pushed down,
                     // then re-queued so it is parsed like any other node.
-                    nodes.Push(ExpandUnaryOperator(node, ref rrecursionCount));
+                    nodes.Push(ExpandUnaryOperator(node, ref recursionCount));
                 }
 
                 Dictionary<uint, List<ProcessFilterClause>> andFilters = null;
@@ -1092,13 +1074,13 @@ namespace ElleLix.Historian.ODataV2
                 if (remainingNodes.Count > 0)
                 {
                     ParseFilters(ref queryArgs, remainingNodes, BinaryOperatorKind.And, out andFilters,
-                        ref rrecursionCount);
+                        ref recursionCount);
                 }
 
                 if (nestedGeneratedNodes.Count > 0)
                 {
                     ParseFilters(ref queryArgs, nestedGeneratedNodes, BinaryOperatorKind.Or, out orFilters,
-                        ref rrecursionCount);
+                        ref recursionCount);
                 }
 
                 // CombineFilters gets null dictionaries when no nested parse ran in this iteration
@@ -1106,7 +1088,7 @@ namespace ElleLix.Historian.ODataV2
                 CombineFilters(logicalOperator, filters, andFilters, orFilters);
             }
 
-            rrecursionCount--;
+            recursionCount--;
         }
 
         /// <summary>
@@ -1149,14 +1131,14 @@ namespace ElleLix.Historian.ODataV2
         /// </summary>
         /// <param name="request">Value of request</param>
         /// <param name="queryOptions">Value of ODataQueryOptions</param>
-        /// <param name="rfilterOptions">Out Filter Query Option object which is used for querying the tags</param>
+        /// <param name="effectiveFilterOptions">Out Filter Query Option object which is used for querying the tags</param>
         /// <returns>HistorianQueryParameter returned after processing $filter from ODataQueryOptions</returns>
-        public static HistorianQueryParameter BuildFilterFromSQL(HttpRequestMessage request, ODataQueryOptions queryOptions, ref FilterQueryOption rfilterOptions)
+        public static HistorianQueryParameter BuildFilterFromSQL(HttpRequestMessage request, ODataQueryOptions queryOptions, ref FilterQueryOption effectiveFilterOptions)
         {
             var isSqlQuery = false;
             var isSqlTop = false;
 
-            var top = 0;
+            var recursionCount = 0;
             var queryParam = new HistorianQueryParameter {RetrievalMode = "BestFit"};
             var queryArgs = new ProcessValueQueryArgs
             {
@@ -1213,15 +1195,15 @@ namespace ElleLix.Historian.ODataV2
             {
                 // Reset before parsing because the counter is shared as the recursion depth passed
                 // by reference.
-                top = 0;
-                if (!BuildQueryAsync(filterOptions.FilterClause.Expression, ref queryArgs, ref top))
+                recursionCount = 0;
+                if (!BuildQueryArgs(filterOptions.FilterClause.Expression, ref queryArgs, ref recursionCount))
                 {
                     message.Content = new StringContent(filterMissingMessage);
                     throw new HttpResponseException(message);
                 }
                 // The effective filter, whether from $filter or rebuilt from SQL, is handed back
                 // so the caller queries tags with it.
-                rfilterOptions = filterOptions;
+                effectiveFilterOptions = filterOptions;
             }
             else
             {
@@ -1231,9 +1213,8 @@ namespace ElleLix.Historian.ODataV2
             }
 
             ProcessSkip(message, queryArgs, queryOptions);
-            uint sqlSkipToken = 0;
             CheckSkipToken(message, queryArgs, queryOptions, ref isSqlQuery, out var isSkipToken,
-                out var eventContinuationTime, out var eventContinuationId, out sqlSkipToken);
+                out var eventContinuationTime, out var eventContinuationId, out var sqlSkipToken);
             // A SQL continuation page takes its size from the token, replacing the SQL top.
             if (isSkipToken && isSqlQuery)
             {
@@ -1256,11 +1237,11 @@ namespace ElleLix.Historian.ODataV2
                 {
                     Query = request.RequestUri.Query + "&$top="
                 };
-                var ParsedQuery = HttpUtility.ParseQueryString(uriBuilder.Query);
-                ParsedQuery.Set("$top", sqlTop.ToString());
+                var parsedQuery = HttpUtility.ParseQueryString(uriBuilder.Query);
+                parsedQuery.Set("$top", sqlTop.ToString());
                 // Unescaping keeps the rebuilt query in plain form instead of the encoded form
                 // ToString produces.
-                uriBuilder.Query = Uri.UnescapeDataString(ParsedQuery.ToString());
+                uriBuilder.Query = Uri.UnescapeDataString(parsedQuery.ToString());
                 request.RequestUri = uriBuilder.Uri;
                 queryArgs.ProcessValueCount = defaultProcessPvCount;
             }
@@ -1289,8 +1270,8 @@ namespace ElleLix.Historian.ODataV2
                 var response = NewsHelper.SuccessQueryResponse;
 
                 var queryParams = HttpUtility.ParseQueryString(request.RequestUri.Query);
-                var StartTimeFlag = false;
-                var EndTimeFlag = false;
+                var startTimeFlag = false;
+                var endTimeFlag = false;
 
                 // A bare value with no key such as "?abc" yields a null key, which is refused.
                 if (queryParams.AllKeys.Where(key => string.IsNullOrEmpty(key)).Any())
@@ -1306,7 +1287,7 @@ namespace ElleLix.Historian.ODataV2
                     switch (uKey)
                     {
                         case "STARTDATETIME":
-                            StartTimeFlag = true;
+                            startTimeFlag = true;
                             if (DateTimeOffset.TryParse(queryParams[key], out var outputStartDateTime))
                                 query.StartDateTime = outputStartDateTime;
                             else
@@ -1316,7 +1297,7 @@ namespace ElleLix.Historian.ODataV2
                             break;
 
                         case "ENDDATETIME":
-                            EndTimeFlag = true;
+                            endTimeFlag = true;
                             if (DateTimeOffset.TryParse(queryParams[key], out var outputEndDateTime))
                                 query.EndDateTime = outputEndDateTime;
                             else
@@ -1332,12 +1313,12 @@ namespace ElleLix.Historian.ODataV2
                     }
                 }
 
-                if (!EndTimeFlag)
+                if (!endTimeFlag)
                 {
                     query.EndDateTime = DateTimeOffset.UtcNow;
                 }
 
-                if (!StartTimeFlag)
+                if (!startTimeFlag)
                 {
                     // Without a start, the window is the three days before the end.
                     query.StartDateTime = query.EndDateTime.AddDays(-3);
@@ -1379,7 +1360,7 @@ namespace ElleLix.Historian.ODataV2
         ///     ProcessValueQueryParameter value after parsing and processing filter encoded as well as sql query encoded
         ///     OpcUa nodes
         /// </returns>
-        internal static bool BuildQueryAsync(SingleValueNode filterNode, ref ProcessValueQueryArgs queryArgs,
+        internal static bool BuildQueryArgs(SingleValueNode filterNode, ref ProcessValueQueryArgs queryArgs,
             ref int recursionCount)
         {
             var nodes = new Stack<SingleValueNode>();
@@ -1392,9 +1373,8 @@ namespace ElleLix.Historian.ODataV2
         internal static SingleValueNode ExpandUnaryOperator(SingleValueNode node, ref int recursionCount)
         {
             var nodes = new Stack<SingleValueNode>();
-            var filterNodes = new Stack<SingleValueNode>();
             nodes.Push(node);
-            GetNegationNodes(nodes, false, BinaryOperatorKind.Or, out filterNodes, ref recursionCount);
+            GetNegationNodes(nodes, false, BinaryOperatorKind.Or, out var filterNodes, ref recursionCount);
 
             // Assumes the negation pass left at least one node; an operand that yields no node
             // makes Pop throw.
@@ -1546,23 +1526,23 @@ namespace ElleLix.Historian.ODataV2
         ///     Parse SQL Statement encoded in the QueryParameter
         /// </summary>
         /// <param name="message">Value of HttpResponseMessage which is to be returned in case of erroneous behaviour</param>
-        /// <param name="queryParms">Value of NameValueCollection for the SQL statement</param>
+        /// <param name="queryParams">Value of NameValueCollection for the SQL statement</param>
         /// <param name="key">Value of name of the column in SQL Select statement</param>
         /// <param name="isSqlTop">Determines whether erroneous behaviour</param>
         /// <param name="queryParam">Value of HistorianQueryParameter which gets updated</param>
-        /// <param name="filterstring">Value of resultant Filter string which was encoded in TSQL</param>
-        /// <param name="selectstring">Value of resultant Filter string which was encoded in SQL select statement</param>
+        /// <param name="filterString">Value of resultant Filter string which was encoded in TSQL</param>
+        /// <param name="selectString">Value of resultant Filter string which was encoded in SQL select statement</param>
         /// <param name="top">Value of resultant top count</param>
         /// <returns></returns>
-        private static bool ParseSQLStatement(HttpResponseMessage message, NameValueCollection queryParms, string key,
-            ref bool isSqlTop, ref HistorianQueryParameter queryParam, out string filterstring,
-            out string selectstring, out uint top)
+        private static bool ParseSQLStatement(HttpResponseMessage message, NameValueCollection queryParams, string key,
+            ref bool isSqlTop, ref HistorianQueryParameter queryParam, out string filterString,
+            out string selectString, out uint top)
         {
             // The parser is built with quoted identifiers on.
             var parser = new TSql100Parser(true);
-            var rdr = new System.IO.StringReader(queryParms[key]);
+            var reader = new System.IO.StringReader(queryParams[key]);
             IList<ParseError> parseErrors;
-            var script = parser.Parse(rdr, out parseErrors) as TSqlScript;
+            var script = parser.Parse(reader, out parseErrors) as TSqlScript;
             // Any syntax error stops the request before the statement is examined.
             if (parseErrors.Count > 0)
             {
@@ -1575,22 +1555,21 @@ namespace ElleLix.Historian.ODataV2
                 // Only the first statement of the first batch is read, and it must be a SELECT;
                 // anything else ends in a cast or null error reported below.
                 var expression = (script.Batches[0].Statements[0] as SelectStatement).QueryExpression;
-                selectstring = SQLParser.ProcessSQLColumns(expression);
-                filterstring = string.Empty;
+                selectString = SQLParser.ProcessSQLColumns(expression);
+                filterString = string.Empty;
                 if ((expression as QuerySpecification).WhereClause != null)
                 {
                     // The WHERE condition is a boolean expression: one comparison, or an and/or
                     // of them.
-                    var binaryExpression =
-                        (BooleanExpression) (expression as QuerySpecification).WhereClause.SearchCondition;
+                    var binaryExpression = (expression as QuerySpecification).WhereClause.SearchCondition;
 
-                    filterstring = ElleLix.Historian.OData.QueryHelper.ProcessSQLBinaryExpressionV2(binaryExpression, ref queryParam);
+                    filterString = ElleLix.Historian.OData.QueryHelper.ProcessSQLBinaryExpressionV2(binaryExpression, ref queryParam);
 
                     ElleLix.Historian.OData.QueryHelper.CheckQualityRule(queryParam);
 
                     ElleLix.Historian.OData.QueryHelper.CheckDataVersionRule(queryParam);
                     // Processing the expression can leave a dangling "and", which is trimmed here.
-                    filterstring = ElleLix.Historian.OData.QueryHelper.TrimAndOperator(filterstring);
+                    filterString = ElleLix.Historian.OData.QueryHelper.TrimAndOperator(filterString);
                 }
 
                 top = ElleLix.Historian.OData.QueryHelper.ProcessSQLTop(expression, ref isSqlTop);
@@ -1920,7 +1899,7 @@ namespace ElleLix.Historian.ODataV2
                     break;
                 case BinaryOperatorKind.LessThanOrEqual:
                     result = BinaryOperatorKind.GreaterThan;
-                    // Lessons mapped per comparison: "<=" negates to ">", ">=" to "<", ">" to "<="
+                    // Negations mapped per comparison: "<=" negates to ">", ">=" to "<", ">" to "<="
                     // and "<" to ">=". Any kind not listed falls back to Or, so negating an
                     // unsupported operator silently becomes Or.
                     break;
