@@ -38,7 +38,7 @@ namespace ElleLix.Historian.ODataV2 {
     /// </summary>
     protected ODataControllerBase() {
       if (repositoryFactory is null || taskFactory is null) {
-        throw new Exception("Controller not initialized, please call Initialize(IRpositoryFactory, ITaskFactory) before creating the controller.");
+        throw new Exception("Controller not initialized, please call Initialize(IRepositoryFactory, ITaskFactory) before creating the controller.");
       }
       this.GetTenant = taskFactory.GetTenant;
       this.GetTenantAsync = taskFactory.GetTenantAsync;
@@ -60,11 +60,11 @@ namespace ElleLix.Historian.ODataV2 {
     /// This sets process-wide static state that every controller shares. Calling it again replaces
     /// the factories for all later controllers.
     /// </summary>
-    public static void Initialize(IRepositoryFactory repFactory, ITaskFactory tskFactory, ICacheFactory cachFactory, IAnalyticsFactory analyticFactory = null) {
-      repositoryFactory = repFactory;
-      taskFactory = tskFactory;
-      cacheFactory = cachFactory;
-      analyticsFactory = analyticFactory;
+    public static void Initialize(IRepositoryFactory repositoryFactory, ITaskFactory taskFactory, ICacheFactory cacheFactory, IAnalyticsFactory analyticsFactory = null) {
+      ODataControllerBase.repositoryFactory = repositoryFactory;
+      ODataControllerBase.taskFactory = taskFactory;
+      ODataControllerBase.cacheFactory = cacheFactory;
+      ODataControllerBase.analyticsFactory = analyticsFactory;
     }
 
     /// <summary>
