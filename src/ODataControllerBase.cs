@@ -119,18 +119,17 @@ namespace ElleLix.Historian.ODataV2 {
     /// unchanged.
     /// </summary>
     public static Uri ReplaceODataHost(HttpRequestMessage request, Uri odataUri) {
-      IEnumerable<string> funnelHostseq = null;
-      if (odataUri != null && request.Headers.TryGetValues("X-WWOFunnelHost", out funnelHostseq)) {
-        string funnelhost = funnelHostseq.FirstOrDefault();
-        UriBuilder funnelHostUriBuilder = new UriBuilder(funnelhost);
+      IEnumerable<string> funnelHosts = null;
+      if (odataUri != null && request.Headers.TryGetValues("X-WWOFunnelHost", out funnelHosts)) {
+        string funnelHost = funnelHosts.FirstOrDefault();
+        UriBuilder funnelHostUriBuilder = new UriBuilder(funnelHost);
         return new Uri(funnelHostUriBuilder.Uri, funnelHostUriBuilder.Path.TrimEnd(new char[] { '/' }) + odataUri.PathAndQuery + odataUri.Fragment);
       }
       return odataUri;
     }
 
     public static ODataQueryOptionParser BuildQueryOptionParser(ODataQueryContext context, Dictionary<string, string> queryOptions) {
-      var parser = new ODataQueryOptionParser(context.Model, context.ElementType, context.NavigationSource, queryOptions);
-      return parser;
+      return new ODataQueryOptionParser(context.Model, context.ElementType, context.NavigationSource, queryOptions);
     }
 
     /// <summary>
@@ -275,8 +274,7 @@ namespace ElleLix.Historian.ODataV2 {
               new KeySegment(keyValues, context.StructuredType as IEdmEntityType, context.NavigationSource),
               new NavigationPropertySegment(navigation, context.SerializerContext.NavigationSource)
           );
-          var result = new Uri(link.Replace(replaceController, replaceControllerWith));
-          return result;
+          return new Uri(link.Replace(replaceController, replaceControllerWith));
         }, false);
       }
     }
@@ -357,8 +355,8 @@ namespace ElleLix.Historian.ODataV2 {
     protected void ImpersonateUser() {
       if (IsOnPremise) {
         // It is required that we impersonate the user and return IIS security context before we call TaskFactory 
-        WindowsIdentity wi = (WindowsIdentity)this.User.Identity;
-        this.context = wi.Impersonate();
+        WindowsIdentity windowsIdentity = (WindowsIdentity)this.User.Identity;
+        this.context = windowsIdentity.Impersonate();
       }
     }
 
@@ -431,8 +429,7 @@ namespace ElleLix.Historian.ODataV2 {
         searchUrl = searchUrl + string.Format("&Type={0}", typeObject);
       }
 
-      var uri = new Uri(link + filter + searchUrl);
-      return uri;
+      return new Uri(link + filter + searchUrl);
     }
   }
 }
