@@ -31,7 +31,7 @@ namespace ElleLix.Historian.ODataV2.V2
         {
             // The entity set name "TenantMetrics" is the URL segment clients query, and Id is the
             // OData key, so renaming either changes the public contract.
-            modelBuilder.EntitySet<TenantMetrics>("TenantMetrics").EntityType.HasKey(TenantMetrics => TenantMetrics.Id);
+            modelBuilder.EntitySet<TenantMetrics>("TenantMetrics").EntityType.HasKey(tenantMetrics => tenantMetrics.Id);
         }
 
         /// <summary>
@@ -41,17 +41,17 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <returns>List of TenantMetrics</returns>
         public async Task<IEnumerable<TenantMetrics>> Get(ODataQueryOptions opts)
         {
-            var p_tenantMetricsRepository = await RepositoryFactory.GetTenantMetricsRepositoryAsync(User);
+            var tenantMetricsRepository = await RepositoryFactory.GetTenantMetricsRepositoryAsync(User);
             // A null repository means no store is reachable for this user, which is reported as
             // 503 rather than an empty result.
-            if (p_tenantMetricsRepository == null)
+            if (tenantMetricsRepository == null)
             {
                 throw new HttpResponseException(HttpStatusCode.ServiceUnavailable);
             }
 
             // The repository returns one metrics record for the caller's namespace, so the
             // response always holds exactly one entity.
-            var v_tenantMetrics = await p_tenantMetricsRepository.GetTenantMetricsByNamespaceAsync();
+            var namespaceMetrics = await tenantMetricsRepository.GetTenantMetricsByNamespaceAsync();
 
             return new List<TenantMetrics>
             {
@@ -59,9 +59,9 @@ namespace ElleLix.Historian.ODataV2.V2
                 {
                     // Copies only Id and the two tag counts into a fresh entity, so any other
                     // field on the repository result never reaches the client.
-                    Id = v_tenantMetrics.Id,
-                    TagCount = v_tenantMetrics.TagCount,
-                    TagHistoryCount = v_tenantMetrics.TagHistoryCount
+                    Id = namespaceMetrics.Id,
+                    TagCount = namespaceMetrics.TagCount,
+                    TagHistoryCount = namespaceMetrics.TagHistoryCount
                 }
             };
         }
