@@ -92,15 +92,15 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                 ? "DataSourceExtendedProperties"
                 : "DefaultTagExtendedProperties");
             List<EntityValidationResponse> errorDetails = new List<EntityValidationResponse>();
-            foreach (var dep in properties)
+            foreach (var property in properties)
             {
-                TagExtendedPropertyValidator.ValidatePropertyName(dep.PropertyName, errorDetails, collectionName);
+                TagExtendedPropertyValidator.ValidatePropertyName(property.PropertyName, errorDetails, collectionName);
                 var type =
-                    TagExtendedPropertyValidator.ValidatePropertyTypeValue(dep.Type, errorDetails, collectionName);
-                TagExtendedPropertyValidator.ValidatePropertyValue(dep.PropertyName, dep.PropertyValue, null,
+                    TagExtendedPropertyValidator.ValidatePropertyTypeValue(property.Type, errorDetails, collectionName);
+                TagExtendedPropertyValidator.ValidatePropertyValue(property.PropertyName, property.PropertyValue, null,
                     errorDetails, collectionName, true);
-                ValidateValueType(type, dep, errorDetails, collectionName);
-                TagExtendedPropertyValidator.ValidateSecurityScopeInfo(dep.PropertyName, dep.PropertyValue,
+                ValidateValueType(type, property, errorDetails, collectionName);
+                TagExtendedPropertyValidator.ValidateSecurityScopeInfo(property.PropertyName, property.PropertyValue,
                     errorDetails);
                 // Only the first invalid property is reported, so duplicate and count checks run
                 // only once every item passes.
@@ -142,7 +142,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
         /// Adds at most one error when the value does not parse as the declared type; TryParse uses
         /// the current culture.
         /// </summary>
-        private static void ValidateValueType(TagExtendedPropertyDataType type, V2.Entities.DataSourceExtendedProperty dep,
+        private static void ValidateValueType(TagExtendedPropertyDataType type, V2.Entities.DataSourceExtendedProperty property,
             List<EntityValidationResponse> errorDetails, string collectionName)
         {
             bool outResBool;
@@ -155,7 +155,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             switch (type)
             {
                 case TagExtendedPropertyDataType.Boolean:
-                    if (!bool.TryParse(dep.PropertyValue, out outResBool))
+                    if (!bool.TryParse(property.PropertyValue, out outResBool))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -168,7 +168,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                     break;
 
                 case TagExtendedPropertyDataType.DateTimeOffset:
-                    if (!DateTimeOffset.TryParse(dep.PropertyValue, out outResDtOffset))
+                    if (!DateTimeOffset.TryParse(property.PropertyValue, out outResDtOffset))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -180,7 +180,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
                     break;
                 case TagExtendedPropertyDataType.Double:
-                    if (!double.TryParse(dep.PropertyValue, out outResDouble))
+                    if (!double.TryParse(property.PropertyValue, out outResDouble))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -192,7 +192,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
                     break;
                 case TagExtendedPropertyDataType.Int16:
-                    if (!Int16.TryParse(dep.PropertyValue, out outResInt16))
+                    if (!Int16.TryParse(property.PropertyValue, out outResInt16))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -204,7 +204,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
                     break;
                 case TagExtendedPropertyDataType.Int32:
-                    if (!Int32.TryParse(dep.PropertyValue, out outResInt32))
+                    if (!Int32.TryParse(property.PropertyValue, out outResInt32))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -216,7 +216,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
                     break;
                 case TagExtendedPropertyDataType.Int64:
-                    if (!Int64.TryParse(dep.PropertyValue, out outResInt64))
+                    if (!Int64.TryParse(property.PropertyValue, out outResInt64))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -229,7 +229,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                     break;
                 case TagExtendedPropertyDataType.SecurityGroupList:
                     // Accepts a single GUID only.
-                    if (!Guid.TryParse(dep.PropertyValue, out outResGuid))
+                    if (!Guid.TryParse(property.PropertyValue, out outResGuid))
                     {
                         errorDetails.Add(new EntityValidationResponse()
                         {
@@ -303,17 +303,17 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
             // Default tag properties are checked first, and their errors hide any data-source
             // property errors.
-            var depResult =
+            var defaultTagPropertyErrors =
                 ValidateProperties(PropType.DefaultTagExtendedProperties, dataSourcePostParameter.DefaultTagExtendedProperties);
-            if (depResult != null)
+            if (defaultTagPropertyErrors != null)
             {
-                return depResult;
+                return defaultTagPropertyErrors;
             }
 
-            var desResult = ValidateProperties(PropType.DataSourceExtendedProperties,
+            var dataSourcePropertyErrors = ValidateProperties(PropType.DataSourceExtendedProperties,
                 dataSourcePostParameter.DataSourceExtendedProperties);
             // An empty list means the request is valid.
-            return desResult ?? errorDetails;
+            return dataSourcePropertyErrors ?? errorDetails;
         }
     }
 }
