@@ -13,8 +13,8 @@ namespace ElleLix.Historian.ODataV2.Extensions
     using Microsoft.OData.Edm;
 
     /// <summary>
-    /// Provides extension methods for registering an OData rout using ODataPathRouteConstraint for enabling
-    /// multiple routing templates and differnt handlers under the same route.
+    /// Provides extension methods for registering an OData route using ODataPathRouteConstraint for enabling
+    /// multiple routing templates and different handlers under the same route.
     /// </summary>
     public static class HttpRouteCollectionExtensions
     {
