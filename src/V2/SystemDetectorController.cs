@@ -74,7 +74,7 @@ namespace ElleLix.Historian.ODataV2.V2
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {
             // Detector entities are keyed by FQN alone.
-            modelBuilder.EntitySet<SystemDetectorEntity>("SystemDetector").EntityType.HasKey(news => news.FQN);
+            modelBuilder.EntitySet<SystemDetectorEntity>("SystemDetector").EntityType.HasKey(detector => detector.FQN);
         }
 
         [SystemDetectorQueryable]
@@ -96,12 +96,12 @@ namespace ElleLix.Historian.ODataV2.V2
                     throw new HttpResponseException(HttpStatusCode.ServiceUnavailable);
                 }
 
-                var systemDetectorParmaters = new SystemDetectorParameters();
+                var systemDetectorParameters = new SystemDetectorParameters();
                 // The OData filter is translated into repository parameters instead of being
                 // applied in memory.
-                SystemDetectorQueryBuilder.BuildWhereClause(opts.Filter, systemDetectorParmaters);
+                SystemDetectorQueryBuilder.BuildWhereClause(opts.Filter, systemDetectorParameters);
 
-                var systemDetectorModels = await systemDetectorRepo.GetAllForTenantAsync(systemDetectorParmaters);
+                var systemDetectorModels = await systemDetectorRepo.GetAllForTenantAsync(systemDetectorParameters);
 
                 // The projection is lazy; it runs when the result is serialized.
                 return systemDetectorModels.Select(systemDetector => new SystemDetectorEntity
@@ -314,8 +314,8 @@ namespace ElleLix.Historian.ODataV2.V2
             // Registers the entity set under the name "TagExtendedProperties".
             EntityTypeConfiguration<Entities.TagExtendedProperty> entityTypeConfiguration = modelBuilder.EntitySet<Entities.TagExtendedProperty>("TagExtendedProperties").EntityType;
 
-            entityTypeConfiguration.HasKey(tep => tep.FQN);
-            entityTypeConfiguration.HasKey(tep => tep.PropertyName);
+            entityTypeConfiguration.HasKey(property => property.FQN);
+            entityTypeConfiguration.HasKey(property => property.PropertyName);
         }
 
         /// <summary>
@@ -362,16 +362,16 @@ namespace ElleLix.Historian.ODataV2.V2
                     }
                     //The OdataUriParser lowercases filter properties which causes issues for conditions that are case sensitive. Use the raw filter value
                     //RawValue is not encoded by the time it reaches here. There is no need for an additional decode.
-                    var tep = await repo.GetAllTagExtendedPropertiesAsync(cancellationSource.Token,
+                    var properties = await repo.GetAllTagExtendedPropertiesAsync(cancellationSource.Token,
                         opts.Filter?.RawValue, customFilter.Equals(default(KeyValuePair<string, string>)) ? null : customFilter.Value, skipToken: token, take: top, skip: skip, ignoreDisabledTag: true);
 
-                    var entityTags = tep.Select(Entities.TagExtendedProperty.FromModel);
+                    var entities = properties.Select(Entities.TagExtendedProperty.FromModel);
 
                     // Stores the repository's continuation token on the request so that later
                     // stages of the pipeline can build the next-page link from it.
-                    Request.Properties.Add("SkipToken", tep.SkipToken);
+                    Request.Properties.Add("SkipToken", properties.SkipToken);
 
-                    return entityTags;
+                    return entities;
                 }
                 catch (Exception e)
                 {
@@ -414,15 +414,15 @@ namespace ElleLix.Historian.ODataV2.V2
                     }
 
                     // Only the FQN key is decoded; the property name is passed as received.
-                    var tep = await repo.GetTagExtendedPropertyByNameAsync(DecodeKeyValue(keyFqn), keyPropertyName, true);
+                    var property = await repo.GetTagExtendedPropertyByNameAsync(DecodeKeyValue(keyFqn), keyPropertyName, true);
                     // A result with a null, empty or whitespace name is treated the same as no
                     // result.
-                    if (string.IsNullOrWhiteSpace(tep?.FullyQualifiedName))
+                    if (string.IsNullOrWhiteSpace(property?.FullyQualifiedName))
                     {
                         return NotFound();
                     }
 
-                    var response = Entities.TagExtendedProperty.FromModel(tep);
+                    var response = Entities.TagExtendedProperty.FromModel(property);
                     return Ok(response);
                 }
                 catch (Exception e)
@@ -580,15 +580,15 @@ namespace ElleLix.Historian.ODataV2.V2
                         return NotFound();
                     }
 
-                    List<Historian.Models.TagExtendedProperty> tepToDelete = new List<Historian.Models.TagExtendedProperty>();
-                    Historian.Models.TagExtendedProperty tep = new Historian.Models.TagExtendedProperty
+                    List<Historian.Models.TagExtendedProperty> propertiesToDelete = new List<Historian.Models.TagExtendedProperty>();
+                    Historian.Models.TagExtendedProperty property = new Historian.Models.TagExtendedProperty
                     {
                         FullyQualifiedName = DecodeKeyValue(keyFqn),
                         PropertyName = keyPropertyName
                     };
-                    tepToDelete.Add(tep);
+                    propertiesToDelete.Add(property);
 
-                    var deleteTagResult = await repo.DeleteTagExtendedPropertiesAsync(tepToDelete);
+                    var deleteTagResult = await repo.DeleteTagExtendedPropertiesAsync(propertiesToDelete);
                     // Only Success counts here, unlike Post and Put, which accept any status
                     // except Failure. The reply uses the repository's own status code.
                     if (deleteTagResult.OperationStatus == Historian.Models.TagExtendedPropertyStatus.Success)
