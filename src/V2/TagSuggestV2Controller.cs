@@ -238,28 +238,28 @@ namespace ElleLix.Historian.ODataV2.V2
             }
         }
 
-        private void ReadHeaderInfo(Models.TagSuggestQueryParameters tagSuggestQueryParamaters)
+        private void ReadHeaderInfo(Models.TagSuggestQueryParameters tagSuggestQueryParameters)
         {
             // When explicit search fields are given, the search summary is always switched off and
             // the header is ignored.
-            if (tagSuggestQueryParamaters.SearchFields != null && tagSuggestQueryParamaters.SearchFields.Count() > 0)
+            if (tagSuggestQueryParameters.SearchFields != null && tagSuggestQueryParameters.SearchFields.Count() > 0)
             {
-                tagSuggestQueryParamaters.IncludeSearchSummary = false;
+                tagSuggestQueryParameters.IncludeSearchSummary = false;
                 return;
             }
-            bool flag;
+            bool includeSearchSummary;
 
             // Only the first header value is read. A value that is missing or can't be parsed as a
             // bool falls through to the default of true.
             if (
                 this.Request.Headers.Contains(IncludeSearchSummaryHeader) &&
-                bool.TryParse(this.Request.Headers.GetValues(IncludeSearchSummaryHeader).First(), out flag)
+                bool.TryParse(this.Request.Headers.GetValues(IncludeSearchSummaryHeader).First(), out includeSearchSummary)
             )
             {
-                tagSuggestQueryParamaters.IncludeSearchSummary = flag;
+                tagSuggestQueryParameters.IncludeSearchSummary = includeSearchSummary;
                 return;
             }
-            tagSuggestQueryParamaters.IncludeSearchSummary = true;
+            tagSuggestQueryParameters.IncludeSearchSummary = true;
         }
 
         private async Task<ISearchServiceRepository> GetSearchServiceRepository()
@@ -270,8 +270,7 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.Unauthorized);
             }
-            var repo = await RepositoryFactory.GetSearchServiceRepositoryAsync(User);
-            return repo;
+            return await RepositoryFactory.GetSearchServiceRepositoryAsync(User);
         }
 
         private async Task<ITagRepository> GetTagRepository()
@@ -280,8 +279,7 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.Unauthorized);
             }
-            var repo = await RepositoryFactory.GetTagRepositoryAsync(User);
-            return repo;
+            return await RepositoryFactory.GetTagRepositoryAsync(User);
         }
     }
 }
