@@ -66,7 +66,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 var top = ODataV2.QueryHelper.PreValidateTop(opts);
                 // The page size is capped at 101 regardless of the requested $top; a larger or
                 // absent value still yields at most 101 suggestions.
-                top = (top > 101) ? 101 : top;
+                top = (top > MaxSearchTop) ? MaxSearchTop : top;
                 var tagSuggestQueryParam = OData.QueryHelper.BuildSuggestQuery(this.Request);
                 tagSuggestQueryParam.Top = top;
                 // The client's skip token is decrypted before it reaches the repository. Spaces
@@ -110,7 +110,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
 
                 var top = ODataV2.QueryHelper.PreValidateTop(opts);
-                top = (top > 101) ? 101 : top;
+                top = (top > MaxSearchTop) ? MaxSearchTop : top;
 
                 var tagSearchQueryParameters = OData.QueryHelper.BuildSearchQuery(this.Request);
                 tagSearchQueryParameters.KeyFieldName = keyFieldName;
@@ -174,7 +174,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 var token = string.Empty;
 
                 var top = ODataV2.QueryHelper.PreValidateTop(opts);
-                top = (top > 101) ? 101 : top;
+                top = (top > MaxSearchTop) ? MaxSearchTop : top;
                 // An FQN key already names a single tag, so it is used directly and no search is
                 // run. For any other key field, the search is limited to Type "Tag" and the FQNs
                 // of the matching documents are collected.
