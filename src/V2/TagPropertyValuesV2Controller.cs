@@ -86,7 +86,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     return new List<TagPropertyValue>();
                 }
 
-                var dict = new Dictionary<string, IEnumerable<Tag>>();
+                var tagsBySource = new Dictionary<string, IEnumerable<Tag>>();
 
                 
                 var dsList = dataSourceRepository.GetAll(null, skipToken);
@@ -94,36 +94,31 @@ namespace ElleLix.Historian.ODataV2.V2
                 // Skip and top are applied before the tags are expanded, so tags are fetched only
                 // for the page that is returned.
                 dsList = this.ApplySkipAndTop(dsList, skip, top);
-                // The query is lazy and looks up dict only when it is enumerated, so the
-                // projection sees tags added to dict later.
+                // The query is lazy and looks up tagsBySource only when it is enumerated, so the
+                // projection sees tags added to tagsBySource later.
                 var query =
-                    dsList.Select(ds =>
+                    dsList.Select(ds => new TagPropertyValue
                         {
-                            var tpv = new TagPropertyValue
-                            {
-                                Name = "Source",
-                                Value = ds.DataSourceName,
-                                Tags = !dict.ContainsKey(ds.DataSourceName) ? new List<Tag>() : dict[ds.DataSourceName]
-                            };
-
-                            return tpv;
+                            Name = "Source",
+                            Value = ds.DataSourceName,
+                            Tags = !tagsBySource.ContainsKey(ds.DataSourceName) ? new List<Tag>() : tagsBySource[ds.DataSourceName]
                         });
 
                 // The comparison is ordinal and exact, so only "$expand=Tags" fetches tags; "tags"
                 // or a combined expand list is ignored.
                 if (string.Equals(queryExpand, "Tags", StringComparison.Ordinal))
                 {
-                    // This first pass over the query fills dict, and the ToArray below projects
-                    // again, so each TagPropertyValue is built twice; a duplicate data source name
-                    // would make dict.Add throw.
-                    foreach (var tpv in query)
+                    // This first pass over the query fills tagsBySource, and the ToArray below
+                    // projects again, so each TagPropertyValue is built twice; a duplicate data
+                    // source name would make tagsBySource.Add throw.
+                    foreach (var propertyValue in query)
                     {
-                        dict.Add(tpv.Value, await FetchTags(tpv.Value, null));
+                        tagsBySource.Add(propertyValue.Value, await FetchTags(propertyValue.Value, null));
                     }
                 }
 
-                // The array is materialized only after dict is filled, so expanded values carry
-                // their tags.
+                // The array is materialized only after tagsBySource is filled, so expanded values
+                // carry their tags.
                 return query.ToArray();
             }
             catch (Exception ex)
@@ -156,7 +151,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // Nothing is ever added to this dictionary, so Tags is always an empty list in
                 // this response.
-                var dict = new Dictionary<string, IEnumerable<Tag>>();
+                var tagsBySource = new Dictionary<string, IEnumerable<Tag>>();
 
                 var ds = await dataSourceRepository.GetDataSourceByNameAsync(keyValue);
                 if ( ds == null)
@@ -164,14 +159,14 @@ namespace ElleLix.Historian.ODataV2.V2
                     throw new HttpResponseException(HttpStatusCode.NoContent);
                 }
 
-                var tpv = new TagPropertyValue
+                var propertyValue = new TagPropertyValue
                 {
                     Name = "Source",
                     Value = ds.DataSourceName,
-                    Tags = !dict.ContainsKey(ds.DataSourceName) ? new List<Tag>() : dict[ds.DataSourceName]
+                    Tags = !tagsBySource.ContainsKey(ds.DataSourceName) ? new List<Tag>() : tagsBySource[ds.DataSourceName]
                 };
 
-                return Ok(tpv);
+                return Ok(propertyValue);
 
             }
             catch (Exception ex)
@@ -287,13 +282,13 @@ namespace ElleLix.Historian.ODataV2.V2
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
             }
 
-            var tagProperty = await dataSourceRepository.GetDataSourceByNameAsync(key);
-            if (tagProperty == null)
+            var dataSource = await dataSourceRepository.GetDataSourceByNameAsync(key);
+            if (dataSource == null)
             {
                 throw new HttpResponseException(HttpStatusCode.NoContent);
             }
 
-            return Ok(tagProperty.DataSourceName);
+            return Ok(dataSource.DataSourceName);
         }
 
         /// <summary>
