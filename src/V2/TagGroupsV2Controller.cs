@@ -66,33 +66,33 @@ namespace ElleLix.Historian.ODataV2.V2
                 // offset 0.
                 var skipToken = Convert.ToInt32(string.IsNullOrWhiteSpace(opts.RawValues.SkipToken) ? "0" : ODataEncryptDecryptHelper.Decrypt(opts.RawValues.SkipToken.Replace(" ", "+")));
 
-                IEnumerable<Models.TagGroup> tagTuples;
+                IEnumerable<Models.TagGroup> groupModels;
 
                 //Rest of the reporting clients as well as Excel, since they do not support $skiptoken, need special attention
                 //Send the only results from impersonated user and hence no post Filtering is needed.
                 if (!IsOnPremise)
                 {
-                    tagTuples = repoTagGroup.GetAll(filter, null);
+                    groupModels = repoTagGroup.GetAll(filter, null);
                     // The offset is $skip plus the decrypted skip token, so $skip=10 with a token
                     // of 20 starts at item 30. The filter goes to the repository here, and the
                     // paging is done in memory.
-                    tagTuples = this.ApplySkipAndTop(tagTuples, skip + skipToken, top).Skip(skipToken + skip);
+                    groupModels = this.ApplySkipAndTop(groupModels, skip + skipToken, top).Skip(skipToken + skip);
                 }
                 else //For clients that handle skiptoken or to give rest of the client the complete list
                 {
                     // On premise the repository gets no filter and takes the combined offset as a
                     // string, so only $top is applied here.
-                    tagTuples = repoTagGroup.GetAll(null, (skip + skipToken).ToString());
-                    tagTuples = this.ApplySkipAndTop(tagTuples, 0, top);
+                    groupModels = repoTagGroup.GetAll(null, (skip + skipToken).ToString());
+                    groupModels = this.ApplySkipAndTop(groupModels, 0, top);
                 }
 
-                var results = tagTuples.Select(TagGroup.FromModel).ToArray();
+                var results = groupModels.Select(TagGroup.FromModel).ToArray();
 
                 // Now that we got the list, we need to see if client asked for the Tags alongsider Tag Group. 
                 // But before that make sure if the user is authorized to the Tags or not. In case the user is not authorized, trim the results from empty TAGS
 
-                var tagWildcardDict = new Dictionary<string, IEnumerable<Tag>>();
-                var tagGroupWildcardDict = new Dictionary<string, IEnumerable<TagGroup>>();
+                var tagsByGroupId = new Dictionary<string, IEnumerable<Tag>>();
+                var childGroupsByGroupId = new Dictionary<string, IEnumerable<TagGroup>>();
 
                 // This is a substring match on the raw $expand, so any expand text containing
                 // "Tags" triggers it. Tags are fetched only for authorized users; otherwise every
@@ -106,7 +106,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // The entries are keyed by GroupID, the entity key, so groups that share
                         // a name each keep their own tags.
-                        tagWildcardDict.Add(tg.GroupID, await FetchTags(tg.GroupID));
+                        tagsByGroupId.Add(tg.GroupID, await FetchTags(tg.GroupID));
                     }
                 }
                 
@@ -118,7 +118,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // Nested groups are fetched one group at a time, with a separate
                         // repository query for each result and without the list's options.
-                        tagGroupWildcardDict.Add(tg.GroupID, await FetchGroups(tg.GroupID));
+                        childGroupsByGroupId.Add(tg.GroupID, await FetchGroups(tg.GroupID));
                     }
                 }
                 
@@ -131,8 +131,8 @@ namespace ElleLix.Historian.ODataV2.V2
                     Type = tg.Type,
                     GroupName = tg.GroupName,
                     Scope = tg.Scope,
-                     Tags = ( tagWildcardDict.ContainsKey(tg.GroupID) ) ? tagWildcardDict[tg.GroupID] : new List<Tag>(),
-                     Groups = (tagGroupWildcardDict.ContainsKey(tg.GroupID)) ? tagGroupWildcardDict[tg.GroupID] : new List<TagGroup>(),
+                     Tags = ( tagsByGroupId.ContainsKey(tg.GroupID) ) ? tagsByGroupId[tg.GroupID] : new List<Tag>(),
+                     Groups = (childGroupsByGroupId.ContainsKey(tg.GroupID)) ? childGroupsByGroupId[tg.GroupID] : new List<TagGroup>(),
                 });
             }
             catch (Exception e)
@@ -237,10 +237,10 @@ namespace ElleLix.Historian.ODataV2.V2
                         throw new HttpResponseException(HttpStatusCode.Unauthorized);
                     }
 
-                    return (await FetchTags(key)).Select(tg => string.Format(tagsLink, Uri.EscapeDataString(tg.FQN.Replace("'", "''"))));
+                    return (await FetchTags(key)).Select(tag => string.Format(tagsLink, Uri.EscapeDataString(tag.FQN.Replace("'", "''"))));
                 }
 
-                return (await FetchGroups(key)).Select(grp => string.Format(groupsLink, Uri.EscapeDataString(grp.GroupName.Replace("'", "''"))));
+                return (await FetchGroups(key)).Select(group => string.Format(groupsLink, Uri.EscapeDataString(group.GroupName.Replace("'", "''"))));
             }
             finally
             {

@@ -114,9 +114,9 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 List<Tag> tagList = new List<Tag>();
                 // Tags are converted in their given order, and Tag.FromModel decides how each
                 // entry is handled.
-                foreach (ElleLix.Historian.Models.Tag tmodel in model.Tags)
+                foreach (ElleLix.Historian.Models.Tag tagModel in model.Tags)
                 {
-                    tagList.Add(Tag.FromModel(tmodel));
+                    tagList.Add(Tag.FromModel(tagModel));
                 }
                 groupEntity.Tags = tagList;
             }
@@ -125,9 +125,9 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 List<TagGroup> groups = new List<TagGroup>();
                 // This recurses into child groups, so call depth equals nesting depth. The model
                 // hierarchy must be acyclic or this never returns.
-                foreach (ElleLix.Historian.Models.TagGroup gmodel in model.TagGroups)
+                foreach (ElleLix.Historian.Models.TagGroup childGroupModel in model.TagGroups)
                 {
-                    groups.Add(FromModel(gmodel));
+                    groups.Add(FromModel(childGroupModel));
                 }
                 groupEntity.Groups = groups;
             }
