@@ -992,8 +992,8 @@ namespace ElleLix.Historian.ODataV2.V2
         private static IEnumerable<Tag> ConvertToSuccessResponse(TagPostParameter metaDataQueryParameter)
         {
             var results = new List<Tag>();
-            var tagExtended = metaDataQueryParameter.Properties.GroupBy(t => t.FQN);
-            foreach (var tag in tagExtended)
+            var propertiesByFqn = metaDataQueryParameter.Properties.GroupBy(t => t.FQN);
+            foreach (var tag in propertiesByFqn)
             {
                 var responseTag = new Tag();
                 responseTag.ExtendedProperties = new Dictionary<string, object>();
@@ -1014,8 +1014,8 @@ namespace ElleLix.Historian.ODataV2.V2
             TagExtendedPropertyResponse tagExtendedPropertiesResponse)
         {
             var results = new List<Tag>();
-            var tagExtended = metaDataQueryParameter.Properties.GroupBy(t => t.FQN);
-            foreach (var tag in tagExtended)
+            var propertiesByFqn = metaDataQueryParameter.Properties.GroupBy(t => t.FQN);
+            foreach (var tag in propertiesByFqn)
             {
                 var responseTag = new Tag();
                 responseTag.ExtendedProperties = new Dictionary<string, object>();
@@ -1320,7 +1320,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                     IEnumerable<DailySummary> summaries = (await summaryRepository.GetValues(apiTimeoutCtsSource.Token, subQuery))
                         .Select(summaryValue => Summary.FromModel(summaryValue))
-                        .Select(dailysummary => DailySummary.FromSummaryEntity(dailysummary));
+                        .Select(summary => DailySummary.FromSummaryEntity(summary));
 
                     if (opts != null)
                     {
@@ -1345,7 +1345,7 @@ namespace ElleLix.Historian.ODataV2.V2
             // Ranges come back in arbitrary order from the concurrent tasks, so ordering by
             // StartDateTime is what gives the caller a continuous daily series across the offset
             // change.
-            return resultSummaries.OrderBy(time => time.StartDateTime).ToArray();
+            return resultSummaries.OrderBy(summary => summary.StartDateTime).ToArray();
         }
 
         private async Task<IEnumerable<Tag>> BulkTagsEdit(TagPostParameter metaDataQueryParameter)
@@ -1368,18 +1368,18 @@ namespace ElleLix.Historian.ODataV2.V2
 
             Request.ODataProperties().SelectExpandClause = selectExpand.SelectExpandClause;
 
-            var result = await tagExtendedPropertiesRepository.AddTagExtendedPropertiesAsync(metaDataQueryParameter.Properties.Select(tag => new Models.TagExtendedProperty
+            var result = await tagExtendedPropertiesRepository.AddTagExtendedPropertiesAsync(metaDataQueryParameter.Properties.Select(property => new Models.TagExtendedProperty
             {
                 // TagName is not being set intentionally as an invalid TagName will cause ErrorResponse to 
                 // be not to be reported correctly due to Extended Properties are not getting set correctly
-                FullyQualifiedName = tag.FQN ?? string.Empty,
-                PropertyName = tag.PropertyName,
-                Text = tag.Text,
-                Type = tag.Type,
-                Value = tag.Value,
-                Searchable = SelectSearchable(tag),
-                SubstringSearchable = tag.SubstringSearchable,
-                Facetable = tag.Facetable
+                FullyQualifiedName = property.FQN ?? string.Empty,
+                PropertyName = property.PropertyName,
+                Text = property.Text,
+                Type = property.Type,
+                Value = property.Value,
+                Searchable = SelectSearchable(property),
+                SubstringSearchable = property.SubstringSearchable,
+                Facetable = property.Facetable
             }));
 
             var results = ConvertToTagResult(result, metaDataQueryParameter);
@@ -1404,15 +1404,15 @@ namespace ElleLix.Historian.ODataV2.V2
         /// SubstringSearchable set to true takes priority and is passed as the Searchable value.
         /// Otherwise the caller's Searchable value, possibly null, is used.
         /// </summary>
-        private static bool? SelectSearchable(PostTagExtendedProperty tep)
+        private static bool? SelectSearchable(PostTagExtendedProperty property)
         {        
-            if (tep.SubstringSearchable.HasValue && tep.SubstringSearchable.Value)
+            if (property.SubstringSearchable.HasValue && property.SubstringSearchable.Value)
                 {
                     // When SubstringSearchable is set to true return it
-                    return tep.SubstringSearchable;
+                    return property.SubstringSearchable;
                 }
             // Otherwise return Searchable value(nullable)
-            return tep.Searchable;
+            return property.Searchable;
         }
 
         private async Task<IEnumerable<Tag>> BulkTagsQuery(TagPostParameter metaDataQueryParameter)
@@ -1437,9 +1437,9 @@ namespace ElleLix.Historian.ODataV2.V2
                 // Blank and padded entries are removed from the comma list, so "A, ,B" becomes
                 // "A,B" before it is parsed as $select.
                 metaDataQueryParameter.Query.Select = string.Join(",", from x in (metaDataQueryParameter.Query.Select.Split(','))
-                                                                       let tag = x.Trim()
-                                                                       where !string.IsNullOrWhiteSpace(tag)
-                                                                       select tag);
+                                                                       let field = x.Trim()
+                                                                       where !string.IsNullOrWhiteSpace(field)
+                                                                       select field);
 
 
                 var context = new ODataQueryContext(Request.GetRequestContainer().GetRequiredService<IEdmModel>(),
