@@ -40,7 +40,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
             // Both a missing body and a body of another type end here, and no further check runs
             // because every later one needs the entity.
-            if (!(((Dictionary<string, object>)actionContext.ActionArguments)[TagExtendedPropertyLiteral] is V2.Entities.TagExtendedProperty tagExtendedProperty))
+            if (!(actionContext.ActionArguments[TagExtendedPropertyLiteral] is V2.Entities.TagExtendedProperty tagExtendedProperty))
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -86,7 +86,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             var errorDetails = new List<EntityValidationResponse>();
 
             // The body is still required even though the keys come from separate arguments.
-            if (!(((Dictionary<string, object>)actionContext.ActionArguments)[TagExtendedPropertyLiteral] is V2.Entities.TagExtendedProperty tagExtendedProperty))
+            if (!(actionContext.ActionArguments[TagExtendedPropertyLiteral] is V2.Entities.TagExtendedProperty tagExtendedProperty))
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -99,7 +99,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
             // A null key is reported apart from an empty one so a malformed key segment gets its
             // own message.
-            if (((Dictionary<string, object>)actionContext.ActionArguments)["keyFqn"] == null)
+            if (actionContext.ActionArguments["keyFqn"] == null)
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -107,7 +107,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                     ErrorMessage = "The FQN field is null. Or a wrong syntax near FQN.",
                 });
             }
-            else if (string.IsNullOrWhiteSpace(((Dictionary<string, object>)actionContext.ActionArguments)["keyFqn"].ToString()))
+            else if (string.IsNullOrWhiteSpace(actionContext.ActionArguments["keyFqn"].ToString()))
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -118,7 +118,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
 
             // Name validation runs on the key, not on the body's PropertyName; a body name is
             // never checked here.
-            if (((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"] == null)
+            if (actionContext.ActionArguments["keyPropertyName"] == null)
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -128,14 +128,14 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             }
             else
             {
-                ValidatePropertyName(((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"].ToString(), errorDetails);
+                ValidatePropertyName(actionContext.ActionArguments["keyPropertyName"].ToString(), errorDetails);
             }
 
             // The alias rule, like the location rule below, uses the key name, which the update
             // stores in place of the body's name.
-            ValidatePropertyValue((string)((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"], tagExtendedProperty.Text, tagExtendedProperty.Value, errorDetails);
+            ValidatePropertyValue((string)actionContext.ActionArguments["keyPropertyName"], tagExtendedProperty.Text, tagExtendedProperty.Value, errorDetails);
 
-            ValidateSecurityScopeInfo((string)((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"], tagExtendedProperty.Text, errorDetails);
+            ValidateSecurityScopeInfo((string)actionContext.ActionArguments["keyPropertyName"], tagExtendedProperty.Text, errorDetails);
 
             return errorDetails;
         }
@@ -149,7 +149,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             var errorDetails = new List<EntityValidationResponse>();
 
             // Reads only the two keys; a Get has no body to check.
-            if (((Dictionary<string, object>)actionContext.ActionArguments)["keyFqn"] == null)
+            if (actionContext.ActionArguments["keyFqn"] == null)
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -157,7 +157,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                     ErrorMessage = "The FQN field is null. Or a wrong syntax near FQN.",
                 });
             }
-            else if (string.IsNullOrWhiteSpace(((Dictionary<string, object>)actionContext.ActionArguments)["keyFqn"].ToString()))
+            else if (string.IsNullOrWhiteSpace(actionContext.ActionArguments["keyFqn"].ToString()))
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -166,7 +166,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
                 });
             }
 
-            if (((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"] == null)
+            if (actionContext.ActionArguments["keyPropertyName"] == null)
             {
                 errorDetails.Add(new EntityValidationResponse
                 {
@@ -176,7 +176,7 @@ namespace ElleLix.Historian.ODataV2.ModelValidators
             }
             else
             {
-                ValidatePropertyName(((Dictionary<string, object>)actionContext.ActionArguments)["keyPropertyName"].ToString(), errorDetails);
+                ValidatePropertyName(actionContext.ActionArguments["keyPropertyName"].ToString(), errorDetails);
             }
 
             return errorDetails;
