@@ -120,7 +120,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
 
             // Only a non-null dictionary is assigned. Otherwise ExtendedProperties keeps its
             // default of null rather than becoming an empty dictionary.
-            if (model.ExtendedProperties != null && model.ExtendedProperties.Count >= 0)
+            if (model.ExtendedProperties != null)
             {
                 tag.ExtendedProperties = model.ExtendedProperties;
             }

@@ -31,7 +31,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
 
             // Any non-null dictionary is kept, empty or not. The model's instance is shared, not
             // copied.
-            if (model.ExtendedProperties is object && model.ExtendedProperties.Count >= 0)
+            if (model.ExtendedProperties != null)
             {
                 entity.ExtendedProperties = model.ExtendedProperties;
             }

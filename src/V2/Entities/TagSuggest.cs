@@ -38,7 +38,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 SearchRanking = model.SearchRanking
             };
 
-            if (model.ExtendedProperties is object && model.ExtendedProperties.Count >= 0)
+            if (model.ExtendedProperties != null)
             {
                 // The "Type" entry is moved into its own property and removed from the model's
                 // dictionary. That changes the model the caller passed in, which then has no
