@@ -91,9 +91,6 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 var top = QueryHelper.PreValidateTop(opts);
                 top = top > MaxSearchQueryTop ? MaxSearchQueryTop : top;
-                // This filter value is not used below; the search criteria come from
-                // BuildSearchQuery reading the raw request.
-                var filter = opts.Filter != null ? opts.Filter.RawValue : null;
 
                 var query = ElleLix.Historian.OData.QueryHelper.BuildSearchQuery(this.Request);
                 query.Top = top;
