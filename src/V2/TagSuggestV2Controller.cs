@@ -66,7 +66,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 var top = ODataV2.QueryHelper.PreValidateTop(opts);
                 // The page size is capped at 101 regardless of the requested $top; a larger or
                 // absent value still yields at most 101 suggestions.
-                top = (top > 101) ? 101 : top;
+                top = (top > MaxSearchTop) ? MaxSearchTop : top;
                 var tagSuggestQueryParam = OData.QueryHelper.BuildSuggestQuery(this.Request);
                 tagSuggestQueryParam.Top = top;
                 // The client's skip token is decrypted before it reaches the repository. Spaces
@@ -110,7 +110,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
 
                 var top = ODataV2.QueryHelper.PreValidateTop(opts);
-                top = (top > 101) ? 101 : top;
+                top = (top > MaxSearchTop) ? MaxSearchTop : top;
 
                 var tagSearchQueryParameters = OData.QueryHelper.BuildSearchQuery(this.Request);
                 tagSearchQueryParameters.KeyFieldName = keyFieldName;
@@ -174,7 +174,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 var token = string.Empty;
 
                 var top = ODataV2.QueryHelper.PreValidateTop(opts);
-                top = (top > 101) ? 101 : top;
+                top = (top > MaxSearchTop) ? MaxSearchTop : top;
                 // An FQN key already names a single tag, so it is used directly and no search is
                 // run. For any other key field, the search is limited to Type "Tag" and the FQNs
                 // of the matching documents are collected.
@@ -238,28 +238,28 @@ namespace ElleLix.Historian.ODataV2.V2
             }
         }
 
-        private void ReadHeaderInfo(Models.TagSuggestQueryParameters tagSuggestQueryParamaters)
+        private void ReadHeaderInfo(Models.TagSuggestQueryParameters tagSuggestQueryParameters)
         {
             // When explicit search fields are given, the search summary is always switched off and
             // the header is ignored.
-            if (tagSuggestQueryParamaters.SearchFields != null && tagSuggestQueryParamaters.SearchFields.Count() > 0)
+            if (tagSuggestQueryParameters.SearchFields != null && tagSuggestQueryParameters.SearchFields.Count() > 0)
             {
-                tagSuggestQueryParamaters.IncludeSearchSummary = false;
+                tagSuggestQueryParameters.IncludeSearchSummary = false;
                 return;
             }
-            bool flag;
+            bool includeSearchSummary;
 
             // Only the first header value is read. A value that is missing or can't be parsed as a
             // bool falls through to the default of true.
             if (
                 this.Request.Headers.Contains(IncludeSearchSummaryHeader) &&
-                bool.TryParse(this.Request.Headers.GetValues(IncludeSearchSummaryHeader).First(), out flag)
+                bool.TryParse(this.Request.Headers.GetValues(IncludeSearchSummaryHeader).First(), out includeSearchSummary)
             )
             {
-                tagSuggestQueryParamaters.IncludeSearchSummary = flag;
+                tagSuggestQueryParameters.IncludeSearchSummary = includeSearchSummary;
                 return;
             }
-            tagSuggestQueryParamaters.IncludeSearchSummary = true;
+            tagSuggestQueryParameters.IncludeSearchSummary = true;
         }
 
         private async Task<ISearchServiceRepository> GetSearchServiceRepository()
@@ -270,8 +270,7 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.Unauthorized);
             }
-            var repo = await RepositoryFactory.GetSearchServiceRepositoryAsync(User);
-            return repo;
+            return await RepositoryFactory.GetSearchServiceRepositoryAsync(User);
         }
 
         private async Task<ITagRepository> GetTagRepository()
@@ -280,8 +279,7 @@ namespace ElleLix.Historian.ODataV2.V2
             {
                 throw new HttpResponseException(HttpStatusCode.Unauthorized);
             }
-            var repo = await RepositoryFactory.GetTagRepositoryAsync(User);
-            return repo;
+            return await RepositoryFactory.GetTagRepositoryAsync(User);
         }
     }
 }
