@@ -251,26 +251,26 @@ namespace ElleLix.Historian.ODataV2.V2
                 // returned as an error response built from the per-item failures.
                 if (response.OperationStatus != NewsStatus.Success)
                 {
-                    var httpRspMsg = new HttpResponseMessage();
+                    var httpResponseMessage = new HttpResponseMessage();
                     if (response.FailedResults == null)
                     {
-                        httpRspMsg.StatusCode = response.StatusCode;
-                        httpRspMsg.Content = new StringContent(response.ErrorMessage!);
+                        httpResponseMessage.StatusCode = response.StatusCode;
+                        httpResponseMessage.Content = new StringContent(response.ErrorMessage!);
                     }
                     else
                     {
                         // With per-item failures the HTTP status is derived from all of them, and
                         // their messages are joined with ';'. For example, three failures "a",
                         // "b", "c" give "a;b;c".
-                        httpRspMsg.StatusCode = NewsHelper.GetResponseStatus(response.FailedResults);
+                        httpResponseMessage.StatusCode = NewsHelper.GetResponseStatus(response.FailedResults);
                         string responseMessage = string.Empty;
                         if (response.FailedResults.Any())
                         {
                             int index = 0;
                             int count = response.FailedResults.Count;
-                            foreach (var failedRsp in response.FailedResults)
+                            foreach (var failedResult in response.FailedResults)
                             {
-                                responseMessage += failedRsp.ErrorMessage;
+                                responseMessage += failedResult.ErrorMessage;
                                 if (count > 1)
                                 {
                                     if (++index < count)
@@ -281,10 +281,10 @@ namespace ElleLix.Historian.ODataV2.V2
                             }
                         }
 
-                        httpRspMsg.Content = new StringContent(responseMessage);
+                        httpResponseMessage.Content = new StringContent(responseMessage);
                     }
 
-                    throw new HttpResponseException(httpRspMsg);
+                    throw new HttpResponseException(httpResponseMessage);
                 }
             }
             catch (Exception ex)
@@ -351,9 +351,9 @@ namespace ElleLix.Historian.ODataV2.V2
                     return NewsHelper.GetFailureResponse("Upsert type '" + type + "' is unsupported", HttpStatusCode.BadRequest);
                 }
             }
-            catch (JsonReaderException jex)
+            catch (JsonReaderException invalidJsonEx)
             {
-                response = NewsHelper.GetFailureResponse(jex.Message, HttpStatusCode.BadRequest);
+                response = NewsHelper.GetFailureResponse(invalidJsonEx.Message, HttpStatusCode.BadRequest);
             }
 
             // Every path above either returns early or assigns response, so it is not null here.
@@ -363,17 +363,17 @@ namespace ElleLix.Historian.ODataV2.V2
         private async Task<NewsResponse> InternalUpsertTimeZones(IList<Dictionary<string, object>> timeZonesList, INewsRepository newsRepository)
         {
             List<NewsTimeZone> timeZones = new();
-            foreach (var tzn in timeZonesList)
+            foreach (var timeZoneValues in timeZonesList)
             {
                 NewsTimeZone newsTimeZone = new();
-                if (tzn.ContainsKey("Country"))
+                if (timeZoneValues.ContainsKey("Country"))
                 {
-                    newsTimeZone.Country = tzn["Country"].ToString();
+                    newsTimeZone.Country = timeZoneValues["Country"].ToString();
                 }
 
-                if (tzn.ContainsKey("City"))
+                if (timeZoneValues.ContainsKey("City"))
                 {
-                    newsTimeZone.City = tzn["City"].ToString();
+                    newsTimeZone.City = timeZoneValues["City"].ToString();
                 }
 
                 timeZones.Add(newsTimeZone);
@@ -392,24 +392,24 @@ namespace ElleLix.Historian.ODataV2.V2
 
         private async Task<NewsResponse> InternalUpsertDrills(IList<Dictionary<string, object>> newsDrillList, INewsRepository newsRepository)
         {
-            List<NewsDrill> drill = new();
-            foreach (var drl in newsDrillList)
+            List<NewsDrill> drills = new();
+            foreach (var drillValues in newsDrillList)
             {
                 NewsDrill newsDrill = new();
                 // Only StoryID is read from each drill object; a missing key leaves it unset for
                 // ValidateDrills.
-                if (drl.ContainsKey("StoryID"))
+                if (drillValues.ContainsKey("StoryID"))
                 {
-                    newsDrill.StoryID = drl["StoryID"].ToString();
+                    newsDrill.StoryID = drillValues["StoryID"].ToString();
                 }
 
-                drill.Add(newsDrill);
+                drills.Add(newsDrill);
             }
 
-            NewsResponse? response = NewsValidator.ValidateDrills(drill);
+            NewsResponse? response = NewsValidator.ValidateDrills(drills);
             if (response.OperationStatus == NewsStatus.Success)
             {
-                response = await newsRepository.UpsertDrillsAsync(drill);
+                response = await newsRepository.UpsertDrillsAsync(drills);
             }
 
             return response!;
@@ -420,7 +420,7 @@ namespace ElleLix.Historian.ODataV2.V2
         /// of strings; a single "fqn" value is wrapped in a one-item list. Null means no FQN was
         /// given.
         /// </summary>
-        private static List<string>? RetriveFqns(IDictionary<string, object?>? news)
+        private static List<string>? RetrieveFqns(IDictionary<string, object?>? news)
         {
             if (news == null || !news.Any())
             {
@@ -492,7 +492,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // The lookup is case-insensitive because Properties was built with an
                 // invariant-culture comparer.
-                var fqns = RetriveFqns(upsertNews.Properties);
+                var fqns = RetrieveFqns(upsertNews.Properties);
                 if (fqns == null)
                 {
                     // A failing item is skipped without stopping the loop; the remaining valid
@@ -518,10 +518,10 @@ namespace ElleLix.Historian.ODataV2.V2
                     continue;
                 }
 
-                List<string?> actLstTags = tags.Select(t => t.FQN).Distinct().ToList();
+                List<string?> foundFqns = tags.Select(t => t.FQN).Distinct().ToList();
                 // Except compares with the default string comparer, so a requested FQN differing
                 // only in case from the stored one counts as missing.
-                var diffs = fqns.Except(actLstTags);
+                var diffs = fqns.Except(foundFqns);
                 if (diffs.Any())
                 {
                     UpdateNewsResult(totalUpsertNewsItems, newsResponse, "Could not find FQN: '" + string.Join(",", diffs.ToArray()) + "' ", HttpStatusCode.BadRequest);
