@@ -166,7 +166,7 @@ namespace ElleLix.Historian.ODataV2.V2
             // query timeout is 30 seconds
             cancelTokenSource.CancelAfter(30000);
 
-            Comment res = null;
+            Comment commentEntity = null;
             try
             {
                 if (!IsUserAuthorized())
@@ -196,7 +196,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 // This check is always true here, since null was handled above.
                 if (comment != null)
                 {
-                    res = Comment.FromModel(comment);
+                    commentEntity = Comment.FromModel(comment);
                 }
             }
             catch (Exception ex)
@@ -213,7 +213,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 HistorianPerformanceCounter.RecordCommentRetrievalTime(stopwatch.Elapsed);
                 HistorianPerformanceCounter.RecordCommentRetrieval();
             }
-            return res;
+            return commentEntity;
         }
 
         /// <summary>
@@ -244,30 +244,30 @@ namespace ElleLix.Historian.ODataV2.V2
                 // recorded below.
                 operation = operationInfo.Count > 0 ? operationInfo["Operation"] : String.Empty;
 
-                var ret = new HttpResponseMessage(result.StatusCode);
+                var responseMessage = new HttpResponseMessage(result.StatusCode);
                 if (result.OperationStatus != CommentStatus.Success)
                 {
                     if (result.FailedResults == null)
                     {
-                        ret.Content = new StringContent(result.ErrorMessage);
+                        responseMessage.Content = new StringContent(result.ErrorMessage);
                     }
                     else
                     {
                         // Only the first failure message is returned, even if several items
                         // failed.
-                        ret.Content = new StringContent(result.FailedResults.FirstOrDefault().ErrorMessage);
+                        responseMessage.Content = new StringContent(result.FailedResults.FirstOrDefault().ErrorMessage);
                     }
-                    throw new HttpResponseException(ret);
+                    throw new HttpResponseException(responseMessage);
                 }
 
                 if (result.Comments != null)
                 {
                     foreach (var comment in result.Comments)
                     {
-                        Entities.Comment model = Entities.Comment.FromModel(comment);
-                        if (model != null)
+                        Entities.Comment entity = Entities.Comment.FromModel(comment);
+                        if (entity != null)
                         {
-                            commentEntityList.Add(model);
+                            commentEntityList.Add(entity);
                         }
                     }
 
@@ -319,8 +319,8 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <returns></returns>
         public async Task<IHttpActionResult> Put([FromODataUri] string key)
         {
-            var cancel = new CancellationTokenSource();
-            cancel.CancelAfter(30000);
+            var cancelTokenSource = new CancellationTokenSource();
+            cancelTokenSource.CancelAfter(30000);
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             HistorianPerformanceCounter.RecordCommentUpsertRequest();
@@ -552,7 +552,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     IEnumerable<ElleLix.Historian.Models.Comment> seriesComments =
                         result.Comments.Where(c => !c.Update && (c.SharedMode == CommentSharedMode.Local.ToString()) && (c.Type == CommentType.Series.ToString()));
 
-                    var newsLst = new List<News>();
+                    var newsItems = new List<News>();
                     foreach (var comment in seriesComments)
                     {
                         // A comment without both FQN and DateTime dynamic properties gets no
@@ -561,11 +561,11 @@ namespace ElleLix.Historian.ODataV2.V2
                             comment.DynamicProperties.TryGetValue("DateTime", out var dateTimeObj))
                         {
                             string fqnString = fqn as string;
-                            List<string> fqnStringLst = new List<string> { fqnString };
+                            List<string> fqnList = new List<string> { fqnString };
                             var query = new TagRepositoryRequest()
                             {
-                                Top = fqnStringLst.Count(),
-                                FullyQualifiedNames = fqnStringLst,
+                                Top = fqnList.Count(),
+                                FullyQualifiedNames = fqnList,
                                 IncludeExtendedProperties = false,
                                 SelectClause = "FQN"
                             };
@@ -581,9 +581,9 @@ namespace ElleLix.Historian.ODataV2.V2
 
                             var newsItem = new News();
                             newsItem.Properties = new Dictionary<string, object>();
-                            newsItem.Properties.Add("fqns", fqnStringLst);
+                            newsItem.Properties.Add("fqns", fqnList);
                             newsItem.Properties.Add("fqn", fqnString);
-                            newsItem.Properties.Add("drill_fqn", fqnStringLst);
+                            newsItem.Properties.Add("drill_fqn", fqnList);
                             newsItem.Properties.Add("primaryFqn", fqnString);
                             newsItem.Properties.Add("algorithm", "comment");
                             newsItem.Properties.Add("author", "MH");
@@ -620,7 +620,7 @@ namespace ElleLix.Historian.ODataV2.V2
                             {
                                 EndTime = dateTime.AddHours(1),
                                 StartTime = dateTime.AddHours(-1),
-                                FullyQualifiedTagNames = fqnStringLst,
+                                FullyQualifiedTagNames = fqnList,
                                 RetrievalMode = "BestFit",
                                 Resolution = ((dateTime.AddHours(1) - dateTime.AddHours(-1)).TotalMilliseconds) / 300,
                                 QualityRule = "EXTENDED",
@@ -675,13 +675,13 @@ namespace ElleLix.Historian.ODataV2.V2
                             newsItem.Id = System.Guid.NewGuid().ToString();
                             newsItem.Properties.Add("schemaversion", "1.0");
                             NewsHelper.BuildV1StoryComment(newsItem, analyticsNewsRequest.Data);
-                            newsLst.Add(newsItem);
+                            newsItems.Add(newsItem);
                         }
 
                     }
 
                     // Send the request to the analytics api
-                    var upsertResponse = await newsRepository.UpsertNewsAsync(newsLst);
+                    var upsertResponse = await newsRepository.UpsertNewsAsync(newsItems);
                     if (upsertResponse.OperationStatus != NewsStatus.Success)
                     {
                         ElleLixEventSource.Log.Error("Failed to send news story", string.Empty);
