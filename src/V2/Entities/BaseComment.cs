@@ -46,8 +46,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         /// <returns>Comment model</returns>
         public static Models.Comment SetFixedCommentProperties(Dictionary<string, object> commentValuesDict, bool isUpdate)
         {
-            Models.Comment model = null;
-            model = new Models.Comment();
+            Models.Comment model = new Models.Comment();
 
             // Assumes Text and SharedMode keys exist; a missing key throws KeyNotFoundException,
             // so ValidateFixedCommentProperties must run first.

@@ -83,7 +83,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 Id = model.Id,
                 DateCreated = model.DateCreated,
                 SharedMode = model.SharedMode,
-                SharedTime = model.SharedTime != null ? model.SharedTime : (DateTimeOffset?)null,
+                SharedTime = model.SharedTime,
                 Location = model.Location,
                 Text = model.Text,
                 DateModified = model.DateModified,

@@ -72,11 +72,11 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                     }
                 }
             }
-            catch (ArgumentException aex)
+            catch (ArgumentException exception)
             {
                 // Argument errors from the checks are returned as a bad request instead of being
                 // thrown.
-                response = CommentHelper.GetFailureResponse(aex.Message, HttpStatusCode.BadRequest);
+                response = CommentHelper.GetFailureResponse(exception.Message, HttpStatusCode.BadRequest);
             }
 
             return response;
@@ -89,14 +89,13 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 return CommentHelper.GetFailureResponse("Comment value is missing", HttpStatusCode.BadRequest);
             }
 
-            var comment = new Models.Comment();
             var dynamicProperties = new Dictionary<string, object>();
 
             // This lookup ignores case by the current culture, whereas Validate matches keys by
             // ordinal rules.
             Dictionary<string, object> keyPairs = new Dictionary<string, object>(commentValue.ToObject<IDictionary<string, object>>(), StringComparer.CurrentCultureIgnoreCase);
 
-            comment = BaseComment.SetFixedCommentProperties(keyPairs, isUpdate);
+            var comment = BaseComment.SetFixedCommentProperties(keyPairs, isUpdate);
 
             if (!isUpdate)
             {
