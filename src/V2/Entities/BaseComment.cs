@@ -16,7 +16,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         /// Counter used by PageSize so the one-time setup runs only on the first read, even with
         /// concurrent callers.
         /// </summary>
-        private static int interlocked;
+        private static int pageSizeReadCount;
         private static MethodInfo startParameterTimerMethodInfo;
         private static PropertyInfo pageSizePropInfo;
 
@@ -27,11 +27,11 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         {
             get
             {
-                // Only the caller that moves the counter to 1 runs StartTimer; others may read the
-                // page size before setup ends and get the default 500.
-                if (Interlocked.Increment(ref interlocked) == 1)
+                // Only the caller that moves the counter to 1 runs LoadPageSizeProperty; others may
+                // read the page size before setup ends and get the default 500.
+                if (Interlocked.Increment(ref pageSizeReadCount) == 1)
                 {
-                    StartTimer();
+                    LoadPageSizeProperty();
                 }
 
                 return GetPageSize();
@@ -205,7 +205,7 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
 
         // tries to look up the Az setting for the comments page size
         // fails if Az config is not available (i.e. this is an OP environment)
-        private static void StartTimer()
+        private static void LoadPageSizeProperty()
         {
             Assembly v_Assembly;
             try
