@@ -110,14 +110,14 @@ namespace ElleLix.Historian.ODataV2.V2
                 // This is worked out before InternalGet, from the parameters as parsed. When
                 // layout data is requested, the last-accessed lookup is treated as off and the
                 // full column set is returned.
-                bool IsRetrievedFromLastAccessedContents = queryParameter.LookupLastAccessedContents && !queryParameter.IncludeLayoutData;
+                bool isRetrievedFromLastAccessedContents = queryParameter.LookupLastAccessedContents && !queryParameter.IncludeLayoutData;
                 result = await InternalGet(queryParameter, skipTokenString);
 
                 if (result != null)
                 {
                     //To avoid retrieval of old LastAccessedDateTime and LastModifiedDateTime, select clause is being used 
                     //to retrieve selected columns only.
-                    if (IsRetrievedFromLastAccessedContents)
+                    if (isRetrievedFromLastAccessedContents)
                     {
                         // Narrowing $select keeps the stale LastAccessedDateTime and
                         // LastModifiedDateTime values out of the response for last-accessed
@@ -252,7 +252,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // Unlike the collection Get, this flag does not check IncludeLayoutData, so a key
                 // lookup with last-accessed set always has its columns narrowed.
-                bool IsRetrievedFromLastAccessedContents = queryParameter.LookupLastAccessedContents;
+                bool isRetrievedFromLastAccessedContents = queryParameter.LookupLastAccessedContents;
                 // Query data
                 result = await InternalGet(queryParameter, skipTokenString);
 
@@ -260,7 +260,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 {
                     //To avoid retrieval of old LastAccessedDateTime and LastModifiedDateTime, select clause is being used 
                     //to retrieve selected columns only.
-                    if (IsRetrievedFromLastAccessedContents)
+                    if (isRetrievedFromLastAccessedContents)
                     {
                         UpdateSelectClause("ContentType, URL, Name, UserID");
                     }
@@ -366,13 +366,13 @@ namespace ElleLix.Historian.ODataV2.V2
                         if (contentResponse.FailedResults.Any())
                         {
                             int i = 0;
-                            var FailedResultsCount = contentResponse.FailedResults.Count;
+                            var failedResultsCount = contentResponse.FailedResults.Count;
                             foreach (var failedResult in contentResponse.FailedResults)
                             {
                                 errorMessage += failedResult.ErrorMessage;
-                                if (FailedResultsCount > 1)
+                                if (failedResultsCount > 1)
                                 {
-                                    if (++i < FailedResultsCount)
+                                    if (++i < failedResultsCount)
                                     {
                                         errorMessage += ";";
                                     }
@@ -392,10 +392,10 @@ namespace ElleLix.Historian.ODataV2.V2
                     {
                         // Items that FromModel cannot convert, where it returns null, are left out
                         // instead of being sent back as null entries.
-                        var isConvertible = Entities.Content.FromModel(content);
-                        if (isConvertible != null)
+                        var entity = Entities.Content.FromModel(content);
+                        if (entity != null)
                         {
-                            contentEntityList.Add(isConvertible);
+                            contentEntityList.Add(entity);
                         }
                     }
                 }
@@ -572,7 +572,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
         /// <summary>
         /// Updates the select clause in the request message with the given select cluase string.
-        /// This method will be called when you have to override Odatative default select clause.
+        /// This method will be called when you have to override OData's default select clause.
         /// </summary>
         /// <param name="selectClause">Selet cluase query string</param>
         private void UpdateSelectClause(string selectClause)
@@ -665,15 +665,15 @@ namespace ElleLix.Historian.ODataV2.V2
                 contentData.Update = true;
             }
 
-            ContentResponse iHContent;
+            ContentResponse contentResponse;
 
             // Validate request
-            iHContent = ValidateContent(contentData);
+            contentResponse = ValidateContent(contentData);
 
             // Return immediately in case of validation errors
-            if (iHContent.OperationStatus != ContentStatus.Success)
+            if (contentResponse.OperationStatus != ContentStatus.Success)
             {
-                return iHContent;
+                return contentResponse;
             }
 
             // Create or update (Content to be created/updated with current timestamp, as CreatedDrateTime, LastModifiedDateTime and LastAccessedDateTime are readonly)
@@ -689,7 +689,7 @@ namespace ElleLix.Historian.ODataV2.V2
             // Upsert data
             var cancellationTokenSource = new CancellationTokenSource();
             cancellationTokenSource.CancelAfter(30000);
-            iHContent = await repository.UpsertAsync(contentData, cancellationTokenSource.Token);
+            contentResponse = await repository.UpsertAsync(contentData, cancellationTokenSource.Token);
 
             //Content returned will not have LayoutInfo and only the updated date properties are returned
             string selectClause = "id, URL, Name, CreatedDateTime, LastModifiedDateTime";
@@ -697,7 +697,7 @@ namespace ElleLix.Historian.ODataV2.V2
             // an upsert.
             UpdateSelectClause(selectClause);
 
-            return iHContent;
+            return contentResponse;
         }
 
         /// <summary>
@@ -779,8 +779,8 @@ namespace ElleLix.Historian.ODataV2.V2
                 return ContentHelper.GetFailureResponse("Duplicate and overwrite content operations can't be performed together", HttpStatusCode.BadRequest);
             }
 
-            // A missing ContentType defaults to 1 before the URL and layout checks run.
-            contentData.ContentType = (contentData.ContentType != null) ? contentData.ContentType.Value : 1;
+            // A missing ContentType defaults to Layout before the URL and layout checks run.
+            contentData.ContentType = (contentData.ContentType != null) ? contentData.ContentType.Value : (int)ContentType.Layout;
 
             // If Duplicate or Update and content url is empty, return error response
             if ((contentData.Duplicate || contentData.Update) && string.IsNullOrWhiteSpace(contentData.URL))
@@ -1046,35 +1046,35 @@ namespace ElleLix.Historian.ODataV2.V2
         /// <returns>Content response for the query</returns>
         private async Task<ContentResponse> ProcessBulkQuery(ContentQueryParameter query)
         {
-            ContentResponse iHContent = null;
+            ContentResponse contentResponse = null;
 
             // Check query parameter
             if (query == null)
             {
-                iHContent = ContentHelper.GetFailureResponse("Query property doesn't have valid input", HttpStatusCode.BadRequest);
-                return iHContent;
+                contentResponse = ContentHelper.GetFailureResponse("Query property doesn't have valid input", HttpStatusCode.BadRequest);
+                return contentResponse;
             }
 
             var queryValidation = ValidateQuery(query);
             if (queryValidation.OperationStatus != ContentStatus.Success)
             {
-                iHContent = ContentHelper.GetFailureResponse(queryValidation.ErrorMessage, queryValidation.StatusCode);
-                return iHContent;
+                contentResponse = ContentHelper.GetFailureResponse(queryValidation.ErrorMessage, queryValidation.StatusCode);
+                return contentResponse;
             }
 
             // Query data
             var result = await InternalGet(query);
 
             // Get return result
-            iHContent = ContentHelper.SuccessResponse;
+            contentResponse = ContentHelper.SuccessResponse;
             if (result != null && result.Any())
             {
                 // The list is copied into a new one so the lazy sequence is read only once. An
                 // empty result leaves Contents null, and POST then returns an empty array.
-                iHContent.Contents = new List<Models.Content>(result);
+                contentResponse.Contents = new List<Models.Content>(result);
             }
 
-            return iHContent;
+            return contentResponse;
         }
 
         /// <summary>

@@ -37,13 +37,13 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             {
                 Name = model.Name,
                 URL = model.URL,
-                ContentType = model.ContentType ?? 1,
+                ContentType = model.ContentType ?? (int)Models.ContentType.Layout,
                 UserID = model.UserID,
                 CreatedDateTime = model.CreatedDateTime,
                 LastModifiedDateTime = model.LastModifiedDateTime,
                 SharedMode = model.SharedMode,
-                SharedDateTime = model.SharedDateTime != null ? model.SharedDateTime : null,
-                LastAccessedDateTime = model.LastAccessedDateTime != null ? model.LastAccessedDateTime : null,
+                SharedDateTime = model.SharedDateTime,
+                LastAccessedDateTime = model.LastAccessedDateTime,
                 Location = model.Location,
                 Keywords = model.Keywords,
                 ChartType = model.ChartType
@@ -64,12 +64,12 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             // copied into a new dictionary, so the response does not share the model's instance.
             if (model.DynamicProperties is object && model.DynamicProperties.Count > 0)
             {
-                var keyValuePair = new Dictionary<string, object>();
+                var dynamicProperties = new Dictionary<string, object>();
                 foreach (var keyValue in model.DynamicProperties)
                 {
-                    keyValuePair.Add(keyValue.Key, keyValue.Value);
+                    dynamicProperties.Add(keyValue.Key, keyValue.Value);
                 }
-                entity.DynamicProperties = keyValuePair;
+                entity.DynamicProperties = dynamicProperties;
             }
 
             return entity;
