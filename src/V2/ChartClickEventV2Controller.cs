@@ -80,9 +80,9 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
 
                 var repository = await this.RepositoryFactory.GetChartClickEventRepositoryAsync(User);
-                var response = ChartClickEvents.ToModel(events.Events);
+                var eventModels = ChartClickEvents.ToModel(events.Events);
 
-                var results = await repository.PostEventAsync(response);
+                var results = await repository.PostEventAsync(eventModels);
                 // Returns the repository's result as is, typed as bool per ResponseType.
                 return Ok(results);
             }
