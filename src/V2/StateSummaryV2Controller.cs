@@ -39,9 +39,9 @@ namespace ElleLix.Historian.ODataV2.V2
     public static void ConfigureEntity(ODataModelBuilder modelBuilder)
     {
       var entitySet = modelBuilder.EntitySet<StateSummary>("StateSummary");
-      EntityTypeConfiguration<StateSummary> ett = entitySet.EntityType;
-      ett.HasKey(summaryValue => summaryValue.FQN);
-      ett.HasMany(stateSummary => stateSummary.Raw);
+      EntityTypeConfiguration<StateSummary> entityType = entitySet.EntityType;
+      entityType.HasKey(summaryValue => summaryValue.FQN);
+      entityType.HasMany(stateSummary => stateSummary.Raw);
       BuildNavigationLink(entitySet, "FQN", new string[] { "Raw" });
 
       // GetFQN builds its query options on Summary, the base of the Tags summaries, so Summary is
@@ -544,8 +544,8 @@ namespace ElleLix.Historian.ODataV2.V2
       var ranges = timeZoneHelper.ConvertToRanges(query);
       List<StateSummary> resultSummaries = new List<StateSummary>();
       // At most five range queries run at once against the repository.
-      ParallelOptions pOptions = new ParallelOptions { MaxDegreeOfParallelism = 5 };
-      Parallel.ForEach(ranges, pOptions, queryRange =>
+      ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = 5 };
+      Parallel.ForEach(ranges, parallelOptions, queryRange =>
       {
         // Each range gets its own clone, so the parallel workers never change the shared query.
         SummaryQueryParameter localQuery = (SummaryQueryParameter)query.Clone();
@@ -569,7 +569,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
       // Parallel completion order is not fixed, so the results are sorted by start time to restore
       // time order.
-      return resultSummaries.OrderBy(time => time.StartDateTime);
+      return resultSummaries.OrderBy(summary => summary.StartDateTime);
     }
 
     /// <summary>
