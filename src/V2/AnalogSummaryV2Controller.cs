@@ -76,9 +76,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
             opts.Context.Model.ReferencedModels.Where(mod => mod.GetType() == typeof(Entities.ProcessValue));
             string url = GetBaseUrl() + "/Historian/v1/AnalogSummary('{0}')/" + navigationProperty + "('{1}')";
-            IEnumerable<string> result = (await this.GetRaw(key, processValueQueryOptions)).Select(value => string.Format(url, key, value.FQN));
-
-            return result;
+            return (await this.GetRaw(key, processValueQueryOptions)).Select(value => string.Format(url, key, value.FQN));
         }
 
         /// <summary>
@@ -627,9 +625,9 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IHttpActionResult> GetFQN([FromODataUri] string key)
         {
             ODataQueryOptions opts = this.BuildSummaryQueryOptions();
-            var summaryEntity = await this.Get(key, opts);
+            var summaries = await this.Get(key, opts);
             // A key without summaries in the range is not found.
-            var first = summaryEntity.FirstOrDefault();
+            var first = summaries.FirstOrDefault();
             if (first == null)
             {
                 return this.NotFound();
@@ -646,10 +644,10 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IHttpActionResult> GetProcessValueDateTime([FromODataUri] string key)
         {
             ODataQueryOptions opts = this.BuildProcessValueQueryOptions();
-            var processValue = await this.GetRaw(key, opts);
+            var processValues = await this.GetRaw(key, opts);
             // These property getters call GetRaw with options built from the current request and
             // read the first value. An empty result throws.
-            var dateTime = processValue.First().DateTime;
+            var dateTime = processValues.First().DateTime;
             return this.Ok(dateTime);
         }
 
@@ -661,8 +659,8 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IHttpActionResult> GetProcessValueFQN([FromODataUri] string key)
         {
             ODataQueryOptions opts = this.BuildProcessValueQueryOptions();
-            var processValue = await this.GetRaw(key, opts);
-            var fqn = processValue.First().FQN;
+            var processValues = await this.GetRaw(key, opts);
+            var fqn = processValues.First().FQN;
             return this.Ok(fqn);
         }
 
@@ -674,8 +672,8 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IHttpActionResult> GetProcessValueOpcQuality([FromODataUri] string key)
         {
             ODataQueryOptions opts = this.BuildProcessValueQueryOptions();
-            var processValue = await this.GetRaw(key, opts);
-            var opcQuality = processValue.First().OpcQuality;
+            var processValues = await this.GetRaw(key, opts);
+            var opcQuality = processValues.First().OpcQuality;
             return this.Ok(opcQuality);
         }
 
@@ -687,8 +685,8 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IHttpActionResult> GetProcessValueText([FromODataUri] string key)
         {
             ODataQueryOptions opts = this.BuildProcessValueQueryOptions();
-            var processValue = await this.GetRaw(key, opts);
-            var processText = processValue.First().Text;
+            var processValues = await this.GetRaw(key, opts);
+            var processText = processValues.First().Text;
             return this.Ok(processText);
         }
 
@@ -700,9 +698,9 @@ namespace ElleLix.Historian.ODataV2.V2
         public async Task<IHttpActionResult> GetProcessValueValue([FromODataUri] string key)
         {
             ODataQueryOptions opts = this.BuildProcessValueQueryOptions();
-            var processValue = await this.GetRaw(key, opts);
-            var raw = processValue.First().Value;
-            return this.Ok(raw);
+            var processValues = await this.GetRaw(key, opts);
+            var value = processValues.First().Value;
+            return this.Ok(value);
         }
 
         /// <summary>
@@ -745,7 +743,7 @@ namespace ElleLix.Historian.ODataV2.V2
         private IEnumerable<Entities.AnalogSummary> GetAnalogSummaryByDSTValues(SummaryQueryParameter query, CancellationToken token, IAnalogSummaryRepository analogSummaryRepository)
         {
             TimeZoneHelper timeZoneHelper = new TimeZoneHelper(TimeZoneHelper.GetTimeZoneName(query.TimeZone));
-            var results = timeZoneHelper.ConvertToRanges(query);
+            var ranges = timeZoneHelper.ConvertToRanges(query);
             var resultSummaries = new List<Entities.AnalogSummary>();
            
             Action<Tuple<DateTime, DateTime, double>> taskItem = (queryRange) =>
@@ -778,10 +776,10 @@ namespace ElleLix.Historian.ODataV2.V2
 
             // At most five ranges are started at once, which limits how many repository calls a
             // single request can launch.
-            Parallel.ForEach(results, new ParallelOptions { MaxDegreeOfParallelism = 5 }, taskItem);
+            Parallel.ForEach(ranges, new ParallelOptions { MaxDegreeOfParallelism = 5 }, taskItem);
 
             // Ranges finish in no fixed order, so results are sorted by start time.
-            return resultSummaries.OrderBy(time => time.StartDateTime);
+            return resultSummaries.OrderBy(summary => summary.StartDateTime);
         }
 
         /// <summary>
