@@ -28,12 +28,12 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         /// <summary>
         /// Convert summary entity to daily summary.
         /// </summary>
-        /// <param name="summaryentity">Point type summary entity.</param>
+        /// <param name="summaryEntity">Point type summary entity.</param>
         /// <returns>DailySummary.</returns>
-        internal static DailySummary FromSummaryEntity(Summary summaryentity)
+        internal static DailySummary FromSummaryEntity(Summary summaryEntity)
         {
             // A null entity yields an empty DailySummary, not null.
-            if (summaryentity == null)
+            if (summaryEntity == null)
             {
                 return new DailySummary();
             }
@@ -41,14 +41,14 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             // Minutely, Hourly, Raw and DynamicProperties are not filled here and stay null.
             return new DailySummary
             {
-                FQN = summaryentity.FQN,
-                StartDateTime = summaryentity.StartDateTime,
-                EndDateTime = summaryentity.EndDateTime,
-                OpcQuality = summaryentity.OpcQuality,
-                PercentGood = summaryentity.PercentGood,
-                Analog = summaryentity.Analog,
-                Split = summaryentity.Split,
-                Contained = summaryentity.Contained
+                FQN = summaryEntity.FQN,
+                StartDateTime = summaryEntity.StartDateTime,
+                EndDateTime = summaryEntity.EndDateTime,
+                OpcQuality = summaryEntity.OpcQuality,
+                PercentGood = summaryEntity.PercentGood,
+                Analog = summaryEntity.Analog,
+                Split = summaryEntity.Split,
+                Contained = summaryEntity.Contained
             };
         }
     }

@@ -19,12 +19,12 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         /// <summary>
         /// Convert summary entity to hourly summary.
         /// </summary>
-        /// <param name="summaryentity">Point type summary entity.</param>
+        /// <param name="summaryEntity">Point type summary entity.</param>
         /// <returns>HourlySummary.</returns>
-        internal static HourlySummary FromSummaryEntity(Summary summaryentity)
+        internal static HourlySummary FromSummaryEntity(Summary summaryEntity)
         {
             // A null entity gives an empty HourlySummary, not null.
-            if (summaryentity == null)
+            if (summaryEntity == null)
             {
                 return new HourlySummary();
             }
@@ -32,14 +32,14 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             // instances as in the source, and Minutely stays null.
             return new HourlySummary
             {
-                FQN = summaryentity.FQN,
-                StartDateTime = summaryentity.StartDateTime,
-                EndDateTime = summaryentity.EndDateTime,
-                OpcQuality = summaryentity.OpcQuality,
-                PercentGood = summaryentity.PercentGood,
-                Analog = summaryentity.Analog,
-                Split = summaryentity.Split,
-                Contained = summaryentity.Contained
+                FQN = summaryEntity.FQN,
+                StartDateTime = summaryEntity.StartDateTime,
+                EndDateTime = summaryEntity.EndDateTime,
+                OpcQuality = summaryEntity.OpcQuality,
+                PercentGood = summaryEntity.PercentGood,
+                Analog = summaryEntity.Analog,
+                Split = summaryEntity.Split,
+                Contained = summaryEntity.Contained
             };
         }
     }

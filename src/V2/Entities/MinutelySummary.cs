@@ -8,12 +8,12 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         /// <summary>
         /// Convert summary entity to minutely summary.
         /// </summary>
-        /// <param name="summaryentity">Point type summary entity.</param>
+        /// <param name="summaryEntity">Point type summary entity.</param>
         /// <returns>MinutelySummary.</returns>
-        internal static MinutelySummary FromSummaryEntity(Summary summaryentity)
+        internal static MinutelySummary FromSummaryEntity(Summary summaryEntity)
         {
             // A null entity gives an empty MinutelySummary, not null.
-            if (summaryentity == null)
+            if (summaryEntity == null)
             {
                 return new MinutelySummary();
             }
@@ -21,14 +21,14 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             // them affects both.
             return new MinutelySummary
             {
-                FQN = summaryentity.FQN,
-                StartDateTime = summaryentity.StartDateTime,
-                EndDateTime = summaryentity.EndDateTime,
-                OpcQuality = summaryentity.OpcQuality,
-                PercentGood = summaryentity.PercentGood,
-                Analog = summaryentity.Analog,
-                Split = summaryentity.Split,
-                Contained = summaryentity.Contained
+                FQN = summaryEntity.FQN,
+                StartDateTime = summaryEntity.StartDateTime,
+                EndDateTime = summaryEntity.EndDateTime,
+                OpcQuality = summaryEntity.OpcQuality,
+                PercentGood = summaryEntity.PercentGood,
+                Analog = summaryEntity.Analog,
+                Split = summaryEntity.Split,
+                Contained = summaryEntity.Contained
             };
         }
     }

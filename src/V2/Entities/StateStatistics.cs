@@ -157,17 +157,17 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
             return System.Linq.Enumerable.ToList<StateStatistics>(
                 System.Linq.Enumerable.Select<Models.StateStatistics, StateStatistics>(
                     modelList,
-                    mss => new StateStatistics()
+                    modelStatistics => new StateStatistics()
                     {
-                        Value = mss.Value,
-                        Text = mss.Text,
-                        Average = mss.Average,
-                        Minimum = mss.Minimum,
-                        Maximum = mss.Maximum,
-                        Total = mss.Total,
-                        Percent = mss.Percent,
-                        Count = mss.Count,
-                        LastDateTime = mss.LastDateTime
+                        Value = modelStatistics.Value,
+                        Text = modelStatistics.Text,
+                        Average = modelStatistics.Average,
+                        Minimum = modelStatistics.Minimum,
+                        Maximum = modelStatistics.Maximum,
+                        Total = modelStatistics.Total,
+                        Percent = modelStatistics.Percent,
+                        Count = modelStatistics.Count,
+                        LastDateTime = modelStatistics.LastDateTime
                     }));
         }
     }
