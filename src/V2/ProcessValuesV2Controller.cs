@@ -156,7 +156,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 RepositoryResponse<Models.ProcessValue> rows = await processValueRepo.GetValues(internalCancellationTokenSource.Token, query, parsedSkipToken);
                 // The mapping is lazy and only runs at ToArray, inside the try, so mapping
                 // failures go through the common handler.
-                var v1Rows = rows.Select(v => ProcessValue.FromModel(v, query));
+                var processValues = rows.Select(v => ProcessValue.FromModel(v, query));
 
                 skipTokenCache = CacheFactory.GetSkipTokenCache();
                 // Properties.Add throws if the key already exists, so each key is set only once
@@ -181,7 +181,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     // here is null.
                     skipTokenCache.RemoveSkipToken(skipTokenId);
                 }
-                return v1Rows.ToArray();
+                return processValues.ToArray();
             }
             catch (Exception ex)
             {
@@ -257,8 +257,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // A posted query always starts from the first page and never resumes from a
                 // continuation token.
-                const Dictionary<string, object> parsedSkipToken = null;
-                RepositoryResponse<Models.ProcessValue> rows = await processValueRepo.GetValues(internalCancellationTokenSource.Token, query, parsedSkipToken);
+                RepositoryResponse<Models.ProcessValue> rows = await processValueRepo.GetValues(internalCancellationTokenSource.Token, query, null);
 
                 if (rows == null)
                 {
@@ -288,7 +287,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
 
                 // Rows are cut to query.Top here as well as whatever limit the repository applies.
-                var v1Rows = rows.AsEnumerable().Take(query.Top).Select(v => ProcessValue.FromModel(v, query));
+                var processValues = rows.AsEnumerable().Take(query.Top).Select(v => ProcessValue.FromModel(v, query));
 
                 var skipTokenCache = CacheFactory.GetSkipTokenCache();
                 this.Request.Properties.Add("LicenseViolation", rows.LicenseViolation);
@@ -308,7 +307,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     this.Request.Properties.Add("top", dataQueryParameter.Top.Value);
                 }
 
-                return v1Rows.ToArray();
+                return processValues.ToArray();
             }
             catch (Exception ex)
             {
