@@ -1,6 +1,7 @@
 using ElleLix.Historian.Models;
 using ElleLix.Historian.OData;
 using ElleLix.Historian.OData.Helpers;
+using ElleLix.Historian.OData.ModelValidators;
 using ElleLix.Historian.OData.V1.Entities;
 using ElleLix.Historian.ODataV2.V2.Entities;
 using ElleLix.Historian.Repositories;
@@ -348,11 +349,11 @@ namespace ElleLix.Historian.ODataV2.V2
             query.FullyQualifiedTagNames = tagList.Distinct();
             // More than 100 distinct tags fails with 412 instead of being truncated. Exactly 100
             // is allowed.
-            if (query.FullyQualifiedTagNames.Count() > 100)
+            if (query.FullyQualifiedTagNames.Count() > DataQueryParameterValidator.MaxTagsAllowedInQueries)
             {
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.PreconditionFailed)
                 {
-                    Content = new StringContent(string.Format("Query has more than supported '{0}' FQN list", 100))
+                    Content = new StringContent(string.Format("Query has more than supported '{0}' FQN list", DataQueryParameterValidator.MaxTagsAllowedInQueries))
                 });
             }
         }
