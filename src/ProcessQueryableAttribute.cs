@@ -78,36 +78,36 @@ namespace ElleLix.Historian.ODataV2
       };
       queryOptions.Validate(validationSettings);
       //restrictive search of PropertyName,Text and Value
-      RestrictiveFilterByQueryValidator queryTagProperties = null;
+      RestrictiveFilterByQueryValidator tagPropertiesValidator = null;
       // Segments[3] is the fourth URI path segment, for example "TagExtendedProperties" in
       // "/a/b/TagExtendedProperties"; a shorter path makes this index throw.
       if (queryOptions.Filter != null && string.Equals(request.RequestUri.Segments[3], "TagExtendedProperties", StringComparison.InvariantCultureIgnoreCase))
       {
-        queryTagProperties = new RestrictiveFilterByQueryValidator(QuerySettings);
+        tagPropertiesValidator = new RestrictiveFilterByQueryValidator(QuerySettings);
         // The validator must be set before base.ValidateQuery runs, because that call fills
         // QueryProperties as it walks the filter.
-        queryOptions.Filter.Validator = queryTagProperties;
+        queryOptions.Filter.Validator = tagPropertiesValidator;
       }
       // Base validation applies the constructor's operator and option limits and runs the custom
       // filter validator set above.
       base.ValidateQuery(request, queryOptions);
-      if (queryTagProperties != null)
+      if (tagPropertiesValidator != null)
       {
-        if (queryTagProperties.QueryProperties.Count > 0)
+        if (tagPropertiesValidator.QueryProperties.Count > 0)
         {
           // A single property is accepted only when it is FQN; for example a filter on Text alone
           // fails here.
-          if (queryTagProperties.QueryProperties.Count == 1 && queryTagProperties.QueryProperties.FirstOrDefault() != "FQN")
+          if (tagPropertiesValidator.QueryProperties.Count == 1 && tagPropertiesValidator.QueryProperties.FirstOrDefault() != "FQN")
           {
-            throw new Microsoft.OData.ODataException("Filter with only " + queryTagProperties.QueryProperties.FirstOrDefault() + " is not valid");
+            throw new Microsoft.OData.ODataException("Filter with only " + tagPropertiesValidator.QueryProperties.FirstOrDefault() + " is not valid");
           }
-          else if (queryTagProperties.QueryProperties.Contains("PropertyName") && !queryTagProperties.QueryProperties.Contains("Text") && !queryTagProperties.QueryProperties.Contains("Value"))
+          else if (tagPropertiesValidator.QueryProperties.Contains("PropertyName") && !tagPropertiesValidator.QueryProperties.Contains("Text") && !tagPropertiesValidator.QueryProperties.Contains("Value"))
           {
             throw new Microsoft.OData.ODataException("Filter with PropertyName should contain value/text property");
           }
-          else if (queryTagProperties.QueryProperties.Contains("Value") || queryTagProperties.QueryProperties.Contains("Text"))
+          else if (tagPropertiesValidator.QueryProperties.Contains("Value") || tagPropertiesValidator.QueryProperties.Contains("Text"))
           {
-            if (!queryTagProperties.QueryProperties.Contains("PropertyName"))
+            if (!tagPropertiesValidator.QueryProperties.Contains("PropertyName"))
             {
               throw new Microsoft.OData.ODataException("Filter with value/text should contain PropertyName property");
             }
