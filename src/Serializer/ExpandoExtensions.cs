@@ -20,8 +20,7 @@ namespace ElleLix.Historian.ODataV2.Serializer
             // becomes an expando with Id and Name, and nested objects are shared, not cloned.
             foreach(System.ComponentModel.PropertyDescriptor item in System.ComponentModel.TypeDescriptor.GetProperties(anonymousObject))
             {
-                object obj = item.GetValue(anonymousObject);
-                anonymousDictionary.Add(item.Name, obj);
+                anonymousDictionary.Add(item.Name, item.GetValue(anonymousObject));
             }
             // The cast succeeds because the dictionary was created as an ExpandoObject.
             return (ExpandoObject)anonymousDictionary;
