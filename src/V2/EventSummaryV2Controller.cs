@@ -145,7 +145,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {
-            modelBuilder.EntitySet<EventSummary>("EventSummary").EntityType.HasKey(propertyName => propertyName.GroupBy);
+            modelBuilder.EntitySet<EventSummary>("EventSummary").EntityType.HasKey(summary => summary.GroupBy);
         }
 
         /// <summary>
