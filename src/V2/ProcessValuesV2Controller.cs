@@ -1,6 +1,7 @@
 using ElleLix.Historian.Models;
 using ElleLix.Historian.OData;
 using ElleLix.Historian.OData.Helpers;
+using ElleLix.Historian.OData.ModelValidators;
 using ElleLix.Historian.OData.V1.Entities;
 using ElleLix.Historian.ODataV2.V2.Entities;
 using ElleLix.Historian.Repositories;
@@ -156,7 +157,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 RepositoryResponse<Models.ProcessValue> rows = await processValueRepo.GetValues(internalCancellationTokenSource.Token, query, parsedSkipToken);
                 // The mapping is lazy and only runs at ToArray, inside the try, so mapping
                 // failures go through the common handler.
-                var v1Rows = rows.Select(v => ProcessValue.FromModel(v, query));
+                var processValues = rows.Select(v => ProcessValue.FromModel(v, query));
 
                 skipTokenCache = CacheFactory.GetSkipTokenCache();
                 // Properties.Add throws if the key already exists, so each key is set only once
@@ -181,7 +182,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     // here is null.
                     skipTokenCache.RemoveSkipToken(skipTokenId);
                 }
-                return v1Rows.ToArray();
+                return processValues.ToArray();
             }
             catch (Exception ex)
             {
@@ -257,8 +258,7 @@ namespace ElleLix.Historian.ODataV2.V2
 
                 // A posted query always starts from the first page and never resumes from a
                 // continuation token.
-                const Dictionary<string, object> parsedSkipToken = null;
-                RepositoryResponse<Models.ProcessValue> rows = await processValueRepo.GetValues(internalCancellationTokenSource.Token, query, parsedSkipToken);
+                RepositoryResponse<Models.ProcessValue> rows = await processValueRepo.GetValues(internalCancellationTokenSource.Token, query, null);
 
                 if (rows == null)
                 {
@@ -288,7 +288,7 @@ namespace ElleLix.Historian.ODataV2.V2
                 }
 
                 // Rows are cut to query.Top here as well as whatever limit the repository applies.
-                var v1Rows = rows.AsEnumerable().Take(query.Top).Select(v => ProcessValue.FromModel(v, query));
+                var processValues = rows.AsEnumerable().Take(query.Top).Select(v => ProcessValue.FromModel(v, query));
 
                 var skipTokenCache = CacheFactory.GetSkipTokenCache();
                 this.Request.Properties.Add("LicenseViolation", rows.LicenseViolation);
@@ -308,7 +308,7 @@ namespace ElleLix.Historian.ODataV2.V2
                     this.Request.Properties.Add("top", dataQueryParameter.Top.Value);
                 }
 
-                return v1Rows.ToArray();
+                return processValues.ToArray();
             }
             catch (Exception ex)
             {
@@ -349,11 +349,11 @@ namespace ElleLix.Historian.ODataV2.V2
             query.FullyQualifiedTagNames = tagList.Distinct();
             // More than 100 distinct tags fails with 412 instead of being truncated. Exactly 100
             // is allowed.
-            if (query.FullyQualifiedTagNames.Count() > 100)
+            if (query.FullyQualifiedTagNames.Count() > DataQueryParameterValidator.MaxTagsAllowedInQueries)
             {
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.PreconditionFailed)
                 {
-                    Content = new StringContent(string.Format("Query has more than supported '{0}' FQN list", 100))
+                    Content = new StringContent(string.Format("Query has more than supported '{0}' FQN list", DataQueryParameterValidator.MaxTagsAllowedInQueries))
                 });
             }
         }
