@@ -46,7 +46,7 @@ namespace ElleLix.Historian.ODataV2.Tests
 
             // A hundred named tags and the one the tag filter adds are one too many.
             var hundred = string.Join(" or ", Enumerable.Range(0, 100).Select(i => "FQN eq 'X" + i + "'"));
-            Assert.Equal("Query has more than supported '100' FQN list", await this.Error("ProcessValues?$filter=" + hundred + "&TagFilter=Area eq 'West'", (HttpStatusCode)412));
+            Assert.Equal("Query has more than supported '100' FQN list", await this.Error("ProcessValues?$filter=" + hundred + "&TagFilter=Area eq 'West'", HttpStatusCode.PreconditionFailed));
         }
 
         [Fact]

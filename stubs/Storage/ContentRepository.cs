@@ -41,7 +41,7 @@ namespace ElleLix.Historian.Stubs.Storage
             lock (this.store)
             {
                 var rows = this.store.Contents.Where(c => this.CanSee(c)
-                    && (query.ContentType == null || query.ContentType.Contains(c.ContentType ?? 1))
+                    && (query.ContentType == null || query.ContentType.Contains(c.ContentType ?? (int)ContentType.Layout))
                     && (!query.IsEmbedChart || c.ContentType == (int)ContentType.Chart)
                     && (query.URL == null || query.URL.Contains(c.URL))
                     && (query.Name == null || query.Name.Contains(c.Name, StringComparer.OrdinalIgnoreCase))
