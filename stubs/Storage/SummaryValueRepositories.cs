@@ -25,28 +25,28 @@ namespace ElleLix.Historian.Stubs.Storage
         /// </summary>
         public async Task<RepositoryResponse<AnalogSummary>> GetValues(CancellationToken cancellationToken, SummaryQueryParameter query, Dictionary<string, object> parsedSkipToken)
         {
-            var rows = (await new SummaryRepository(this.store).GetValues(cancellationToken, query)).Select(s =>
+            var rows = (await new SummaryRepository(this.store).GetValues(cancellationToken, query)).Select(summary =>
             {
-                var a = s.Analog ?? new AnalogStatistics();
+                var analog = summary.Analog ?? new AnalogStatistics();
                 return new AnalogSummary
                 {
-                    FQN = s.FullyQualifiedName,
-                    StartDateTime = s.StartDateTime,
-                    EndDateTime = s.EndDateTime,
-                    OpcQuality = s.OpcQuality,
-                    PercentGood = s.PercentGood,
-                    First = a.First,
-                    FirstDateTime = a.FirstDateTime,
-                    Last = a.Last,
-                    LastDateTime = a.LastDateTime,
-                    Minimum = a.Minimum,
-                    MinDateTime = a.MinDateTime,
-                    Maximum = a.Maximum,
-                    MaxDateTime = a.MaxDateTime,
-                    Average = a.Average,
-                    StdDev = a.StdDev,
-                    Integral = a.Integral,
-                    Count = a.Count
+                    FQN = summary.FullyQualifiedName,
+                    StartDateTime = summary.StartDateTime,
+                    EndDateTime = summary.EndDateTime,
+                    OpcQuality = summary.OpcQuality,
+                    PercentGood = summary.PercentGood,
+                    First = analog.First,
+                    FirstDateTime = analog.FirstDateTime,
+                    Last = analog.Last,
+                    LastDateTime = analog.LastDateTime,
+                    Minimum = analog.Minimum,
+                    MinDateTime = analog.MinDateTime,
+                    Maximum = analog.Maximum,
+                    MaxDateTime = analog.MaxDateTime,
+                    Average = analog.Average,
+                    StdDev = analog.StdDev,
+                    Integral = analog.Integral,
+                    Count = analog.Count
                 };
             }).ToList();
             return ProcessValueRepository.Page(rows, query, parsedSkipToken != null ? (int)parsedSkipToken["Offset"] : query.Skip);
@@ -69,19 +69,19 @@ namespace ElleLix.Historian.Stubs.Storage
         public async Task<RepositoryResponse<StateSummary>> GetValues(CancellationToken cancellationToken, SummaryQueryParameter query, Dictionary<string, object> parsedSkipToken = null)
         {
             var rows = new List<StateSummary>();
-            foreach (var s in await new SummaryRepository(this.store).GetValues(cancellationToken, query))
+            foreach (var summary in await new SummaryRepository(this.store).GetValues(cancellationToken, query))
             {
                 var none = Enumerable.Empty<StateStatistics>();
-                foreach (var state in (s.Split ?? none).Concat(s.Contained ?? none).GroupBy(x => Tuple.Create(x.Value, x.Text)))
+                foreach (var state in (summary.Split ?? none).Concat(summary.Contained ?? none).GroupBy(x => Tuple.Create(x.Value, x.Text)))
                 {
-                    var split = (s.Split ?? none).FirstOrDefault(x => Tuple.Create(x.Value, x.Text).Equals(state.Key)) ?? new StateStatistics();
-                    var contained = (s.Contained ?? none).FirstOrDefault(x => Tuple.Create(x.Value, x.Text).Equals(state.Key)) ?? new StateStatistics();
+                    var split = (summary.Split ?? none).FirstOrDefault(x => Tuple.Create(x.Value, x.Text).Equals(state.Key)) ?? new StateStatistics();
+                    var contained = (summary.Contained ?? none).FirstOrDefault(x => Tuple.Create(x.Value, x.Text).Equals(state.Key)) ?? new StateStatistics();
                     rows.Add(new StateSummary
                     {
-                        FQN = s.FullyQualifiedName,
-                        StartDateTime = s.StartDateTime,
-                        EndDateTime = s.EndDateTime,
-                        OpcQuality = s.OpcQuality,
+                        FQN = summary.FullyQualifiedName,
+                        StartDateTime = summary.StartDateTime,
+                        EndDateTime = summary.EndDateTime,
+                        OpcQuality = summary.OpcQuality,
                         Value = state.Key.Item1,
                         Text = state.Key.Item2,
                         Average = split.Average,
