@@ -108,14 +108,14 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         /// <returns>CommentResponse</returns>
         public static CommentResponse ValidateFixedCommentProperties(Dictionary<string, object> commentValuesDict, ref CommentOperation operation)
         {
-            CommentResponse v_commentResponse = null;
+            CommentResponse commentResponse = null;
             try
             {
                 //SharedMode validation
-                v_commentResponse = CommentHelper.ValidateProperties("SharedMode", commentValuesDict);
-                if (v_commentResponse.OperationStatus != CommentStatus.Success)
+                commentResponse = CommentHelper.ValidateProperties("SharedMode", commentValuesDict);
+                if (commentResponse.OperationStatus != CommentStatus.Success)
                 {
-                    return v_commentResponse;
+                    return commentResponse;
                 }
                 CommentSharedMode mode;
                 // Rejects an unknown shared mode here, so SetFixedCommentProperties never has to
@@ -126,16 +126,16 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 }
 
                 //Text validation
-                v_commentResponse = CommentHelper.ValidateProperties("Text", commentValuesDict, true);
-                if (v_commentResponse.OperationStatus != CommentStatus.Success)
+                commentResponse = CommentHelper.ValidateProperties("Text", commentValuesDict, true);
+                if (commentResponse.OperationStatus != CommentStatus.Success)
                 {
-                    return v_commentResponse;
+                    return commentResponse;
                 }
                 // Text may be at most 1024 characters; 1025 is rejected with 400.
                 if (commentValuesDict["Text"].ToString().Length > 1024)
                 {
-                    v_commentResponse = CommentHelper.GetFailureResponse(string.Format("Property: '{0}' exceeded maximum supported length: {1}", "Text", 1024), System.Net.HttpStatusCode.BadRequest);
-                    return v_commentResponse;
+                    commentResponse = CommentHelper.GetFailureResponse(string.Format("Property: '{0}' exceeded maximum supported length: {1}", "Text", 1024), System.Net.HttpStatusCode.BadRequest);
+                    return commentResponse;
                 }
 
                 //Update operation
@@ -147,20 +147,20 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                     //Id vallue validation
                     if (String.IsNullOrEmpty(commentValuesDict["Id"]?.ToString()))
                     {
-                        v_commentResponse = CommentHelper.GetFailureResponse(string.Format("Property: '{0}' doesn't has valid Id", "Id"), System.Net.HttpStatusCode.BadRequest);
-                        return v_commentResponse;
+                        commentResponse = CommentHelper.GetFailureResponse(string.Format("Property: '{0}' doesn't has valid Id", "Id"), System.Net.HttpStatusCode.BadRequest);
+                        return commentResponse;
                     }
                 }
             }
-            catch (ArgumentException v_exception)
+            catch (ArgumentException exception)
             {
                 // Argument errors thrown by the property checks become 400 responses carrying the
                 // exception message.
-                v_commentResponse = CommentHelper.GetFailureResponse(v_exception.Message, System.Net.HttpStatusCode.BadRequest);
-                return v_commentResponse;
+                commentResponse = CommentHelper.GetFailureResponse(exception.Message, System.Net.HttpStatusCode.BadRequest);
+                return commentResponse;
             }
             // When every check passes this is the response from the Text property check.
-            return v_commentResponse;
+            return commentResponse;
         }
 
         /// <summary>
@@ -207,23 +207,23 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         // fails if Az config is not available (i.e. this is an OP environment)
         private static void LoadPageSizeProperty()
         {
-            Assembly v_Assembly;
+            Assembly assembly;
             try
             {
                 // A load failure is logged and treated as an on-premise setup, leaving
                 // pageSizePropInfo null so GetPageSize returns 500.
-                v_Assembly = Assembly.Load("Historian.Azure");
+                assembly = Assembly.Load("Historian.Azure");
             }
-            catch (Exception v_exception)
+            catch (Exception exception)
             {
                 Tracing.ElleLixEventSource.Log.Trace(
-                    $"Ignoring assembly load error. Assuming on-premise environment\r\n{v_exception}");
+                    $"Ignoring assembly load error. Assuming on-premise environment\r\n{exception}");
                 return;
             }
 
             // Once the assembly loads, a missing type makes GetType return null and GetProperty
             // throw, and that error is not caught here.
-            pageSizePropInfo = v_Assembly.GetType("ElleLix.Historian.Azure.Management.SystemParameterManager")
+            pageSizePropInfo = assembly.GetType("ElleLix.Historian.Azure.Management.SystemParameterManager")
                 .GetProperty("CommentsPageSize");
         }
 

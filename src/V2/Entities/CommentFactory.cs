@@ -19,15 +19,15 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         {
             // Null is returned for any type other than ProcessValue, so callers must handle a null
             // response.
-            CommentResponse v_outResponse = null;
+            CommentResponse response = null;
 
             if (type == CommentType.ProcessValue)
             {
                 // The dynamic cast picks the ProcessValueComment overload from the runtime type of
                 // commentValue; with no matching overload the call fails at run time.
-                v_outResponse = ProcessValueComment.Process(operation, (dynamic)commentValue);
+                response = ProcessValueComment.Process(operation, (dynamic)commentValue);
             }
-            return v_outResponse;
+            return response;
         }
 
         /// <summary>
@@ -47,13 +47,13 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
                 return CommentHelper.GetFailureResponse("Comment data cannot be empty", System.Net.HttpStatusCode.PreconditionFailed);
             }
 
-            CommentResponse v_outResponse = null;
+            CommentResponse response = null;
 
             if (type == CommentType.ProcessValue)
             {
-                v_outResponse = ProcessValueComment.Validate(ref operation, (dynamic)commentValue);
+                response = ProcessValueComment.Validate(ref operation, (dynamic)commentValue);
             }
-            return v_outResponse;
+            return response;
         }
 
         /// <summary>
@@ -66,16 +66,16 @@ namespace ElleLix.Historian.ODataV2.V2.Entities
         {
             // Shared paging and shared-mode checks run first and stop on failure, so type-specific
             // checks see a normalized Top and SharedMode.
-            CommentResponse v_commentResponse = BaseComment.ValidateQuery(queryParameter);
-            if (v_commentResponse.OperationStatus != CommentStatus.Success)
+            CommentResponse commentResponse = BaseComment.ValidateQuery(queryParameter);
+            if (commentResponse.OperationStatus != CommentStatus.Success)
             {
-                return v_commentResponse;
+                return commentResponse;
             }
             if (type == CommentType.ProcessValue)
             {
-                v_commentResponse = ProcessValueComment.ValidateQuery(queryParameter);
+                commentResponse = ProcessValueComment.ValidateQuery(queryParameter);
             }
-            return v_commentResponse;
+            return commentResponse;
         }
     }
 }
